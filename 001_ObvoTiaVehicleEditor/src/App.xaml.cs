@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace ObvoTia.VehicleEditor
+{
+    public partial class App : Application
+    {
+    }
+}
