@@ -276,7 +276,7 @@ namespace ObvoTia.VehicleEditor
 
                 // IgnoreUnmatchedProperties lets sheets with keys unknown to
                 // CustomVehicleDefinition still load.
-                CustomVehicleDefinition def = new DeserializerBuilder().IgnoreUnmatchedProperties().Build().Deserialize<CustomVehicleDefinition>(File.ReadAllText(filePath));
+                CustomVehicleDefinition def = new DeserializerBuilder().WithNamingConvention(PascalCaseNamingConvention.Instance).IgnoreUnmatchedProperties().Build().Deserialize<CustomVehicleDefinition>(File.ReadAllText(filePath));
                 var dir = System.IO.Path.GetDirectoryName(filePath);
 
                 // Must run before loading the models, because model and tire paths in the sheet
@@ -342,6 +342,7 @@ namespace ObvoTia.VehicleEditor
             if (result == true)
             {
                 sheet.Id = VehicleIDBox.Text;
+                sheet.Weight = (float)WeightSlider.Value;
 
                 // Engine class thresholds: below 1.5 LIGHT, 1.5 up to below 6 MEDIUM, 6 and above
                 // HEAVY.
@@ -365,7 +366,7 @@ namespace ObvoTia.VehicleEditor
                 // The save folder becomes the working directory, so paths typed afterwards resolve
                 // against it.
                 SetWorkingDirectory(dir);
-                File.WriteAllText(dialog.FileName, new YamlDotNet.Serialization.SerializerBuilder().Build().Serialize(sheet));
+                File.WriteAllText(dialog.FileName, new YamlDotNet.Serialization.SerializerBuilder().WithNamingConvention(PascalCaseNamingConvention.Instance).Build().Serialize(sheet));
             }
         }
 
@@ -505,6 +506,7 @@ namespace ObvoTia.VehicleEditor
             FrontTiresSlider.Value = sheet.FrontTiresPosition;
             TiresSpacingSlider.Value = sheet.TiresSpacing;
             TiresHeightSlider.Value = sheet.TiresHeight;
+            HeadlightsSlider.Value = sheet.HeadlightsHeight;
             // The sheet's stored value takes precedence over the one derived from the tire model.
             groundCheckLength = sheet.GroundCheckLength;
 
@@ -624,6 +626,7 @@ namespace ObvoTia.VehicleEditor
         /// </summary>
         private void HandlingWindowButton_Click(object sender, RoutedEventArgs e)
         {
+            handlingWindow.LoadStats(sheet);
             handlingWindow.ShowDialog();
             // A WPF window cannot be shown again after it closes, so a fresh one is created for
             // the next click.
