@@ -16,7 +16,7 @@ using System.Threading.Tasks;
 using System.Xml;
 using Tools;
 using Tools.Language;
-using ObvoTia.Shared.TrackInfo;
+using static ObvoTia.Shared.TrackInfo;
 using UnityEngine;
 using Networking.Controllers;
 

@@ -41,7 +41,7 @@ public static class TrackMaster
     public static TrackLayoutElement[] trackLayout;
     private static bool isLoaded = false;
 
-    public static bool isValid => isLoaded && trackInfo.validity == TrackInfo.EValidity.Computed;
+    public static bool isValid => isLoaded && trackInfo.validity == TrackInfo.EValidity.VALID;
     public static TrackInfo.ELightSettingType lightSetting => trackInfo?.lightSetting ?? 0;
     public static TrackInfo.EEnvironmentType environment => trackInfo?.environment ?? 0;
 
@@ -900,7 +900,7 @@ public static class TrackMaster
                 if (current == arrival) // We found the arrival track, this means either we succeeded or we looped back
                 {
                     LowDebug.Log("Found arrival! Finished.");
-                    trackInfo.validity = TrackInfo.EValidity.Computed;
+                    trackInfo.validity = TrackInfo.EValidity.VALID;
                     nextMissingTrackPartPosition = null;
                     break;
                 }
