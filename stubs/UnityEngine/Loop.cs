@@ -1,0 +1,708 @@
+// Stand-in for the Unity engine (UnityEngine.CoreModule): the player loop, Time, coroutines and their
+// yield instructions, Application, Debug and SceneManager.
+//
+// Stand-in only (not Unity API): the static class UnityEngine.Engine drives the frames, since no Unity
+// player hosts the game here:
+//   Engine.RunFrame(float frameTime = 0.02f)  one frame: Start of new scripts, FixedUpdate steps (and
+//       WaitForFixedUpdate), Update, coroutines (null, WaitForSeconds, WaitUntil/While, nested
+//       IEnumerator, Coroutine, AsyncOperation), LateUpdate, WaitForEndOfFrame, pending scene loads,
+//       then the Destroy queue; a pending Application.Quit ends the frame.
+//   Engine.Run(int frames = -1, float frameTime = 0.02f, bool realTime = true)  runs frames until that
+//       count or until Application.Quit (frames < 0); realTime paces the frames to the clock.
+//   Engine.Reset()  destroys everything and sets the clock back to zero (for tests).
+//   Engine.errorCount  the number of errors and exceptions logged so far.
+//   Engine.RegisterScene(name, build)  what SceneManager.LoadScene(name) builds (scenes have no files here).
+// Exceptions thrown by messages and coroutines are logged (Debug.LogException) and the frame goes on,
+// as in Unity.
+//
+// Application's paths are settable (stand-in addition): set Application.dataPath, persistentDataPath,
+// streamingAssetsPath or temporaryCachePath, or the environment variables UNITY_DATA_PATH,
+// UNITY_PERSISTENT_DATA_PATH, UNITY_STREAMING_ASSETS_PATH, UNITY_TEMPORARY_CACHE_PATH before first use.
+// Defaults: dataPath = <program folder>/Data, streamingAssetsPath = dataPath/StreamingAssets,
+// persistentDataPath = <local application data>/<companyName>/<productName>, temporaryCachePath =
+// <temp>/<companyName>/<productName>. Application.version, productName and companyName are settable too
+// (UNITY_VERSION_STRING, UNITY_PRODUCT_NAME, UNITY_COMPANY_NAME).
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using UnityEngine.SceneManagement;
+
+namespace UnityEngine
+{
+	public static class Engine
+	{
+		internal static readonly List<GameObject> objects = new List<GameObject>();
+		internal static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
+		internal static readonly List<Coroutine> coroutines = new List<Coroutine>();
+		static readonly List<KeyValuePair<Object, float>> destroyQueue = new List<KeyValuePair<Object, float>>();
+		static readonly Dictionary<string, Action> sceneBuilders = new Dictionary<string, Action>();
+		internal static readonly List<Action> pendingSceneLoads = new List<Action>();
+		internal static bool quitRequested, inFrame;
+		static float fixedAccumulator;
+
+		public static int errorCount { get; internal set; }
+		public static bool hasQuit { get; private set; }
+
+		public static void RegisterScene(string name, Action build) { sceneBuilders[name] = build; }
+		internal static void BuildScene(string name)
+		{
+			if (sceneBuilders.TryGetValue(name, out var build)) build();
+		}
+
+		public static void Run(int frames = -1, float frameTime = 0.02f, bool realTime = true)
+		{
+			var clock = Stopwatch.StartNew();
+			for (int i = 0; (frames < 0 || i < frames) && !hasQuit; i++)
+			{
+				RunFrame(frameTime);
+				if (realTime)
+				{
+					int wait = (int)((i + 1) * frameTime * 1000f - clock.ElapsedMilliseconds);
+					if (wait > 0) System.Threading.Thread.Sleep(wait);
+				}
+			}
+		}
+
+		public static void RunFrame(float frameTime = 0.02f)
+		{
+			if (hasQuit) return;
+			inFrame = true;
+			try
+			{
+				Time.frameCount++;
+				Time.unscaledDeltaTime = frameTime;
+				Time.unscaledTime += frameTime;
+				Time.frameDeltaTime = frameTime * Time.timeScale;
+				Time.frameTime += Time.frameDeltaTime;
+
+				foreach (var load in pendingSceneLoads.ToArray())
+				{
+					pendingSceneLoads.Remove(load);
+					load();
+				}
+				RunStarts();
+				fixedAccumulator += Time.frameDeltaTime;
+				while (Time.fixedDeltaTime > 0f && fixedAccumulator >= Time.fixedDeltaTime - 1E-6f)
+				{
+					fixedAccumulator -= Time.fixedDeltaTime;
+					Time.fixedTime += Time.fixedDeltaTime;
+					Time.inFixedStep = true;
+					try
+					{
+						SendAll("FixedUpdate");
+						StepCoroutines(Coroutine.Wait.FixedUpdate);
+					}
+					finally { Time.inFixedStep = false; }
+				}
+				RunStarts();
+				SendAll("Update");
+				StepCoroutines(Coroutine.Wait.Frame);
+				SendAll("LateUpdate");
+				StepCoroutines(Coroutine.Wait.EndOfFrame);
+				ProcessDestroyQueue();
+			}
+			finally { inFrame = false; }
+			if (quitRequested) Quit();
+		}
+
+		public static void Reset()
+		{
+			foreach (var g in objects.ToArray())
+				if (!g.destroyed && g.transform.parent == null) DestroyNow(g);
+			objects.Clear();
+			behaviours.Clear();
+			coroutines.Clear();
+			destroyQueue.Clear();
+			pendingSceneLoads.Clear();
+			sceneBuilders.Clear();
+			quitRequested = hasQuit = false;
+			fixedAccumulator = 0f;
+			errorCount = 0;
+			Time.ResetClock();
+			SceneManager.ResetScenes();
+			Application.ResetQuitting();
+		}
+
+		// Application.Quit: OnApplicationQuit, the quitting event, then every object is destroyed.
+		internal static void Quit()
+		{
+			quitRequested = false;
+			if (hasQuit) return;
+			if (!Application.AllowQuit()) return;
+			hasQuit = true;
+			foreach (var b in behaviours.ToArray())
+				if (!b.destroyed && b.owner != null && b.owner.activeInHierarchy) Send(b, "OnApplicationQuit");
+			Application.RaiseQuitting();
+			foreach (var g in objects.ToArray())
+				if (!g.destroyed && g.transform.parent == null) DestroyNow(g);
+		}
+
+		static void RunStarts()
+		{
+			bool again = true;
+			while (again)
+			{
+				again = false;
+				foreach (var b in behaviours.ToArray())
+				{
+					if (b.started || !b.running || b.destroyed) continue;
+					b.started = true;
+					again = true;
+					object r = Send(b, "Start");
+					if (r is IEnumerator e && !b.destroyed) b.StartCoroutine(e);
+				}
+			}
+		}
+
+		static void SendAll(string message)
+		{
+			foreach (var b in behaviours.ToArray())
+				if (b.running && b.started && !b.destroyed) Send(b, message);
+		}
+
+		static void StepCoroutines(Coroutine.Wait phase)
+		{
+			foreach (var c in coroutines.ToArray())
+				if (!c.done && c.Ready(phase)) c.Step();
+			coroutines.RemoveAll(c => c.done);
+		}
+
+		internal static void Register(MonoBehaviour mb)
+		{
+			var attr = (DefaultExecutionOrder)Attribute.GetCustomAttribute(mb.GetType(), typeof(DefaultExecutionOrder), true);
+			mb.executionOrder = attr?.order ?? 0;
+			int i = behaviours.Count;
+			while (i > 0 && behaviours[i - 1].executionOrder > mb.executionOrder) i--;
+			behaviours.Insert(i, mb);
+		}
+
+		// Messages: the most derived method of that name, public or not, taking no argument or the one given.
+		static readonly Dictionary<string, MethodInfo> messageCache = new Dictionary<string, MethodInfo>();
+		internal static MethodInfo FindMethod(Type type, string name, int argCount)
+		{
+			string key = type.AssemblyQualifiedName + ":" + name + ":" + argCount;
+			lock (messageCache)
+			{
+				if (messageCache.TryGetValue(key, out var m)) return m;
+				for (Type t = type; t != null && t != typeof(MonoBehaviour) && t != typeof(ScriptableObject); t = t.BaseType)
+				{
+					m = t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
+						.FirstOrDefault(x => x.Name == name && x.GetParameters().Length == argCount && !x.IsGenericMethodDefinition);
+					if (m != null) break;
+				}
+				return messageCache[key] = m;
+			}
+		}
+		internal static object Send(Object target, string name, object arg = null)
+		{
+			var m = FindMethod(target.GetType(), name, arg == null ? 0 : 1);
+			if (m == null && arg != null) m = FindMethod(target.GetType(), name, 0);
+			if (m == null) return null;
+			try
+			{
+				return m.Invoke(target, m.GetParameters().Length == 0 ? null : new[] { arg });
+			}
+			catch (TargetInvocationException e)
+			{
+				Debug.LogException(e.InnerException ?? e);
+				return null;
+			}
+		}
+
+		internal static void RefreshTree(GameObject root)
+		{
+			foreach (var g in AllInTree(root).ToList())
+				foreach (var c in g.components.ToArray())
+					if (c is MonoBehaviour mb) mb.Refresh();
+		}
+		static IEnumerable<GameObject> AllInTree(GameObject g)
+		{
+			yield return g;
+			foreach (var c in g.transform.children.ToArray())
+				foreach (var x in AllInTree(c.gameObject)) yield return x;
+		}
+
+		internal static IEnumerable<Object> FindObjects(Type type, bool includeInactive)
+		{
+			if (typeof(GameObject).IsAssignableFrom(type))
+				return objects.Where(g => !g.destroyed && (includeInactive || g.activeInHierarchy)).ToArray();
+			return objects.Where(g => !g.destroyed && (includeInactive || g.activeInHierarchy))
+				.SelectMany(g => g.components)
+				.Where(c => !c.destroyed && type.IsInstanceOfType(c) && (includeInactive || !(c is Behaviour b) || b.enabled))
+				.ToArray();
+		}
+
+		internal static void QueueDestroy(Object obj, float delay)
+		{
+			destroyQueue.Add(new KeyValuePair<Object, float>(obj, Time.frameTime + delay));
+			if (!inFrame && delay <= 0f) ProcessDestroyQueue();
+		}
+		static void ProcessDestroyQueue()
+		{
+			foreach (var e in destroyQueue.ToArray())
+				if (e.Value <= Time.frameTime)
+				{
+					destroyQueue.Remove(e);
+					DestroyNow(e.Key);
+				}
+		}
+
+		internal static void DestroyNow(Object obj)
+		{
+			if (obj.destroyed) return;
+			if (obj is Transform t && !(t.gameObject?.destroyed ?? true))
+			{
+				Debug.LogError("Destroying the transform component is not permitted. Destroy the GameObject instead.");
+				return;
+			}
+			if (obj is GameObject go)
+			{
+				var tree = AllInTree(go).ToList();
+				foreach (var g in tree)
+					foreach (var c in g.components.ToArray())
+						if (c is MonoBehaviour mb && mb.running)
+						{
+							mb.running = false;
+							Send(mb, "OnDisable");
+						}
+				foreach (var g in tree)
+					foreach (var c in g.components.ToArray())
+						if (c is MonoBehaviour mb && mb.awoken && !mb.destroyed) Send(mb, "OnDestroy");
+				go.transform.parent?.children.Remove(go.transform);
+				go.transform.parentTransform = null;
+				foreach (var g in tree)
+				{
+					foreach (var c in g.components) Forget(c);
+					g.destroyed = true;
+					objects.Remove(g);
+				}
+				return;
+			}
+			if (obj is Component comp)
+			{
+				if (comp is MonoBehaviour mb)
+				{
+					if (mb.running)
+					{
+						mb.running = false;
+						Send(mb, "OnDisable");
+					}
+					if (mb.awoken) Send(mb, "OnDestroy");
+				}
+				comp.owner?.components.Remove(comp);
+				Forget(comp);
+				return;
+			}
+			if (obj is ScriptableObject) Send(obj, "OnDestroy");
+			obj.destroyed = true;
+			obj.OnDestroyedInternal();
+		}
+		static void Forget(Component c)
+		{
+			c.destroyed = true;
+			c.OnDestroyedInternal();
+			if (c is MonoBehaviour mb)
+			{
+				behaviours.Remove(mb);
+				foreach (var co in coroutines)
+					if (co.owner == mb) co.done = true;
+			}
+		}
+	}
+
+	public static class Time
+	{
+		static readonly Stopwatch clock = Stopwatch.StartNew();
+		internal static float frameTime, frameDeltaTime;
+		internal static bool inFixedStep;
+
+		public static float time => inFixedStep ? fixedTime : frameTime;
+		public static float deltaTime => inFixedStep ? fixedDeltaTime : frameDeltaTime;
+		public static float unscaledTime { get; internal set; }
+		public static float unscaledDeltaTime { get; internal set; }
+		public static float fixedTime { get; internal set; }
+		public static float fixedDeltaTime { get; set; } = 0.02f;
+		public static float fixedUnscaledDeltaTime => fixedDeltaTime;
+		public static float timeScale { get; set; } = 1f;
+		public static int frameCount { get; internal set; }
+		public static float realtimeSinceStartup => (float)clock.Elapsed.TotalSeconds;
+		public static float timeSinceLevelLoad => frameTime - SceneManager.loadTime;
+		public static float smoothDeltaTime => deltaTime;
+		public static float maximumDeltaTime { get; set; } = 0.3333333f;
+
+		internal static void ResetClock()
+		{
+			frameTime = frameDeltaTime = fixedTime = 0f;
+			unscaledTime = unscaledDeltaTime = 0f;
+			frameCount = 0;
+			timeScale = 1f;
+			fixedDeltaTime = 0.02f;
+		}
+	}
+
+	public class YieldInstruction { }
+
+	public sealed class WaitForSeconds : YieldInstruction
+	{
+		internal readonly float seconds;
+		public WaitForSeconds(float seconds) { this.seconds = seconds; }
+	}
+	public sealed class WaitForEndOfFrame : YieldInstruction { }
+	public sealed class WaitForFixedUpdate : YieldInstruction { }
+
+	public abstract class CustomYieldInstruction : IEnumerator
+	{
+		public abstract bool keepWaiting { get; }
+		public object Current => null;
+		public bool MoveNext() => keepWaiting;
+		public virtual void Reset() { }
+	}
+	public class WaitForSecondsRealtime : CustomYieldInstruction
+	{
+		float until = -1f;
+		public float waitTime { get; set; }
+		public WaitForSecondsRealtime(float time) { waitTime = time; }
+		public override bool keepWaiting
+		{
+			get
+			{
+				if (until < 0f) until = Time.realtimeSinceStartup + waitTime;
+				if (Time.realtimeSinceStartup < until) return true;
+				until = -1f;
+				return false;
+			}
+		}
+	}
+	public sealed class WaitUntil : CustomYieldInstruction
+	{
+		readonly Func<bool> predicate;
+		public WaitUntil(Func<bool> predicate) { this.predicate = predicate; }
+		public override bool keepWaiting => !predicate();
+	}
+	public sealed class WaitWhile : CustomYieldInstruction
+	{
+		readonly Func<bool> predicate;
+		public WaitWhile(Func<bool> predicate) { this.predicate = predicate; }
+		public override bool keepWaiting => predicate();
+	}
+
+	public class AsyncOperation : YieldInstruction
+	{
+		Action<AsyncOperation> completedHandlers;
+		public bool isDone { get; private set; }
+		public float progress => isDone ? 1f : 0f;
+		public int priority { get; set; }
+		public bool allowSceneActivation { get; set; } = true;
+		public event Action<AsyncOperation> completed
+		{
+			add { if (isDone) value(this); else completedHandlers += value; }
+			remove { completedHandlers -= value; }
+		}
+		internal void Complete()
+		{
+			if (isDone) return;
+			isDone = true;
+			completedHandlers?.Invoke(this);
+		}
+	}
+
+	public sealed class Coroutine : YieldInstruction
+	{
+		internal enum Wait { Frame, FixedUpdate, EndOfFrame }
+		internal readonly MonoBehaviour owner;
+		internal readonly IEnumerator root;
+		internal string methodName, invokeName;
+		internal bool done;
+		readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
+		Wait phase;
+		int readyAfterFrame;
+		float until;
+		Coroutine waitFor;
+		AsyncOperation waitOp;
+
+		internal Coroutine(MonoBehaviour owner, IEnumerator routine)
+		{
+			this.owner = owner;
+			root = routine;
+			stack.Push(routine);
+		}
+
+		internal bool Ready(Wait current)
+		{
+			if (owner.destroyed || owner.owner == null || !owner.owner.activeInHierarchy) { done = true; return false; }
+			if (current != phase) return false;
+			if (waitFor != null) return waitFor.done;
+			if (waitOp != null) return waitOp.isDone;
+			if (phase == Wait.Frame) return Time.frameCount > readyAfterFrame && Time.frameTime >= until;
+			return true;
+		}
+
+		internal void Stop() { done = true; }
+
+		internal void Step()
+		{
+			waitFor = null;
+			waitOp = null;
+			while (!done)
+			{
+				if (stack.Count == 0) { done = true; return; }
+				IEnumerator top = stack.Peek();
+				bool more;
+				try { more = top.MoveNext(); }
+				catch (Exception e)
+				{
+					Debug.LogException(e);
+					done = true;
+					return;
+				}
+				if (done) return;
+				if (!more) { stack.Pop(); continue; }
+				object y = top.Current;
+				if (y is IEnumerator nested) { stack.Push(nested); continue; }
+				phase = Wait.Frame;
+				readyAfterFrame = Time.frameCount;
+				until = 0f;
+				if (y is WaitForSeconds ws) until = Time.frameTime + ws.seconds;
+				else if (y is WaitForEndOfFrame) { phase = Wait.EndOfFrame; readyAfterFrame = -1; }
+				else if (y is WaitForFixedUpdate) phase = Wait.FixedUpdate;
+				else if (y is Coroutine c) { if (!c.done) waitFor = c; else continue; }
+				else if (y is AsyncOperation op) { if (!op.isDone) waitOp = op; else continue; }
+				return;
+			}
+		}
+	}
+
+	public enum RuntimePlatform { OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, IPhonePlayer = 8, Android = 11, LinuxPlayer = 13, LinuxEditor = 16 }
+	public enum SystemLanguage { English = 10, French = 14, German = 15, Unknown = 42 }
+	public enum NetworkReachability { NotReachable = 0, ReachableViaCarrierDataNetwork = 1, ReachableViaLocalAreaNetwork = 2 }
+	public enum LogType { Error = 0, Assert = 1, Warning = 2, Log = 3, Exception = 4 }
+
+	public static class Application
+	{
+		static string dataPathValue, persistentDataPathValue, streamingAssetsPathValue, temporaryCachePathValue;
+		static Action quittingHandlers;
+		static Func<bool> wantsToQuitHandlers;
+
+		static string Env(string name) { string v = Environment.GetEnvironmentVariable(name); return string.IsNullOrEmpty(v) ? null : v; }
+
+		public static string dataPath
+		{
+			get => dataPathValue ??= Env("UNITY_DATA_PATH") ?? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data");
+			set => dataPathValue = value;
+		}
+		public static string streamingAssetsPath
+		{
+			get => streamingAssetsPathValue ??= Env("UNITY_STREAMING_ASSETS_PATH") ?? Path.Combine(dataPath, "StreamingAssets");
+			set => streamingAssetsPathValue = value;
+		}
+		public static string persistentDataPath
+		{
+			get => persistentDataPathValue ??= Env("UNITY_PERSISTENT_DATA_PATH")
+				?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), companyName, productName);
+			set => persistentDataPathValue = value;
+		}
+		public static string temporaryCachePath
+		{
+			get => temporaryCachePathValue ??= Env("UNITY_TEMPORARY_CACHE_PATH") ?? Path.Combine(Path.GetTempPath(), companyName, productName);
+			set => temporaryCachePathValue = value;
+		}
+		public static string version { get; set; } = Env("UNITY_VERSION_STRING") ?? "1.0";
+		public static string productName { get; set; } = Env("UNITY_PRODUCT_NAME") ?? "ObvoTia";
+		public static string companyName { get; set; } = Env("UNITY_COMPANY_NAME") ?? "DalnoVo";
+		public static string unityVersion => "2019.4.0f1";
+		public static string identifier => "com." + companyName + "." + productName;
+		public static bool isPlaying => true;
+		public static bool isEditor => false;
+		public static bool isFocused => true;
+		public static bool isBatchMode => true;
+		public static bool runInBackground { get; set; }
+		public static int targetFrameRate { get; set; } = -1;
+		public static SystemLanguage systemLanguage => SystemLanguage.English;
+		public static NetworkReachability internetReachability => NetworkReachability.ReachableViaLocalAreaNetwork;
+		public static RuntimePlatform platform =>
+			Environment.OSVersion.Platform == PlatformID.Win32NT ? RuntimePlatform.WindowsPlayer
+			: Environment.OSVersion.Platform == PlatformID.MacOSX ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;
+
+		public delegate void LogCallback(string condition, string stackTrace, LogType type);
+		public static event LogCallback logMessageReceived;
+		internal static void RaiseLog(string condition, string stackTrace, LogType type) => logMessageReceived?.Invoke(condition, stackTrace, type);
+
+		public static event Action quitting { add => quittingHandlers += value; remove => quittingHandlers -= value; }
+		public static event Func<bool> wantsToQuit { add => wantsToQuitHandlers += value; remove => wantsToQuitHandlers -= value; }
+		internal static bool AllowQuit()
+		{
+			if (wantsToQuitHandlers == null) return true;
+			foreach (Func<bool> f in wantsToQuitHandlers.GetInvocationList())
+				if (!f()) return false;
+			return true;
+		}
+		internal static void RaiseQuitting() => quittingHandlers?.Invoke();
+		internal static void ResetQuitting() { quittingHandlers = null; wantsToQuitHandlers = null; }
+
+		// Ends the frame loop at the end of the current frame (at once when called outside a frame).
+		public static void Quit() => Quit(0);
+		public static void Quit(int exitCode)
+		{
+			if (Engine.inFrame) Engine.quitRequested = true;
+			else Engine.Quit();
+		}
+		public static void OpenURL(string url) => Debug.Log("OpenURL: " + url);
+	}
+
+	public static class Debug
+	{
+		static readonly object writeLock = new object();
+		public static bool isDebugBuild => true;
+
+		static void Write(LogType type, object message, Exception e = null)
+		{
+			string text = message is null ? "Null" : message.ToString();
+			lock (writeLock)
+			{
+				if (type == LogType.Log) Console.Out.WriteLine(text);
+				else
+				{
+					string prefix = type == LogType.Warning ? "Warning: " : type == LogType.Exception ? "Exception: " : "Error: ";
+					(type == LogType.Warning ? Console.Out : Console.Error).WriteLine(prefix + text);
+					if (type == LogType.Error || type == LogType.Exception || type == LogType.Assert) Engine.errorCount++;
+				}
+			}
+			Application.RaiseLog(text, e?.StackTrace ?? "", type);
+		}
+		public static void Log(object message) => Write(LogType.Log, message);
+		public static void Log(object message, Object context) => Write(LogType.Log, message);
+		public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args));
+		public static void LogWarning(object message) => Write(LogType.Warning, message);
+		public static void LogWarning(object message, Object context) => Write(LogType.Warning, message);
+		public static void LogWarningFormat(string format, params object[] args) => Write(LogType.Warning, string.Format(format, args));
+		public static void LogError(object message) => Write(LogType.Error, message);
+		public static void LogError(object message, Object context) => Write(LogType.Error, message);
+		public static void LogErrorFormat(string format, params object[] args) => Write(LogType.Error, string.Format(format, args));
+		public static void LogException(Exception exception) => Write(LogType.Exception, exception, exception);
+		public static void LogException(Exception exception, Object context) => Write(LogType.Exception, exception, exception);
+		public static void Assert(bool condition) { if (!condition) Write(LogType.Assert, "Assertion failed"); }
+		public static void Assert(bool condition, object message) { if (!condition) Write(LogType.Assert, message); }
+		public static void DrawRay(Vector3 start, Vector3 dir) { }
+		public static void DrawRay(Vector3 start, Vector3 dir, Color color) { }
+		public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration) { }
+		public static void DrawLine(Vector3 start, Vector3 end) { }
+		public static void DrawLine(Vector3 start, Vector3 end, Color color) { }
+		public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration) { }
+		public static void Break() { }
+	}
+}
+
+namespace UnityEngine.SceneManagement
+{
+	public enum LoadSceneMode { Single = 0, Additive = 1 }
+
+	public struct Scene : IEquatable<Scene>
+	{
+		readonly int handleValue;
+		internal Scene(int handle) { handleValue = handle; }
+		public int handle => handleValue;
+		public string name => SceneManager.NameOf(handleValue);
+		public string path => name;
+		public int buildIndex => SceneManager.IndexOf(handleValue);
+		public bool isLoaded => handleValue != 0;
+		public bool IsValid() => handleValue != 0;
+		public int rootCount => GetRootGameObjects().Length;
+		public GameObject[] GetRootGameObjects()
+		{
+			int h = handleValue;
+			return Engine.objects.Where(g => !g.destroyed && g.transform.parent == null && g.sceneHandle == h).ToArray();
+		}
+		public static bool operator ==(Scene a, Scene b) => a.handleValue == b.handleValue;
+		public static bool operator !=(Scene a, Scene b) => a.handleValue != b.handleValue;
+		public bool Equals(Scene o) => handleValue == o.handleValue;
+		public override bool Equals(object o) => o is Scene s && Equals(s);
+		public override int GetHashCode() => handleValue;
+	}
+
+	// Scenes have no files here: a scene is a name, and Engine.RegisterScene says what loading it builds.
+	public static class SceneManager
+	{
+		internal const int DontDestroyOnLoadHandle = -1;
+		static readonly Dictionary<int, string> names = new Dictionary<int, string>();
+		static int nextHandle = 1;
+		internal static int activeHandle = NewScene("Main");
+		internal static float loadTime;
+
+		public static event Events.UnityAction<Scene, LoadSceneMode> sceneLoaded;
+		public static event Events.UnityAction<Scene> sceneUnloaded;
+		public static event Events.UnityAction<Scene, Scene> activeSceneChanged;
+
+		static int NewScene(string name)
+		{
+			int h = nextHandle++;
+			names[h] = name;
+			return h;
+		}
+		internal static string NameOf(int handle) => handle == DontDestroyOnLoadHandle ? "DontDestroyOnLoad" : names.TryGetValue(handle, out var n) ? n : "";
+		internal static int IndexOf(int handle) => handle > 0 ? 0 : -1;
+		internal static void ResetScenes()
+		{
+			names.Clear();
+			nextHandle = 1;
+			activeHandle = NewScene("Main");
+			loadTime = 0f;
+			sceneLoaded = null;
+			sceneUnloaded = null;
+			activeSceneChanged = null;
+		}
+
+		public static int sceneCount => 1;
+		public static Scene GetActiveScene() => new Scene(activeHandle);
+		public static bool SetActiveScene(Scene scene)
+		{
+			if (!scene.IsValid()) return false;
+			var old = GetActiveScene();
+			activeHandle = scene.handle;
+			activeSceneChanged?.Invoke(old, scene);
+			return true;
+		}
+
+		public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
+		public static void LoadScene(string sceneName, LoadSceneMode mode) => Load(sceneName, mode);
+		public static AsyncOperation LoadSceneAsync(string sceneName) => LoadSceneAsync(sceneName, LoadSceneMode.Single);
+		public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode)
+		{
+			var op = new AsyncOperation();
+			Engine.pendingSceneLoads.Add(() =>
+			{
+				Load(sceneName, mode);
+				op.Complete();
+			});
+			return op;
+		}
+
+		static void Load(string sceneName, LoadSceneMode mode)
+		{
+			Scene old = GetActiveScene();
+			if (mode == LoadSceneMode.Single)
+			{
+				foreach (var g in old.GetRootGameObjects()) Engine.DestroyNow(g);
+				names.Remove(old.handle);
+				sceneUnloaded?.Invoke(old);
+			}
+			int h = NewScene(sceneName);
+			int previous = activeHandle;
+			activeHandle = h;
+			Engine.BuildScene(sceneName);
+			loadTime = Time.frameTime;
+			var scene = new Scene(h);
+			if (mode == LoadSceneMode.Additive)
+			{
+				activeHandle = previous;
+				sceneLoaded?.Invoke(scene, mode);
+				return;
+			}
+			sceneLoaded?.Invoke(scene, mode);
+			activeSceneChanged?.Invoke(old, scene);
+		}
+	}
+}
