@@ -331,13 +331,13 @@ namespace ObvoTia.VehicleEditor
         }
 
         /// <summary>
-        ///     Saves everything as a .yaml file.
+        ///     Saves everything as a .yml file, the extension the game loads.
         /// </summary>
         private void SaveButton_Click(object sender, RoutedEventArgs e)
         {
             // Only reachable with a sheet loaded, because RefreshButtonsAvailability disables this
             // button otherwise.
-            SaveFileDialog dialog = new();
+            SaveFileDialog dialog = new() { DefaultExt = ".yml", Filter = "Vehicle (*.yml)|*.yml" };
             bool? result = dialog.ShowDialog(this);
             if (result == true)
             {
