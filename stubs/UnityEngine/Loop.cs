@@ -3,8 +3,8 @@
 //
 // Stand-in only (not Unity API): the static class UnityEngine.Engine drives the frames, since no Unity
 // player hosts the game here:
-//   Engine.RunFrame(float frameTime = 0.02f)  one frame: Start of new scripts, FixedUpdate steps (and
-//       WaitForFixedUpdate), Update, coroutines (null, WaitForSeconds, WaitUntil/While, nested
+//   Engine.RunFrame(float frameTime = 0.02f)  one frame: Start of new scripts, FixedUpdate steps (with
+//       the rigidbodies' motion and WaitForFixedUpdate), Update, coroutines (null, WaitForSeconds, WaitUntil/While, nested
 //       IEnumerator, Coroutine, AsyncOperation), LateUpdate, WaitForEndOfFrame, pending scene loads,
 //       then the Destroy queue; a pending Application.Quit ends the frame.
 //   Engine.Run(int frames = -1, float frameTime = 0.02f, bool realTime = true)  runs frames until that
@@ -94,6 +94,7 @@ namespace UnityEngine
 					try
 					{
 						SendAll("FixedUpdate");
+						if (Physics.autoSimulation) Physics.Step(Time.fixedDeltaTime);
 						StepCoroutines(Coroutine.Wait.FixedUpdate);
 					}
 					finally { Time.inFixedStep = false; }
