@@ -140,7 +140,10 @@ namespace Broadcast.Client {
 
             TcpClient tcpClient = new TcpClient(AddressFamily.InterNetwork);
             try {
-                tcpClient.Connect(addresses, port);
+                if (!tcpClient.ConnectAsync(addresses, port).Wait(REQUEST_TIMEOUT_MS)) throw new SocketException((int)SocketError.TimedOut);
+            } catch (AggregateException e) when (e.InnerException is SocketException) {
+                tcpClient.Close();
+                throw e.InnerException;
             } catch {
                 tcpClient.Close();
                 throw;
