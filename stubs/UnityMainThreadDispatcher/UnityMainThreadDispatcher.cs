@@ -1,6 +1,7 @@
 // Stand-in for UnityMainThreadDispatcher (a community Unity script; not served by any registry):
 // actions queued from any thread run on the engine's main thread, in this component's Update, in
-// the order they were queued. Instance() gives the existing dispatcher or makes one.
+// the order they were queued. Instance() gives the existing dispatcher or makes one; since objects
+// are made on the main thread only, the host makes it there first (in Unity a scene object holds it).
 using System;
 using System.Collections.Generic;
 using UnityEngine;
