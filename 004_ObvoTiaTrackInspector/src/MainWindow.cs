@@ -21,9 +21,13 @@ namespace ObvoTia.TrackInspector
             if (openFileDialog.ShowDialog(this) != DialogResult.OK)
                 return;
 
+            Image screenshot;
             try
             {
-                inspector = new Inspector(openFileDialog.FileName);
+                Inspector opened = new Inspector(openFileDialog.FileName);
+                // The stream must live as long as the image, so it is not disposed here.
+                screenshot = Image.FromStream(new MemoryStream(opened.Screenshot));
+                inspector = opened;
             }
             catch (Exception exception)
             {
@@ -33,14 +37,12 @@ namespace ObvoTia.TrackInspector
             }
 
             infoListView.Items.Clear();
-            infoListView.Groups.Clear();
-            AddInfos("File", inspector.fileInfos);
-            AddInfos("Track", inspector.trackInfos);
+            AddInfos(new List<(string, object)> { ("_SEP", "File") });
+            AddInfos(inspector.fileInfos);
+            AddInfos(inspector.trackInfos);
 
-            Image oldScreenshot = screenshotPictureBox.Image;
-            // The stream must live as long as the image, so it is not disposed here.
-            screenshotPictureBox.Image = Image.FromStream(new MemoryStream(inspector.Screenshot));
-            oldScreenshot?.Dispose();
+            screenshotPictureBox.Image?.Dispose();
+            screenshotPictureBox.Image = screenshot;
 
             layoutButton.Enabled = true;
             dependenciesButton.Enabled = inspector.containsCustomTrackParts;
@@ -48,19 +50,16 @@ namespace ObvoTia.TrackInspector
         }
 
         /// <summary>
-        /// A "_SEP" key starts a new group headed by its value.
+        /// A "_SEP" key's value becomes a bold heading row.
         /// </summary>
-        private void AddInfos(string heading, List<(string, object)> infos)
+        private void AddInfos(List<(string, object)> infos)
         {
-            ListViewGroup group = infoListView.Groups.Add(heading, heading);
             foreach ((string key, object value) in infos)
             {
                 if (key == "_SEP")
-                {
-                    group = infoListView.Groups.Add(value.ToString(), value.ToString());
-                    continue;
-                }
-                infoListView.Items.Add(new ListViewItem(new[] { key, Convert.ToString(value) }, group));
+                    infoListView.Items.Add(value.ToString()).Font = new Font(infoListView.Font, FontStyle.Bold);
+                else
+                    infoListView.Items.Add(new ListViewItem(new[] { key, Convert.ToString(value) }));
             }
         }
 
