@@ -1,9 +1,9 @@
 // Stand-in for the Unity engine (UnityEngine.CoreModule, InputLegacyModule, AnimationModule): Input,
 // KeyCode, TextAsset, Animator, ISerializationCallbackReceiver.
 // No device is read here. Input answers from a state that a host or a test sets (stand-in additions:
-// Input.SetAxis, Input.SetButton, Input.SetKey, Input.SetMouseButton and the settable mousePosition);
+// Input.SetAxis, SetButton, SetKey, SetMouseButton, SetInputString and the settable mousePosition);
 // a button or key set down counts as "down" in the frame that follows (or the current one, when set
-// during a frame). An Animator keeps its parameters and runs no animation.
+// during a frame). No joystick is connected. An Animator keeps its parameters and runs no animation.
 // TextAsset(byte[]) is a stand-in addition, so that a host can give binary assets.
 using System;
 using System.Collections.Generic;
@@ -43,11 +43,16 @@ namespace UnityEngine
 		public static void SetButton(string buttonName, bool down) => Set("button:" + buttonName, down);
 		public static void SetKey(KeyCode key, bool down) => Set("key:" + key, down);
 		public static void SetMouseButton(int button, bool down) => Set("key:" + (KeyCode)((int)KeyCode.Mouse0 + button), down);
-		public static void ClearAll() { axes.Clear(); buttons.Clear(); mousePosition = Vector3.zero; }
+		public static void ClearAll() { axes.Clear(); buttons.Clear(); mousePosition = Vector3.zero; typed = ""; }
 
 		public static Vector3 mousePosition { get; set; }
 		public static Vector2 mouseScrollDelta { get; set; }
-		public static string inputString => "";
+		static string typed = "";
+		static int typedFrame = -1;
+		// Text typed in the frame that follows (or the current one, when set during a frame).
+		public static void SetInputString(string text) { typed = text ?? ""; typedFrame = EventFrame; }
+		public static string inputString => typedFrame == Time.frameCount ? typed : "";
+		public static string[] GetJoystickNames() => new string[0];
 		public static bool anyKey => buttons.Values.Any(p => p.held);
 		public static bool anyKeyDown => buttons.Values.Any(p => p.held && p.downFrame == Time.frameCount);
 
@@ -90,6 +95,12 @@ namespace UnityEngine
 		public int GetInteger(string name) => parameters.TryGetValue(name, out var v) && v is int i ? i : 0;
 		public void Play(string stateName) { }
 		public void Play(string stateName, int layer) { }
+	}
+
+	public class UnassignedReferenceException : SystemException
+	{
+		public UnassignedReferenceException() { }
+		public UnassignedReferenceException(string message) : base(message) { }
 	}
 
 	public interface ISerializationCallbackReceiver

@@ -532,6 +532,8 @@ namespace UnityEngine
 		public float range = 10f;
 		public float spotAngle = 30f;
 		public float shadowStrength = 1f;
+		public float bounceIntensity = 1f;
+		public uint renderingLayerMask = 1;
 		public LightShadows shadows;
 		public Texture cookie;
 	}
