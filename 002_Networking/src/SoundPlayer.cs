@@ -40,7 +40,16 @@ public static class SoundPlayer
 
 	/// <summary>
 	/// Reads the sound bank registers and starts loading their sounds. A sound whose id an earlier
-	/// register already gave replaces it, so a later bank overrides single sounds.
+	/// register already gave replaces it, so a later bank overrides single sounds. A register reads:
+	/// <code>
+	/// &lt;soundbank&gt;
+	///   &lt;channel type="SFX"&gt;
+	///     &lt;sound id="sfx_ui_navigate" path="SOUND/SFX/NAVIGATE.WAV" type="WAV" streamed="false" duplicates="4"/&gt;
+	///   &lt;/channel&gt;
+	/// &lt;/soundbank&gt;
+	/// </code>
+	/// type is a channel (SFX, BGM, BGS) or an AudioType; path is a virtual path from the data root;
+	/// streamed (default true) and duplicates (default 1) are optional.
 	/// </summary>
 	public static void LoadSoundsFromXMLs(List<string> xmls)
 	{
