@@ -240,12 +240,11 @@ namespace UnityEngine
 		internal static void QueueDestroy(Object obj, float delay)
 		{
 			destroyQueue.Add(new KeyValuePair<Object, float>(obj, Time.frameTime + delay));
-			if (!inFrame && delay <= 0f) ProcessDestroyQueue();
 		}
 		static void ProcessDestroyQueue()
 		{
 			foreach (var e in destroyQueue.ToArray())
-				if (e.Value <= Time.frameTime)
+				if (e.Value <= Time.frameTime + 1E-5f)
 				{
 					destroyQueue.Remove(e);
 					DestroyNow(e.Key);
@@ -438,7 +437,7 @@ namespace UnityEngine
 			if (current != phase) return false;
 			if (waitFor != null) return waitFor.done;
 			if (waitOp != null) return waitOp.isDone;
-			if (phase == Wait.Frame) return Time.frameCount > readyAfterFrame && Time.frameTime >= until;
+			if (phase == Wait.Frame) return Time.frameCount > readyAfterFrame && Time.frameTime >= until - 1E-5f;
 			return true;
 		}
 

@@ -27,6 +27,7 @@ namespace UnityEngine
 		public virtual string name { get => objectName; set => objectName = value; }
 		public HideFlags hideFlags { get; set; }
 		public int GetInstanceID() => instanceId;
+		internal void NewIdentity() { instanceId = nextId++; destroyed = false; }
 
 		static bool IsNull(Object o) => ReferenceEquals(o, null) || o.destroyed;
 		public static bool operator ==(Object a, Object b)
@@ -418,8 +419,16 @@ namespace UnityEngine
 			GameObject go = original as GameObject ?? (original as Component)?.gameObject;
 			if (go == null)
 			{
-				var copy = (Object)Activator.CreateInstance(original.GetType(), true);
-				CopyFields(original, copy, new Dictionary<object, object>(), 0);
+				Object copy;
+				if (original is Material material) copy = new Material(material);
+				else
+				{
+					Type type = original.GetType();
+					copy = (Object)(type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null
+						? Activator.CreateInstance(type, true) : FormatterServices.GetUninitializedObject(type));
+					copy.NewIdentity();
+					CopyFields(original, copy, new Dictionary<object, object>(), 0);
+				}
 				copy.name = original.name + "(Clone)";
 				return copy;
 			}
