@@ -8,15 +8,12 @@ namespace UnityEngine.Events
 	public delegate void UnityAction();
 	public delegate void UnityAction<T0>(T0 arg0);
 	public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
-	public delegate void UnityAction<T0, T1, T2>(T0 arg0, T1 arg1, T2 arg2);
 
 	[Serializable]
 	public abstract class UnityEventBase
 	{
 		[NonSerialized] internal List<Delegate> listeners = new List<Delegate>();
 		internal List<Delegate> Listeners => listeners ??= new List<Delegate>();
-		public void RemoveAllListeners() => Listeners.Clear();
-		public int GetPersistentEventCount() => 0;
 		protected void InvokeAll(Action<Delegate> call)
 		{
 			foreach (var d in Listeners.ToArray()) call(d);
@@ -27,7 +24,6 @@ namespace UnityEngine.Events
 	public class UnityEvent : UnityEventBase
 	{
 		public void AddListener(UnityAction call) => Listeners.Add(call);
-		public void RemoveListener(UnityAction call) => Listeners.Remove(call);
 		public void Invoke() => InvokeAll(d => ((UnityAction)d)());
 	}
 
@@ -35,15 +31,6 @@ namespace UnityEngine.Events
 	public class UnityEvent<T0> : UnityEventBase
 	{
 		public void AddListener(UnityAction<T0> call) => Listeners.Add(call);
-		public void RemoveListener(UnityAction<T0> call) => Listeners.Remove(call);
 		public void Invoke(T0 arg0) => InvokeAll(d => ((UnityAction<T0>)d)(arg0));
-	}
-
-	[Serializable]
-	public class UnityEvent<T0, T1> : UnityEventBase
-	{
-		public void AddListener(UnityAction<T0, T1> call) => Listeners.Add(call);
-		public void RemoveListener(UnityAction<T0, T1> call) => Listeners.Remove(call);
-		public void Invoke(T0 arg0, T1 arg1) => InvokeAll(d => ((UnityAction<T0, T1>)d)(arg0, arg1));
 	}
 }

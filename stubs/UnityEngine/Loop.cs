@@ -94,7 +94,7 @@ namespace UnityEngine
 					try
 					{
 						SendAll("FixedUpdate");
-						if (Physics.autoSimulation) Physics.Step(Time.fixedDeltaTime);
+						Physics.Step(Time.fixedDeltaTime);
 						StepCoroutines(Coroutine.Wait.FixedUpdate);
 					}
 					finally { Time.inFixedStep = false; }
@@ -326,13 +326,9 @@ namespace UnityEngine
 		public static float unscaledDeltaTime { get; internal set; }
 		public static float fixedTime { get; internal set; }
 		public static float fixedDeltaTime { get; set; } = 0.02f;
-		public static float fixedUnscaledDeltaTime => fixedDeltaTime;
 		public static float timeScale { get; set; } = 1f;
 		public static int frameCount { get; internal set; }
 		public static float realtimeSinceStartup => (float)clock.Elapsed.TotalSeconds;
-		public static float timeSinceLevelLoad => frameTime - SceneManager.loadTime;
-		public static float smoothDeltaTime => deltaTime;
-		public static float maximumDeltaTime { get; set; } = 0.3333333f;
 
 		internal static void ResetClock()
 		{
@@ -415,7 +411,7 @@ namespace UnityEngine
 		internal enum Wait { Frame, FixedUpdate, EndOfFrame }
 		internal readonly MonoBehaviour owner;
 		internal readonly IEnumerator root;
-		internal string methodName, invokeName;
+		
 		internal bool done;
 		readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
 		Wait phase;
@@ -477,9 +473,7 @@ namespace UnityEngine
 	}
 
 	public enum RuntimePlatform { OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, IPhonePlayer = 8, Android = 11, LinuxPlayer = 13, LinuxEditor = 16 }
-	public enum SystemLanguage { English = 10, French = 14, German = 15, Unknown = 42 }
-	public enum NetworkReachability { NotReachable = 0, ReachableViaCarrierDataNetwork = 1, ReachableViaLocalAreaNetwork = 2 }
-	public enum LogType { Error = 0, Assert = 1, Warning = 2, Log = 3, Exception = 4 }
+	enum LogType { Error = 0, Warning = 2, Log = 3, Exception = 4 }
 
 	public static class Application
 	{
@@ -513,23 +507,11 @@ namespace UnityEngine
 		public static string version { get; set; } = Env("UNITY_VERSION_STRING") ?? "1.0";
 		public static string productName { get; set; } = Env("UNITY_PRODUCT_NAME") ?? "ObvoTia";
 		public static string companyName { get; set; } = Env("UNITY_COMPANY_NAME") ?? "DalnoVo";
-		public static string unityVersion => "2019.4.0f1";
-		public static string identifier => "com." + companyName + "." + productName;
 		public static bool isPlaying => true;
 		public static bool isEditor => false;
-		public static bool isFocused => true;
-		public static bool isBatchMode => true;
-		public static bool runInBackground { get; set; }
-		public static int targetFrameRate { get; set; } = -1;
-		public static SystemLanguage systemLanguage => SystemLanguage.English;
-		public static NetworkReachability internetReachability => NetworkReachability.ReachableViaLocalAreaNetwork;
 		public static RuntimePlatform platform =>
 			Environment.OSVersion.Platform == PlatformID.Win32NT ? RuntimePlatform.WindowsPlayer
 			: Environment.OSVersion.Platform == PlatformID.MacOSX ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;
-
-		public delegate void LogCallback(string condition, string stackTrace, LogType type);
-		public static event LogCallback logMessageReceived;
-		internal static void RaiseLog(string condition, string stackTrace, LogType type) => logMessageReceived?.Invoke(condition, stackTrace, type);
 
 		public static event Action quitting { add => quittingHandlers += value; remove => quittingHandlers -= value; }
 		public static event Func<bool> wantsToQuit { add => wantsToQuitHandlers += value; remove => wantsToQuitHandlers -= value; }
@@ -550,15 +532,12 @@ namespace UnityEngine
 			if (Engine.inFrame) Engine.quitRequested = true;
 			else Engine.Quit();
 		}
-		public static void OpenURL(string url) => Debug.Log("OpenURL: " + url);
 	}
 
 	public static class Debug
 	{
 		static readonly object writeLock = new object();
-		public static bool isDebugBuild => true;
-
-		static void Write(LogType type, object message, Exception e = null)
+		static void Write(LogType type, object message)
 		{
 			string text = message is null ? "Null" : message.ToString();
 			lock (writeLock)
@@ -568,31 +547,20 @@ namespace UnityEngine
 				{
 					string prefix = type == LogType.Warning ? "Warning: " : type == LogType.Exception ? "Exception: " : "Error: ";
 					(type == LogType.Warning ? Console.Out : Console.Error).WriteLine(prefix + text);
-					if (type == LogType.Error || type == LogType.Exception || type == LogType.Assert) Engine.errorCount++;
+					if (type != LogType.Warning) Engine.errorCount++;
 				}
 			}
-			Application.RaiseLog(text, e?.StackTrace ?? "", type);
 		}
 		public static void Log(object message) => Write(LogType.Log, message);
 		public static void Log(object message, Object context) => Write(LogType.Log, message);
-		public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args));
 		public static void LogWarning(object message) => Write(LogType.Warning, message);
 		public static void LogWarning(object message, Object context) => Write(LogType.Warning, message);
-		public static void LogWarningFormat(string format, params object[] args) => Write(LogType.Warning, string.Format(format, args));
 		public static void LogError(object message) => Write(LogType.Error, message);
 		public static void LogError(object message, Object context) => Write(LogType.Error, message);
-		public static void LogErrorFormat(string format, params object[] args) => Write(LogType.Error, string.Format(format, args));
-		public static void LogException(Exception exception) => Write(LogType.Exception, exception, exception);
-		public static void LogException(Exception exception, Object context) => Write(LogType.Exception, exception, exception);
-		public static void Assert(bool condition) { if (!condition) Write(LogType.Assert, "Assertion failed"); }
-		public static void Assert(bool condition, object message) { if (!condition) Write(LogType.Assert, message); }
-		public static void DrawRay(Vector3 start, Vector3 dir) { }
-		public static void DrawRay(Vector3 start, Vector3 dir, Color color) { }
+		public static void LogException(Exception exception) => Write(LogType.Exception, exception);
+		public static void LogException(Exception exception, Object context) => Write(LogType.Exception, exception);
 		public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration) { }
-		public static void DrawLine(Vector3 start, Vector3 end) { }
 		public static void DrawLine(Vector3 start, Vector3 end, Color color) { }
-		public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration) { }
-		public static void Break() { }
 	}
 }
 
@@ -606,11 +574,8 @@ namespace UnityEngine.SceneManagement
 		internal Scene(int handle) { handleValue = handle; }
 		public int handle => handleValue;
 		public string name => SceneManager.NameOf(handleValue);
-		public string path => name;
-		public int buildIndex => SceneManager.IndexOf(handleValue);
 		public bool isLoaded => handleValue != 0;
 		public bool IsValid() => handleValue != 0;
-		public int rootCount => GetRootGameObjects().Length;
 		public GameObject[] GetRootGameObjects()
 		{
 			int h = handleValue;
@@ -630,7 +595,6 @@ namespace UnityEngine.SceneManagement
 		static readonly Dictionary<int, string> names = new Dictionary<int, string>();
 		static int nextHandle = 1;
 		internal static int activeHandle = NewScene("Main");
-		internal static float loadTime;
 
 		public static event Events.UnityAction<Scene, LoadSceneMode> sceneLoaded;
 		public static event Events.UnityAction<Scene> sceneUnloaded;
@@ -643,28 +607,17 @@ namespace UnityEngine.SceneManagement
 			return h;
 		}
 		internal static string NameOf(int handle) => handle == DontDestroyOnLoadHandle ? "DontDestroyOnLoad" : names.TryGetValue(handle, out var n) ? n : "";
-		internal static int IndexOf(int handle) => handle > 0 ? 0 : -1;
 		internal static void ResetScenes()
 		{
 			names.Clear();
 			nextHandle = 1;
 			activeHandle = NewScene("Main");
-			loadTime = 0f;
 			sceneLoaded = null;
 			sceneUnloaded = null;
 			activeSceneChanged = null;
 		}
 
-		public static int sceneCount => 1;
 		public static Scene GetActiveScene() => new Scene(activeHandle);
-		public static bool SetActiveScene(Scene scene)
-		{
-			if (!scene.IsValid()) return false;
-			var old = GetActiveScene();
-			activeHandle = scene.handle;
-			activeSceneChanged?.Invoke(old, scene);
-			return true;
-		}
 
 		public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
 		public static void LoadScene(string sceneName, LoadSceneMode mode) => Load(sceneName, mode);
@@ -693,7 +646,6 @@ namespace UnityEngine.SceneManagement
 			int previous = activeHandle;
 			activeHandle = h;
 			Engine.BuildScene(sceneName);
-			loadTime = Time.frameTime;
 			var scene = new Scene(h);
 			if (mode == LoadSceneMode.Additive)
 			{

@@ -25,7 +25,7 @@ namespace UnityEngine
 
 	public static class Input
 	{
-		class Press { public bool held; public int downFrame = -1, upFrame = -1; }
+		class Press { public bool held; public int downFrame = -1; }
 		static readonly Dictionary<string, float> axes = new Dictionary<string, float>();
 		static readonly Dictionary<string, Press> buttons = new Dictionary<string, Press>();
 
@@ -36,37 +36,30 @@ namespace UnityEngine
 			if (!buttons.TryGetValue(key, out var p)) buttons[key] = p = new Press();
 			if (p.held == down) return;
 			p.held = down;
-			if (down) p.downFrame = EventFrame; else p.upFrame = EventFrame;
+			if (down) p.downFrame = EventFrame;
 		}
 
 		public static void SetAxis(string axisName, float value) => axes[axisName] = Mathf.Clamp(value, -1f, 1f);
 		public static void SetButton(string buttonName, bool down) => Set("button:" + buttonName, down);
 		public static void SetKey(KeyCode key, bool down) => Set("key:" + key, down);
 		public static void SetMouseButton(int button, bool down) => Set("key:" + (KeyCode)((int)KeyCode.Mouse0 + button), down);
-		public static void ClearAll() { axes.Clear(); buttons.Clear(); mousePosition = Vector3.zero; typed = ""; }
 
 		public static Vector3 mousePosition { get; set; }
-		public static Vector2 mouseScrollDelta { get; set; }
 		static string typed = "";
 		static int typedFrame = -1;
 		// Text typed in the frame that follows (or the current one, when set during a frame).
 		public static void SetInputString(string text) { typed = text ?? ""; typedFrame = EventFrame; }
 		public static string inputString => typedFrame == Time.frameCount ? typed : "";
 		public static string[] GetJoystickNames() => new string[0];
-		public static bool anyKey => buttons.Values.Any(p => p.held);
 		public static bool anyKeyDown => buttons.Values.Any(p => p.held && p.downFrame == Time.frameCount);
 
 		public static float GetAxis(string axisName) => axes.TryGetValue(axisName, out float v) ? v : 0f;
-		public static float GetAxisRaw(string axisName) => Mathf.Sign(GetAxis(axisName)) * Mathf.Ceil(Mathf.Abs(GetAxis(axisName)));
 		public static bool GetButton(string buttonName) => Get("button:" + buttonName)?.held ?? false;
 		public static bool GetButtonDown(string buttonName) => Get("button:" + buttonName) is Press p && p.held && p.downFrame == Time.frameCount;
-		public static bool GetButtonUp(string buttonName) => Get("button:" + buttonName) is Press p && !p.held && p.upFrame == Time.frameCount;
 		public static bool GetKey(KeyCode key) => Get("key:" + key)?.held ?? false;
 		public static bool GetKeyDown(KeyCode key) => Get("key:" + key) is Press p && p.held && p.downFrame == Time.frameCount;
-		public static bool GetKeyUp(KeyCode key) => Get("key:" + key) is Press p && !p.held && p.upFrame == Time.frameCount;
 		public static bool GetMouseButton(int button) => GetKey((KeyCode)((int)KeyCode.Mouse0 + button));
 		public static bool GetMouseButtonDown(int button) => GetKeyDown((KeyCode)((int)KeyCode.Mouse0 + button));
-		public static bool GetMouseButtonUp(int button) => GetKeyUp((KeyCode)((int)KeyCode.Mouse0 + button));
 	}
 
 	public class TextAsset : Object
@@ -77,24 +70,13 @@ namespace UnityEngine
 		public TextAsset(byte[] bytes) { data = (byte[])bytes.Clone(); name = ""; }
 		public string text => Encoding.UTF8.GetString(data);
 		public byte[] bytes => (byte[])data.Clone();
-		public long dataSize => data.Length;
 		public override string ToString() => text;
 	}
 
 	public class Animator : Behaviour
 	{
 		[NonSerialized] readonly Dictionary<string, object> parameters = new Dictionary<string, object>();
-		public float speed { get; set; } = 1f;
 		public void SetTrigger(string name) => parameters[name] = true;
-		public void ResetTrigger(string name) => parameters[name] = false;
-		public void SetBool(string name, bool value) => parameters[name] = value;
-		public bool GetBool(string name) => parameters.TryGetValue(name, out var v) && v is bool b && b;
-		public void SetFloat(string name, float value) => parameters[name] = value;
-		public float GetFloat(string name) => parameters.TryGetValue(name, out var v) && v is float f ? f : 0f;
-		public void SetInteger(string name, int value) => parameters[name] = value;
-		public int GetInteger(string name) => parameters.TryGetValue(name, out var v) && v is int i ? i : 0;
-		public void Play(string stateName) { }
-		public void Play(string stateName, int layer) { }
 	}
 
 	public class UnassignedReferenceException : SystemException

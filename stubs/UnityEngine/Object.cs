@@ -14,8 +14,6 @@ using System.Runtime.Serialization;
 
 namespace UnityEngine
 {
-	public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
-
 	[Serializable]
 	public class Object
 	{
@@ -25,8 +23,6 @@ namespace UnityEngine
 		[NonSerialized] string objectName;
 
 		public virtual string name { get => objectName; set => objectName = value; }
-		public HideFlags hideFlags { get; set; }
-		public int GetInstanceID() => instanceId;
 		internal void NewIdentity() { instanceId = nextId++; destroyed = false; }
 
 		static bool IsNull(Object o) => ReferenceEquals(o, null) || o.destroyed;
@@ -171,20 +167,8 @@ namespace UnityEngine
 				if (!c.destroyed && type.IsInstanceOfType(c)) return c;
 			return null;
 		}
-		public Component GetComponent(string type)
-		{
-			foreach (var c in components)
-				if (!c.destroyed && c.GetType().Name == type) return c;
-			return null;
-		}
-		public bool TryGetComponent<T>(out T component)
-		{
-			component = GetComponent<T>();
-			return component != null;
-		}
 		public T[] GetComponents<T>() => components.Where(c => !c.destroyed && c is T).Cast<T>().ToArray();
 		public Component[] GetComponents(Type type) => components.Where(c => !c.destroyed && type.IsInstanceOfType(c)).ToArray();
-		public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(GetComponents<T>()); }
 
 		public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
 		public T GetComponentInChildren<T>(bool includeInactive) => (T)(object)GetComponentInChildren(typeof(T), includeInactive);
@@ -206,13 +190,6 @@ namespace UnityEngine
 				}
 			return null;
 		}
-		public T[] GetComponentsInParent<T>(bool includeInactive = false)
-		{
-			var list = new List<T>();
-			for (Transform t = transform; t != null; t = t.parent)
-				if (includeInactive || t.gameObject.activeInHierarchy) list.AddRange(t.gameObject.GetComponents<T>());
-			return list.ToArray();
-		}
 
 		// This object and its descendants, depth first; inactive branches skipped unless asked.
 		internal IEnumerable<GameObject> Tree(bool includeInactive)
@@ -223,16 +200,6 @@ namespace UnityEngine
 				foreach (var g in c.gameObject.Tree(includeInactive)) yield return g;
 		}
 
-		public void SendMessage(string methodName) => SendMessage(methodName, null);
-		public void SendMessage(string methodName, object value)
-		{
-			foreach (var c in components.ToArray())
-				if (c is MonoBehaviour mb && !mb.destroyed) Engine.Send(mb, methodName, value);
-		}
-		public void BroadcastMessage(string methodName, object value = null)
-		{
-			foreach (var g in Tree(false).ToList()) g.SendMessage(methodName, value);
-		}
 
 		public static GameObject Find(string name)
 		{
@@ -246,9 +213,6 @@ namespace UnityEngine
 				if (g.activeInHierarchy && g.name == name) return g;
 			return null;
 		}
-		public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
-		public static GameObject FindGameObjectWithTag(string tag) => Engine.objects.FirstOrDefault(g => g.activeInHierarchy && g.tag == tag);
-		public static GameObject[] FindGameObjectsWithTag(string tag) => Engine.objects.Where(g => g.activeInHierarchy && g.tag == tag).ToArray();
 	}
 
 	public class Component : Object
@@ -259,15 +223,11 @@ namespace UnityEngine
 		public Transform transform => owner?.transform;
 		public override string name { get => owner?.name; set { if (owner != null) owner.name = value; } }
 		public string tag { get => owner.tag; set => owner.tag = value; }
-		public bool CompareTag(string t) => owner.tag == t;
 
 		public T GetComponent<T>() => owner.GetComponent<T>();
 		public Component GetComponent(Type type) => owner.GetComponent(type);
-		public Component GetComponent(string type) => owner.GetComponent(type);
-		public bool TryGetComponent<T>(out T component) => owner.TryGetComponent(out component);
 		public T[] GetComponents<T>() => owner.GetComponents<T>();
 		public Component[] GetComponents(Type type) => owner.GetComponents(type);
-		public void GetComponents<T>(List<T> results) => owner.GetComponents(results);
 		public T GetComponentInChildren<T>() => owner.GetComponentInChildren<T>(false);
 		public T GetComponentInChildren<T>(bool includeInactive) => owner.GetComponentInChildren<T>(includeInactive);
 		public Component GetComponentInChildren(Type type) => owner.GetComponentInChildren(type);
@@ -277,9 +237,6 @@ namespace UnityEngine
 		public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => owner.GetComponentsInChildren(type, includeInactive);
 		public T GetComponentInParent<T>() => owner.GetComponentInParent<T>();
 		public Component GetComponentInParent(Type type) => owner.GetComponentInParent(type);
-		public T[] GetComponentsInParent<T>(bool includeInactive = false) => owner.GetComponentsInParent<T>(includeInactive);
-		public void SendMessage(string methodName, object value = null) => owner.SendMessage(methodName, value);
-		public void BroadcastMessage(string methodName, object value = null) => owner.BroadcastMessage(methodName, value);
 	}
 
 	public class Behaviour : Component
@@ -342,22 +299,11 @@ namespace UnityEngine
 			co.Step();
 			return co;
 		}
-		public Coroutine StartCoroutine(string methodName) => StartCoroutine(methodName, null);
-		public Coroutine StartCoroutine(string methodName, object value)
-		{
-			var m = Engine.FindMethod(GetType(), methodName, value == null ? 0 : 1);
-			return m == null ? null : StartCoroutine((IEnumerator)m.Invoke(this, value == null ? null : new[] { value }));
-		}
 		public void StopCoroutine(Coroutine routine) { routine?.Stop(); }
 		public void StopCoroutine(IEnumerator routine)
 		{
 			foreach (var c in Engine.coroutines.ToArray())
 				if (c.owner == this && c.root == routine) c.Stop();
-		}
-		public void StopCoroutine(string methodName)
-		{
-			foreach (var c in Engine.coroutines.ToArray())
-				if (c.owner == this && c.methodName == methodName) c.Stop();
 		}
 		public void StopAllCoroutines()
 		{
@@ -365,36 +311,6 @@ namespace UnityEngine
 				if (c.owner == this) c.Stop();
 		}
 
-		public void Invoke(string methodName, float time) => InvokeRepeating(methodName, time, -1f);
-		public void InvokeRepeating(string methodName, float time, float repeatRate)
-		{
-			var co = StartCoroutine(InvokeLater(methodName, time, repeatRate));
-			if (co != null) co.invokeName = methodName;
-		}
-		public void CancelInvoke()
-		{
-			foreach (var c in Engine.coroutines.ToArray())
-				if (c.owner == this && c.invokeName != null) c.Stop();
-		}
-		public void CancelInvoke(string methodName)
-		{
-			foreach (var c in Engine.coroutines.ToArray())
-				if (c.owner == this && c.invokeName == methodName) c.Stop();
-		}
-		public bool IsInvoking(string methodName) => Engine.coroutines.Any(c => c.owner == this && c.invokeName == methodName && !c.done);
-		IEnumerator InvokeLater(string methodName, float time, float repeat)
-		{
-			if (time > 0f) yield return new WaitForSeconds(time);
-			else yield return null;
-			while (true)
-			{
-				Engine.Send(this, methodName);
-				if (repeat < 0f) yield break;
-				yield return new WaitForSeconds(repeat);
-			}
-		}
-
-		public static void print(object message) => Debug.Log(message);
 	}
 
 	public class ScriptableObject : Object
@@ -597,8 +513,4 @@ namespace UnityEngine
 		public int order { get; }
 		public DefaultExecutionOrder(int order) { this.order = order; }
 	}
-	[AttributeUsage(AttributeTargets.Class)]
-	public sealed class ExecuteInEditMode : Attribute { }
-	[AttributeUsage(AttributeTargets.Class)]
-	public sealed class DisallowMultipleComponent : Attribute { }
 }

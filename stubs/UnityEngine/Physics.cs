@@ -9,12 +9,6 @@ using System.Collections.Generic;
 namespace UnityEngine
 {
 	public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
-	public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
-	public enum RigidbodyInterpolation { None = 0, Interpolate = 1, Extrapolate = 2 }
-	public enum CollisionDetectionMode { Discrete = 0, Continuous = 1, ContinuousDynamic = 2, ContinuousSpeculative = 3 }
-
-	[Flags]
-	public enum RigidbodyConstraints { None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64, FreezePosition = 14, FreezeRotation = 112, FreezeAll = 126 }
 
 	public struct LayerMask
 	{
@@ -26,7 +20,6 @@ namespace UnityEngine
 		// The project's layers (Unity's built-in ones, then the game's), in the order of its settings.
 		static readonly string[] layers = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "", "TrackPart", "NoCollide", "Ghost", "Car", "ObstructingLevelElement", "BaseLevel" };
 		public static int NameToLayer(string layerName) => string.IsNullOrEmpty(layerName) ? -1 : Array.IndexOf(layers, layerName);
-		public static string LayerToName(int layer) => layer >= 0 && layer < layers.Length ? layers[layer] : "";
 		public static int GetMask(params string[] layerNames)
 		{
 			int mask = 0;
@@ -43,11 +36,7 @@ namespace UnityEngine
 	{
 		public bool enabled = true;
 		public bool isTrigger;
-		public PhysicMaterial material, sharedMaterial;
-		public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
 		public Bounds bounds => new Bounds(transform.position, Vector3.zero);
-		public Vector3 ClosestPoint(Vector3 position) => transform.position;
-		public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance) { hitInfo = default; return false; }
 	}
 	public class BoxCollider : Collider
 	{
@@ -59,20 +48,10 @@ namespace UnityEngine
 		public Vector3 center;
 		public float radius = 0.5f;
 	}
-	public class CapsuleCollider : Collider
-	{
-		public Vector3 center;
-		public float radius = 0.5f, height = 2f;
-		public int direction = 1;
-	}
 	public class MeshCollider : Collider
 	{
 		public Mesh sharedMesh;
 		public bool convex;
-	}
-	public class PhysicMaterial : Object
-	{
-		public float bounciness, dynamicFriction = 0.6f, staticFriction = 0.6f;
 	}
 
 	public class Rigidbody : Component
@@ -82,24 +61,13 @@ namespace UnityEngine
 		public float angularDrag = 0.05f;
 		public bool useGravity = true;
 		public bool isKinematic;
-		public bool detectCollisions = true;
 		public float maxAngularVelocity = 7f;
 		public Vector3 centerOfMass;
-		public RigidbodyInterpolation interpolation;
-		public CollisionDetectionMode collisionDetectionMode;
-		public RigidbodyConstraints constraints;
 		[NonSerialized] Vector3 linear, angular;
 
 		public Vector3 velocity { get => linear; set => linear = value; }
 		public Vector3 angularVelocity { get => angular; set => angular = value; }
-		public Vector3 position { get => transform.position; set => transform.position = value; }
-		public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
 		public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
-		public void MovePosition(Vector3 p) => transform.position = p;
-		public void MoveRotation(Quaternion r) => transform.rotation = r;
-		public bool IsSleeping() => false;
-		public void WakeUp() { }
-		public void Sleep() { linear = angular = Vector3.zero; }
 
 		Vector3 Change(Vector3 force, ForceMode mode, float inertia)
 		{
@@ -117,23 +85,16 @@ namespace UnityEngine
 		{
 			if (!isKinematic) linear += Change(force, mode, Mathf.Max(mass, 1E-7f));
 		}
-		public void AddForce(float x, float y, float z) => AddForce(new Vector3(x, y, z));
-		public void AddRelativeForce(Vector3 force, ForceMode mode = ForceMode.Force) => AddForce(transform.TransformDirection(force), mode);
-		public void AddTorque(Vector3 torque) => AddTorque(torque, ForceMode.Force);
 		public void AddTorque(Vector3 torque, ForceMode mode)
 		{
 			if (!isKinematic) angular += Change(torque, mode, Mathf.Max(mass, 1E-7f));
 		}
-		public void AddRelativeTorque(Vector3 torque) => AddRelativeTorque(torque, ForceMode.Force);
 		public void AddRelativeTorque(Vector3 torque, ForceMode mode) => AddTorque(transform.TransformDirection(torque), mode);
-		public void AddForceAtPosition(Vector3 force, Vector3 position) => AddForceAtPosition(force, position, ForceMode.Force);
 		public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode)
 		{
 			AddForce(force, mode);
 			AddTorque(Vector3.Cross(position - worldCenterOfMass, force), mode);
 		}
-		public void AddExplosionForce(float explosionForce, Vector3 explosionPosition, float explosionRadius) =>
-			AddExplosionForce(explosionForce, explosionPosition, explosionRadius, 0f, ForceMode.Force);
 		public void AddExplosionForce(float explosionForce, Vector3 explosionPosition, float explosionRadius, float upwardsModifier) =>
 			AddExplosionForce(explosionForce, explosionPosition, explosionRadius, upwardsModifier, ForceMode.Force);
 		// The force falls off linearly to zero at the radius (no falloff when the radius is 0).
@@ -156,35 +117,21 @@ namespace UnityEngine
 			linear *= Mathf.Clamp01(1f - drag * dt);
 			angular *= Mathf.Clamp01(1f - angularDrag * dt);
 			if (angular.magnitude > maxAngularVelocity) angular = angular.normalized * maxAngularVelocity;
-			Vector3 v = linear, w = angular;
-			if ((constraints & RigidbodyConstraints.FreezePositionX) != 0) v.x = 0f;
-			if ((constraints & RigidbodyConstraints.FreezePositionY) != 0) v.y = 0f;
-			if ((constraints & RigidbodyConstraints.FreezePositionZ) != 0) v.z = 0f;
-			if ((constraints & RigidbodyConstraints.FreezeRotationX) != 0) w.x = 0f;
-			if ((constraints & RigidbodyConstraints.FreezeRotationY) != 0) w.y = 0f;
-			if ((constraints & RigidbodyConstraints.FreezeRotationZ) != 0) w.z = 0f;
-			transform.position += v * dt;
-			float angle = w.magnitude * dt * Mathf.Rad2Deg;
-			if (angle > 0f) transform.rotation = Quaternion.AngleAxis(angle, w) * transform.rotation;
+			transform.position += linear * dt;
+			float angle = angular.magnitude * dt * Mathf.Rad2Deg;
+			if (angle > 0f) transform.rotation = Quaternion.AngleAxis(angle, angular) * transform.rotation;
 		}
 	}
 
 	public struct RaycastHit
 	{
 		public Vector3 point { get; set; }
-		public Vector3 normal { get; set; }
-		public float distance { get; set; }
 		public Collider collider { get; internal set; }
-		public Transform transform => collider?.transform;
-		public Rigidbody rigidbody => collider?.attachedRigidbody;
 	}
 
 	public struct ContactPoint
 	{
 		public Vector3 point { get; internal set; }
-		public Vector3 normal { get; internal set; }
-		public Collider thisCollider { get; internal set; }
-		public Collider otherCollider { get; internal set; }
 	}
 
 	public class Collision
@@ -192,45 +139,18 @@ namespace UnityEngine
 		public ContactPoint[] contacts { get; internal set; } = new ContactPoint[0];
 		public Collider collider { get; internal set; }
 		public GameObject gameObject => collider?.gameObject;
-		public Transform transform => collider?.transform;
-		public Rigidbody rigidbody => collider?.attachedRigidbody;
-		public Vector3 relativeVelocity { get; internal set; }
-		public Vector3 impulse { get; internal set; }
-		public int contactCount => contacts.Length;
-		public ContactPoint GetContact(int index) => contacts[index];
 	}
 
 	// No collision world: every query misses.
 	public static class Physics
 	{
-		public const int DefaultRaycastLayers = -5;
-		public const int AllLayers = -1;
 		public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
-		public static bool autoSimulation { get; set; } = true;
 
-		public static bool Raycast(Vector3 origin, Vector3 direction) => false;
 		public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance) => false;
-		public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask) => false;
-		public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo) { hitInfo = default; return false; }
 		public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance) { hitInfo = default; return false; }
 		public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask) { hitInfo = default; return false; }
-		public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction q) { hitInfo = default; return false; }
-		public static bool Raycast(Ray ray) => false;
-		public static bool Raycast(Ray ray, float maxDistance) => false;
-		public static bool Raycast(Ray ray, out RaycastHit hitInfo) { hitInfo = default; return false; }
-		public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance) { hitInfo = default; return false; }
 		public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask) { hitInfo = default; return false; }
-		public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers) => new RaycastHit[0];
-		public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers) => new RaycastHit[0];
-		public static bool BoxCast(Vector3 center, Vector3 halfExtents, Vector3 direction) => false;
 		public static bool BoxCast(Vector3 center, Vector3 halfExtents, Vector3 direction, out RaycastHit hitInfo) { hitInfo = default; return false; }
-		public static bool BoxCast(Vector3 center, Vector3 halfExtents, Vector3 direction, out RaycastHit hitInfo, Quaternion orientation, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers) { hitInfo = default; return false; }
-		public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers) { hitInfo = default; return false; }
-		public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers) => new Collider[0];
-		public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents) => new Collider[0];
-		public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers) => false;
-		public static void IgnoreCollision(Collider a, Collider b, bool ignore = true) { }
-		public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true) { }
 
 		internal static void Step(float dt)
 		{

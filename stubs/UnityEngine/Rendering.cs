@@ -15,14 +15,8 @@ namespace UnityEngine
 {
 	public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, DXT1 = 10, DXT5 = 12 }
 	public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
-	public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
-	public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, Default = 7 }
 	public enum DepthTextureMode { None = 0, Depth = 1, DepthNormals = 2, MotionVectors = 4 }
-	public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
 	public enum LightType { Spot = 0, Directional = 1, Point = 2, Area = 3 }
-	public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
-	public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
-	public enum FullScreenMode { ExclusiveFullScreen = 0, FullScreenWindow = 1, MaximizedWindow = 2, Windowed = 3 }
 	public enum ShadowQuality { Disable = 0, HardOnly = 1, All = 2 }
 
 	public class Texture : Object
@@ -31,16 +25,12 @@ namespace UnityEngine
 		public virtual int width { get => w; set => w = value; }
 		public virtual int height { get => h; set => h = value; }
 		public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
-		public TextureWrapMode wrapMode { get; set; }
-		public int anisoLevel { get; set; } = 1;
 	}
 
 	public class Texture2D : Texture
 	{
 		[SerializeField] Color32[] pixels;
 		public TextureFormat format { get; private set; }
-		public bool isReadable => true;
-		public int mipmapCount => 1;
 
 		public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
 		public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
@@ -50,39 +40,16 @@ namespace UnityEngine
 			format = textureFormat;
 			pixels = new Color32[Math.Max(0, width * height)];
 		}
-		public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear) : this(width, height, textureFormat, mipChain) { }
-		public static Texture2D whiteTexture
-		{
-			get
-			{
-				var t = new Texture2D(4, 4);
-				t.SetPixels32(Enumerable.Repeat(new Color32(255, 255, 255, 255), 16).ToArray());
-				return t;
-			}
-		}
-		public static Texture2D blackTexture => new Texture2D(4, 4);
-
-		public bool Reinitialize(int width, int height) { w = width; h = height; pixels = new Color32[width * height]; return true; }
-		public bool Resize(int width, int height) => Reinitialize(width, height);
-		public Color GetPixel(int x, int y) => pixels[Mathf.Clamp(y, 0, h - 1) * w + Mathf.Clamp(x, 0, w - 1)];
-		public Color GetPixelBilinear(float u, float v) => GetPixel((int)(u * w), (int)(v * h));
 		public void SetPixel(int x, int y, Color color)
 		{
 			if (x >= 0 && y >= 0 && x < w && y < h) pixels[y * w + x] = color;
 		}
 		public Color[] GetPixels() => pixels.Select(p => (Color)p).ToArray();
-		public Color32[] GetPixels32() => (Color32[])pixels.Clone();
 		public void SetPixels(Color[] colors)
 		{
 			for (int i = 0; i < pixels.Length && i < colors.Length; i++) pixels[i] = colors[i];
 		}
-		public void SetPixels32(Color32[] colors)
-		{
-			for (int i = 0; i < pixels.Length && i < colors.Length; i++) pixels[i] = colors[i];
-		}
 		public void Apply() { }
-		public void Apply(bool updateMipmaps) { }
-		public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
 		public void Compress(bool highQuality) { }
 
 		// Copies from RenderTexture.active (a blank render) into this texture at (destX, destY).
@@ -114,7 +81,6 @@ namespace UnityEngine
 	{
 		public static byte[] EncodeToPNG(this Texture2D tex) => tex.ToPng();
 		public static bool LoadImage(this Texture2D tex, byte[] data) => tex.FromImage(data);
-		public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable) => tex.FromImage(data);
 	}
 
 	// A minimal PNG writer and reader (zlib through DeflateStream, CRC-32 and Adler-32 by hand).
@@ -251,21 +217,12 @@ namespace UnityEngine
 		Color32[] buffer;
 		public static RenderTexture active { get; set; }
 		public int depth { get; set; }
-		public RenderTextureFormat format { get; set; }
-		public int antiAliasing { get; set; } = 1;
-		public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
-		public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
+		public RenderTexture(int width, int height, int depth)
 		{
 			w = width;
 			h = height;
 			this.depth = depth;
-			this.format = format;
 		}
-		public bool Create() => true;
-		public void Release() { buffer = null; }
-		public bool IsCreated() => true;
-		public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0) => new RenderTexture(width, height, depthBuffer);
-		public static void ReleaseTemporary(RenderTexture temp) { }
 		internal void Fill(Color32 c)
 		{
 			buffer = new Color32[w * h];
@@ -279,36 +236,25 @@ namespace UnityEngine
 	{
 		public Texture2D texture { get; private set; }
 		public Rect rect { get; private set; }
-		public Rect textureRect => rect;
 		public Vector2 pivot { get; private set; }
 		public float pixelsPerUnit { get; private set; } = 100f;
-		public Vector4 border { get; private set; }
-		public Bounds bounds => new Bounds(Vector3.zero, new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0f));
 
 		public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
 		public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) =>
 			new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit, name = texture?.name ?? "" };
-		public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border) =>
-			new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit, border = border, name = texture?.name ?? "" };
 	}
-	public enum SpriteMeshType { FullRect = 0, Tight = 1 }
 
 	public sealed class Shader : Object
 	{
-		static readonly Dictionary<string, int> ids = new Dictionary<string, int>();
 		Shader(string name) { this.name = name; }
-		public static Shader Find(string name) => new Shader(name);
-		public static int PropertyToID(string name)
+		static readonly Dictionary<string, Shader> shaders = new Dictionary<string, Shader>();
+		public static Shader Find(string name)
 		{
-			lock (ids)
+			lock (shaders)
 			{
-				if (!ids.TryGetValue(name, out int id)) ids[name] = id = ids.Count + 1;
-				return id;
+				if (!shaders.TryGetValue(name, out var s)) shaders[name] = s = new Shader(name);
+				return s;
 			}
-		}
-		internal static string NameOf(int id)
-		{
-			lock (ids) return ids.FirstOrDefault(p => p.Value == id).Key;
 		}
 	}
 
@@ -316,9 +262,7 @@ namespace UnityEngine
 	public class Material : Object
 	{
 		[NonSerialized] Dictionary<string, object> props = new Dictionary<string, object>();
-		[NonSerialized] HashSet<string> keywords = new HashSet<string>();
 		public Shader shader { get; set; }
-		public int renderQueue { get; set; } = 2000;
 
 		public Material(Shader shader) { this.shader = shader; name = shader?.name ?? ""; }
 		public Material(Material source)
@@ -326,60 +270,36 @@ namespace UnityEngine
 			shader = source.shader;
 			name = source.name;
 			props = new Dictionary<string, object>(source.props);
-			keywords = new HashSet<string>(source.keywords);
 		}
 		Material() { }
 		internal Material Copy() => new Material(this);
 
 		public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
 		public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-		public Vector2 mainTextureOffset { get => GetTextureOffset("_MainTex"); set => SetTextureOffset("_MainTex", value); }
-		public Vector2 mainTextureScale { get => GetTextureScale("_MainTex"); set => SetTextureScale("_MainTex", value); }
 
 		T Get<T>(string n, T fallback) => props.TryGetValue(n, out var v) && v is T t ? t : fallback;
-		public bool HasProperty(string n) => props.ContainsKey(n) || n == "_Color" || n == "_MainTex";
-		public bool HasProperty(int id) => HasProperty(Shader.NameOf(id) ?? "");
 		public void SetColor(string n, Color c) => props[n] = c;
-		public void SetColor(int id, Color c) => SetColor(Shader.NameOf(id), c);
 		public Color GetColor(string n) => Get(n, n == "_Color" ? Color.white : Color.clear);
-		public Color GetColor(int id) => GetColor(Shader.NameOf(id));
 		public void SetFloat(string n, float v) => props[n] = v;
-		public void SetFloat(int id, float v) => SetFloat(Shader.NameOf(id), v);
-		public float GetFloat(string n) => Get(n, 0f);
-		public float GetFloat(int id) => GetFloat(Shader.NameOf(id));
 		public void SetInt(string n, int v) => props[n] = (float)v;
-		public int GetInt(string n) => (int)Get(n, 0f);
-		public void SetVector(string n, Vector4 v) => props[n] = v;
-		public Vector4 GetVector(string n) => Get(n, Vector4.zero);
 		public void SetTexture(string n, Texture t) => props[n] = t;
 		public Texture GetTexture(string n) => Get<Texture>(n, null);
-		public void SetTextureOffset(string n, Vector2 v) => props[n + "_ST_offset"] = v;
-		public Vector2 GetTextureOffset(string n) => Get(n + "_ST_offset", Vector2.zero);
-		public void SetTextureScale(string n, Vector2 v) => props[n + "_ST_scale"] = v;
-		public Vector2 GetTextureScale(string n) => Get(n + "_ST_scale", Vector2.one);
-		public void EnableKeyword(string k) => keywords.Add(k);
-		public void DisableKeyword(string k) => keywords.Remove(k);
-		public bool IsKeywordEnabled(string k) => keywords.Contains(k);
 	}
 
 	public sealed class Mesh : Object
 	{
 		Vector3[] m_Vertices = new Vector3[0], m_Normals = new Vector3[0];
 		Vector2[] m_Uv = new Vector2[0];
-		Color[] m_Colors = new Color[0];
 		int[] m_Triangles = new int[0];
 		public Mesh() { name = ""; }
 		public Vector3[] vertices { get => (Vector3[])m_Vertices.Clone(); set => m_Vertices = (Vector3[])(value ?? new Vector3[0]).Clone(); }
 		public Vector3[] normals { get => (Vector3[])m_Normals.Clone(); set => m_Normals = (Vector3[])(value ?? new Vector3[0]).Clone(); }
 		public Vector2[] uv { get => (Vector2[])m_Uv.Clone(); set => m_Uv = (Vector2[])(value ?? new Vector2[0]).Clone(); }
-		public Color[] colors { get => (Color[])m_Colors.Clone(); set => m_Colors = (Color[])(value ?? new Color[0]).Clone(); }
 		public int[] triangles { get => (int[])m_Triangles.Clone(); set => m_Triangles = (int[])(value ?? new int[0]).Clone(); }
-		public int vertexCount => m_Vertices.Length;
-		public int subMeshCount { get; set; } = 1;
 		public Bounds bounds { get; set; }
 		public void Clear()
 		{
-			m_Vertices = new Vector3[0]; m_Normals = new Vector3[0]; m_Uv = new Vector2[0]; m_Colors = new Color[0]; m_Triangles = new int[0];
+			m_Vertices = new Vector3[0]; m_Normals = new Vector3[0]; m_Uv = new Vector2[0]; m_Triangles = new int[0];
 		}
 		public void RecalculateBounds()
 		{
@@ -408,25 +328,14 @@ namespace UnityEngine
 		public Ray(Vector3 origin, Vector3 direction) { m_Origin = origin; m_Direction = direction.normalized; }
 		public Vector3 origin { get => m_Origin; set => m_Origin = value; }
 		public Vector3 direction { get => m_Direction; set => m_Direction = value.normalized; }
-		public Vector3 GetPoint(float distance) => m_Origin + m_Direction * distance;
 	}
 
 	public static class Screen
 	{
 		public static int width { get; set; } = 1920;
 		public static int height { get; set; } = 1080;
-		public static float dpi => 96f;
 		public static bool fullScreen { get; set; }
-		public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.Windowed;
-		public static Resolution currentResolution => new Resolution { width = width, height = height, refreshRate = 60 };
-		public static Resolution[] resolutions => new[]
-		{
-			new Resolution { width = 1280, height = 720, refreshRate = 60 },
-			new Resolution { width = 1920, height = 1080, refreshRate = 60 },
-		};
-		public static void SetResolution(int w, int h, bool fullscreen) { width = w; height = h; fullScreen = fullscreen; }
-		public static void SetResolution(int w, int h, bool fullscreen, int preferredRefreshRate) => SetResolution(w, h, fullscreen);
-		public static void SetResolution(int w, int h, FullScreenMode mode) { SetResolution(w, h, mode != FullScreenMode.Windowed); fullScreenMode = mode; }
+		public static void SetResolution(int w, int h, bool fullscreen, int preferredRefreshRate) { width = w; height = h; fullScreen = fullscreen; }
 	}
 
 	public struct Resolution
@@ -434,31 +343,11 @@ namespace UnityEngine
 		public int width { get; set; }
 		public int height { get; set; }
 		public int refreshRate { get; set; }
-		public override string ToString() => width + " x " + height + " @ " + refreshRate + "Hz";
-	}
-
-	public static class QualitySettings
-	{
-		public static ShadowQuality shadows { get; set; } = ShadowQuality.All;
-		public static int vSyncCount { get; set; }
-		public static int antiAliasing { get; set; }
-		public static float shadowDistance { get; set; } = 150f;
-		static int level;
-		public static string[] names => new[] { "Low", "Medium", "High" };
-		public static int GetQualityLevel() => level;
-		public static void SetQualityLevel(int index) => level = index;
-		public static void SetQualityLevel(int index, bool applyExpensiveChanges) => level = index;
 	}
 
 	public static class RenderSettings
 	{
 		public static Material skybox { get; set; }
-		public static Color ambientLight { get; set; } = new Color(0.2f, 0.2f, 0.2f, 1f);
-		public static Color ambientSkyColor { get => ambientLight; set => ambientLight = value; }
-		public static bool fog { get; set; }
-		public static Color fogColor { get; set; } = Color.gray;
-		public static float fogDensity { get; set; } = 0.01f;
-		public static Light sun { get; set; }
 	}
 
 	public class Camera : Behaviour
@@ -466,18 +355,12 @@ namespace UnityEngine
 		public float fieldOfView = 60f;
 		public bool orthographic;
 		public float orthographicSize = 5f;
-		public float nearClipPlane = 0.3f, farClipPlane = 1000f;
 		public int cullingMask = -1;
-		public float depth;
 		public Color backgroundColor = new Color(0.192f, 0.302f, 0.475f, 0f);
-		public CameraClearFlags clearFlags = CameraClearFlags.Skybox;
 		public DepthTextureMode depthTextureMode;
 		public RenderTexture targetTexture;
-		public Rect rect = new Rect(0f, 0f, 1f, 1f);
 
-		public static Camera main => Engine.FindObjects(typeof(Camera), false).Cast<Camera>().FirstOrDefault(c => c.CompareTag("MainCamera"));
-		public static Camera current => main;
-		public static Camera[] allCameras => Engine.FindObjects(typeof(Camera), false).Cast<Camera>().ToArray();
+		public static Camera main => Engine.FindObjects(typeof(Camera), false).Cast<Camera>().FirstOrDefault(c => c.tag == "MainCamera");
 		public int pixelWidth => targetTexture != null ? targetTexture.width : Screen.width;
 		public int pixelHeight => targetTexture != null ? targetTexture.height : Screen.height;
 		public float aspect => pixelHeight > 0 ? (float)pixelWidth / pixelHeight : 1f;
@@ -492,11 +375,6 @@ namespace UnityEngine
 			Vector2 half = HalfExtents(l.z);
 			return new Vector3((l.x / half.x * 0.5f + 0.5f) * pixelWidth, (l.y / half.y * 0.5f + 0.5f) * pixelHeight, l.z);
 		}
-		public Vector3 WorldToViewportPoint(Vector3 p)
-		{
-			Vector3 s = WorldToScreenPoint(p);
-			return new Vector3(s.x / pixelWidth, s.y / pixelHeight, s.z);
-		}
 		public Ray ScreenPointToRay(Vector3 s)
 		{
 			float nx = s.x / pixelWidth * 2f - 1f, ny = s.y / pixelHeight * 2f - 1f;
@@ -509,13 +387,6 @@ namespace UnityEngine
 			Vector2 h = HalfExtents(1f);
 			return new Ray(transform.position, r * new Vector3(nx * h.x, ny * h.y, 1f));
 		}
-		public Vector3 ScreenToWorldPoint(Vector3 s)
-		{
-			float nx = s.x / pixelWidth * 2f - 1f, ny = s.y / pixelHeight * 2f - 1f;
-			Vector2 half = HalfExtents(s.z);
-			return transform.position + transform.rotation * new Vector3(nx * half.x, ny * half.y, s.z);
-		}
-		public Vector3 ViewportToWorldPoint(Vector3 v) => ScreenToWorldPoint(new Vector3(v.x * pixelWidth, v.y * pixelHeight, v.z));
 		Vector2 HalfExtents(float distance)
 		{
 			float hh = orthographic ? orthographicSize : Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad) * distance;
@@ -530,11 +401,8 @@ namespace UnityEngine
 		public Color color = Color.white;
 		public float intensity = 1f;
 		public float range = 10f;
-		public float spotAngle = 30f;
-		public float shadowStrength = 1f;
 		public float bounceIntensity = 1f;
 		public uint renderingLayerMask = 1;
-		public LightShadows shadows;
 		public Texture cookie;
 	}
 
@@ -544,9 +412,6 @@ namespace UnityEngine
 		[NonSerialized] bool instanced;
 		public bool enabled = true;
 		public ShadowCastingMode shadowCastingMode = ShadowCastingMode.On;
-		public bool receiveShadows = true;
-		public int sortingOrder;
-		public bool isVisible => enabled && gameObject.activeInHierarchy;
 		public Bounds bounds => new Bounds(transform.position, Vector3.zero);
 
 		public Material sharedMaterial
@@ -554,7 +419,6 @@ namespace UnityEngine
 			get => m_Materials.Length > 0 ? m_Materials[0] : null;
 			set { if (m_Materials.Length == 0) m_Materials = new Material[1]; m_Materials[0] = value; instanced = false; }
 		}
-		public Material[] sharedMaterials { get => (Material[])m_Materials.Clone(); set { m_Materials = (Material[])value.Clone(); instanced = false; } }
 		// Like Unity, reading material(s) gives this renderer its own copies of the shared materials.
 		public Material material
 		{
@@ -564,7 +428,7 @@ namespace UnityEngine
 		public Material[] materials
 		{
 			get { Instance(); return (Material[])m_Materials.Clone(); }
-			set => sharedMaterials = value;
+			set { m_Materials = (Material[])value.Clone(); instanced = true; }
 		}
 		void Instance()
 		{
@@ -589,22 +453,17 @@ namespace UnityEngine
 	public class TrailRenderer : Renderer
 	{
 		public bool emitting = true;
-		public float time = 5f;
-		public void Clear() { }
 	}
 	public class LineRenderer : Renderer
 	{
 		[SerializeField] Vector3[] positions = new Vector3[0];
 		public float startWidth = 1f, endWidth = 1f;
 		public Color startColor = Color.white, endColor = Color.white;
-		public bool useWorldSpace = true;
 		public int positionCount { get => positions.Length; set => Array.Resize(ref positions, value); }
 		public void SetPositions(Vector3[] p)
 		{
 			for (int i = 0; i < positions.Length && i < p.Length; i++) positions[i] = p[i];
 		}
-		public void SetPosition(int index, Vector3 p) => positions[index] = p;
-		public Vector3 GetPosition(int index) => positions[index];
 	}
 
 	public class MeshFilter : Component
@@ -626,47 +485,12 @@ namespace UnityEngine
 
 	public class Canvas : Behaviour
 	{
-		public RenderMode renderMode;
-		public Camera worldCamera;
-		public float scaleFactor = 1f;
-		public float planeDistance = 100f;
-		public int sortingOrder;
-		public bool overrideSorting;
-		public bool pixelPerfect;
-		public bool isRootCanvas => transform.parent == null || transform.parent.GetComponentInParent<Canvas>() == null;
-		public Canvas rootCanvas
-		{
-			get
-			{
-				Canvas root = this;
-				for (Transform t = transform.parent; t != null; t = t.parent)
-				{
-					var c = t.GetComponent<Canvas>();
-					if (c != null) root = c;
-				}
-				return root;
-			}
-		}
-		public static void ForceUpdateCanvases() { }
 	}
 
 	public sealed class CanvasGroup : Behaviour
 	{
 		public float alpha = 1f;
 		public bool interactable = true;
-		public bool blocksRaycasts = true;
-		public bool ignoreParentGroups;
-	}
-
-	public sealed class CanvasRenderer : Component
-	{
-		[SerializeField] Color color = Color.white;
-		public bool cull { get; set; }
-		public Color GetColor() => color;
-		public void SetColor(Color c) => color = c;
-		public float GetAlpha() => color.a;
-		public void SetAlpha(float a) => color.a = a;
-		public void Clear() { }
 	}
 
 	[Serializable]
@@ -687,7 +511,6 @@ namespace UnityEngine
 	{
 		public GradientColorKey[] colorKeys = { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
 		public GradientAlphaKey[] alphaKeys = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
-		public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys) { this.colorKeys = colorKeys; this.alphaKeys = alphaKeys; }
 		public Color Evaluate(float time)
 		{
 			Color c = Color.white;
@@ -717,18 +540,11 @@ namespace UnityEngine
 		[SerializeField] float rateOverTimeValue = 10f;
 		[SerializeField] bool emissionEnabled = true;
 		[NonSerialized] bool playing;
-		public bool playOnAwake = true;
 		public bool isPlaying => playing;
-		public bool isStopped => !playing;
-		public bool isEmitting => playing && emissionEnabled;
-		public int particleCount => 0;
 		public void Play() => Play(true);
 		public void Play(bool withChildren) { playing = true; if (withChildren) foreach (var p in Children()) p.playing = true; }
 		public void Stop() => Stop(true);
 		public void Stop(bool withChildren) { playing = false; if (withChildren) foreach (var p in Children()) p.playing = false; }
-		public void Pause() { playing = false; }
-		public void Clear() { }
-		public void Emit(int count) { }
 		IEnumerable<ParticleSystem> Children() => GetComponentsInChildren<ParticleSystem>(true).Where(p => p != this);
 
 		public EmissionModule emission => new EmissionModule(this);

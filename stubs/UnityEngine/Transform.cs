@@ -19,10 +19,9 @@ namespace UnityEngine
 
 		internal Transform() { }
 
-		public bool hasChanged { get; set; }
-		public Vector3 localPosition { get => m_LocalPosition; set { m_LocalPosition = value; hasChanged = true; } }
-		public Quaternion localRotation { get => m_LocalRotation; set { m_LocalRotation = value.normalized; hasChanged = true; } }
-		public Vector3 localScale { get => m_LocalScale; set { m_LocalScale = value; hasChanged = true; } }
+		public Vector3 localPosition { get => m_LocalPosition; set => m_LocalPosition = value; }
+		public Quaternion localRotation { get => m_LocalRotation; set => m_LocalRotation = Quaternion.Normalize(value); }
+		public Vector3 localScale { get => m_LocalScale; set => m_LocalScale = value; }
 		public Vector3 localEulerAngles { get => m_LocalRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
 
 		public Vector3 position
@@ -41,12 +40,6 @@ namespace UnityEngine
 		public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
 		public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
 		public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
-
-		public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
-		{
-			this.position = position;
-			this.rotation = rotation;
-		}
 
 		public Vector3 TransformPoint(Vector3 p)
 		{
@@ -75,8 +68,6 @@ namespace UnityEngine
 		static Vector3 Unscale(Vector3 v, Vector3 s) =>
 			new Vector3(s.x != 0f ? v.x / s.x : 0f, s.y != 0f ? v.y / s.y : 0f, s.z != 0f ? v.z / s.z : 0f);
 
-		public Matrix4x4 localToWorldMatrix => Matrix4x4.TRS(position, rotation, lossyScale);
-
 		public void Translate(Vector3 translation) => Translate(translation, Space.Self);
 		public void Translate(Vector3 translation, Space relativeTo) =>
 			position += relativeTo == Space.World ? translation : TransformDirection(translation);
@@ -98,12 +89,6 @@ namespace UnityEngine
 		{
 			Vector3 worldAxis = relativeTo == Space.Self ? TransformDirection(axis) : axis;
 			rotation = Quaternion.AngleAxis(angle, worldAxis) * rotation;
-		}
-		public void RotateAround(Vector3 point, Vector3 axis, float angle)
-		{
-			Quaternion q = Quaternion.AngleAxis(angle, axis);
-			position = point + q * (position - point);
-			rotation = q * rotation;
 		}
 		public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
 		public void LookAt(Transform target, Vector3 worldUp) => LookAt(target.position, worldUp);
@@ -152,17 +137,6 @@ namespace UnityEngine
 				localScale = p != null ? Unscale(scale, p.lossyScale) : scale;
 			}
 		}
-		public void DetachChildren()
-		{
-			foreach (var c in children.ToArray()) c.SetParent(null, true);
-		}
-		public bool IsChildOf(Transform p)
-		{
-			for (Transform t = this; t != null; t = t.parentTransform)
-				if (t == p) return true;
-			return false;
-		}
-		public int GetSiblingIndex() => parentTransform != null ? parentTransform.children.IndexOf(this) : 0;
 		public void SetSiblingIndex(int index)
 		{
 			if (parentTransform == null) return;
@@ -170,8 +144,6 @@ namespace UnityEngine
 			list.Remove(this);
 			list.Insert(Mathf.Clamp(index, 0, list.Count), this);
 		}
-		public void SetAsFirstSibling() => SetSiblingIndex(0);
-		public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
 
 		// Finds a child by name, or by a path of names separated by '/'.
 		public Transform Find(string n) => FindPath(n, false);
@@ -217,9 +189,6 @@ namespace UnityEngine
 
 	public class RectTransform : Transform
 	{
-		public enum Axis { Horizontal = 0, Vertical = 1 }
-		public enum Edge { Left = 0, Right = 1, Top = 2, Bottom = 3 }
-
 		Vector2 m_AnchorMin = new Vector2(0.5f, 0.5f);
 		Vector2 m_AnchorMax = new Vector2(0.5f, 0.5f);
 		Vector2 m_SizeDelta = new Vector2(100f, 100f);
@@ -236,11 +205,6 @@ namespace UnityEngine
 			get => new Vector2(localPosition.x, localPosition.y);
 			set => localPosition = new Vector3(value.x, value.y, localPosition.z);
 		}
-		public Vector3 anchoredPosition3D
-		{
-			get => localPosition;
-			set => localPosition = value;
-		}
 		Vector2 ParentSize => parentTransform is RectTransform p ? p.rect.size : Vector2.zero;
 		public Rect rect
 		{
@@ -250,40 +214,5 @@ namespace UnityEngine
 				return new Rect(-m_Pivot.x * size.x, -m_Pivot.y * size.y, size.x, size.y);
 			}
 		}
-		public Vector2 offsetMin
-		{
-			get => anchoredPosition - Vector2.Scale(m_SizeDelta, m_Pivot);
-			set
-			{
-				Vector2 d = value - offsetMin;
-				m_SizeDelta -= d;
-				anchoredPosition += Vector2.Scale(d, Vector2.one - m_Pivot);
-			}
-		}
-		public Vector2 offsetMax
-		{
-			get => anchoredPosition + Vector2.Scale(m_SizeDelta, Vector2.one - m_Pivot);
-			set
-			{
-				Vector2 d = value - offsetMax;
-				m_SizeDelta += d;
-				anchoredPosition += Vector2.Scale(d, m_Pivot);
-			}
-		}
-		public void SetSizeWithCurrentAnchors(Axis axis, float size)
-		{
-			Vector2 s = m_SizeDelta;
-			s[(int)axis] = size - ParentSize[(int)axis] * (m_AnchorMax[(int)axis] - m_AnchorMin[(int)axis]);
-			m_SizeDelta = s;
-		}
-		public void GetWorldCorners(Vector3[] corners)
-		{
-			Rect r = rect;
-			corners[0] = TransformPoint(new Vector3(r.xMin, r.yMin, 0f));
-			corners[1] = TransformPoint(new Vector3(r.xMin, r.yMax, 0f));
-			corners[2] = TransformPoint(new Vector3(r.xMax, r.yMax, 0f));
-			corners[3] = TransformPoint(new Vector3(r.xMax, r.yMin, 0f));
-		}
-		public void ForceUpdateRectTransforms() { }
 	}
 }
