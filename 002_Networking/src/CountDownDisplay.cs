@@ -29,7 +29,7 @@ public class CountDownDisplay : MonoBehaviour {
         }
         UpdateCountdown();
         
-        if (race.raceStep == Game.ERaceSteps.Countdown) {
+        if (race.raceStep == Race.ERaceStep.COUNTDOWN) {
             // The lerp factor is lerpSpeed * deltaTime, e.g. 20 * 0.016 = 0.32 of the remaining
             // gap per frame at 60 fps. Past a factor of 1 Mathf.Lerp clamps and snaps straight to
             // the target.

@@ -42,7 +42,7 @@ public static class CustomTrackPartBuilder
             meshModel.transform.localEulerAngles = new Vector3(model.Rotation.x, model.Rotation.y, model.Rotation.z);
             meshModel.SetLayerAndChildren(LayerMask.NameToLayer("ObstructingLevelElement"));
 
-            if (model.HasCollisions && model.Collision != CustomTrackPartDefinition.ECollisionType.none) {
+            if (model.HasCollisions && model.Collision != CustomTrackPartDefinition.ECollisionType.None) {
 
                 if (model.Collision == CustomTrackPartDefinition.ECollisionType.Box) {
                     BoxCollider newCollider = meshModel.AddComponent<BoxCollider>();

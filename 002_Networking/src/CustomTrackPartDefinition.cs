@@ -3,8 +3,7 @@ using System.IO;
 using System.Runtime.CompilerServices;
 using System.Xml.Schema;
 using System.Xml.Serialization;
-using BroadcastShared;
-using DG.Tweening.Core.Easing;
+using Broadcast.Shared;
 using UnityEngine;
 using YamlDotNet.Serialization;
 

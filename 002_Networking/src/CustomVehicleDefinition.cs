@@ -1,6 +1,6 @@
 using System.Runtime.CompilerServices;
 using System.Xml.Serialization;
-using BroadcastShared;
+using Broadcast.Shared;
 using UnityEngine;
 using YamlDotNet.Serialization;
 

@@ -3,7 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Serialization;
-using BroadcastShared;
+using Broadcast.Shared;
 using ObvoTia.Shared;
 using UnityEngine;
 

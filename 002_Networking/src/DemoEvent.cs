@@ -1,5 +1,5 @@
 using System;
-using BroadcastShared;
+using Broadcast.Shared;
 using ObvoTia.Shared;
 using UnityEngine;
 

@@ -182,7 +182,7 @@ public class DirectConnectPrompt : MonoBehaviour
         {
             // When several lobbies match, the one whose title sorts last in string order is
             // chosen.
-            Lobby lobbyTarget = Game.network.GetLobbies().OrderByDescending(o => o, Comparer<Lobby>.Create((lob1, lob2) =>
+            Broadcast.Shared.Lobby lobbyTarget = Game.network.GetLobbies().OrderByDescending(o => o, Comparer<Broadcast.Shared.Lobby>.Create((lob1, lob2) =>
             {
                 return String.Compare(lob1.title, lob2.title);
             })).First();

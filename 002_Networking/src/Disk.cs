@@ -128,6 +128,30 @@ public static class Disk {
 
 	public static bool IsUpdatingTrackList => updateTrackListTask != null && updateTrackListTask.Status == TaskStatus.Running;
 
+	static Disk() {
+		// Shipped data lies beside the game, what the player makes in the player's data folder
+		SOFTDATA_PATH = Path.Combine(Application.streamingAssetsPath, SOFTDATA_FOLDER_NAME);
+		MAX_COLOR_COUNT = 2;
+		OBVOTIA_BASE_PATH = Application.persistentDataPath;
+		DRIVER_PATH = Path.Combine(OBVOTIA_BASE_PATH, DRIVER_FILENAME);
+		OPTIONS_PATH = Path.Combine(OBVOTIA_BASE_PATH, OPTIONS_FILENAME);
+		V1_33_OPTIONS_PATH = Path.Combine(OBVOTIA_BASE_PATH, V1_33_OPTIONS_FILENAME);
+		LOCAL_TRACKS_PATH = Path.Combine(OBVOTIA_BASE_PATH, LOCAL_TRACKS_SUBPATH);
+		DOWNLOADED_TRACKS_PATH = Path.Combine(OBVOTIA_BASE_PATH, DOWNLOADED_TRACKS_SUBPATH);
+		MOD_FOLDER_PATH = Path.Combine(OBVOTIA_BASE_PATH, MOD_FOLDER_NAME);
+		TEMP_FOLDER_PATH = Path.Combine(Application.temporaryCachePath, TEMP_FOLDER_NAME);
+		SOUNDBANK_REGISTERS_PATH = SOUNDBANK_BASE_PATH;
+		V1_10_OBVOTIA_BASE_PATH = Path.Combine(OBVOTIA_BASE_PATH, V1_10_BASE_PATH);
+		V1_10_LOCAL_TRACKS_PATH = Path.Combine(V1_10_OBVOTIA_BASE_PATH, V1_10_LOCAL_TRACKS_SUBPATH);
+		V1_10_DOWNLOADED_TRACKS_PATH = Path.Combine(V1_10_OBVOTIA_BASE_PATH, V1_10_DOWNLOADED_TRACKS_SUBPATH);
+
+		loadedModPacks = new List<LoadedModPack>();
+		modelsToLoad = new Queue<string>();
+		materialsToLoad = new Queue<string>();
+		trackPartsToBuild = new Queue<TrackPartSheet>();
+		vehiclesToBuild = new Queue<VehicleSheet>();
+	}
+
 	public static void CopyDeployableAssetsIfNecessary() {
 		CreateIfNotExists();
 		CopyBaseTracksIfNecessary();
@@ -836,7 +860,6 @@ public static class Disk {
 		var options = Game.options;
 
 		var serializer = new SerializerBuilder()
-			.EmitDefaults()
 			.EnsureRoundtrip()
 			.WithTagMapping("!Options", typeof(Options))
 			.Build();
@@ -1143,7 +1166,7 @@ public static class Disk {
 								LowDebug.LogWarning($"Unexpected modpack version {packerVersion} (expected PAK2) in pack {pakName}");
 							}
 							metaLines.RemoveAt(0);
-							string id = string.Join('\n', metaLines);
+							string id = string.Join("\n", metaLines);
 							packInfo = new Deserializer().Deserialize<ModPackInfo>(id);
 							packInfo.packerVersion = packerVersion;
 							continue;

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Collections.Generic;
 using System.Collections;
 using UnityEngine;
-using DalnoVo.Logger;
 using DG.Tweening;
 using Networking.Controllers;
 using ObvoTia.Shared;
@@ -41,7 +40,7 @@ public class Driver : MonoBehaviour
     public float NetStateCatchUpRotationThreshold { get { return Game.network.networkSettings.netStateCatchUpRotationThreshold; } }
     public int CatchUpLimit { get { return Game.network.networkSettings.catchUpLimit; } }
 
-    public bool ShouldRecordDemo { get { return Game.i.isInGame && (brain == EBrainType.LOCAL || brain == EBrainType.ZOMBIE) && Disk.ModState < Disk.EModState.MODDED_TRACK; } }
+    public bool ShouldRecordDemo { get { return Game.i.isInGame && (brain == EBrainType.LOCAL || brain == EBrainType.ZOMBIE) && Disk.ModState < Disk.EModState.ADDITIONAL_CONTENT; } }
 
     public PowerUp.EType? heldPowerUp;
     public bool isHorning { set { if (value) { if (Game.i.isInGame) { Horn(); } else { MenuHorn(); } } } }
@@ -342,7 +341,7 @@ public class Driver : MonoBehaviour
 
             LowDebug.Log("Checking if I can write my score " + finishTime + " to the leaderboards.... Comparing to record (empty?" + currentRecordOnThisRank.IsEmpty + ") of " + currentRecordOnThisRank.FinishTime + ".");
 
-            if (Disk.ModState >= Disk.EModState.MODDED_TRACK)
+            if (Disk.ModState >= Disk.EModState.ADDITIONAL_CONTENT)
             {
                 LowDebug.Log("I can't write this score to the leaderboards, because my modstate is " + Disk.ModState + ". Writing such a score could make this record unbeatable for other people!");
                 return;

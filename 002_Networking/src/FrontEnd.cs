@@ -2,11 +2,9 @@ using UnityEngine;
 using System.Collections;
 using UnityEngine.UI;
 using UnityEngine.EventSystems;
-using DalnoVo.Ext;
 using System.Linq;
 using System.Collections.Generic;
 using System;
-using IngameDebugConsole;
 
 public class FrontEnd : MonoBehaviour
 {
@@ -115,7 +113,7 @@ public class FrontEnd : MonoBehaviour
 			// running, so repeated clicks don't start overlapping updates.
 			if (Disk.tracks.Count <= 0 && !Disk.IsUpdatingTrackList)
 			{
-				Disk.UpdateTrackList(onFinished: null);
+				Disk.UpdateTrackList(thenTask: null);
 			}
 			StartCoroutine(AnimateTransition(EState.RACE));
 		});

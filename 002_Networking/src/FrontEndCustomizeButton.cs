@@ -27,7 +27,7 @@ public class FrontEndCustomizeButton : FrontEndButton
 		{
 			DestroyImmediate(observedObject.GetChild(0).gameObject);
 		}
-		var obj = Game.i.localPlayer.SpawnCar(noBagAndRim: true).transform;
+		var obj = Game.i.localPlayer.SpawnCar(isFake: true).transform;
 		obj.parent = observedObject;
 		obj.localPosition = Vector3.zero;
 		obj.localScale = Vector3.one;

@@ -7,7 +7,6 @@ using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using Lobby = Broadcast.Shared.Lobby;
 
 public class GamesBrowser : MonoBehaviour
 {
@@ -28,8 +27,8 @@ public class GamesBrowser : MonoBehaviour
     public int maxNumberOfLobbies = 6;
 
     private List<FrontEndLobbyElement> lobbiesList = new List<FrontEndLobbyElement>();
-    private List<Lobby> broadLobbies = new List<Lobby>();
-    private Dictionary<FrontEndLobbyElement, Lobby> assignations = new Dictionary<FrontEndLobbyElement, Lobby>();
+    private List<Broadcast.Shared.Lobby> broadLobbies = new List<Broadcast.Shared.Lobby>();
+    private Dictionary<FrontEndLobbyElement, Broadcast.Shared.Lobby> assignations = new Dictionary<FrontEndLobbyElement, Broadcast.Shared.Lobby>();
 
     private float sizeDelta;
     private bool isBeingDisabled;
@@ -77,7 +76,7 @@ public class GamesBrowser : MonoBehaviour
 
     public void ConnectToSelected()
     {
-        Lobby lobby = GetSelectedLobby();
+        Broadcast.Shared.Lobby lobby = GetSelectedLobby();
         if (lobby == null) return;
 
         Game.i.StartCoroutine(DirectConnectPrompt.ConnectTo(string.Join(".", lobby.address), connectingGraphic, connectingText, gameObject, frontEnd, lobby.id));
@@ -125,7 +124,7 @@ public class GamesBrowser : MonoBehaviour
     /// <summary>
     /// Returns null if no lobby is selected.
     /// </summary>
-    public Lobby GetSelectedLobby()
+    public Broadcast.Shared.Lobby GetSelectedLobby()
     {
         FrontEndLobbyElement lobby = lobbiesList.Find(o => o.isSelected);
 
@@ -154,18 +153,18 @@ public class GamesBrowser : MonoBehaviour
 
     private bool IsReadyToJoin()
     {
-        Lobby selectedLobby = GetSelectedLobby();
+        Broadcast.Shared.Lobby selectedLobby = GetSelectedLobby();
         return selectedLobby != null;
     }
 
     void UpdateLobbiesDisplay()
     {
-        IReadOnlyList<Lobby> lobbies = Game.network.GetLobbies();
+        IReadOnlyList<Broadcast.Shared.Lobby> lobbies = Game.network.GetLobbies();
 
-        broadLobbies = new List<Lobby>(lobbies);
+        broadLobbies = new List<Broadcast.Shared.Lobby>(lobbies);
         while (broadLobbies.Count > maxNumberOfLobbies)
         {
-            Lobby toRemove = broadLobbies[Random.Range(0, broadLobbies.Count)];
+            Broadcast.Shared.Lobby toRemove = broadLobbies[Random.Range(0, broadLobbies.Count)];
             broadLobbies.RemoveAll(o => toRemove == o);
         }
 
@@ -176,7 +175,7 @@ public class GamesBrowser : MonoBehaviour
             lobbyElement.Disable();
         }
 
-        foreach (Lobby broadLobby in broadLobbies.ToArray())
+        foreach (Broadcast.Shared.Lobby broadLobby in broadLobbies.ToArray())
         {
             if (broadLobby.rawData.Length < 1)
             {

@@ -143,7 +143,7 @@ public class IntegrityCheck : MonoBehaviour
 
         public SingleDiskEntry(string name, byte[] contents)
         {
-            Hash = CRC16.ComputeChecksum(contents);
+            Hash = DalnoVo.Cryptography.CRC16.ComputeChecksum(contents);
             Name = name;
         }
 

@@ -1,5 +1,3 @@
-using FullAudio;
-using FullAudio.Feedbacks;
 using DalnoVo;
 using ObvoTia.Shared;
 using UnityEngine;
@@ -136,12 +134,12 @@ public class Jukebox : MonoBehaviour
                 {
                     // On the result screen race music is stopped once, and the next check keeps it
                     // from restarting.
-                    if (currentlyPlaying != null && Game.race.raceStep == Race.ERaceStep.Result)
+                    if (currentlyPlaying != null && Game.race.raceStep == Race.ERaceStep.POST_RACE)
                     {
                         SoundPlayer.StopSound(currentlyPlaying);
                         currentlyPlaying = null;
                     }
-                    if (!SoundPlayer.IsPlaying(raceMusic) && Game.race.raceStep != Race.ERaceStep.Result)
+                    if (!SoundPlayer.IsPlaying(raceMusic) && Game.race.raceStep != Race.ERaceStep.POST_RACE)
                     {
                         // Race music starts at 0.7 volume, quieter than menu and editor music.
                         SoundPlayer.Play(raceMusic, SoundPlayer.EChannelType.BGM, 0.7f, 1, true);

@@ -1,5 +1,4 @@
 using UnityEngine;
-using Debug = DalnoVo.LowDebug;
 
 public class Kickstarter : MonoBehaviour
 {

@@ -12,7 +12,7 @@ public class ModpackList : MonoBehaviour
 
     private void OnEnable()
     {
-        canvas.enabled = Disk.ModState != Disk.EModState.OFF;
+        canvas.enabled = Disk.ModState != Disk.EModState.VANILLA;
         if (canvas.enabled)
         {
             if (displayLobbyModList)

@@ -14,8 +14,6 @@ using System.Net.Sockets;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Threading.Tasks;
 using System.Xml;
-using Tools;
-using Tools.Language;
 using static ObvoTia.Shared.TrackInfo;
 using UnityEngine;
 using Networking.Controllers;
@@ -38,14 +36,14 @@ public class MonoNetwork : MonoBehaviour {
     public bool IsExchanging => identity != EIdentity.NONE;
     public bool HasReceivedServerSelfInfo { get; private set; }
 
-    public bool CanJoinModded => Disk.ModState >= Disk.EModState.EXPERIMENTAL;
-    public bool CanHostModded => Disk.ModState >= Disk.EModState.EXPERIMENTAL;
-    public bool CanJoinVanilla => Disk.ModState <= Disk.EModState.EXPERIMENTAL;
+    public bool CanJoinModded => Disk.ModState >= Disk.EModState.ADDITIONAL_CONTENT;
+    public bool CanHostModded => Disk.ModState >= Disk.EModState.ADDITIONAL_CONTENT;
+    public bool CanJoinVanilla => Disk.ModState <= Disk.EModState.ADDITIONAL_CONTENT;
     /// <summary>
-    /// A state of exactly EXPERIMENTAL may join both kinds of lobby and host modded lobbies, but
+    /// A state of exactly ADDITIONAL_CONTENT may join both kinds of lobby and host modded lobbies, but
     /// not vanilla ones.
     /// </summary>
-    public bool CanHostVanilla => Disk.ModState < Disk.EModState.EXPERIMENTAL;
+    public bool CanHostVanilla => Disk.ModState < Disk.EModState.ADDITIONAL_CONTENT;
 
     public const int PORT = 4100;
     /// <summary>
@@ -408,13 +406,13 @@ public class MonoNetwork : MonoBehaviour {
         }
     }
 
-    public IReadOnlyList<Lobby> GetLobbies() {
+    public IReadOnlyList<Broadcast.Shared.Lobby> GetLobbies() {
         if (simulateBroadcastLobbies) return GenerateFakeBroadcastLobbies();
         return broadcastClient.GetLobbyList();
     }
 
-    private IReadOnlyList<Lobby> GenerateFakeBroadcastLobbies() {
-        List<Lobby> lobbyList = new List<Lobby>();
+    private IReadOnlyList<Broadcast.Shared.Lobby> GenerateFakeBroadcastLobbies() {
+        List<Broadcast.Shared.Lobby> lobbyList = new List<Broadcast.Shared.Lobby>();
         for (int i = 0; i < UnityEngine.Random.Range(2, 20); i++) {
             byte driverCount = (byte)UnityEngine.Random.Range(1, 9);
             using (var stream = new MemoryStream()) {
@@ -424,7 +422,7 @@ public class MonoNetwork : MonoBehaviour {
                     playerColors = Enumerable.Range(0, driverCount).Select(o => new SerializableColor(Color.HSVToRGB(UnityEngine.Random.value, 1, 0.8f))).ToList()
                 });
 
-                Lobby lobby = new Lobby() {
+                Broadcast.Shared.Lobby lobby = new Broadcast.Shared.Lobby() {
                     rawData = stream.ToArray(),
                     players = driverCount,
                     map = string.Join("", Enumerable.Range(0, UnityEngine.Random.Range(4, 16)).Select(o => Convert.ToChar(UnityEngine.Random.Range(65, 127))))

@@ -26,7 +26,7 @@ public class PositionIndicator : MonoBehaviour
 			positionText.color = background.color.grayscale > 0.5f ? Color.black : Color.white;
 			playerCountText.color = background.color.grayscale > 0.5f ? Color.black : Color.white;
 
-			if (Game.race.raceStep == RaceStep.Intro)
+			if (Game.race.raceStep == Race.ERaceStep.COUNTDOWN)
 			{
 				positionText.text = "-";
 				playerCountText.text = "-";

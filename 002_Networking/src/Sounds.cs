@@ -2,14 +2,12 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-using static Environment;
-using static DrivingStat;
 using ICSharpCode.SharpZipLib.Zip;
 using DalnoVo.Cryptography;
 using ObvoTia.Shared;
 using Newtonsoft.Json;
 using Steamworks;
-using BroadcastClient;
+using Broadcast.Client;
 
 [Serializable]
 public class Sounds : List<Sound>, ISerializationCallbackReceiver {

@@ -1,10 +1,7 @@
 using UnityEngine;
 using UnityEngine.UI;
 
-using static DrivingStat;
-using static Constants;
 using static Driver;
-using static Rig;
 
 using System.Linq;
 using DG.Tweening;
@@ -13,7 +10,7 @@ using ICSharpCode.SharpZipLib.Zip;
 using Newtonsoft.Json;
 using Steamworks;
 
-using BroadcastClient;
+using Broadcast.Client;
 using DalnoVo.Cryptography;
 
 public class SteamCommunication : MonoBehaviour

@@ -308,7 +308,7 @@ public class TrackEditor : MonoBehaviour
                 {
                     currentHovered = null;
 
-                    var worldPos = hit.point - TrackMaster.GetRotatedSizeOffset(Vector2Int.one);
+                    var worldPos = hit.point - TrackMaster.GetRotatedSizeOffset(Vector2Int.one, 0);
                     // Turns a world hit into grid indices; dividing by 10 gives cells and adding
                     // half the grid size moves the origin from the grid centre to its corner.
                     var ratioPos = (worldPos / 10) + (new Vector3(TrackMaster.GRID_SIZE_X, 0, TrackMaster.GRID_SIZE_Z) / 2);

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization.Formatters.Binary;
-using BroadcastShared;
+using Broadcast.Shared;
 using DalnoVo.Cryptography;
 using DalnoVo.Cryptography.HashAlgorithms;
 using ObvoTia.Shared;

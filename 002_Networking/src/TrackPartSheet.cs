@@ -1,5 +1,5 @@
 using System;
-using BroadcastShared;
+using Broadcast.Shared;
 using UnityEngine;
 
 [CreateAssetMenu(menuName = "Track part", fileName = "MyTrackPart")]

@@ -1,5 +1,4 @@
 using Networking;
-using Networking.Controllers.Utils;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,7 +1,5 @@
 using System;
 using Networking;
-using Networking.Controllers.Utils;
-using Networking.Lib;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;

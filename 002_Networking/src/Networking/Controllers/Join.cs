@@ -6,7 +6,6 @@ using System.Runtime.Serialization.Formatters.Binary;
 using System.Linq;
 using DG.Tweening;
 using System.Collections;
-using DalnoVo.Logger;
 using UnityEngine;
 
 namespace Networking.Controllers {
