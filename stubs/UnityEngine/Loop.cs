@@ -3,13 +3,15 @@
 //
 // Stand-in only (not Unity API): the static class UnityEngine.Engine drives the frames, since no Unity
 // player hosts the game here:
-//   Engine.RunFrame(float frameTime = 0.02f)  one frame: Start of new scripts, FixedUpdate steps (with
-//       the rigidbodies' motion and WaitForFixedUpdate), Update, coroutines (null, WaitForSeconds, WaitUntil/While, nested
-//       IEnumerator, Coroutine, AsyncOperation), LateUpdate, WaitForEndOfFrame, pending scene loads,
-//       then the Destroy queue; a pending Application.Quit ends the frame.
+//   Engine.RunFrame(float frameTime = 0.02f)  one frame: scenes asked by LoadSceneAsync, Start of new
+//       scripts, FixedUpdate steps (then the rigidbodies' motion and WaitForFixedUpdate), Update,
+//       coroutines (null, WaitForSeconds, WaitUntil/While, nested IEnumerator, Coroutine,
+//       AsyncOperation), LateUpdate, WaitForEndOfFrame, then the Destroy queue; a pending
+//       Application.Quit ends the frame.
 //   Engine.Run(int frames = -1, float frameTime = 0.02f, bool realTime = true)  runs frames until that
 //       count or until Application.Quit (frames < 0); realTime paces the frames to the clock.
 //   Engine.Reset()  destroys everything and sets the clock back to zero (for tests).
+//   Engine.hasQuit  true once Application.Quit has run.
 //   Engine.errorCount  the number of errors and exceptions logged so far.
 //   Engine.RegisterScene(name, build)  what SceneManager.LoadScene(name) builds (scenes have no files here).
 // Exceptions thrown by messages and coroutines are logged (Debug.LogException) and the frame goes on,
@@ -233,7 +235,7 @@ namespace UnityEngine
 				return objects.Where(g => !g.destroyed && (includeInactive || g.activeInHierarchy)).ToArray();
 			return objects.Where(g => !g.destroyed && (includeInactive || g.activeInHierarchy))
 				.SelectMany(g => g.components)
-				.Where(c => !c.destroyed && type.IsInstanceOfType(c) && (includeInactive || !(c is Behaviour b) || b.enabled))
+				.Where(c => !c.destroyed && type.IsInstanceOfType(c))
 				.ToArray();
 		}
 

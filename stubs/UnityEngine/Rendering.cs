@@ -360,7 +360,7 @@ namespace UnityEngine
 		public DepthTextureMode depthTextureMode;
 		public RenderTexture targetTexture;
 
-		public static Camera main => Engine.FindObjects(typeof(Camera), false).Cast<Camera>().FirstOrDefault(c => c.tag == "MainCamera");
+		public static Camera main => Engine.FindObjects(typeof(Camera), false).Cast<Camera>().FirstOrDefault(c => c.enabled && c.tag == "MainCamera");
 		public int pixelWidth => targetTexture != null ? targetTexture.width : Screen.width;
 		public int pixelHeight => targetTexture != null ? targetTexture.height : Screen.height;
 		public float aspect => pixelHeight > 0 ? (float)pixelWidth / pixelHeight : 1f;
