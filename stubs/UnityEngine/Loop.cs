@@ -10,7 +10,7 @@
 //       Application.Quit ends the frame.
 //   Engine.Run(int frames = -1, float frameTime = 0.02f, bool realTime = true)  runs frames until that
 //       count or until Application.Quit (frames < 0); realTime paces the frames to the clock.
-//   Engine.Reset()  destroys everything and sets the clock back to zero (for tests).
+//   Engine.Reset()  destroys everything, sets the clock back to zero and releases the input (for tests).
 //   Engine.hasQuit  true once Application.Quit has run.
 //   Engine.errorCount  the number of errors and exceptions logged so far.
 //   Engine.RegisterScene(name, build)  what SceneManager.LoadScene(name) builds (scenes have no files here).
@@ -128,6 +128,7 @@ namespace UnityEngine
 			Time.ResetClock();
 			SceneManager.ResetScenes();
 			Application.ResetQuitting();
+			Input.Reset();
 		}
 
 		// Application.Quit: OnApplicationQuit, the quitting event, then every object is destroyed.

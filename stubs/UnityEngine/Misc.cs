@@ -44,6 +44,7 @@ namespace UnityEngine
 		public static void SetKey(KeyCode key, bool down) => Set("key:" + key, down);
 		public static void SetMouseButton(int button, bool down) => Set("key:" + (KeyCode)((int)KeyCode.Mouse0 + button), down);
 
+		internal static void Reset() { axes.Clear(); buttons.Clear(); typed = ""; mousePosition = Vector3.zero; }
 		public static Vector3 mousePosition { get; set; }
 		static string typed = "";
 		static int typedFrame = -1;

@@ -346,6 +346,11 @@ namespace UnityEngine
 					CopyFields(original, copy, new Dictionary<object, object>(), 0);
 				}
 				copy.name = original.name + "(Clone)";
+				if (copy is ScriptableObject)
+				{
+					Engine.Send(copy, "Awake");
+					Engine.Send(copy, "OnEnable");
+				}
 				return copy;
 			}
 			var map = new Dictionary<object, object>();
