@@ -14,7 +14,10 @@ namespace ObvoTia.Example
 	/// </summary>
 	public static class Scene
 	{
-		public static void Load()
+		/// <summary>
+		/// inspector: settings that the game prefab's inspector may hold (debug flags, offline...), applied before the game starts.
+		/// </summary>
+		public static void Load(Action<Game> inspector = null)
 		{
 			// UnityMainThreadDispatcher.Instance() may first be called from a worker thread, where no object can be made
 			new GameObject("UnityMainThreadDispatcher").AddComponent<UnityMainThreadDispatcher>();
@@ -32,6 +35,7 @@ namespace ObvoTia.Example
 			editor.trackPartMask = LayerMask.GetMask("TrackPart");
 			editor.selectionColor = editor.cannotPutColor = editor.hoverColor = new Gradient();
 			FillLibrary(game.GetComponent<Game>().library, holder);
+			inspector?.Invoke(game.GetComponent<Game>());
 
 			var kickstarter = new GameObject("Kickstarter");
 			kickstarter.SetActive(false);

@@ -121,6 +121,7 @@ public static class CustomTrackPartBuilder
             trackPart.soundToPlay = sheet.customTrackPartDefinition.AmbientSound;
         }
         sheet.prefab = newTrackPart;
+        Game.i.library.trackParts.Add(sheet);
         newTrackPart.transform.parent = Game.i.transform;
         newTrackPart.transform.localPosition = Vector3.one * OFFSET;
         LowDebug.Log("Built trackpart " + sheet.customTrackPartDefinition.Id);

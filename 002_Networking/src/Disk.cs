@@ -83,7 +83,7 @@ public static class Disk {
 	private const string CUSTOM_TRACKPARTS_EXT = ".YML";
 	private const string CUSTOM_VEHICLES_PATH = "VEHICLES";
 	private const string CUSTOM_VEHICLES_EXT = ".YML";
-	private readonly static string CUSTOM_VEHICLES_DEFAULT_TIRE_SUBPATH = Path.Combine(CUSTOM_VEHICLES_PATH, "STANDARD.OBJ");
+	private readonly static string CUSTOM_VEHICLES_DEFAULT_TIRE_SUBPATH = "STANDARD.OBJ";
 	private const string AI_PATH = "AI";
 	public const string AI_EXT = ".LUA";
 
@@ -591,7 +591,7 @@ public static class Disk {
 					objMaterialsToLoad.Add(model.MaterialPath);
 				} else {
 					// Make sure you can build textureless models too.
-					objMaterialsToLoad.Add(null);
+					objMaterialsToLoad.Add(model.MaterialPath = null);
 				}
 			}
 		}
@@ -1086,9 +1086,9 @@ public static class Disk {
 
 			GameObject addedModel;
 			if (material == null) {
-				addedModel = new OBJLoader().Load(model);
+				addedModel = new OBJLoader().Load(VirtualFileSystem.Resolve(model));
 			} else {
-				addedModel = new OBJLoader().Load(model, material);
+				addedModel = new OBJLoader().Load(VirtualFileSystem.Resolve(model), VirtualFileSystem.Resolve(material));
 			}
 
 			UnityEngine.Object.DontDestroyOnLoad(addedModel);

@@ -42,7 +42,7 @@ public static class SoundLoader
             }
         }
         
-        var currentSound = 1;
+        var currentSound = 0;
         foreach (var channel in soundsPerChannel.Keys)
         {
             foreach (var soundToLoad in soundsPerChannel[channel])

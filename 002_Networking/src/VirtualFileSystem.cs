@@ -153,7 +153,7 @@ public static class VirtualFileSystem
         try
         {
             // An unmounted path and a mounted file later deleted from disk both return false.
-            return File.Exists(Resolve(virtualPath));
+            return virtualPaths.TryGetValue(virtualPath.ToUpper(), out string physicalPath) && File.Exists(physicalPath);
         }
         catch
         {
