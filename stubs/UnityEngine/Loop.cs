@@ -185,10 +185,10 @@ namespace UnityEngine
 		}
 
 		// Messages: the most derived method of that name, public or not, taking no argument or the one given.
-		static readonly Dictionary<string, MethodInfo> messageCache = new Dictionary<string, MethodInfo>();
+		static readonly Dictionary<(Type, string, int), MethodInfo> messageCache = new Dictionary<(Type, string, int), MethodInfo>();
 		internal static MethodInfo FindMethod(Type type, string name, int argCount)
 		{
-			string key = type.AssemblyQualifiedName + ":" + name + ":" + argCount;
+			var key = (type, name, argCount);
 			lock (messageCache)
 			{
 				if (messageCache.TryGetValue(key, out var m)) return m;
