@@ -340,11 +340,12 @@ namespace UnityEngine
 				Quaternion q = Normalize(this);
 				float sx = 2f * (q.w * q.x - q.y * q.z);
 				float ex, ey, ez;
-				if (Mathf.Abs(sx) < 0.99999f)
+				float m10 = 2f * (q.x * q.y + q.w * q.z), m11 = 1f - 2f * (q.x * q.x + q.z * q.z);
+				if (Mathf.Abs(sx) < 0.999999f)
 				{
-					ex = Mathf.Asin(sx);
+					ex = Mathf.Atan2(sx, Mathf.Sqrt(m10 * m10 + m11 * m11));
 					ey = Mathf.Atan2(2f * (q.x * q.z + q.w * q.y), 1f - 2f * (q.x * q.x + q.y * q.y));
-					ez = Mathf.Atan2(2f * (q.x * q.y + q.w * q.z), 1f - 2f * (q.x * q.x + q.z * q.z));
+					ez = Mathf.Atan2(m10, m11);
 				}
 				else
 				{
