@@ -241,7 +241,7 @@ namespace UnityEngine
 
 	public class Behaviour : Component
 	{
-		[NonSerialized] bool enabledFlag = true;
+		bool enabledFlag = true;
 		public bool enabled
 		{
 			get => enabledFlag;
