@@ -656,8 +656,8 @@ namespace UnityEngine.SceneManagement
 				sceneLoaded?.Invoke(scene, mode);
 				return;
 			}
-			sceneLoaded?.Invoke(scene, mode);
 			activeSceneChanged?.Invoke(old, scene);
+			sceneLoaded?.Invoke(scene, mode);
 		}
 	}
 }
