@@ -394,8 +394,6 @@ namespace UnityEngine
 		Action<AsyncOperation> completedHandlers;
 		public bool isDone { get; private set; }
 		public float progress => isDone ? 1f : 0f;
-		public int priority { get; set; }
-		public bool allowSceneActivation { get; set; } = true;
 		public event Action<AsyncOperation> completed
 		{
 			add { if (isDone) value(this); else completedHandlers += value; }
@@ -511,7 +509,6 @@ namespace UnityEngine
 		public static string productName { get; set; } = Env("UNITY_PRODUCT_NAME") ?? "ObvoTia";
 		public static string companyName { get; set; } = Env("UNITY_COMPANY_NAME") ?? "DalnoVo";
 		public static bool isPlaying => true;
-		public static bool isEditor => false;
 		public static RuntimePlatform platform =>
 			Environment.OSVersion.Platform == PlatformID.Win32NT ? RuntimePlatform.WindowsPlayer
 			: Environment.OSVersion.Platform == PlatformID.MacOSX ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;
@@ -578,7 +575,6 @@ namespace UnityEngine.SceneManagement
 		public int handle => handleValue;
 		public string name => SceneManager.NameOf(handleValue);
 		public bool isLoaded => handleValue != 0;
-		public bool IsValid() => handleValue != 0;
 		public GameObject[] GetRootGameObjects()
 		{
 			int h = handleValue;

@@ -477,9 +477,7 @@ namespace UnityEngine
 	[Serializable]
 	public struct Matrix4x4
 	{
-		// Row-major storage: m[row, column] = m{row}{column}.
 		public float m00, m01, m02, m03, m10, m11, m12, m13, m20, m21, m22, m23, m30, m31, m32, m33;
-		public static Matrix4x4 identity => new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
 		public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
 		{
 			Vector3 r = q * Vector3.right * s.x, u = q * Vector3.up * s.y, f = q * Vector3.forward * s.z;
@@ -495,53 +493,6 @@ namespace UnityEngine
 			m00 * p.x + m01 * p.y + m02 * p.z + m03,
 			m10 * p.x + m11 * p.y + m12 * p.z + m13,
 			m20 * p.x + m21 * p.y + m22 * p.z + m23);
-		public Vector3 MultiplyPoint(Vector3 p)
-		{
-			Vector3 r = MultiplyPoint3x4(p);
-			float w = m30 * p.x + m31 * p.y + m32 * p.z + m33;
-			return w != 0f && w != 1f ? r / w : r;
-		}
-		public Vector3 MultiplyVector(Vector3 v) => new Vector3(
-			m00 * v.x + m01 * v.y + m02 * v.z,
-			m10 * v.x + m11 * v.y + m12 * v.z,
-			m20 * v.x + m21 * v.y + m22 * v.z);
-		public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
-		{
-			var r = new Matrix4x4();
-			for (int i = 0; i < 4; i++)
-				for (int j = 0; j < 4; j++)
-				{
-					float s = 0f;
-					for (int k = 0; k < 4; k++) s += a[i, k] * b[k, j];
-					r[i, j] = s;
-				}
-			return r;
-		}
-		public float this[int row, int column]
-		{
-			get
-			{
-				switch (row * 4 + column)
-				{
-					case 0: return m00; case 1: return m01; case 2: return m02; case 3: return m03;
-					case 4: return m10; case 5: return m11; case 6: return m12; case 7: return m13;
-					case 8: return m20; case 9: return m21; case 10: return m22; case 11: return m23;
-					case 12: return m30; case 13: return m31; case 14: return m32; case 15: return m33;
-					default: throw new IndexOutOfRangeException();
-				}
-			}
-			set
-			{
-				switch (row * 4 + column)
-				{
-					case 0: m00 = value; break; case 1: m01 = value; break; case 2: m02 = value; break; case 3: m03 = value; break;
-					case 4: m10 = value; break; case 5: m11 = value; break; case 6: m12 = value; break; case 7: m13 = value; break;
-					case 8: m20 = value; break; case 9: m21 = value; break; case 10: m22 = value; break; case 11: m23 = value; break;
-					case 12: m30 = value; break; case 13: m31 = value; break; case 14: m32 = value; break; case 15: m33 = value; break;
-					default: throw new IndexOutOfRangeException();
-				}
-			}
-		}
 	}
 
 	[Serializable]
@@ -623,40 +574,6 @@ namespace UnityEngine
 
 	public static class ColorUtility
 	{
-		public static bool TryParseHtmlString(string s, out Color color)
-		{
-			color = new Color(0f, 0f, 0f, 1f);
-			if (string.IsNullOrEmpty(s)) return false;
-			if (s[0] == '#') s = s.Substring(1);
-			else
-			{
-				switch (s.ToLowerInvariant())
-				{
-					case "red": color = Color.red; return true;
-					case "green": color = Color.green; return true;
-					case "blue": color = Color.blue; return true;
-					case "white": color = Color.white; return true;
-					case "black": color = Color.black; return true;
-					case "yellow": color = Color.yellow; return true;
-					case "cyan": color = Color.cyan; return true;
-					case "magenta": color = Color.magenta; return true;
-					case "gray": case "grey": color = Color.gray; return true;
-					case "clear": color = Color.clear; return true;
-				}
-				return false;
-			}
-			if (s.Length == 3 || s.Length == 4)
-			{
-				var e = new System.Text.StringBuilder();
-				foreach (char c in s) e.Append(c).Append(c);
-				s = e.ToString();
-			}
-			if (s.Length != 6 && s.Length != 8) return false;
-			if (!uint.TryParse(s, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out uint v)) return false;
-			if (s.Length == 6) v = (v << 8) | 0xFF;
-			color = new Color32((byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v);
-			return true;
-		}
 		public static string ToHtmlStringRGB(Color c)
 		{
 			Color32 k = c;

@@ -135,8 +135,6 @@ namespace UnityEngine
 			Engine.RefreshTree(this);
 		}
 
-		public bool CompareTag(string t) => tag == t;
-
 		public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 		public Component AddComponent(Type type)
 		{

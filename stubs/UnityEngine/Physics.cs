@@ -51,7 +51,6 @@ namespace UnityEngine
 	public class MeshCollider : Collider
 	{
 		public Mesh sharedMesh;
-		public bool convex;
 	}
 
 	public class Rigidbody : Component

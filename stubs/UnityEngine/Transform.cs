@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine (UnityEngine.CoreModule): Transform and RectTransform. A transform keeps
 // its local position, rotation and scale; world values are worked out through the parent chain.
-// RectTransform keeps anchors, pivot and sizeDelta; its rect follows from them and the parent's rect.
+// RectTransform keeps its pivot and sizeDelta (anchors all at one point), from which its rect follows.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -189,15 +189,11 @@ namespace UnityEngine
 
 	public class RectTransform : Transform
 	{
-		Vector2 m_AnchorMin = new Vector2(0.5f, 0.5f);
-		Vector2 m_AnchorMax = new Vector2(0.5f, 0.5f);
 		Vector2 m_SizeDelta = new Vector2(100f, 100f);
 		Vector2 m_Pivot = new Vector2(0.5f, 0.5f);
 
 		internal RectTransform() { }
 
-		public Vector2 anchorMin { get => m_AnchorMin; set => m_AnchorMin = value; }
-		public Vector2 anchorMax { get => m_AnchorMax; set => m_AnchorMax = value; }
 		public Vector2 pivot { get => m_Pivot; set => m_Pivot = value; }
 		public Vector2 sizeDelta { get => m_SizeDelta; set => m_SizeDelta = value; }
 		public Vector2 anchoredPosition
@@ -205,14 +201,6 @@ namespace UnityEngine
 			get => new Vector2(localPosition.x, localPosition.y);
 			set => localPosition = new Vector3(value.x, value.y, localPosition.z);
 		}
-		Vector2 ParentSize => parentTransform is RectTransform p ? p.rect.size : Vector2.zero;
-		public Rect rect
-		{
-			get
-			{
-				Vector2 size = m_SizeDelta + Vector2.Scale(ParentSize, m_AnchorMax - m_AnchorMin);
-				return new Rect(-m_Pivot.x * size.x, -m_Pivot.y * size.y, size.x, size.y);
-			}
-		}
+		public Rect rect => new Rect(-m_Pivot.x * m_SizeDelta.x, -m_Pivot.y * m_SizeDelta.y, m_SizeDelta.x, m_SizeDelta.y);
 	}
 }
