@@ -289,7 +289,7 @@ namespace UnityEngine
 			if (routine == null) throw new NullReferenceException("routine is null");
 			if (destroyed || owner == null || !owner.activeInHierarchy)
 			{
-				Debug.LogError("Coroutine couldn't be started because the the game object '" + name + "' is inactive!");
+				Debug.LogError("Coroutine couldn't be started because the game object '" + name + "' is inactive!");
 				return null;
 			}
 			var co = new Coroutine(this, routine);
