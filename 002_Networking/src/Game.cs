@@ -92,7 +92,8 @@ public class Game : MonoBehaviour
 	private string typedCheat = string.Empty;
 
 	private const int CHEAT_BUFFER_LENGTH = 16;
-	private const float STARTING_GRID_ROW_SPACING = 4f;
+	private const float STARTING_GRID_FIRST_ROW = 2f;
+	private const float STARTING_GRID_ROW_SPACING = 3f;
 	private const float STARTING_GRID_SIDE_SPACING = 2f;
 
 	#region Start and quit
@@ -391,19 +392,21 @@ public class Game : MonoBehaviour
 			AddDriver(Driver.EBrainType.DEMO_REPLAY, demo.CarSheet, demo.Colors, demo.PlayerName, GetNewCarID(), null, demo.Horn);
 		}
 
-		// The arrival is the last element of the layout and the starting line, the race goes on to the first one
+		// The arrival is the last element of the layout and holds the starting line, the race goes on to the first one.
+		// The cars stand on the arrival, ahead of its rear edge where the laps are counted.
 		TrackLayoutElement start = TrackMaster.trackLayout[TrackMaster.trackLayout.Length - 1];
 		Vector2Int direction = start.entryConnection.entryDirection;
 		Quaternion rotation = Quaternion.Euler(0, -Mathf.Atan2(direction.y, direction.x) * Mathf.Rad2Deg + 90f, 0);
 		Vector3 forward = rotation * Vector3.forward;
 		Vector3 right = rotation * Vector3.right;
-		Vector3 startPosition = start.GetNavigationPosition();
+		Vector3 startPosition = start.GetCorrectedPosition();
+		startPosition.y = start.GetNavigationPosition().y;
 
 		int slot = 0;
 		foreach (Driver driver in Players.Where(o => !o.IsDemoCircular).OrderBy(o => o.plannedPosition).ThenBy(o => o.id).ToList())
 		{
 			Vector3 position = startPosition
-				- forward * (STARTING_GRID_ROW_SPACING * (slot / 2))
+				+ forward * (STARTING_GRID_FIRST_ROW - STARTING_GRID_ROW_SPACING * (slot / 2))
 				+ right * (slot % 2 == 0 ? -STARTING_GRID_SIDE_SPACING : STARTING_GRID_SIDE_SPACING);
 			if (!driver.IsGhost) slot++;
 
