@@ -19,10 +19,13 @@
 // Lambdas given to Start/Get/Do/Until run in the game's domain: they must capture nothing (no locals, no `this`);
 // pass a value as the argument instead. An exception there comes back as an Exception with its full text.
 // game.Errors: the errors and exceptions the engine logged in this launch (Engine.errorCount).
+// Games share the process (environment, ports), so the tests of this assembly run one at a time.
 using System;
 using System.IO;
 using System.Threading;
 using UnityEngine;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 public sealed class GameHarness : IDisposable
 {
