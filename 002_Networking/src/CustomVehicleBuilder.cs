@@ -23,13 +23,15 @@ public static class CustomVehicleBuilder
 
         VehicleBuilderReferences references = Object.Instantiate(Game.i.library.customVehicleTemplate, builtVehicles);
         references.gameObject.name = definition.Id;
+        // A template kept inactive in the scene still gives cars that run once instantiated.
+        references.gameObject.SetActive(true);
 
         // Vehicle models are loaded without material, hence the empty part after the colon.
         GameObject body = AddModel(definition.ModelPath, references.body);
         Vehicle vehicle = references.GetComponent<Vehicle>();
         vehicle.sheet = sheet;
-        // The body takes the car colours.
-        vehicle.renderers = body.GetComponentsInChildren<Renderer>();
+        // The body takes the car colours; it is inactive under builtVehicles, hence includeInactive.
+        vehicle.renderers = body.GetComponentsInChildren<Renderer>(true);
 
         PlaceTires(references.frontTires, definition.FrontTiresModelPath, definition.FrontTiresPosition, definition);
         PlaceTires(references.rearTires, definition.BackTiresModelPath, definition.RearTiresPosition, definition);
