@@ -9,7 +9,7 @@ namespace ObvoTia.Example
 	///   mono ObvoTia.Example.exe [folder] [frames]
 	/// folder: holds the player's data (Application.persistentDataPath: options, driver, tracks, Mods) and the
 	/// cache (Application.temporaryCachePath, where the game mounts RUNNING); ./ObvoTia by default.
-	/// frames: the game quits after that many frames; it runs until Ctrl+C otherwise.
+	/// frames: the game quits after that many frames; it runs until Enter is pressed otherwise.
 	/// The game's data (SOFTDATA) is read from Application.streamingAssetsPath, by default Data/StreamingAssets
 	/// beside this program, where the build copies it.
 	/// </summary>
@@ -23,7 +23,7 @@ namespace ObvoTia.Example
 			Application.temporaryCachePath = Path.Combine(folder, "Cache");
 
 			bool stop = false;
-			Console.CancelKeyPress += (sender, e) => { e.Cancel = true; stop = true; };
+			new System.Threading.Thread(() => stop = Console.ReadLine() != null) { IsBackground = true }.Start();
 			Scene.Load();
 			for (int frame = 0; !Engine.hasQuit; frame++)
 			{
