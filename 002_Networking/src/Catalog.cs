@@ -78,10 +78,13 @@ public class Catalog : MonoBehaviour
             float distance = Mathf.Max(sheet.sizeX, sheet.sizeZ) * PREVIEW_CAMERA_DISTANCE;
             Camera previewCamera = Instantiate(previewCameraPrefab, stagePosition + new Vector3(-distance, distance, -distance), Quaternion.identity);
             previewCamera.transform.parent = stage;
+            previewCamera.gameObject.SetActive(true);
             previewCamera.transform.LookAt(smallPart.transform);
             previewCamera.targetTexture = new RenderTexture(previewSize, previewSize, 16);
 
+            // Templates kept inactive in the scene still give working copies.
             CatalogItem item = Instantiate(itemPrefab, page);
+            item.gameObject.SetActive(true);
             item.RawCamera = previewCamera;
             item.SmallPart = smallPart;
             item.Editor = editor;
