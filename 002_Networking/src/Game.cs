@@ -250,7 +250,7 @@ public class Game : MonoBehaviour
 		{
 			driver.colors = colors;
 		}
-		driver.gameObject.name = brain + " " + name;
+		driver.gameObject.name = name;
 
 		if (brain == Driver.EBrainType.LOCAL)
 		{
