@@ -548,6 +548,8 @@ public static class Disk {
 			sheet.sizeZ = definition.WidthOnGrid;
 			sheet.isNavigationWall = definition.IsVeryTall;
 			sheet.isAvailableToPlace = true;
+			sheet.isBuildableUpon = definition.CanBeBuiltUpon;
+			sheet.requiresGroundPiercing = definition.RequiresGroundRemoval;
 			sheet.name = definition.Id;
 
 			trackPartsToBuild2.Add(sheet);

@@ -213,7 +213,7 @@ public class DataTests
 		{
 			string parts = Path.Combine(game.SoftData, "TRACKPCS"), cars = Path.Combine(game.SoftData, "VEHICLES");
 			Directory.CreateDirectory(parts);
-			File.WriteAllText(Path.Combine(parts, "LAMP.YML"), "Id: mod.lamp\nWidthOnGrid: 2\nModels:\n- Path: LAMP.OBJ\n  Collision: Box\nLights:\n- Intensity: 5\n");
+			File.WriteAllText(Path.Combine(parts, "LAMP.YML"), "Id: mod.lamp\nWidthOnGrid: 2\nCanBeBuiltUpon: true\nModels:\n- Path: LAMP.OBJ\n  Collision: Box\nLights:\n- Intensity: 5\n");
 			File.WriteAllText(Path.Combine(parts, "LAMP.OBJ"), Quad);
 			// Saved as the vehicle editor saves (mainwindow.xaml.cs, SaveButton_Click)
 			var vehicle = new ObvoTia.VehicleEditor.CustomVehicleDefinition { Id = "MyCar", ModelPath = "mycar.obj", MaxSpeed = 31 };
@@ -221,10 +221,10 @@ public class DataTests
 			File.WriteAllText(Path.Combine(cars, "MYCAR.OBJ"), Quad);
 			game.Start(Offline);
 
-			Assert.Equal(("mod.lamp", TrackPartSheet.ECategory.MODPACK, 2, 1, true), game.Get(() =>
+			Assert.Equal(("mod.lamp", TrackPartSheet.ECategory.MODPACK, 2, true, 1, true), game.Get(() =>
 			{
 				TrackPartSheet part = Game.i.library.trackParts.Single(o => o.IsCustom);
-				return (part.name, part.category, part.sizeZ, part.prefab.transform.Find("VISUALS").GetComponentsInChildren<Light>().Length, part.prefab.GetComponent<TrackPart>().sheet == part);
+				return (part.name, part.category, part.sizeZ, part.isBuildableUpon, part.prefab.transform.Find("VISUALS").GetComponentsInChildren<Light>().Length, part.prefab.GetComponent<TrackPart>().sheet == part);
 			}));
 			Assert.Equal((31f, 1, 2), game.Get(() =>
 			{
