@@ -81,6 +81,7 @@ namespace ObvoTia.Example
 
 			library.baseTracks = new TextAsset[0];
 			library.pakHelper = new TextAsset(new byte[0]) { name = "PAKHELPER" };
+			Gameplay.Fill(library, holder);
 		}
 
 		/// <summary>

@@ -750,7 +750,7 @@ public class Driver : MonoBehaviour
             else if (demoEvent is DemoEvents.PowerUpActivation)
             {
                 DemoEvents.PowerUpActivation evt = demoEvent as DemoEvents.PowerUpActivation;
-                if (evt.type == PowerUp.EType.BOOST)
+                if (evt.type == PowerUp.EType.ROCKET)
                 {
                     TriggerPowerUp(evt.type);
                 }

@@ -10,6 +10,6 @@ public abstract class PowerUp : MonoBehaviour {
     public abstract EType GetPowerUpType();
     public abstract void OnTrigger(Vehicle vehicle, Driver driver);
     public enum EType {
-        ROCKET, ELECTRIC, OIL, ICE, NONE, BOOST
+        ROCKET, ELECTRIC, OIL, ICE, NONE
     }
 }

@@ -236,10 +236,9 @@ public class TrackEditor : MonoBehaviour
             currentCursor = null;
         }
 
-        // Shifts the cursor from the grid cell corner by the rotated footprint plus half the sheet
-        // size in cells, times 10. A 3x1 sheet adds floor(3/2)*10 = 10 units on X.
-        Vector3 sizeOffset = TrackMaster.GetRotatedSizeOffset(currentCursor == null ? Vector2Int.one : new Vector2Int(currentCursor.sheet.sizeX, currentCursor.sheet.sizeZ), currentCursor == null ? 0 : currentCursor.transform.eulerAngles.y)
-            + (currentCursor == null ? (Vector3.zero) : (new Vector3(Mathf.Floor(currentCursor.sheet.sizeX / 2), 0, Mathf.Floor(currentCursor.sheet.sizeZ / 2)) * 10));
+        // Shifts the cursor from the grid cell corner to the centre of the rotated footprint, as
+        // the track loader places parts. A 3x1 sheet adds 15 units on X, or on Z at a quarter turn.
+        Vector3 sizeOffset = TrackMaster.GetRotatedCompleteSizeOffset(currentCursor == null ? Vector2Int.one : new Vector2Int(currentCursor.sheet.sizeX, currentCursor.sheet.sizeZ), currentCursor == null ? 0 : currentCursor.transform.eulerAngles.y);
 
         var pos = cursorWorldPosition + sizeOffset;
 
@@ -362,17 +361,6 @@ public class TrackEditor : MonoBehaviour
             pos = cursorWorldPosition + sizeOffset;
 
             lastMouse = Input.mousePosition;
-        }
-
-        // When the cursor is at an odd quarter turn and is deeper than wide, its world position is
-        // moved one cell to keep it lined up with the grid.
-        if (currentCursor != null && Mathf.RoundToInt(currentCursor.transform.eulerAngles.y / 90) % 2 == 1)
-        {
-            //cube virtual size is taken is an oriented bounding box : if it is not in grid, cursor polygon border are weirdly drawn;
-            if (currentCursor.size.z > currentCursor.size.x)
-            {
-                pos += new Vector3(1, 0, -1) * 10f;
-            }
         }
 
  

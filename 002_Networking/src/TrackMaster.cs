@@ -604,7 +604,7 @@ public static class TrackMaster
                 int z = te.z;
 
                 if (trackInfo.version <= 6 &&
-                    sheet.name == Game.i.library.startingLineTrackPart.name) // Legacy versions with no start line
+                    sheet?.name == Game.i.library.startingLineTrackPart.name) // Legacy versions with no start line
                 {
                     continue;
                 }

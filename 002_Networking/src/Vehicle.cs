@@ -417,9 +417,8 @@ public class Vehicle : MonoBehaviour
             ApplyHoverForce(hoverPointGroundDistance);
             if (isGrounded)
                 ApplyFriction();
-            // Stabilization is skipped only when both the cheat flag and this car's own flag are
-            // set.
-            if (!Game.i.cheats.disableStabilization || !disableStabilization)
+            // Stabilization is skipped when either the cheat flag or this car's own flag is set.
+            if (!Game.i.cheats.disableStabilization && !disableStabilization)
                 StabilizeVehicle();
             // The isReturning check keeps a second return coroutine from starting while one is
             // already waiting or running.
@@ -438,7 +437,7 @@ public class Vehicle : MonoBehaviour
             RaycastHit hit;
             // Tyres follow the ground only while every hover point is grounded; otherwise they
             // ease back to their rest height.
-            if (isGrounded && Physics.Raycast(t.transform.parent.TransformPoint(0, tiresOriginalVerticalPosition[t], 0), Vector3.down * maxTiresDistance, out hit, groundLayerMask))
+            if (isGrounded && Physics.Raycast(t.transform.parent.TransformPoint(0, tiresOriginalVerticalPosition[t], 0), Vector3.down, out hit, maxTiresDistance, groundLayerMask))
             {
                 Vector3 hitPointLocalPosition = t.transform.parent.InverseTransformPoint(hit.point) + (tireHalfSize * Vector3.up);
                 t.localPosition = new Vector3(t.localPosition.x, Mathf.Lerp(t.localPosition.y, hitPointLocalPosition.y, tireLerp * CONST_DELTA), t.localPosition.z);
@@ -762,7 +761,7 @@ public class Vehicle : MonoBehaviour
             if (currentSpeed > 3)
             {
                 if (SoundPlayer.LoadingProgression >= 1 && !isSoundDisabled)
-                    SoundPlayer.PlaySoundOnSource("sfx_car_hit_against_wall", generalSFXSource, SoundPlayer.EChannelType.SFX, Mathf.Clamp01(currentSpeed/ currentMaximumSpeed), true);
+                    SoundPlayer.PlaySoundOnSource("sfx_car_hit_against_car", generalSFXSource, SoundPlayer.EChannelType.SFX, Mathf.Clamp01(currentSpeed/ currentMaximumSpeed), true);
 
                 // Force is 15 times speed times weight, capped at 500; e.g. speed 10 with weight 2
                 // gives 300.
@@ -789,7 +788,7 @@ public class Vehicle : MonoBehaviour
         if (currentSpeed > 5)
         {
             if (SoundPlayer.LoadingProgression >= 1 && !isSoundDisabled)
-                SoundPlayer.PlaySoundOnSource("sfx_car_hit_against_car", generalSFXSource, SoundPlayer.EChannelType.SFX, Mathf.Clamp01(currentSpeed / currentMaximumSpeed) * 0.8f, true);
+                SoundPlayer.PlaySoundOnSource("sfx_car_hit_against_wall", generalSFXSource, SoundPlayer.EChannelType.SFX, Mathf.Clamp01(currentSpeed / currentMaximumSpeed) * 0.8f, true);
 
             GameObject hit = Instantiate(Game.i.library.carHitEffect, collision.contacts[0].point, Quaternion.identity);
             Renderer r = hit.GetComponent<Renderer>();

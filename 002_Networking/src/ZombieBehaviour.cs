@@ -183,13 +183,13 @@ public class ZombieBehaviour
         script.Globals["GET_NEXT_TRACKPART_RELATIVE_POSITION"] =
             (Func<Dictionary<string, float>>)(() =>
             {
-                // Target point in the car's local space, with each axis clamped to [-1, 1]. A
-                // point 5 units to the right gives x = 1.
+                // Target point in the car's local space seen from above (x to the right, y ahead),
+                // each axis clamped to [-1, 1]. A point 5 units to the right gives x = 1.
                 Vector3 relative = vehicle.transform.InverseTransformPoint(driver.currentTrackElement.next.GetNavigationPosition());
                 Dictionary<string, float> dict = new Dictionary<string, float>();
 
                 dict.Add("x", Mathf.Clamp(relative.x, -1, 1));
-                dict.Add("y", Mathf.Clamp(relative.y, -1, 1));
+                dict.Add("y", Mathf.Clamp(relative.z, -1, 1));
 
                 return dict;
             });
