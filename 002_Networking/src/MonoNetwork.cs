@@ -239,7 +239,8 @@ public class MonoNetwork : MonoBehaviour {
             }
 
             contentServerClient = new ContentServerHTTPClient();
-            relayClient = new RelayClient(OnRelayMessageReception);
+            try { relayClient = new RelayClient(OnRelayMessageReception); }
+            catch (RelayClient.RelayNotFoundException e) { LowDebug.LogWarning(e.Message); }
             new Task(async () => {
                 LowDebug.Log("Starting internet checks service");
                 await CheckInternetConnection();
@@ -857,7 +858,7 @@ public class MonoNetwork : MonoBehaviour {
             LowDebug.Log("Sending launch signal to " + player.remoteAddress + "...");
             Send(new NetworkMessage() {
                 controller = EController.UPDATE_GAMESTATE,
-                data = controllers[EController.UPDATE_GAMESTATE].Encode(new UpdateGameState.Info(Game.EGameState.PLAYING, downloadedMemoryTrack.track.id))
+                data = controllers[EController.UPDATE_GAMESTATE].Encode(new UpdateGameState.Info(Game.EGameState.PRE_RACE_IN_GARAGE, downloadedMemoryTrack.track.id))
             }, address: player.remoteAddress);
         }
         LowDebug.Log("Done sending launch signal!");

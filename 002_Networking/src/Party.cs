@@ -211,6 +211,8 @@ public class Party : MonoBehaviour {
         }
         // Teardown runs even when not in a party.
         IsInGroup = false;
+        if (Game.network.GetIdentity() == MonoNetwork.EIdentity.CLIENT)
+            Game.network.Send(new NetworkMessage { controller = EController.LEAVE, data = Game.network.controllers[EController.LEAVE].Encode(new Leave.Info()) });
         Game.i.DestroyZombieDrivers();
         Game.i.DestroyGhostPlayers();
         Game.network.DisconnectExisting(true);

@@ -128,7 +128,8 @@ namespace Networking
                         }
                         client.Client.Dispose();
                     }
-                    client.Dispose();
+                    // The listening task may have destroyed it meanwhile, as the socket's disposal ends its receive
+                    client?.Dispose();
                     client = null;
                 }
             }

@@ -88,10 +88,9 @@ namespace Networking
                 {
                     client.Dispose();
 
-                    client = new TcpClient(resolvedAddress, port);
+                    client = Reconnect();
                     //by the time we enter here, the ask/connection threads have already performed
                     //dns resolution, if it fails no client will be created
-                    client.Connect(resolvedAddress, port);
 
                     continue;
                 }
@@ -101,10 +100,9 @@ namespace Networking
 
                     client.Dispose();
 
-                    client = new TcpClient(resolvedAddress, port);
+                    client = Reconnect();
                     //by the time we enter here, the ask/connection threads have already performed
                     //dns resolution, if it fails no client will be created
-                    client.Connect(resolvedAddress, port);
 
                     continue;
                 }
@@ -114,10 +112,9 @@ namespace Networking
 
                     client.Dispose();
 
-                    client = new TcpClient(resolvedAddress, port);
+                    client = Reconnect();
                     //by the time we enter here, the ask/connection threads have already performed
                     //dns resolution, if it fails no client will be created
-                    client.Connect(resolvedAddress, port);
 
                     continue;
                 }
@@ -133,10 +130,9 @@ namespace Networking
 
                     client.Dispose();
 
-                    client = new TcpClient(resolvedAddress, port);
+                    client = Reconnect();
                     //by the time we enter here, the ask/connection threads have already performed
                     //dns resolution, if it fails no client will be created
-                    client.Connect(resolvedAddress, port);
                 }
                 else
                 {
@@ -174,6 +170,16 @@ namespace Networking
                 }
             }
             Dispose();
+        }
+
+        // A relay that is not back yet is tried again every second
+        TcpClient Reconnect()
+        {
+            while (true)
+            {
+                try { return new TcpClient(resolvedAddress, port); }
+                catch (SocketException) { System.Threading.Thread.Sleep(1000); }
+            }
         }
 
         public void SendTo(NetworkMessage message, IPAddress target)

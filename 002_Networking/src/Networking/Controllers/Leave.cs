@@ -8,13 +8,13 @@ namespace Networking.Controllers {
 
 		BinaryFormatter bf = new BinaryFormatter();
 
+		[System.Serializable]
 		public class Info : INetworkControllerInfo {
 		}
 
 		public void Decode(byte[] data, IPAddress sender) {
 			if (Game.network.IsMaster) {
-				Driver driver = Game.i.GetRemotePlayer(sender);
-				Game.i.DestroyPlayer(driver.id);
+				UnityMainThreadDispatcher.Instance().Enqueue(() => Game.i.DestroyPlayer(Game.i.GetRemotePlayer(sender)));
 			}
 		}
 

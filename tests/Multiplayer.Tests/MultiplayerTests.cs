@@ -1,0 +1,146 @@
+using System.Linq;
+using System.Threading;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Multiplayer.Tests
+{
+    /// <summary>
+    /// Two game instances play together, each driven by the calls of the game's buttons (see Peer)
+    /// </summary>
+    public class MultiplayerTests
+    {
+        static bool Both(JObject state, bool inGroup = true) => (bool)state["group"] == inGroup && state["players"].Count() == 2;
+
+        static void Join(Lan lan)
+        {
+            lan.host.Do("host");
+            lan.joiner.Do("join " + lan.HostAddress);
+            lan.joiner.Until(o => Both(o), 20, "in the host's lobby");
+            lan.host.Until(o => Both(o), 5, "with the joiner");
+        }
+
+        [Fact]
+        public void HostedLobbyIsJoinedByIpAndPlayerChangesAndHornsReachTheOthers()
+        {
+            using (var lan = new Lan())
+            {
+                Join(lan);
+                // No relay is running: the game plays directly
+                Assert.False((bool)lan.joiner.State["relayUp"]);
+
+                lan.joiner.Do("color 5");
+                lan.host.Until(o => (int)lan.host.Player(o, true)["color"] == 5, 5, "seeing the joiner's new colour");
+                lan.host.Do("color 7");
+                lan.joiner.Until(o => (int)lan.joiner.Player(o, true)["color"] == 7, 5, "seeing the host's new colour");
+
+                lan.joiner.Do("horn");
+                lan.host.Until(o => (bool)lan.host.Player(o, true)["horning"], 5, "hearing the joiner's horn");
+            }
+        }
+
+        [Fact]
+        public void HostsTrackReachesTheJoinerWholeAndMissingChunksAreSentAgain()
+        {
+            using (var lan = new Lan())
+            {
+                Join(lan);
+                string track = (string)lan.host.State["track"];
+                lan.joiner.Until(o => (string)o["track"] == track, 10, "holding the host's track");
+                lan.host.Until(o => (bool)lan.host.Player(o, true)["ready"], 5, "seeing the joiner ready");
+
+                lan.host.Do("track");
+                track = (string)lan.host.State["track"];
+                Assert.False((bool)lan.host.Player(lan.host.State, true)["ready"]);
+                JObject joiner = lan.joiner.Until(o => (string)o["track"] == track, 10, "holding the host's new track");
+                lan.host.Until(o => (bool)lan.host.Player(o, true)["ready"], 5, "seeing the joiner ready again");
+
+                lan.joiner.Do("resend 2");
+                lan.joiner.Until(o => (int)o["trackChanges"] > (int)joiner["trackChanges"] && (string)o["track"] == track, 10, "completing the track again");
+            }
+        }
+
+        [Fact]
+        public void QuietPeerStaysLeaverKickedAndSilentPeersAreDroppedClosedSlotsRefuse()
+        {
+            using (var lan = new Lan())
+            {
+                Join(lan);
+                Thread.Sleep(12000);
+                Assert.True(Both(lan.host.State) && Both(lan.joiner.State));
+
+                lan.joiner.Do("leave");
+                lan.host.Until(o => o["players"].Count() == 1, 3, "without the leaver");
+
+                lan.joiner.Do("join " + lan.HostAddress);
+                lan.host.Until(o => Both(o), 20, "with the joiner back");
+                lan.host.Do("kick " + lan.host.Player(lan.host.State, true)["id"]);
+                Assert.Single(lan.host.State["players"]);
+                lan.joiner.Until(o => !(bool)o["group"], 15, "out of the lobby after the host went silent");
+
+                lan.host.Do("slots -7");
+                lan.joiner.Do("join " + lan.HostAddress);
+                Thread.Sleep(5000);
+                Assert.Single(lan.host.State["players"]);
+                lan.host.Do("slots 1");
+                lan.joiner.Until(o => Both(o), 15, "in the lobby once a slot opened");
+
+                lan.joiner.Dispose();
+                lan.host.Until(o => o["players"].Count() == 1, 15, "without the silent joiner");
+            }
+        }
+
+        [Fact]
+        public void RelayCarriesTheGameWhenDirectPlayFailsOrTheRelayCheatIsOnAndReconnects()
+        {
+            using (var lan = new Lan(forward: false, relayed: true))
+            {
+                lan.host.Do("host");
+                lan.joiner.Do("type RELAY");
+                lan.joiner.Do("join " + lan.HostAddress);
+                lan.joiner.Until(o => Both(o), 10, "in the host's lobby through the relay at once");
+                Assert.True((bool)lan.host.Player(lan.host.State, true)["relay"]);
+
+                lan.joiner.Do("type RELAY");
+                lan.joiner.Do("leave");
+                lan.host.Until(o => o["players"].Count() == 1, 3, "without the leaver");
+                lan.joiner.Do("join " + lan.HostAddress);
+                JObject joiner = lan.joiner.Until(o => Both(o), 20, "in the host's lobby through the relay after direct tries");
+                Assert.True((bool)lan.joiner.Player(joiner, false)["relay"]);
+                lan.joiner.Until(o => o["track"].Type != JTokenType.Null, 10, "holding the track");
+
+                lan.relay.Dispose();
+                lan.StartRelay();
+                Thread.Sleep(2000);
+                lan.joiner.Do("color 3");
+                lan.host.Until(o => (int)lan.host.Player(o, true)["color"] == 3, 10, "seeing the joiner's colour through the relay again");
+            }
+        }
+
+        [Fact]
+        public void DirectoryListsThePublishedLobbyJoinsItWithAPunchAndForgetsItWhenItCloses()
+        {
+            using (var lan = new Lan(withDirectory: true, loggedIn: true))
+            {
+                lan.host.Until(o => (bool)o["loggedIn"], 10, "logged in");
+                lan.joiner.Until(o => (bool)o["loggedIn"], 10, "logged in");
+                Assert.Empty(JArray.Parse(lan.joiner.Do("list")));
+                lan.host.Do("host");
+                JObject host = lan.host.Until(o => o["track"].Type != JTokenType.Null, 10, "holding a track");
+                JArray lobbies = null;
+                for (int i = 0; i < 20 && (lobbies = JArray.Parse(lan.joiner.Do("list"))).Count == 0; i++) Thread.Sleep(500);
+                Assert.Equal((string)lan.host.Player(host, false)["name"], (string)lobbies.Single()["title"]);
+
+                lan.joiner.Do("joinlisted");
+                lan.joiner.Until(o => Both(o), 20, "in the listed lobby");
+                for (int i = 0; i < 20 && (int)JArray.Parse(lan.joiner.Do("list")).Single()["players"] < 2; i++) Thread.Sleep(500);
+                Assert.Equal(2, (int)JArray.Parse(lan.joiner.Do("list")).Single()["players"]);
+
+                lan.host.Do("leave");
+                Assert.Empty(JArray.Parse(lan.joiner.Do("list")));
+            }
+        }
+    }
+}

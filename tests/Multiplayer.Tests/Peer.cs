@@ -1,0 +1,168 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Security.Cryptography;
+using System.Threading;
+using Newtonsoft.Json;
+using ObvoTia.Shared;
+using TMPro;
+using UnityEngine;
+
+namespace Multiplayer.Tests
+{
+    /// <summary>
+    /// One game instance for the multiplayer tests: started as the example starts it, then driven by
+    /// commands read from stdin, one a line, each making the calls of a button of the game; it answers
+    /// each command with one line starting with "@@ " on stdout.
+    ///   mono Multiplayer.Tests.exe FOLDER   (FOLDER/Data/SOFTDATA holds the instance's HOSTS.XML)
+    /// </summary>
+    public static class Peer
+    {
+        static GameObject ui;
+        static FrontEnd frontEnd;
+        static int trackChanges;
+
+        public static void Main(string[] args)
+        {
+            Application.persistentDataPath = Path.Combine(args[0], "Player");
+            Application.temporaryCachePath = Path.Combine(args[0], "Cache");
+            Application.streamingAssetsPath = Path.Combine(args[0], "Data");
+            var commands = new BlockingCollection<string>();
+            new Thread(() => { string line; while ((line = Console.ReadLine()) != null) commands.Add(line); commands.Add("quit"); }) { IsBackground = true }.Start();
+
+            ObvoTia.Example.Scene.Load();
+            while (!Engine.hasQuit)
+            {
+                // The front end lets the player in once the sounds are loaded
+                while (SoundPlayer.IsLoaded && commands.TryTake(out string command))
+                {
+                    string answer;
+                    try { answer = Run(command.Split(' ')); }
+                    catch (Exception e) { answer = "err " + e.ToString().Replace("\n", " | "); }
+                    Console.WriteLine("@@ " + answer);
+                }
+                Engine.Run(1);
+                Input.SetButton("Jump", false);
+            }
+        }
+
+        static string Run(string[] c)
+        {
+            Driver local = Game.i.localPlayer;
+            switch (c[0])
+            {
+                case "start":
+                    // The UI the join coroutine shows and hides, kept under an inactive parent
+                    ui = new GameObject("UI");
+                    ui.SetActive(false);
+                    frontEnd = Child("FrontEnd").AddComponent<FrontEnd>();
+                    frontEnd.lobbyScript = Child("Lobby").AddComponent<Lobby>();
+                    Game.party.OnTrackChange += file => trackChanges++;
+                    Game.network.simulateAuth = c.Length > 1;
+                    // Tracks of some chunks: a screenshot of noise
+                    var screenshot = new Texture2D(80, 80);
+                    screenshot.SetPixels(Enumerable.Range(0, 6400).Select(o => new Color(UnityEngine.Random.value, UnityEngine.Random.value, UnityEngine.Random.value)).ToArray());
+                    for (int i = 0; i < 2; i++)
+                        Disk.SaveTrack("Track" + i, TrackDecoder.SerializeTrack(screenshot.EncodeToPNG(), Track("Track" + i)));
+                    return "ok";
+                case "host":
+                    Game.network.HostLobby();
+                    return "ok";
+                case "join":
+                    Game.i.StartCoroutine(DirectConnectPrompt.ConnectTo(c[1], new GameObject(), new GameObject().AddComponent<TextMeshProUGUI>(), new GameObject(), frontEnd));
+                    return "ok";
+                case "list":
+                    Game.network.RefreshGames();
+                    return JsonConvert.SerializeObject(Game.network.GetLobbies());
+                case "joinlisted":
+                    var lobby = Game.network.GetLobbies()[0];
+                    Game.i.StartCoroutine(DirectConnectPrompt.ConnectTo(string.Join(".", lobby.address), new GameObject(), new GameObject().AddComponent<TextMeshProUGUI>(), new GameObject(), frontEnd, lobby.id));
+                    return "ok";
+                case "horn":
+                    local.MenuHorn();
+                    return "ok";
+                case "color":
+                    Game.party.ChangeCar(local.id, local.sheetName, new[] { byte.Parse(c[1]) }.Concat(local.colors.Skip(1)).ToArray());
+                    return "ok";
+                case "track":
+                    Game.party.SetTrack(Disk.tracks.First(o => o.track.id != Game.network.downloadedMemoryTrack.track.id));
+                    return "ok";
+                case "resend":
+                    Game.network.SendMissingTrackDataChunkSignal(ushort.Parse(c[1]));
+                    return "ok";
+                case "launch":
+                    if (!Game.party.IsReadyToLaunch()) return "not ready";
+                    Game.network.SendLaunchSignal();
+                    TrackMaster.LaunchFromMemory();
+                    return "ok";
+                case "lobby":
+                    Game.network.SendBackToLobbySignal();
+                    Game.i.QuitAndReturnToLobby();
+                    return "ok";
+                case "restart":
+                    Game.network.SendLaunchSignal();
+                    Game.i.RestartGame();
+                    return "ok";
+                case "powerup":
+                    local.heldPowerUp = (PowerUp.EType)Enum.Parse(typeof(PowerUp.EType), c[1]);
+                    Input.SetButton("Jump", true);
+                    return "ok";
+                case "leave":
+                    Game.party.LeaveParty();
+                    return "ok";
+                case "kick":
+                    Game.i.DestroyPlayer(Game.i.GetPlayer(byte.Parse(c[1])));
+                    return "ok";
+                case "slots":
+                    Game.party.maxPlayers += int.Parse(c[1]);
+                    return "ok";
+                case "type":
+                    Input.SetInputString(c[1]);
+                    return "ok";
+                case "state":
+                    return JsonConvert.SerializeObject(new
+                    {
+                        identity = Game.network.GetIdentity().ToString(),
+                        group = Game.party.IsInGroup,
+                        inGame = Game.i.isInGame,
+                        step = Game.race.raceStep.ToString(),
+                        loggedIn = Game.network.isLoggedIn,
+                        relayUp = Game.network.isRelayServerAvailable,
+                        track = Game.network.downloadedMemoryTrack == null ? null : Convert.ToBase64String(SHA256.Create().ComputeHash(Game.network.downloadedMemoryTrack.contents)),
+                        trackChanges,
+                        players = Game.i.Players.Select(o => new
+                        {
+                            o.id, name = o.playerName, remote = o.IsRemote, relay = Game.network.IsUsingRelay(o), color = o.colors[0], horning = o.IsHorning(),
+                            ready = Game.party.GetReadyState(o), car = o.hasCar, finish = o.FinishTime?.TotalMilliseconds
+                        })
+                    });
+                case "quit":
+                    Application.Quit();
+                    return "ok";
+            }
+            return "unknown";
+        }
+
+        static GameObject Child(string name)
+        {
+            var child = new GameObject(name);
+            child.transform.SetParent(ui.transform);
+            return child;
+        }
+
+        static SerializationReadyTrack Track(string name)
+        {
+            var track = new SerializationReadyTrack { trackInfo = new TrackInfo { trackName = name, author = "Peer", id = Guid.NewGuid(), validity = TrackInfo.EValidity.VALID } };
+            for (int x = 0; x < 16; x++)
+                for (int y = 0; y < 4; y++)
+                    for (int z = 0; z < 16; z++)
+                    {
+                        track.trackElements.Add(new TrackElement(0, 0, x, y, z));
+                        track.customTrackElements.Add(new CustomTrackElement(string.Empty, 0, x, y, z));
+                    }
+            return track;
+        }
+    }
+}
