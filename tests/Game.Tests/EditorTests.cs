@@ -1,0 +1,200 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using ObvoTia.Example;
+using ObvoTia.Shared;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using Xunit;
+
+/// <summary>
+/// The track editor from the game's start: parts taken from the palette, turned and put down with
+/// the mouse buttons, moved, erased; validity, environment and light; save and reload.
+/// </summary>
+public class EditorTests
+{
+	public static readonly Action<Game> Offline = g => g.GetComponent<MonoNetwork>().forceOffline = true;
+
+	[Fact]
+	public void CircuitFromThePaletteIsValidAndReloadsInPlace()
+	{
+		using (var game = new GameHarness())
+		{
+			game.Start(Offline);
+			game.Do(Editing.Open);
+			game.Do(Editing.BuildCircuit, Gameplay.ROAD);
+			Assert.Equal((true, 6, 3), game.Get(() => (TrackMaster.isValid, TrackMaster.trackLayout.Length, Game.race.laps)));
+			game.Do(() => { Game.i.GetComponent<TrackEditor>().SetToNextEnvironment(); TrackMaster.SetLightSetting(TrackInfo.ELightSettingType.NIGHT); });
+			string parts = game.Get(Editing.Parts);
+
+			byte[] file = game.Get(() => TrackMaster.Serialize());
+			Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G', 13, 10, 26, 10 }, file.Take(8));
+			TrackInfo info = TrackDecoder.ParseHeaders(file);
+			Assert.Equal((TrackInfo.EEnvironmentType.Desert, TrackInfo.ELightSettingType.NIGHT, TrackInfo.EValidity.VALID), (info.environment, info.lightSetting, info.validity));
+
+			game.Do(f => TrackMaster.LoadFrom(f), file);
+			Assert.Equal(parts, game.Get(Editing.Parts));
+			Assert.Equal((true, TrackInfo.EEnvironmentType.Desert), game.Get(() => (TrackMaster.isValid, TrackMaster.environment)));
+			Assert.Equal(0, game.Errors);
+		}
+	}
+
+	[Fact]
+	public void RotatedWidePartsStayInPlaceAfterReload()
+	{
+		using (var game = new GameHarness())
+		{
+			game.Start(Offline);
+			game.Do(Editing.Open);
+			game.Do(() =>
+			{
+				Editing.Place(0, 0, 0, 0);
+				var sizes = new[] { new Vector2Int(2, 1), new Vector2Int(3, 1), new Vector2Int(2, 3) };
+				for (int i = 0; i < sizes.Length; i++)
+				{
+					TrackPartSheet sheet = ScriptableObject.CreateInstance<TrackPartSheet>();
+					(sheet.id, sheet.name, sheet.sizeX, sheet.sizeZ) = ((byte)(100 + i), "WIDE" + i, sizes[i].x, sizes[i].y);
+					sheet.prefab = Game.i.library.trackParts.Find(o => o.id == Gameplay.BLOCK).prefab;
+					sheet.connectionRotationPivotPerRotationIndex = new Vector2[0];
+					Game.i.library.trackParts.Add(sheet);
+					Editing.Place(sheet.id, 1 + 4 * i, 2, 1);
+					Editing.Place(sheet.id, 1 + 4 * i, 8, 3);
+				}
+			});
+			// A part stands on the centre of the cells it takes: 2x1 at a quarter turn takes 1x2 cells
+			Assert.Equal(TrackMaster.GridToWorldPosition(new Vector3Int(1, 0, 2)) + new Vector3(5, 0, 10), game.Get(() => Editing.At(1, 2).transform.position));
+			string parts = game.Get(Editing.Parts);
+			Assert.Equal(7, parts.Split(';').Length);
+			game.Do(() => TrackMaster.LoadFrom(TrackMaster.Serialize()));
+			Assert.Equal(parts, game.Get(Editing.Parts));
+		}
+	}
+
+	[Fact]
+	public void MovedAndErasedPartsLeaveAGapWhereTheNextPartIsMissing()
+	{
+		using (var game = new GameHarness())
+		{
+			game.Start(Offline);
+			game.Do(Editing.Open);
+			game.Do(Editing.BuildCircuit, Gameplay.ROAD);
+
+			// The road is picked up and put down elsewhere, then back
+			game.Do(() => { Editing.Point(new Vector3Int(5, 0, 5), Editing.At(5, 5)); Editing.Click(0); Editing.Place(0, 7, 7, 0); });
+			Assert.Equal(("ROAD", false, new Vector3Int(5, 0, 5)), game.Get(() => (Editing.At(7, 7).sheet.name, TrackMaster.isValid, TrackMaster.nextMissingTrackPartPosition.Value)));
+			game.Do(() => { Editing.Point(new Vector3Int(7, 0, 7), Editing.At(7, 7)); Editing.Click(0); Editing.Place(0, 5, 5, 0); });
+			Assert.True(game.Get(() => TrackMaster.isValid));
+
+			game.Do(() =>
+			{
+				Game.i.GetComponent<TrackEditor>().ToggleEraseMode();
+				Editing.Point(new Vector3Int(4, 0, 6), Editing.At(4, 6));
+				Editing.Click(0);
+			});
+			game.Frames(60);
+			Assert.Equal((true, false, new Vector3Int(4, 0, 6)), game.Get(() => (Editing.At(4, 6) == null, TrackMaster.isValid, TrackMaster.nextMissingTrackPartPosition.Value)));
+
+			game.Do(() => Game.i.GetComponent<TrackEditor>().AnimateFullReset());
+			game.Frames(60);
+			Assert.Equal(0, game.Get(() => TrackMaster.allTrackParts.Count));
+			Assert.Equal(0, game.Errors);
+		}
+	}
+
+	[Fact]
+	public void UnknownPartInAnOldTrackIsReportedAsUnknown()
+	{
+		using (var game = new GameHarness())
+		{
+			game.Start(Offline);
+			game.Do(Editing.Open);
+			string thrown = game.Get(() =>
+			{
+				SerializationReadyTrack track = TrackDecoder.DeserializeTrack(TrackMaster.Serialize());
+				track.trackInfo.version = 6;
+				track.trackElements.Add(new TrackElement(99, 0, 0, 0, 0));
+				try { TrackMaster.LoadFrom(TrackDecoder.SerializeTrack(TrackPhotographer.TakePictureOfMap(), track)); }
+				catch (Exception e) { return e.GetType().Name; }
+				return "";
+			});
+			Assert.Equal(nameof(TrackMaster.UnknownTrackPartException), thrown);
+		}
+	}
+}
+
+/// <summary>
+/// Runs in the game's domain: the editor's scene, and the mouse on its grid. The engine stand-in
+/// picks nothing under the pointer, so the cell and the hovered part are set as its picking would.
+/// </summary>
+public static class Editing
+{
+	static int mouse;
+	static TrackEditor Editor => Game.i.GetComponent<TrackEditor>();
+	static FieldInfo Field(string name) => typeof(TrackEditor).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance);
+
+	public static void Frames(int count)
+	{
+		for (int i = 0; i < count; i++) Engine.RunFrame();
+	}
+
+	public static void Open()
+	{
+		Game.i.StartEditor();
+		Frames(2);
+		new GameObject("EditorCamera").AddComponent<Camera>().tag = "MainCamera";
+		new GameObject("EventSystem").AddComponent<EventSystem>();
+		Frames(2);
+	}
+
+	public static void Click(int button)
+	{
+		Input.mousePosition = new Vector3(++mouse, 0, 0);
+		Input.SetMouseButton(button, true);
+		Frames(1);
+		Input.SetMouseButton(button, false);
+		Frames(1);
+	}
+
+	public static void Point(Vector3Int cell, TrackPart hovered = null)
+	{
+		Field("cursorGridPosition").SetValue(Editor, cell);
+		Field("currentHovered").SetValue(Editor, hovered);
+	}
+
+	/// <summary>
+	/// Takes the part from the palette (id 0: keeps the held one), turns it with the right button, puts it down with the left one.
+	/// </summary>
+	public static void Place(byte id, int x, int z, int quarterTurns)
+	{
+		if (id != 0 && Editor.GetCursorID() != id) Editor.TakeTrackPart(id);
+		Frames(1);
+		var cursor = (TrackPart)Field("currentCursor").GetValue(Editor);
+		while (cursor.GetRotationIndex() != quarterTurns)
+		{
+			Click(1);
+			Frames(30);
+		}
+		Point(new Vector3Int(x, 0, z));
+		Click(0);
+	}
+
+	public static TrackPart At(int x, int z) => TrackMaster.GetFromGrid(new Vector3Int(x, 0, z));
+
+	/// <summary>
+	/// The start line at (4, 5) heading +z, four turns around it and a road (or a road with a power-up) at (5, 5).
+	/// </summary>
+	public static void BuildCircuit(byte road)
+	{
+		Place(0, 4, 5, 0);
+		Place(Gameplay.TURN, 4, 6, 0);
+		Place(Gameplay.TURN, 5, 6, 1);
+		Place(road, 5, 5, 0);
+		Place(Gameplay.TURN, 5, 4, 2);
+		Place(Gameplay.TURN, 4, 4, 3);
+		Editor.ClearCursor();
+		Frames(2);
+	}
+
+	public static string Parts() => string.Join(";", TrackMaster.allTrackParts
+		.Select(o => o.sheet.name + o.gridPosition + o.transform.position + o.GetRotationIndex()).OrderBy(o => o));
+}
