@@ -129,6 +129,7 @@ public class ContentServerHTTPClient {
                 }
             } else {
                 LowDebug.LogError("Unexpected! API answered " + response.StatusCode);
+                callback.Invoke(null);
             }
             response.Dispose();
         });
@@ -543,11 +544,13 @@ public class ContentServerHTTPClient {
             }
             catch (TaskCanceledException e) {
                 LowDebug.LogError($"The HTTP client probably timed out: request on ${url} lasted {(DateTime.Now - requestStart).TotalMilliseconds / 1000} seconds (timeout is {timeoutSeconds}.\nEither the server is down, or the client connection is unstable or too slow.");
+                UnityMainThreadDispatcher.Instance().Enqueue(() => { callback(new HttpResponseMessage(System.Net.HttpStatusCode.RequestTimeout)); });
             }
             catch (Exception e) {
                 LowDebug.LogError("GETWithCallback error on call " + url + ":");
                 LowDebug.LogError(e);
                 LowDebug.LogError(e.InnerException);
+                UnityMainThreadDispatcher.Instance().Enqueue(() => { callback(new HttpResponseMessage(System.Net.HttpStatusCode.RequestTimeout)); });
             }
         });
     }

@@ -709,7 +709,7 @@ public static class Disk {
 		return new TrackFile() {
 			contents = trackItem.data,
 			track = info,
-			file = new FileInfo(trackFileName)
+			file = new FileInfo(Path.Combine(DOWNLOADED_TRACKS_PATH, trackFileName))
 		};
 	}
 
