@@ -17,7 +17,8 @@ public class StartTests
 			Assert.Equal(0, game.Errors);
 			game.Quit();
 			Assert.False(Directory.Exists(Path.Combine(game.Cache, "RUNNING")));
-			Assert.Contains("Game started", game.Log);
+			foreach (string part in new[] { "Mod state is VANILLA", "Pubkey is", "Local driver is", "Setting lang to ENGLISH", "Loading SOUND", "Custom content built", "endpoints are: API=127.0.0.1:4080", "Game started", "destroying" })
+				Assert.Contains(part, game.Log);
 		}
 	}
 }
