@@ -203,6 +203,7 @@ public class Driver : MonoBehaviour
 
             while (canRemove && demoStatesToCatchUp.Count > 0)
             {
+                toCatchUp = demoStatesToCatchUp[0];
                 //Position
                 vehicleTransform.position = Vector3.Slerp(vehicleTransform.position, toCatchUp.Position, speed * Time.deltaTime);
                 if (Vector3.Distance(vehicleTransform.position, toCatchUp.Position) > demoSettings.netStateCatchUpDistanceLimit)
@@ -252,6 +253,7 @@ public class Driver : MonoBehaviour
 
             while (canRemove && netStatesToCatchUp.Count > 0)
             {
+                toCatchUp = netStatesToCatchUp[0];
                 if (toCatchUp.position != null)
                 {
                     vehicleTransform.position = Vector3.Slerp(vehicleTransform.position, toCatchUp.position.Value, speed * Time.deltaTime);
@@ -615,15 +617,15 @@ public class Driver : MonoBehaviour
             this.currentDemo.PrepareDemoPlayback(this, vehicle);
         }
 
+        if (isFake) { vehicle.MakeFake(); }
+        else { this.vehicle = vehicle; }
+
         //Zombie init
         if (!isFake && brain == EBrainType.ZOMBIE)
         {
             zombieBehaviour = new ZombieBehaviour(this, vehicle);
             LowDebug.Log("I'm driver " + name + " id " + id + " zombie behaviour " + zombieBehaviour);
         }
-
-        if (isFake) { vehicle.MakeFake(); }
-        else { this.vehicle = vehicle; }
 
         return vehicle;
     }

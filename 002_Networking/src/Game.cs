@@ -411,7 +411,17 @@ public class Game : MonoBehaviour
 			if (!driver.IsGhost) slot++;
 
 			driver.transform.rotation = rotation;
-			driver.SpawnCar(position);
+			try
+			{
+				driver.SpawnCar(position);
+			}
+			catch (ZombieBehaviour.ScriptErrorException e)
+			{
+				// A computer driver whose script does not load is left out, the race goes on without it
+				LowDebug.LogError("Driver " + driver + " left out of the race: " + e.Message);
+				DestroyPlayer(driver);
+				continue;
+			}
 			driver.EnableLayoutFollowing(TrackMaster.trackLayout[0]);
 		}
 
