@@ -16,6 +16,7 @@ public sealed class ContentServerProcess : IDisposable
 	public readonly int Port;
 	readonly Process process;
 	readonly List<string> lines = new List<string>();
+	bool disposed;
 
 	public ContentServerProcess()
 	{
@@ -58,6 +59,8 @@ public sealed class ContentServerProcess : IDisposable
 
 	public void Dispose()
 	{
+		if (disposed) return;
+		disposed = true;
 		if (!process.HasExited) process.Kill();
 		process.WaitForExit(5000);
 		process.Dispose();

@@ -25,6 +25,29 @@ public class OnlineContentTests
 		game.Start(g => g.GetComponent<MonoNetwork>().useBroadcast = false);
 	}
 
+	/// <summary>Registers an account on the welcome screen, then waits for the token check.</summary>
+	static void LogIn(GameHarness game)
+	{
+		game.Do(OnlineScene.MakeWelcome);
+		game.Until(() => OnlineScene.welcome.registerContainer.activeSelf && !OnlineScene.welcome.bankLoadingContainer.activeSelf);
+		game.Do(() => OnlineScene.Click(OnlineScene.welcome.registerButton));
+		game.Do(OnlineScene.Type, "player\npassword");
+		game.Do(() => OnlineScene.Click(OnlineScene.welcome.submitButton));
+		game.Until(() => Game.network.isLoggedIn, NETWORK_FRAMES);
+		game.Do(() => UnityEngine.Object.Destroy(OnlineScene.welcome.gameObject));
+	}
+
+	/// <summary>Frames until the condition, read in the tests' domain, holds.</summary>
+	static void WaitFor(GameHarness game, Func<bool> condition)
+	{
+		for (int i = 0; i < 400 && !condition(); i++)
+		{
+			game.Frames(1);
+			System.Threading.Thread.Sleep(10);
+		}
+		Assert.True(condition());
+	}
+
 	[Fact]
 	public void RegisterLogInAndTokenCheckAtStart()
 	{
@@ -74,6 +97,134 @@ public class OnlineContentTests
 			Assert.Equal(checks, server.Count("GET /check_token"));
 		}
 	}
+
+	[Fact]
+	public void SaveAndUploadShowsTheServersCode()
+	{
+		using (var server = new ContentServerProcess())
+		using (var game = new GameHarness())
+		{
+			Launch(game, server);
+			LogIn(game);
+			game.Do(Editing.Open);
+			game.Do(Editing.BuildCircuit, ObvoTia.Example.Gameplay.ROAD);
+			game.Do(OnlineScene.MakeBrowser);
+			game.Do(() => OnlineScene.browser.Open(FileBrowserWindow.EMode.SAVE));
+			game.Until(() => OnlineScene.browser.IsNet && !Disk.IsUpdatingTrackList, NETWORK_FRAMES);
+			game.Do(() => OnlineScene.browser.inputField.text = "LOOP");
+			game.Do(() => OnlineScene.Click(OnlineScene.browser.submitButton));
+
+			// The code shown is the one the server wrote into the track, which comes back in the online list
+			game.Until(() => OnlineScene.browser.uploadWindow.codeText.text != "" && Disk.tracks.Count == 1 && !Disk.IsUpdatingTrackList, NETWORK_FRAMES);
+			string code = game.Get(() => Disk.tracks[0].track.onlineID);
+			Assert.Matches("^[A-I]{4}$", code);
+			Assert.Equal(ContentServerHTTPClient.AlphaCodeToDocomoRichText(code), game.Get(() => OnlineScene.browser.uploadWindow.codeText.text));
+			Assert.Equal("LOOP", game.Get(() => Disk.tracks[0].track.trackName));
+		}
+	}
+
+	[Fact]
+	public void FetchByCodeSavesTheTrackAndAnUnknownCodeShowsNotFound()
+	{
+		using (var server = new ContentServerProcess())
+		using (var game = new GameHarness())
+		{
+			Launch(game, server);
+			LogIn(game);
+			string code = Upload(game, "SHARED");
+			game.Do(OnlineScene.MakeBrowser);
+			game.Do(() => OnlineScene.browser.Open(FileBrowserWindow.EMode.LOAD));
+			game.Until(() => OnlineScene.browser.IsNet && Disk.tracks.Count == 1 && !Disk.IsUpdatingTrackList, NETWORK_FRAMES);
+
+			game.Do(() => OnlineScene.Click(OnlineScene.browser.enterCode));
+			game.Do(OnlineScene.TypeCode, code);
+			game.Until(() => OnlineScene.browser.SelectedFile != null, NETWORK_FRAMES);
+			Assert.Equal((code, true, "Downloaded tracks"), game.Get(() => (OnlineScene.browser.SelectedFile.track.onlineID, OnlineScene.browser.SelectedFile.file.Exists, OnlineScene.browser.SelectedFile.file.Directory.Name)));
+
+			// Another code, then the same with the server gone: "not found", and the code can be sent again
+			game.Do(OnlineScene.TypeCode, code == "IIII" ? "AAAA" : "IIII");
+			game.Until(() => OnlineScene.browser.codeTyper.questionMark.enabled && OnlineScene.browser.codeTyper.onSubmitButton.interactable, NETWORK_FRAMES);
+			server.Dispose();
+			game.Do(() => OnlineScene.browser.codeTyper.questionMark.enabled = false);
+			game.Do(() => OnlineScene.Click(OnlineScene.browser.codeTyper.onSubmitButton));
+			game.Until(() => OnlineScene.browser.codeTyper.questionMark.enabled && OnlineScene.browser.codeTyper.onSubmitButton.interactable, NETWORK_FRAMES);
+		}
+	}
+
+	[Fact]
+	public void OnlineListReplacesDownloadedTracksButKeepsPinnedOnes()
+	{
+		using (var server = new ContentServerProcess())
+		using (var game = new GameHarness())
+		{
+			Launch(game, server);
+			LogIn(game);
+			Upload(game, "ONLINE");
+			game.Do(OnlineScene.SaveDownloaded, "PINNED");
+			game.Do(OnlineScene.SaveDownloaded, "OLD");
+			game.Do(OnlineScene.MakeBrowser);
+			game.Do(() => OnlineScene.browser.Open(FileBrowserWindow.EMode.LOAD));
+			game.Until(() => OnlineScene.browser.IsNet && Disk.tracks.Count == 2 && !Disk.IsUpdatingTrackList, NETWORK_FRAMES);
+
+			Assert.Equal("ONLINE:False PINNED:True", game.Get(() => string.Join(" ", Disk.tracks.Select(o => o.track.trackName + ":" + o.track.isProtected).OrderBy(o => o))));
+			Assert.Equal(new[] { "ONLINE.PNG", "PINNED.PNG" }, Directory.GetFiles(Path.Combine(game.Player, "Downloaded tracks")).Select(Path.GetFileName).OrderBy(o => o));
+		}
+	}
+
+	[Fact]
+	public void NewRecordIsUploadedOrOverwritesTheLocalTrackByGuid()
+	{
+		using (var server = new ContentServerProcess())
+		using (var game = new GameHarness())
+		{
+			Launch(game, server);
+			LogIn(game);
+			string code = Upload(game, "RECORD");
+			game.Do(OnlineScene.LoadFromServer, code);
+			game.Until(() => TrackMaster.HasOnlineId(TrackMaster.trackInfo), NETWORK_FRAMES);
+			game.Do(OnlineScene.FinishIn, 30000.0);
+			WaitFor(game, () => server.Count("POST /new_record -> 200") == 1);
+			game.Do(OnlineScene.LoadFromServer, code);
+			game.Until(() => TrackMaster.trackInfo.BestFinishTime == 30000, NETWORK_FRAMES);
+			Assert.Equal(game.Get(() => Game.i.localPlayer.playerName), game.Get(() => TrackMaster.trackInfo.BestScoreHolder));
+
+			// A track with no share code keeps its record on disk, in the file with its GUID
+			game.Do(() => { TrackMaster.trackInfo.onlineID = null; TrackMaster.trackInfo.trackName = "MINE"; Disk.SaveTrack("MINE", TrackMaster.Serialize()); });
+			game.Do(OnlineScene.FinishIn, 20000.0);
+			string mine = Path.Combine(game.Player, "My tracks", "MINE.PNG");
+			WaitFor(game, () => File.Exists(mine) && TrackDecoder.ParseHeaders(File.ReadAllBytes(mine)).BestFinishTime == 20000);
+			Assert.Single(Directory.GetFiles(Path.Combine(game.Player, "My tracks"), "MINE*"));
+			Assert.Equal(1, server.Count("POST /new_record"));
+		}
+	}
+
+	[Fact]
+	public void StatisticsAndBadgesAreSentOnlyWhenLoggedInAndAllowed()
+	{
+		using (var server = new ContentServerProcess())
+		using (var game = new GameHarness())
+		{
+			Launch(game, server);
+			game.Do(OnlineScene.SendStatAndBadge);
+			LogIn(game);
+			game.Do(OnlineScene.SendStatAndBadge);
+			WaitFor(game, () => server.Count("POST /increment_statistic -> 200") == 1 && server.Count("POST /unlock_badge -> 200") == 1);
+			game.Do(() => { Game.i.disableStatistics = true; OnlineScene.SendStatAndBadge(); });
+			game.Frames(20);
+			System.Threading.Thread.Sleep(500);
+			Assert.Equal((1, 1), (server.Count("POST /increment_statistic"), server.Count("POST /unlock_badge")));
+		}
+	}
+
+	/// <summary>A circuit made in the editor, uploaded by the game's client; gives its share code.</summary>
+	static string Upload(GameHarness game, string name)
+	{
+		game.Do(Editing.Open);
+		game.Do(Editing.BuildCircuit, ObvoTia.Example.Gameplay.ROAD);
+		game.Do(OnlineScene.Upload, name);
+		game.Until(() => OnlineScene.code != null, NETWORK_FRAMES);
+		return game.Get(() => OnlineScene.code);
+	}
 }
 
 /// <summary>
@@ -82,6 +233,59 @@ public class OnlineContentTests
 public static class OnlineScene
 {
 	public static FrontEndWelcomeScreen welcome;
+	public static FileBrowserWindow browser;
+	public static string code, typed = "AAAA";
+
+	public static void MakeBrowser()
+	{
+		browser = Make<FileBrowserWindow>(b =>
+		{
+			b.frontEnd = null;
+			b.uploadWindow = Make<UploadWindow>(o => { o.fileBrowser = b; o.isUploading = false; });
+			b.codeTyper = Make<FileBrowserCodeTyper>(o => o.fileBrowser = b);
+			b.trackListElementExample = Make<TrackThumbnailElement>(o => o.browser = b).gameObject;
+			b.trackListElementExample.SetActive(false);
+		});
+	}
+
+	/// <summary>The code typer's up buttons from the code it shows (AAAA at first) to this one, then submit.</summary>
+	public static void TypeCode(string code)
+	{
+		for (int letter = 0; letter < 4; letter++)
+			for (int i = 0; i < (code[letter] - typed[letter] + 9) % 9; i++) Click(browser.codeTyper.upDownControls[letter * 2]);
+		typed = code;
+		Click(browser.codeTyper.onSubmitButton);
+	}
+
+	public static void Upload(string name)
+	{
+		code = null;
+		TrackMaster.trackInfo.trackName = name;
+		Game.network.contentServerClient.AddTrack(Game.i.localPlayer.token, TrackMaster.Serialize(), (shareCode, error) => code = shareCode);
+	}
+
+	/// <summary>The editor's track under another name and GUID, pinned or not, in Downloaded tracks.</summary>
+	public static void SaveDownloaded(string name)
+	{
+		TrackMaster.trackInfo.trackName = name;
+		TrackMaster.trackInfo.id = Guid.NewGuid();
+		TrackMaster.trackInfo.onlineID = name == "PINNED" ? "IIII" : "HHHH";
+		TrackMaster.trackInfo.isProtected = name == "PINNED";
+		Disk.SaveTrack(name, TrackMaster.Serialize(), true);
+	}
+
+	public static void LoadFromServer(string code) =>
+		Game.network.contentServerClient.GetMapByID(code, item => TrackMaster.LoadFrom(item.data));
+
+	/// <summary>The local driver crosses the finish line of TrackMaster's track in that time (Driver.cs:517 calls this).</summary>
+	public static void FinishIn(double milliseconds) =>
+		typeof(Driver).GetMethod("WriteIfBestTime", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Game.i.localPlayer, new object[] { TimeSpan.FromMilliseconds(milliseconds) });
+
+	public static void SendStatAndBadge()
+	{
+		Game.network.contentServerClient.IncrementStat(ContentServerHTTPClient.EStat.REPLACED_COUNT);
+		Game.network.contentServerClient.UnlockBadge(ContentServerHTTPClient.EBadge.CLOSE_ONE);
+	}
 
 	public static void MakeWelcome()
 	{
