@@ -62,6 +62,77 @@ namespace Multiplayer.Tests
             }
         }
 
+        static bool Step(JObject state, string step) => (bool)state["inGame"] && (string)state["step"] == step;
+
+        static void Launch(Lan lan)
+        {
+            lan.host.Do("circuit", 60);
+            Join(lan);
+            lan.host.Do("track CIRCUIT.PNG");
+            lan.host.Until(o => (bool)lan.host.Player(o, true)["ready"], 10, "seeing the joiner holding the circuit");
+            Assert.Equal("ok", lan.host.Do("launch"));
+            lan.joiner.Until(o => Step(o, "GO"), 20, "racing");
+            lan.host.Until(o => Step(o, "GO"), 5, "racing");
+        }
+
+        /// <summary>
+        /// Each instance drives its car through the three laps; the host's race state ends the race for the joiner
+        /// </summary>
+        static void Finish(Lan lan)
+        {
+            lan.host.Do("drive 18");
+            lan.joiner.Until(o => lan.joiner.Player(o, true)["finish"].Type != JTokenType.Null, 5, "seeing the host finished");
+            lan.joiner.Do("drive 18");
+            lan.host.Until(o => Step(o, "POST_RACE"), 10, "after the race");
+            lan.joiner.Until(o => Step(o, "POST_RACE"), 10, "after the race");
+        }
+
+        [Fact]
+        public void JoinerStartsTheRaceTheHostLaunchedRestartsWithItAndReturnsToTheLobby()
+        {
+            using (var lan = new Lan())
+            {
+                Launch(lan);
+                Finish(lan);
+
+                lan.host.Do("restart");
+                lan.joiner.Until(o => (bool)o["inGame"] && o["players"].All(p => p["finish"].Type == JTokenType.Null), 10, "racing again");
+                lan.joiner.Until(o => Step(o, "GO"), 10, "racing again");
+
+                lan.host.Do("lobby");
+                lan.joiner.Until(o => !(bool)o["inGame"] && Both(o), 10, "back in the lobby");
+                Assert.True(Both(lan.host.State));
+            }
+        }
+
+        [Fact]
+        public void CarStatesRacePositionsFinishTimesAndPowerUpsReachTheOthers()
+        {
+            using (var lan = new Lan())
+            {
+                Launch(lan);
+                lan.host.Do("drive 2");
+                lan.joiner.Do("drive 1");
+                JToken hostCar = lan.host.Player(lan.host.State, false), joinerCar = lan.joiner.Player(lan.joiner.State, false);
+                lan.joiner.Until(o => Near(lan.joiner.Player(o, true), hostCar), 5, "seeing the host's car where it is");
+                lan.host.Until(o => Near(lan.host.Player(o, true), joinerCar), 5, "seeing the joiner's car where it is");
+
+                lan.joiner.Do("powerup OIL");
+                lan.host.Until(o => (int)o["splats"] == 1, 5, "seeing the joiner's oil");
+                lan.joiner.Until(o => (int)o["splats"] == 1, 5, "dropping its oil on the host's word");
+
+                Finish(lan);
+                JObject host = lan.host.State, joiner = lan.joiner.State;
+                foreach (bool remote in new[] { false, true })
+                {
+                    Assert.Equal((double)lan.host.Player(host, remote)["finish"], (double)lan.joiner.Player(joiner, !remote)["finish"]);
+                    Assert.Equal((int)lan.host.Player(host, remote)["place"], (int)lan.joiner.Player(joiner, !remote)["place"]);
+                }
+            }
+        }
+
+        static bool Near(JToken car, JToken at) => System.Math.Abs((float)car["x"] - (float)at["x"]) + System.Math.Abs((float)car["z"] - (float)at["z"]) < 0.5;
+
         [Fact]
         public void QuietPeerStaysLeaverKickedAndSilentPeersAreDroppedClosedSlotsRefuse()
         {

@@ -61,11 +61,11 @@ namespace Multiplayer.Tests
                     frontEnd.lobbyScript = Child("Lobby").AddComponent<Lobby>();
                     Game.party.OnTrackChange += file => trackChanges++;
                     Game.network.simulateAuth = c.Length > 1;
-                    // Tracks of some chunks: a screenshot of noise
+                    // Tracks of some chunks (a screenshot of noise), local ones and downloaded ones (a logged-in host's)
                     var screenshot = new Texture2D(80, 80);
                     screenshot.SetPixels(Enumerable.Range(0, 6400).Select(o => new Color(UnityEngine.Random.value, UnityEngine.Random.value, UnityEngine.Random.value)).ToArray());
-                    for (int i = 0; i < 2; i++)
-                        Disk.SaveTrack("Track" + i, TrackDecoder.SerializeTrack(screenshot.EncodeToPNG(), Track("Track" + i)));
+                    for (int i = 0; i < 4; i++)
+                        Disk.SaveTrack("Track" + i, TrackDecoder.SerializeTrack(screenshot.EncodeToPNG(), Track("Track" + i)), i > 1);
                     return "ok";
                 case "host":
                     Game.network.HostLobby();
@@ -86,8 +86,19 @@ namespace Multiplayer.Tests
                 case "color":
                     Game.party.ChangeCar(local.id, local.sheetName, new[] { byte.Parse(c[1]) }.Concat(local.colors.Skip(1)).ToArray());
                     return "ok";
+                case "circuit":
+                    // A valid circuit from the editor's palette (Game.Tests' Editing), saved as the file browser saves it
+                    Editing.Open();
+                    Editing.BuildCircuit(ObvoTia.Example.Gameplay.ROAD);
+                    Disk.SaveTrack("Circuit", TrackMaster.Serialize());
+                    Game.i.QuitAndReturnToFrontEnd();
+                    return "ok";
                 case "track":
-                    Game.party.SetTrack(Disk.tracks.First(o => o.track.id != Game.network.downloadedMemoryTrack.track.id));
+                    Game.party.SetTrack(Disk.tracks.First(o => c.Length > 1 ? o.file.Name == c[1] : o.track.id != Game.network.downloadedMemoryTrack.track.id));
+                    return "ok";
+                case "drive":
+                    // The local car goes on by that many track elements (Game.Tests' Racing)
+                    Racing.Step(int.Parse(c[1]));
                     return "ok";
                 case "resend":
                     Game.network.SendMissingTrackDataChunkSignal(ushort.Parse(c[1]));
@@ -135,8 +146,10 @@ namespace Multiplayer.Tests
                         players = Game.i.Players.Select(o => new
                         {
                             o.id, name = o.playerName, remote = o.IsRemote, relay = Game.network.IsUsingRelay(o), color = o.colors[0], horning = o.IsHorning(),
-                            ready = Game.party.GetReadyState(o), car = o.hasCar, finish = o.FinishTime?.TotalMilliseconds
-                        })
+                            ready = Game.party.GetReadyState(o), car = o.hasCar, finish = o.FinishTime?.TotalMilliseconds,
+                            x = o.vehicleTransform.position.x, z = o.vehicleTransform.position.z, place = Game.race.GetPositionOf(o)
+                        }),
+                        splats = UnityEngine.Object.FindObjectsOfType<PowerUpOilSplat>().Length
                     });
                 case "quit":
                     Application.Quit();
