@@ -1,11 +1,8 @@
 using System;
-using System.Collections;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using ContentServer.API.Items;
 using ObvoTia.Shared;
-using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
@@ -29,7 +26,7 @@ public class OnlineContentTests
 	static void LogIn(GameHarness game)
 	{
 		game.Do(OnlineScene.MakeWelcome);
-		game.Until(() => OnlineScene.welcome.registerContainer.activeSelf && !OnlineScene.welcome.bankLoadingContainer.activeSelf);
+		game.Until(OnlineScene.FormShown);
 		game.Do(() => OnlineScene.Click(OnlineScene.welcome.registerButton));
 		game.Do(OnlineScene.Type, "player\npassword");
 		game.Do(() => OnlineScene.Click(OnlineScene.welcome.submitButton));
@@ -56,7 +53,7 @@ public class OnlineContentTests
 		{
 			Launch(game, server);
 			game.Do(OnlineScene.MakeWelcome);
-			game.Until(() => OnlineScene.welcome.registerContainer.activeSelf && !OnlineScene.welcome.bankLoadingContainer.activeSelf);
+			game.Until(OnlineScene.FormShown);
 			game.Do(() => OnlineScene.Click(OnlineScene.welcome.registerButton));
 			game.Do(OnlineScene.Type, "Tester1\nsecret-pw");
 			game.Do(() => OnlineScene.Click(OnlineScene.welcome.submitButton));
@@ -76,7 +73,7 @@ public class OnlineContentTests
 			game.Do(() => Game.i.localPlayer.token = "");
 			game.Until(() => !Game.network.isLoggedIn, NETWORK_FRAMES);
 			game.Do(OnlineScene.MakeWelcome);
-			game.Until(() => OnlineScene.welcome.registerContainer.activeSelf && !OnlineScene.welcome.bankLoadingContainer.activeSelf);
+			game.Until(OnlineScene.FormShown);
 			game.Do(OnlineScene.Type, "tester1\nwrong-pw");
 			game.Do(() => OnlineScene.Click(OnlineScene.welcome.submitButton));
 			game.Until(() => OnlineScene.welcome.registerBadText.text != "", NETWORK_FRAMES);
@@ -286,6 +283,8 @@ public static class OnlineScene
 		Game.network.contentServerClient.IncrementStat(ContentServerHTTPClient.EStat.REPLACED_COUNT);
 		Game.network.contentServerClient.UnlockBadge(ContentServerHTTPClient.EBadge.CLOSE_ONE);
 	}
+
+	public static bool FormShown() => welcome.registerContainer.activeSelf && !welcome.bankLoadingContainer.activeSelf;
 
 	public static void MakeWelcome()
 	{
