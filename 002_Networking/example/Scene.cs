@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using ObvoTia.Shared;
 using UnityEngine;
@@ -79,7 +80,9 @@ namespace ObvoTia.Example
 			library.piercedBlock = new Mesh();
 			library.groundUnit = Prefab(holder, "GroundUnit", typeof(BoxCollider), typeof(PierceableBlock)).GetComponent<PierceableBlock>();
 
-			library.baseTracks = new TextAsset[0];
+			// The stock tracks (made with the game's editor), written into "My tracks" while it is empty
+			library.baseTracks = Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BaseTracks"), "*.PNG")
+				.Select(file => new TextAsset(File.ReadAllBytes(file)) { name = Path.GetFileNameWithoutExtension(file) }).ToArray();
 			library.pakHelper = new TextAsset(new byte[0]) { name = "PAKHELPER" };
 			Gameplay.Fill(library, holder);
 		}

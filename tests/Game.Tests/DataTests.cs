@@ -124,12 +124,12 @@ public class DataTests
 			}));
 
 			ListTracks(game, false);
-			Assert.Equal(new[] { "???/???/DECODING_ERROR", "TRACK1/ANA/" }, game.Get(() => Disk.tracks.Select(o => o.track.trackName + "/" + o.track.author + "/" + (o.track.validity == TrackInfo.EValidity.DECODING_ERROR ? "DECODING_ERROR" : "")).ToArray()));
-			game.Do(() => { TrackMaster.trackInfo = null; Disk.LoadTrack(Disk.tracks[1]); });
-			Assert.Equal("ANA", game.Get(() => TrackMaster.trackInfo.author));
+			Assert.Equal(new[] { "???/???/DECODING_ERROR", "CIRCUIT/OBVOTIA/", "TRACK1/ANA/" }, game.Get(() => Disk.tracks.Select(o => o.track.trackName + "/" + o.track.author + "/" + (o.track.validity == TrackInfo.EValidity.DECODING_ERROR ? "DECODING_ERROR" : "")).ToArray()));
+			game.Do(() => Disk.LoadTrack(Disk.tracks[1]));
+			Assert.Equal(("CIRCUIT", 6), game.Get(() => (TrackMaster.trackInfo.trackName, TrackMaster.allTrackParts.Count)));
 
 			// A downloaded copy, pinned then unpinned as FileBrowserWindow's pin button does
-			game.Do(() => Disk.SaveTrack("LOOP", Disk.tracks[1].contents, true));
+			game.Do(() => Disk.SaveTrack("LOOP", Disk.tracks[2].contents, true));
 			Func<bool> pin = () =>
 			{
 				Disk.TrackFile file = Disk.tracks[0];
@@ -148,7 +148,7 @@ public class DataTests
 			}
 
 			game.Do(() => Disk.DestroyTrack("LOOP.PNG"));
-			Assert.Equal(new[] { "BROKEN.PNG" }, Directory.GetFiles(Path.Combine(game.Player, "My tracks")).Select(Path.GetFileName));
+			Assert.Equal(new[] { "BROKEN.PNG", "CIRCUIT.PNG" }, Directory.GetFiles(Path.Combine(game.Player, "My tracks")).Select(Path.GetFileName).OrderBy(o => o));
 		}
 	}
 
