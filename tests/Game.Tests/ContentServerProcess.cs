@@ -22,7 +22,9 @@ public sealed class ContentServerProcess : IDisposable
 	{
 		Port = FreePort();
 		string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ContentServer.exe");
-		process = new Process { StartInfo = new ProcessStartInfo("mono", $"\"{exe}\" {Port}") { UseShellExecute = false, RedirectStandardOutput = true } };
+		// Under a shell that stops the server when its input closes, so even when this process ends abruptly
+		process = new Process { StartInfo = new ProcessStartInfo("sh", $"-c \"mono \\\"$0\\\" $1 & read line; kill $!\" \"{exe}\" {Port}")
+			{ UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardInput = true } };
 		process.OutputDataReceived += (sender, e) => { if (e.Data != null) lock (lines) lines.Add(e.Data); };
 		process.Start();
 		process.BeginOutputReadLine();
@@ -61,8 +63,8 @@ public sealed class ContentServerProcess : IDisposable
 	{
 		if (disposed) return;
 		disposed = true;
-		if (!process.HasExited) process.Kill();
-		process.WaitForExit(5000);
+		process.StandardInput.Close();
+		if (!process.WaitForExit(5000)) process.Kill();
 		process.Dispose();
 	}
 }
