@@ -104,7 +104,7 @@ namespace Multiplayer.Tests
         {
             readonly Process process;
             readonly StringBuilder output = new StringBuilder();
-            readonly StreamWriter log;
+            StreamWriter log;
             protected readonly BlockingCollection<string> lines = new BlockingCollection<string>();
 
             public Proc(string ns, string exe, string ready, string folder, string args = "")
@@ -116,7 +116,7 @@ namespace Multiplayer.Tests
                 start.EnvironmentVariables["RELAY_LOG_TO_DISK"] = "false";
                 start.EnvironmentVariables["DALNOVO_LOG_PATH"] = folder;
                 process = Process.Start(start);
-                log = Environment.GetEnvironmentVariable("MP_LOGS") is string logs ? new StreamWriter(Path.Combine(logs, ns + Path.GetFileNameWithoutExtension(exe) + ".log")) { AutoFlush = true } : null;
+                log = Environment.GetEnvironmentVariable("MP_LOGS") is string logs ? new StreamWriter(Path.Combine(logs, ns + Path.GetFileNameWithoutExtension(exe) + ".log"), true) { AutoFlush = true } : null;
                 process.OutputDataReceived += (s, e) => Line(e.Data);
                 process.ErrorDataReceived += (s, e) => Line(e.Data);
                 process.BeginOutputReadLine();
@@ -146,6 +146,7 @@ namespace Multiplayer.Tests
             public void Dispose()
             {
                 try { if (!process.HasExited) process.Kill(); process.WaitForExit(5000); } catch (InvalidOperationException) { }
+                lock (output) { log?.Dispose(); log = null; }
             }
         }
 

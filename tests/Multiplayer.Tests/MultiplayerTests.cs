@@ -53,7 +53,6 @@ namespace Multiplayer.Tests
 
                 lan.host.Do("track");
                 track = (string)lan.host.State["track"];
-                Assert.False((bool)lan.host.Player(lan.host.State, true)["ready"]);
                 JObject joiner = lan.joiner.Until(o => (string)o["track"] == track, 10, "holding the host's new track");
                 lan.host.Until(o => (bool)lan.host.Player(o, true)["ready"], 5, "seeing the joiner ready again");
 

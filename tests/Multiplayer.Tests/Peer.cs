@@ -23,6 +23,7 @@ namespace Multiplayer.Tests
         static GameObject ui;
         static FrontEnd frontEnd;
         static int trackChanges;
+        static Vehicle frozen;
 
         public static void Main(string[] args)
         {
@@ -45,6 +46,9 @@ namespace Multiplayer.Tests
                 }
                 Engine.Run(1);
                 Input.SetButton("Jump", false);
+                // The stand-in's physics has no ground: the local car is frozen as it spawns, then driven by "drive" (as Game.Tests' Racing does)
+                Driver me = Game.i ? Game.i.localPlayer : null;
+                if (me && me.hasCar && Racing.Car(me) != frozen) (frozen = Racing.Car(me)).Freeze();
             }
         }
 

@@ -191,11 +191,13 @@ namespace Networking
                             if (punchingConnectedClient) client.Send(data, data.Length);
                             else client.Send(data, data.Length, endPoint);
 
-                            byte[] receiveBuffer = new byte[message.Length + 1];
+                            // A whole datagram, from whichever peer sent it (a master's socket has no remote end point)
+                            byte[] receiveBuffer = new byte[ushort.MaxValue];
+                            EndPoint from = new IPEndPoint(IPAddress.Any, 0);
                             int receivedBytes;
                             try
                             {
-                                receivedBytes = client.Client.Receive(receiveBuffer);
+                                receivedBytes = client.Client.ReceiveFrom(receiveBuffer, ref from);
                             }
                             catch (SocketException)
                             {
@@ -217,13 +219,13 @@ namespace Networking
                                 else
                                 {
                                     LowDebug.Log("Received " + receivedBytes + " useful bytes while punching, decoding into a network message!");
-                                    Queue<byte> receivedMessage = new Queue<byte>(receiveBuffer);
+                                    Queue<byte> receivedMessage = new Queue<byte>(receiveBuffer.Take(receivedBytes));
 
                                     NetworkMessage networkMessage = new NetworkMessage
                                     {
                                         dequeued = receivedMessage.Dequeue(),
                                         data = receivedMessage.ToArray(),
-                                        sender = ((IPEndPoint)client.Client.RemoteEndPoint).Address
+                                        sender = ((IPEndPoint)from).Address
                                     };
 
                                     onReceiveData(networkMessage);
@@ -253,6 +255,8 @@ namespace Networking
                         LowDebug.LogWarning($"Could not punch {endPoint.Address}:{endPoint.Port}, waiting for next opportunity ({e.ToString()})");
                     }
                 }
+                // Given up: listening goes on
+                isPunching = false;
             });
         }
     }
