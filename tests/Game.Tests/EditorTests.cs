@@ -5,6 +5,7 @@ using ObvoTia.Example;
 using ObvoTia.Shared;
 using UnityEngine;
 using UnityEngine.EventSystems;
+using UnityEngine.UI;
 using Xunit;
 
 /// <summary>
@@ -40,7 +41,7 @@ public class EditorTests
 	}
 
 	[Fact]
-	public void RotatedWidePartsStayInPlaceAfterReload()
+	public void RotatedWideAndStackedPartsStayInPlaceAfterReload()
 	{
 		using (var game = new GameHarness())
 		{
@@ -60,11 +61,16 @@ public class EditorTests
 					Editing.Place(sheet.id, 1 + 4 * i, 2, 1);
 					Editing.Place(sheet.id, 1 + 4 * i, 8, 3);
 				}
+				// A road on a block stands one level up; with nothing under it, it is refused
+				Editing.Place(Gameplay.BLOCK, 10, 12, 0);
+				Editing.Place(Gameplay.ROAD, 10, 12, 0, 1);
+				Editing.Place(Gameplay.ROAD, 12, 12, 0, 1);
 			});
+			Assert.Equal((4f, true), game.Get(() => (Editing.At(10, 12, 1).transform.position.y, Editing.At(12, 12, 1) == null)));
 			// A part stands on the centre of the cells it takes: 2x1 at a quarter turn takes 1x2 cells
 			Assert.Equal(TrackMaster.GridToWorldPosition(new Vector3Int(1, 0, 2)) + new Vector3(5, 0, 10), game.Get(() => Editing.At(1, 2).transform.position));
 			string parts = game.Get(Editing.Parts);
-			Assert.Equal(7, parts.Split(';').Length);
+			Assert.Equal(9, parts.Split(';').Length);
 			game.Do(() => TrackMaster.LoadFrom(TrackMaster.Serialize()));
 			Assert.Equal(parts, game.Get(Editing.Parts));
 		}
@@ -137,13 +143,42 @@ public static class Editing
 		for (int i = 0; i < count; i++) Engine.RunFrame();
 	}
 
+	static void Set(object target, string field, object value) => target.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(target, value);
+
+	/// <summary>
+	/// The editor's scene: its camera, the event system, and the palette's page of track parts.
+	/// </summary>
 	public static void Open()
 	{
 		Game.i.StartEditor();
 		Frames(2);
 		new GameObject("EditorCamera").AddComponent<Camera>().tag = "MainCamera";
 		new GameObject("EventSystem").AddComponent<EventSystem>();
+		var templates = new GameObject("Templates");
+		templates.SetActive(false);
+		var item = new GameObject("Item", typeof(RectTransform), typeof(Button), typeof(EventTrigger), typeof(RawImage));
+		item.transform.SetParent(templates.transform);
+		CatalogItem catalogItem = item.AddComponent<CatalogItem>();
+		Set(catalogItem, "button", item.GetComponent<Button>());
+		Set(catalogItem, "eventTrigger", item.GetComponent<EventTrigger>());
+		Set(catalogItem, "image", item.GetComponent<RawImage>());
+		var camera = new GameObject("PreviewCamera", typeof(Camera));
+		camera.transform.SetParent(templates.transform);
+		Catalog catalog = new GameObject("Catalog").AddComponent<Catalog>();
+		Set(catalog, "page", new GameObject("Page", typeof(RectTransform)).GetComponent<RectTransform>());
+		Set(catalog, "itemPrefab", catalogItem);
+		Set(catalog, "previewCameraPrefab", camera.GetComponent<Camera>());
 		Frames(2);
+	}
+
+	/// <summary>
+	/// A click on the part's item in the palette; parts that it does not offer are taken as it would.
+	/// </summary>
+	static void Take(byte id)
+	{
+		CatalogItem item = UnityEngine.Object.FindObjectsOfType<CatalogItem>().FirstOrDefault(o => o.SmallPart.sheet.id == id);
+		if (item) item.GetComponent<Button>().onClick.Invoke();
+		else Editor.TakeTrackPart(id);
 	}
 
 	public static void Click(int button)
@@ -164,9 +199,9 @@ public static class Editing
 	/// <summary>
 	/// Takes the part from the palette (id 0: keeps the held one), turns it with the right button, puts it down with the left one.
 	/// </summary>
-	public static void Place(byte id, int x, int z, int quarterTurns)
+	public static void Place(byte id, int x, int z, int quarterTurns, int y = 0)
 	{
-		if (id != 0 && Editor.GetCursorID() != id) Editor.TakeTrackPart(id);
+		if (id != 0 && Editor.GetCursorID() != id) Take(id);
 		Frames(1);
 		var cursor = (TrackPart)Field("currentCursor").GetValue(Editor);
 		while (cursor.GetRotationIndex() != quarterTurns)
@@ -174,11 +209,11 @@ public static class Editing
 			Click(1);
 			Frames(30);
 		}
-		Point(new Vector3Int(x, 0, z));
+		Point(new Vector3Int(x, y, z));
 		Click(0);
 	}
 
-	public static TrackPart At(int x, int z) => TrackMaster.GetFromGrid(new Vector3Int(x, 0, z));
+	public static TrackPart At(int x, int z, int y = 0) => TrackMaster.GetFromGrid(new Vector3Int(x, y, z));
 
 	/// <summary>
 	/// The start line at (4, 5) heading +z, four turns around it and a road (or a road with a power-up) at (5, 5).

@@ -27,7 +27,7 @@ public class PowerUpTests
 			game.Until(() => Game.race.raceStep == Race.ERaceStep.GO, 200);
 
 			// Rocket: picked up, used with Jump, +1 acceleration and +5 top speed for 5 s
-			game.Do(() => Enter(Object.FindObjectOfType<PickablePowerUp>(), Local));
+			game.Do(() => Enter(Editing.At(5, 5).GetComponentInChildren<PickablePowerUp>(), Local));
 			Assert.Equal(PowerUp.EType.ROCKET, game.Get(() => Local.heldPowerUp));
 			game.Do(() => Input.SetButton("Jump", true));
 			game.Frames(1);

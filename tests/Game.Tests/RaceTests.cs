@@ -48,7 +48,7 @@ public class RaceTests
 
 			// The track on disk now holds both records and the demo of the best one
 			game.Until(() => Racing.TrackOnDisk().GetNonEmptyScoresCount() == 2, 500);
-			game.Do(() => TrackMaster.LoadFrom(File.ReadAllBytes(Directory.GetFiles(Path.Combine(Application.persistentDataPath, "My tracks"))[0])));
+			game.Do(() => TrackMaster.LoadFrom(Racing.FileOnDisk()));
 			Assert.True(game.Get(() => TrackMaster.bestTimeDemo.Events.Count > 10));
 			game.Do(() => { Game.i.TestTrack(); Racing.FreezeCars(); });
 			game.Until(Go, 200);
@@ -148,10 +148,13 @@ public static class Racing
 		{
 			Car(driver).transform.position = driver.currentTrackElement.next.GetNavigationPosition();
 			Editing.Frames(1);
+			// Race times are read on the clock, so the frames keep its pace
+			System.Threading.Thread.Sleep(20);
 			if (driver.IsLocal && driver.hasFinishedRace && finish == Vector3.zero) finish = Car(driver).transform.position;
 		}
 	}
 
-	public static TrackInfo TrackOnDisk() =>
-		TrackDecoder.ParseHeaders(File.ReadAllBytes(Directory.GetFiles(Path.Combine(Application.persistentDataPath, "My tracks"))[0]));
+	public static byte[] FileOnDisk() => Directory.GetFiles(Path.Combine(Application.persistentDataPath, "My tracks"))
+		.Select(File.ReadAllBytes).First(o => TrackDecoder.ParseHeaders(o).id == TrackMaster.trackInfo.id);
+	public static TrackInfo TrackOnDisk() => TrackDecoder.ParseHeaders(FileOnDisk());
 }
