@@ -63,10 +63,13 @@ namespace Multiplayer.Tests
 
         static bool Step(JObject state, string step) => (bool)state["inGame"] && (string)state["step"] == step;
 
-        static void Launch(Lan lan)
+        static void Launch(Lan lan, bool join = true)
         {
-            lan.host.Do("circuit", 60);
-            Join(lan);
+            if (join)
+            {
+                lan.host.Do("circuit", 60);
+                Join(lan);
+            }
             lan.host.Do("track CIRCUIT.PNG");
             lan.host.Until(o => (bool)lan.host.Player(o, true)["ready"], 10, "seeing the joiner holding the circuit");
             Assert.Equal("ok", lan.host.Do("launch"));
@@ -167,6 +170,7 @@ namespace Multiplayer.Tests
         {
             using (var lan = new Lan(forward: false, relayed: true))
             {
+                lan.host.Do("circuit", 60);
                 lan.host.Do("host");
                 lan.joiner.Do("type RELAY");
                 lan.joiner.Do("join " + lan.HostAddress);
@@ -186,6 +190,11 @@ namespace Multiplayer.Tests
                 Thread.Sleep(2000);
                 lan.joiner.Do("color 3");
                 lan.host.Until(o => (int)lan.host.Player(o, true)["color"] == 3, 10, "seeing the joiner's colour through the relay again");
+
+                Launch(lan, join: false);
+                lan.host.Do("drive 2");
+                JToken hostCar = lan.host.Player(lan.host.State, false);
+                lan.joiner.Until(o => Near(lan.joiner.Player(o, true), hostCar), 5, "seeing the host's car through the relay");
             }
         }
 
