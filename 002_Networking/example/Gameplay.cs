@@ -60,6 +60,8 @@ namespace ObvoTia.Example
 			ice.iceBlockMesh.SetActive(false);
 			ice.iceBlockMeshVisuals = Child(ice.iceBlockMesh.transform, "VISUALS");
 
+			// A car prefab knows its sheet, as the garage's preview cars read it
+			foreach (VehicleSheet sheet in library.sheets) sheet.vehiclePrefab.GetComponent<Vehicle>().sheet = sheet;
 			Set(library.driver.GetComponent<Driver>(), "demoSettings", ScriptableObject.CreateInstance<NetworkSettings>());
 		}
 

@@ -135,7 +135,13 @@ public class Game : MonoBehaviour
 
 		Disk.LoadCustomTrackparts();
 		Disk.LoadCustomVehicles();
-		Disk.BuildCustomContent(() => LowDebug.Log("Custom content built"));
+		Disk.BuildCustomContent(() =>
+		{
+			LowDebug.Log("Custom content built");
+			// The profile may name a custom vehicle, which exists from now on: the local driver is read again
+			DestroyPlayer(localPlayer);
+			Disk.LoadLocalDriver();
+		});
 
 		// The network starts in MonoNetwork.Awake, right after this one
 		ReloadCheats();
