@@ -531,6 +531,7 @@ public class MonoNetwork : MonoBehaviour {
         broadcastCurrentLobby = false;
         if (broadcastLobby != null) {
             broadcastClient.DestroyLobby(broadcastLobbyId);
+            broadcastLobby = null;
         }
     }
 
@@ -727,6 +728,7 @@ public class MonoNetwork : MonoBehaviour {
         if (broadcastLobbyId > 0 && isLoggedIn) {
             // Destroy our lobby (if it exists) from the master server
             broadcastClient.DestroyLobby(broadcastLobbyId);
+            broadcastLobby = null;
         }
 
         networkEntity?.Destroy();

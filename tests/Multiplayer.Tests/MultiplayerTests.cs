@@ -198,6 +198,17 @@ namespace Multiplayer.Tests
             }
         }
 
+        /// <summary>
+        /// The one lobby the joiner lists, once it shows that many players
+        /// </summary>
+        static JToken Listed(Lan lan, int players)
+        {
+            JArray lobbies = null;
+            for (int i = 0; i < 20 && ((lobbies = JArray.Parse(lan.joiner.Do("list"))).Count == 0 || (int)lobbies[0]["players"] != players); i++) Thread.Sleep(500);
+            Assert.Equal(players, (int)lobbies.Single()["players"]);
+            return lobbies[0];
+        }
+
         [Fact]
         public void DirectoryListsThePublishedLobbyJoinsItWithAPunchAndForgetsItWhenItCloses()
         {
@@ -208,14 +219,18 @@ namespace Multiplayer.Tests
                 Assert.Empty(JArray.Parse(lan.joiner.Do("list")));
                 lan.host.Do("host");
                 JObject host = lan.host.Until(o => o["track"].Type != JTokenType.Null, 10, "holding a track");
-                JArray lobbies = null;
-                for (int i = 0; i < 20 && (lobbies = JArray.Parse(lan.joiner.Do("list"))).Count == 0; i++) Thread.Sleep(500);
-                Assert.Equal((string)lan.host.Player(host, false)["name"], (string)lobbies.Single()["title"]);
+                JToken lobby = Listed(lan, 1);
+                Assert.Equal((string)lan.host.Player(host, false)["name"], (string)lobby["title"]);
 
                 lan.joiner.Do("joinlisted");
                 lan.joiner.Until(o => Both(o), 20, "in the listed lobby");
-                for (int i = 0; i < 20 && (int)JArray.Parse(lan.joiner.Do("list")).Single()["players"] < 2; i++) Thread.Sleep(500);
-                Assert.Equal(2, (int)JArray.Parse(lan.joiner.Do("list")).Single()["players"]);
+                Listed(lan, 2);
+
+                // Hidden, then shown again by the lobby's visibility button
+                lan.host.Do("visibility");
+                Assert.Empty(JArray.Parse(lan.joiner.Do("list")));
+                lan.host.Do("visibility");
+                Listed(lan, 2);
 
                 lan.host.Do("leave");
                 Assert.Empty(JArray.Parse(lan.joiner.Do("list")));

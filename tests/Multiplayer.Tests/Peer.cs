@@ -124,6 +124,10 @@ namespace Multiplayer.Tests
                     local.heldPowerUp = (PowerUp.EType)Enum.Parse(typeof(PowerUp.EType), c[1]);
                     Input.SetButton("Jump", true);
                     return "ok";
+                case "visibility":
+                    if (Game.party.IsPublic) Game.network.DisableLobbyBroadcasting();
+                    else Game.network.EnableLobbyBroadcasting();
+                    return "ok";
                 case "leave":
                     Game.party.LeaveParty();
                     return "ok";
