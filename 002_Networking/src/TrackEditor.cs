@@ -319,11 +319,11 @@ public class TrackEditor : MonoBehaviour
 
             if (currentCursor != null)
             {
+                var size = TrackMaster.GetRotatedCompleteGridSize(new Vector2Int(currentCursor.sheet.sizeX, currentCursor.sheet.sizeZ), currentCursor.transform.eulerAngles.y);
+
                 // Clamps the cursor so the footprint can't run past the far grid edge. There is no
                 // clamp below 0; out-of-range cells are caught by the IsInGrid check below.
-                cursorGridPosition = new Vector3Int(Mathf.Min(cursorGridPosition.x, TrackMaster.GRID_SIZE_X - currentCursor.sheet.sizeX), cursorGridPosition.y, Mathf.Min(cursorGridPosition.z, TrackMaster.GRID_SIZE_Z - currentCursor.sheet.sizeZ));
-
-                var size = TrackMaster.GetRotatedCompleteGridSize(new Vector2Int(currentCursor.sheet.sizeX, currentCursor.sheet.sizeZ), currentCursor.transform.eulerAngles.y);
+                cursorGridPosition = new Vector3Int(Mathf.Min(cursorGridPosition.x, TrackMaster.GRID_SIZE_X - size.x), cursorGridPosition.y, Mathf.Min(cursorGridPosition.z, TrackMaster.GRID_SIZE_Z - size.y));
 
                 //CheckValidity
                 for (int x = 0; x < size.x; x++)

@@ -61,16 +61,18 @@ public class EditorTests
 					Editing.Place(sheet.id, 1 + 4 * i, 2, 1);
 					Editing.Place(sheet.id, 1 + 4 * i, 8, 3);
 				}
+				// At a quarter turn the 3x1 part takes one column: it fits on the last one
+				Editing.Place(101, 15, 12, 1);
 				// A road on a block stands one level up; with nothing under it, it is refused
 				Editing.Place(Gameplay.BLOCK, 10, 12, 0);
 				Editing.Place(Gameplay.ROAD, 10, 12, 0, 1);
 				Editing.Place(Gameplay.ROAD, 12, 12, 0, 1);
 			});
-			Assert.Equal((4f, true), game.Get(() => (Editing.At(10, 12, 1).transform.position.y, Editing.At(12, 12, 1) == null)));
+			Assert.Equal(("WIDE1", 4f, true), game.Get(() => (Editing.At(15, 12).sheet.name, Editing.At(10, 12, 1).transform.position.y, Editing.At(12, 12, 1) == null)));
 			// A part stands on the centre of the cells it takes: 2x1 at a quarter turn takes 1x2 cells
 			Assert.Equal(TrackMaster.GridToWorldPosition(new Vector3Int(1, 0, 2)) + new Vector3(5, 0, 10), game.Get(() => Editing.At(1, 2).transform.position));
 			string parts = game.Get(Editing.Parts);
-			Assert.Equal(9, parts.Split(';').Length);
+			Assert.Equal(10, parts.Split(';').Length);
 			game.Do(() => TrackMaster.LoadFrom(TrackMaster.Serialize()));
 			Assert.Equal(parts, game.Get(Editing.Parts));
 		}
