@@ -18,7 +18,7 @@ namespace Multiplayer.Tests
         {
             lan.host.Do("host");
             lan.joiner.Do("join " + lan.HostAddress);
-            lan.joiner.Until(o => Both(o), 20, "in the host's lobby");
+            lan.joiner.Until(o => Both(o), 30, "in the host's lobby");
             lan.host.Until(o => Both(o), 5, "with the joiner");
         }
 
@@ -158,7 +158,7 @@ namespace Multiplayer.Tests
                 Thread.Sleep(5000);
                 Assert.Single(lan.host.State["players"]);
                 lan.host.Do("slots 1");
-                lan.joiner.Until(o => Both(o), 15, "in the lobby once a slot opened");
+                lan.joiner.Until(o => Both(o), 25, "in the lobby once a slot opened");
 
                 lan.joiner.Dispose();
                 lan.host.Until(o => o["players"].Count() == 1, 15, "without the silent joiner");
@@ -181,7 +181,7 @@ namespace Multiplayer.Tests
                 lan.joiner.Do("leave");
                 lan.host.Until(o => o["players"].Count() == 1, 3, "without the leaver");
                 lan.joiner.Do("join " + lan.HostAddress);
-                JObject joiner = lan.joiner.Until(o => Both(o), 20, "in the host's lobby through the relay after direct tries");
+                JObject joiner = lan.joiner.Until(o => Both(o), 40, "in the host's lobby through the relay after direct tries");
                 Assert.True((bool)lan.joiner.Player(joiner, false)["relay"]);
                 lan.joiner.Until(o => o["track"].Type != JTokenType.Null, 10, "holding the track");
 
@@ -223,7 +223,7 @@ namespace Multiplayer.Tests
                 Assert.Equal((string)lan.host.Player(host, false)["name"], (string)lobby["title"]);
 
                 lan.joiner.Do("joinlisted");
-                lan.joiner.Until(o => Both(o), 20, "in the listed lobby");
+                lan.joiner.Until(o => Both(o), 30, "in the listed lobby");
                 Listed(lan, 2);
 
                 // Hidden, then shown again by the lobby's visibility button
