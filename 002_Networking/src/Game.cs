@@ -462,10 +462,6 @@ public class Game : MonoBehaviour
 		}
 		isTestingTrack = true;
 		StartGame();
-		if (!isInGame)
-		{
-			isTestingTrack = false;
-		}
 	}
 
 	public void StopTestingTrack()
