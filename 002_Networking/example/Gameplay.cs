@@ -1,5 +1,6 @@
 using System;
 using UnityEngine;
+using static ObvoTia.Example.Scene;
 
 namespace ObvoTia.Example
 {
@@ -65,10 +66,6 @@ namespace ObvoTia.Example
 			Set(library.driver.GetComponent<Driver>(), "demoSettings", ScriptableObject.CreateInstance<NetworkSettings>());
 		}
 
-		// The inspector sets private serialized fields
-		static void Set(object target, string field, object value) =>
-			target.GetType().GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(target, value);
-
 		static TrackPartSheet Part<T>(Library library, Transform holder, byte id, string name, bool isAvailableToPlace, params TrackPart.PossibleConnection[] connections) where T : TrackPart
 		{
 			var sheet = ScriptableObject.CreateInstance<TrackPartSheet>();
@@ -79,9 +76,7 @@ namespace ObvoTia.Example
 			sheet.possibleConnections = connections;
 			sheet.connectionRotationPivotPerRotationIndex = new Vector2[0];
 
-			var prefab = new GameObject(name);
-			prefab.transform.SetParent(holder, false);
-			prefab.AddComponent<BoxCollider>();
+			var prefab = Prefab(holder, name, typeof(BoxCollider));
 			T part = prefab.AddComponent<T>();
 			part.meshObject = Child(prefab.transform, "MESH");
 			part.meshObject.gameObject.AddComponent<MeshFilter>();
@@ -96,12 +91,5 @@ namespace ObvoTia.Example
 			new TrackPart.PossibleConnection { inputDelta = inputDelta, inputDirection = inputDirection, outputDelta = outputDelta, outputDirection = outputDirection };
 
 		static ParticleSystem Particles(Transform parent, string name) => Child(parent, name).gameObject.AddComponent<ParticleSystem>();
-
-		static Transform Child(Transform parent, string name)
-		{
-			var child = new GameObject(name).transform;
-			child.SetParent(parent, false);
-			return child;
-		}
 	}
 }

@@ -120,7 +120,7 @@ namespace ObvoTia.Example
 			return references;
 		}
 
-		static GameObject Prefab(Transform holder, string name, params Type[] components)
+		internal static GameObject Prefab(Transform holder, string name, params Type[] components)
 		{
 			var prefab = new GameObject(name);
 			prefab.transform.SetParent(holder, false);
@@ -128,7 +128,7 @@ namespace ObvoTia.Example
 			return prefab;
 		}
 
-		static Transform Child(Transform parent, string name)
+		internal static Transform Child(Transform parent, string name)
 		{
 			var child = new GameObject(name).transform;
 			child.SetParent(parent, false);
@@ -140,7 +140,7 @@ namespace ObvoTia.Example
 		static Sprite BlankSprite() => Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), Vector2.one * .5f);
 
 		// The inspector sets private serialized fields
-		static void Set(object target, string field, object value) =>
+		internal static void Set(object target, string field, object value) =>
 			target.GetType().GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(target, value);
 	}
 }
