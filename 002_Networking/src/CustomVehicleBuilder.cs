@@ -26,7 +26,6 @@ public static class CustomVehicleBuilder
         // A template kept inactive in the scene still gives cars that run once instantiated.
         references.gameObject.SetActive(true);
 
-        // Vehicle models are loaded without material, hence the empty part after the colon.
         GameObject body = AddModel(definition.ModelPath, references.body);
         Vehicle vehicle = references.GetComponent<Vehicle>();
         vehicle.sheet = sheet;
@@ -47,6 +46,7 @@ public static class CustomVehicleBuilder
     }
 
     private static GameObject AddModel(string path, Transform parent) {
+        // Vehicle models are loaded without material, hence the empty part after the colon.
         GameObject model = Object.Instantiate(Game.i.library.customModels[path + ":"], parent);
         model.transform.localPosition = Vector3.zero;
         model.transform.localRotation = Quaternion.identity;
