@@ -122,7 +122,7 @@ namespace UnityEngine.Networking
 	public class UnityWebRequestAsyncOperation : AsyncOperation
 	{
 		public UnityWebRequest webRequest { get; internal set; }
-		internal void Finish() => Complete();
+		internal void Finish() => isDone = true;
 	}
 
 	public class UnityWebRequest : IDisposable

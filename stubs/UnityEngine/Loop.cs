@@ -5,15 +5,14 @@
 // player hosts the game here:
 //   Engine.RunFrame(float frameTime = 0.02f)  one frame: scenes asked by LoadSceneAsync, Start of new
 //       scripts, FixedUpdate steps (then the rigidbodies' motion and WaitForFixedUpdate), Update,
-//       coroutines (null, WaitForSeconds, WaitUntil/While, nested IEnumerator, Coroutine,
-//       AsyncOperation), LateUpdate, WaitForEndOfFrame, then the Destroy queue; a pending
+//       coroutines (null, WaitForSeconds, WaitForEndOfFrame, WaitForFixedUpdate, nested IEnumerator,
+//       Coroutine, AsyncOperation), LateUpdate, WaitForEndOfFrame, then the Destroy queue; a pending
 //       Application.Quit ends the frame.
 //   Engine.Run(int frames = -1, float frameTime = 0.02f, bool realTime = true)  runs frames until that
 //       count or until Application.Quit (frames < 0); realTime paces the frames to the clock.
 //   Engine.Reset()  destroys everything, sets the clock back to zero and releases the input (for tests).
 //   Engine.hasQuit  true once Application.Quit has run.
 //   Engine.errorCount  the number of errors and exceptions logged so far.
-//   Engine.RegisterScene(name, build)  what SceneManager.LoadScene(name) builds (scenes have no files here).
 // Exceptions thrown by messages and coroutines are logged (Debug.LogException) and the frame goes on,
 // as in Unity.
 //
@@ -41,19 +40,12 @@ namespace UnityEngine
 		internal static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
 		internal static readonly List<Coroutine> coroutines = new List<Coroutine>();
 		static readonly List<KeyValuePair<Object, float>> destroyQueue = new List<KeyValuePair<Object, float>>();
-		static readonly Dictionary<string, Action> sceneBuilders = new Dictionary<string, Action>();
 		internal static readonly List<Action> pendingSceneLoads = new List<Action>();
 		internal static bool quitRequested, inFrame;
 		static float fixedAccumulator;
 
 		public static int errorCount { get; internal set; }
 		public static bool hasQuit { get; private set; }
-
-		public static void RegisterScene(string name, Action build) { sceneBuilders[name] = build; }
-		internal static void BuildScene(string name)
-		{
-			if (sceneBuilders.TryGetValue(name, out var build)) build();
-		}
 
 		public static void Run(int frames = -1, float frameTime = 0.02f, bool realTime = true)
 		{
@@ -76,9 +68,7 @@ namespace UnityEngine
 			try
 			{
 				Time.frameCount++;
-				Time.unscaledDeltaTime = frameTime;
-				Time.unscaledTime += frameTime;
-				Time.frameDeltaTime = frameTime * Time.timeScale;
+				Time.frameDeltaTime = frameTime;
 				Time.frameTime += Time.frameDeltaTime;
 
 				foreach (var load in pendingSceneLoads.ToArray())
@@ -121,26 +111,22 @@ namespace UnityEngine
 			coroutines.Clear();
 			destroyQueue.Clear();
 			pendingSceneLoads.Clear();
-			sceneBuilders.Clear();
 			quitRequested = hasQuit = false;
 			fixedAccumulator = 0f;
 			errorCount = 0;
 			Time.ResetClock();
 			SceneManager.ResetScenes();
-			Application.ResetQuitting();
 			Input.Reset();
 		}
 
-		// Application.Quit: OnApplicationQuit, the quitting event, then every object is destroyed.
+		// Application.Quit: OnApplicationQuit, then every object is destroyed.
 		internal static void Quit()
 		{
 			quitRequested = false;
 			if (hasQuit) return;
-			if (!Application.AllowQuit()) return;
 			hasQuit = true;
 			foreach (var b in behaviours.ToArray())
 				if (!b.destroyed && b.owner != null && b.owner.activeInHierarchy) Send(b, "OnApplicationQuit");
-			Application.RaiseQuitting();
 			foreach (var g in objects.ToArray())
 				if (!g.destroyed && g.transform.parent == null) DestroyNow(g);
 		}
@@ -319,26 +305,19 @@ namespace UnityEngine
 
 	public static class Time
 	{
-		static readonly Stopwatch clock = Stopwatch.StartNew();
 		internal static float frameTime, frameDeltaTime;
 		internal static bool inFixedStep;
 
 		public static float time => inFixedStep ? fixedTime : frameTime;
 		public static float deltaTime => inFixedStep ? fixedDeltaTime : frameDeltaTime;
-		public static float unscaledTime { get; internal set; }
-		public static float unscaledDeltaTime { get; internal set; }
 		public static float fixedTime { get; internal set; }
 		public static float fixedDeltaTime { get; set; } = 0.02f;
-		public static float timeScale { get; set; } = 1f;
 		public static int frameCount { get; internal set; }
-		public static float realtimeSinceStartup => (float)clock.Elapsed.TotalSeconds;
 
 		internal static void ResetClock()
 		{
 			frameTime = frameDeltaTime = fixedTime = 0f;
-			unscaledTime = unscaledDeltaTime = 0f;
 			frameCount = 0;
-			timeScale = 1f;
 			fixedDeltaTime = 0.02f;
 		}
 	}
@@ -353,58 +332,9 @@ namespace UnityEngine
 	public sealed class WaitForEndOfFrame : YieldInstruction { }
 	public sealed class WaitForFixedUpdate : YieldInstruction { }
 
-	public abstract class CustomYieldInstruction : IEnumerator
-	{
-		public abstract bool keepWaiting { get; }
-		public object Current => null;
-		public bool MoveNext() => keepWaiting;
-		public virtual void Reset() { }
-	}
-	public class WaitForSecondsRealtime : CustomYieldInstruction
-	{
-		float until = -1f;
-		public float waitTime { get; set; }
-		public WaitForSecondsRealtime(float time) { waitTime = time; }
-		public override bool keepWaiting
-		{
-			get
-			{
-				if (until < 0f) until = Time.realtimeSinceStartup + waitTime;
-				if (Time.realtimeSinceStartup < until) return true;
-				until = -1f;
-				return false;
-			}
-		}
-	}
-	public sealed class WaitUntil : CustomYieldInstruction
-	{
-		readonly Func<bool> predicate;
-		public WaitUntil(Func<bool> predicate) { this.predicate = predicate; }
-		public override bool keepWaiting => !predicate();
-	}
-	public sealed class WaitWhile : CustomYieldInstruction
-	{
-		readonly Func<bool> predicate;
-		public WaitWhile(Func<bool> predicate) { this.predicate = predicate; }
-		public override bool keepWaiting => predicate();
-	}
-
 	public class AsyncOperation : YieldInstruction
 	{
-		Action<AsyncOperation> completedHandlers;
-		public bool isDone { get; private set; }
-		public float progress => isDone ? 1f : 0f;
-		public event Action<AsyncOperation> completed
-		{
-			add { if (isDone) value(this); else completedHandlers += value; }
-			remove { completedHandlers -= value; }
-		}
-		internal void Complete()
-		{
-			if (isDone) return;
-			isDone = true;
-			completedHandlers?.Invoke(this);
-		}
+		public bool isDone { get; internal set; }
 	}
 
 	public sealed class Coroutine : YieldInstruction
@@ -473,14 +403,11 @@ namespace UnityEngine
 		}
 	}
 
-	public enum RuntimePlatform { OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, IPhonePlayer = 8, Android = 11, LinuxPlayer = 13, LinuxEditor = 16 }
 	enum LogType { Error = 0, Warning = 2, Log = 3, Exception = 4 }
 
 	public static class Application
 	{
 		static string dataPathValue, persistentDataPathValue, streamingAssetsPathValue, temporaryCachePathValue;
-		static Action quittingHandlers;
-		static Func<bool> wantsToQuitHandlers;
 
 		static string Env(string name) { string v = Environment.GetEnvironmentVariable(name); return string.IsNullOrEmpty(v) ? null : v; }
 
@@ -508,26 +435,9 @@ namespace UnityEngine
 		public static string version { get; set; } = Env("UNITY_VERSION_STRING") ?? "1.0";
 		public static string productName { get; set; } = Env("UNITY_PRODUCT_NAME") ?? "ObvoTia";
 		public static string companyName { get; set; } = Env("UNITY_COMPANY_NAME") ?? "DalnoVo";
-		public static bool isPlaying => true;
-		public static RuntimePlatform platform =>
-			Environment.OSVersion.Platform == PlatformID.Win32NT ? RuntimePlatform.WindowsPlayer
-			: Environment.OSVersion.Platform == PlatformID.MacOSX ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;
-
-		public static event Action quitting { add => quittingHandlers += value; remove => quittingHandlers -= value; }
-		public static event Func<bool> wantsToQuit { add => wantsToQuitHandlers += value; remove => wantsToQuitHandlers -= value; }
-		internal static bool AllowQuit()
-		{
-			if (wantsToQuitHandlers == null) return true;
-			foreach (Func<bool> f in wantsToQuitHandlers.GetInvocationList())
-				if (!f()) return false;
-			return true;
-		}
-		internal static void RaiseQuitting() => quittingHandlers?.Invoke();
-		internal static void ResetQuitting() { quittingHandlers = null; wantsToQuitHandlers = null; }
 
 		// Ends the frame loop at the end of the current frame (at once when called outside a frame).
-		public static void Quit() => Quit(0);
-		public static void Quit(int exitCode)
+		public static void Quit()
 		{
 			if (Engine.inFrame) Engine.quitRequested = true;
 			else Engine.Quit();
@@ -566,15 +476,11 @@ namespace UnityEngine
 
 namespace UnityEngine.SceneManagement
 {
-	public enum LoadSceneMode { Single = 0, Additive = 1 }
-
 	public struct Scene : IEquatable<Scene>
 	{
 		readonly int handleValue;
 		internal Scene(int handle) { handleValue = handle; }
-		public int handle => handleValue;
 		public string name => SceneManager.NameOf(handleValue);
-		public bool isLoaded => handleValue != 0;
 		public GameObject[] GetRootGameObjects()
 		{
 			int h = handleValue;
@@ -587,7 +493,7 @@ namespace UnityEngine.SceneManagement
 		public override int GetHashCode() => handleValue;
 	}
 
-	// Scenes have no files here: a scene is a name, and Engine.RegisterScene says what loading it builds.
+	// Scenes have no files here: a scene is a name, and loading one only unloads the active one.
 	public static class SceneManager
 	{
 		internal const int DontDestroyOnLoadHandle = -1;
@@ -595,8 +501,6 @@ namespace UnityEngine.SceneManagement
 		static int nextHandle = 1;
 		internal static int activeHandle = NewScene("Main");
 
-		public static event Events.UnityAction<Scene, LoadSceneMode> sceneLoaded;
-		public static event Events.UnityAction<Scene> sceneUnloaded;
 		public static event Events.UnityAction<Scene, Scene> activeSceneChanged;
 
 		static int NewScene(string name)
@@ -611,49 +515,29 @@ namespace UnityEngine.SceneManagement
 			names.Clear();
 			nextHandle = 1;
 			activeHandle = NewScene("Main");
-			sceneLoaded = null;
-			sceneUnloaded = null;
 			activeSceneChanged = null;
 		}
 
 		public static Scene GetActiveScene() => new Scene(activeHandle);
 
-		public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
-		public static void LoadScene(string sceneName, LoadSceneMode mode) => Load(sceneName, mode);
-		public static AsyncOperation LoadSceneAsync(string sceneName) => LoadSceneAsync(sceneName, LoadSceneMode.Single);
-		public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode)
+		public static AsyncOperation LoadSceneAsync(string sceneName)
 		{
 			var op = new AsyncOperation();
 			Engine.pendingSceneLoads.Add(() =>
 			{
-				Load(sceneName, mode);
-				op.Complete();
+				Load(sceneName);
+				op.isDone = true;
 			});
 			return op;
 		}
 
-		static void Load(string sceneName, LoadSceneMode mode)
+		static void Load(string sceneName)
 		{
 			Scene old = GetActiveScene();
-			if (mode == LoadSceneMode.Single)
-			{
-				foreach (var g in old.GetRootGameObjects()) Engine.DestroyNow(g);
-				names.Remove(old.handle);
-				sceneUnloaded?.Invoke(old);
-			}
-			int h = NewScene(sceneName);
-			int previous = activeHandle;
-			activeHandle = h;
-			Engine.BuildScene(sceneName);
-			var scene = new Scene(h);
-			if (mode == LoadSceneMode.Additive)
-			{
-				activeHandle = previous;
-				sceneLoaded?.Invoke(scene, mode);
-				return;
-			}
-			activeSceneChanged?.Invoke(old, scene);
-			sceneLoaded?.Invoke(scene, mode);
+			foreach (var g in old.GetRootGameObjects()) Engine.DestroyNow(g);
+			names.Remove(activeHandle);
+			activeHandle = NewScene(sceneName);
+			activeSceneChanged?.Invoke(old, GetActiveScene());
 		}
 	}
 }
