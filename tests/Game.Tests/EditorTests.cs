@@ -140,10 +140,7 @@ public static class Editing
 	static TrackEditor Editor => Game.i.GetComponent<TrackEditor>();
 	static FieldInfo Field(string name) => typeof(TrackEditor).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance);
 
-	public static void Frames(int count)
-	{
-		for (int i = 0; i < count; i++) Engine.RunFrame();
-	}
+	public static void Frames(int count) => Engine.Run(count, realTime: false);
 
 	static void Set(object target, string field, object value) => target.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(target, value);
 
