@@ -20,10 +20,7 @@ public class PowerUpTests
 	{
 		using (var game = new GameHarness())
 		{
-			game.Start(EditorTests.Offline);
-			game.Do(Editing.Open);
-			game.Do(Editing.BuildCircuit, (byte)(Gameplay.POWERUP_ROAD + (int)PowerUp.EType.ROCKET));
-			game.Do(() => { Game.i.AddZombiePlayer(); Game.i.TestTrack(); Racing.FreezeCars(); });
+			Racing.Launch(game, (byte)(Gameplay.POWERUP_ROAD + (int)PowerUp.EType.ROCKET));
 			game.Until(() => Game.race.raceStep == Race.ERaceStep.GO, 200);
 
 			// Rocket: picked up, used with Jump, +1 acceleration and +5 top speed for 5 s

@@ -126,11 +126,11 @@ public static class Racing
 	public static Driver Zombie => Game.i.Players.Find(o => o.IsZombie);
 	public static Vehicle Car(Driver driver) => driver.vehicleTransform.GetComponent<Vehicle>();
 
-	public static void Launch(GameHarness game)
+	public static void Launch(GameHarness game, byte road = Gameplay.ROAD)
 	{
 		game.Start(EditorTests.Offline);
 		game.Do(Editing.Open);
-		game.Do(Editing.BuildCircuit, Gameplay.ROAD);
+		game.Do(Editing.BuildCircuit, road);
 		game.Do(() => { Game.i.AddZombiePlayer(); Game.i.TestTrack(); FreezeCars(); });
 	}
 
