@@ -16,7 +16,6 @@ using YamlDotNet.Serialization.NamingConventions;
 /// </summary>
 public class DataTests
 {
-	static readonly Action<Game> Offline = g => g.GetComponent<MonoNetwork>().forceOffline = true;
 	const string Quad = "v 0 0 0\nv 1 0 0\nv 1 1 0\nv 0 1 0\nf 1 2 3 4\n";
 	static bool listed;
 
@@ -31,10 +30,10 @@ public class DataTests
 	{
 		using (var game = new GameHarness())
 		{
-			game.Start(Offline);
+			game.Start(EditorTests.Offline);
 			game.Do(() => { Game.options.sfxVolume = 0.25f; Game.options.languageName = "ENGLISH"; Disk.WriteOptions(); });
 			game.Quit();
-			game.Start(Offline);
+			game.Start(EditorTests.Offline);
 			Assert.Equal((0.25f, "ENGLISH"), game.Get(() => (Game.options.sfxVolume, Game.options.languageName)));
 		}
 	}
@@ -47,7 +46,7 @@ public class DataTests
 			string old = Path.Combine(game.Player, "Preferences.dat");
 			Directory.CreateDirectory(game.Player);
 			using (var file = File.Create(old)) new BinaryFormatter().Serialize(file, new Options { musicVolume = 0.3f, useHinting = false });
-			game.Start(Offline);
+			game.Start(EditorTests.Offline);
 			Assert.Equal((0.3f, false), game.Get(() => (Game.options.musicVolume, Game.options.useHinting)));
 			Assert.False(File.Exists(old));
 			Assert.Contains("musicVolume: 0.3", File.ReadAllText(Path.Combine(game.Player, "Preferences.yml")));
@@ -67,7 +66,7 @@ public class DataTests
 			}
 			File.WriteAllText(Path.Combine(root, "FRENCH", "LANGUAGE.XML"), "<language ISO6392Name=\"fra\"><r1><FRONTEND><LOADING>Chargement</LOADING></FRONTEND></r1></language>");
 			File.WriteAllText(Path.Combine(root, "GERMAN", "LANGUAGE.JSON"), "{\"Version\":1,\"ISO6392Name\":\"deu\",\"Revisions\":[{\"Revision\":1,\"Categories\":[{\"Category\":\"FRONTEND\",\"Lines\":{\"LOADING\":\"Laden\"}}]}]}");
-			game.Start(Offline);
+			game.Start(EditorTests.Offline);
 
 			Assert.Equal(new[] { "ENGLISH", "FRENCH", "GERMAN" }, game.Get(() => Localization.GetLanguages().Select(o => o.name + "").OrderBy(o => o).ToArray()));
 			string Say(string lang) => game.Get(l => { Localization.SetLanguage(l); return Localization.Get("frontend/loading"); }, lang);
@@ -91,7 +90,7 @@ public class DataTests
 				Entry(tar, "LOCALZTN/ENGLISH/", null);
 				Entry(tar, "LOCALZTN/ENGLISH/LANGUAGE.YML", Encoding.UTF8.GetBytes(english));
 			}
-			game.Start(Offline);
+			game.Start(EditorTests.Offline);
 
 			Assert.Equal("Sunny.v003 by Ana (ALTERED_CONTENT)", game.Get(() => Disk.GetLoadedMods().Single()));
 			Assert.Equal(Disk.EModState.ALTERED_CONTENT, game.Get(() => Disk.ModState));
@@ -114,7 +113,7 @@ public class DataTests
 	{
 		using (var game = new GameHarness())
 		{
-			game.Start(Offline);
+			game.Start(EditorTests.Offline);
 			File.WriteAllBytes(Path.Combine(game.Player, "My tracks", "BROKEN.PNG"), new byte[] { 1, 2, 3 });
 			Assert.Equal("LOOP.PNG", game.Get(() =>
 			{
@@ -157,7 +156,7 @@ public class DataTests
 	{
 		using (var game = new GameHarness())
 		{
-			game.Start(Offline);
+			game.Start(EditorTests.Offline);
 			Assert.True(game.Get(() => Disk.wasDriverJustCreated));
 			Assert.True(File.Exists(Path.Combine(game.Player, "Driver.dat")));
 			game.Do(() =>
@@ -167,7 +166,7 @@ public class DataTests
 				Disk.WriteLocalDriver();
 			});
 			game.Quit();
-			game.Start(Offline);
+			game.Start(EditorTests.Offline);
 			Assert.Equal(("Ana", "T0K3N", (byte)3, "4,7", false), game.Get(() =>
 			{
 				Driver me = Game.i.localPlayer;
@@ -181,7 +180,7 @@ public class DataTests
 	{
 		using (var game = new GameHarness())
 		{
-			game.Start(Offline);
+			game.Start(EditorTests.Offline);
 			int registered = File.ReadAllText(Path.Combine(game.SoftData, "SOUND", "SOUNDBANK.XML")).Split(new[] { "<sound " }, StringSplitOptions.None).Length - 1;
 			Assert.Equal(registered, game.Get(() => Game.i.library.sounds.Count(o => o.clips.All(c => c != null))));
 			Assert.True(game.Get(() => { AudioSource source = SoundPlayer.Play("sfx_horn_1"); return source.clip != null && source.isPlaying; }));
@@ -194,7 +193,7 @@ public class DataTests
 	{
 		using (var game = new GameHarness())
 		{
-			game.Start(Offline);
+			game.Start(EditorTests.Offline);
 			foreach (string typed in new[] { "hide", "bots", " debug" })
 			{
 				game.Do(t => Input.SetInputString(t), typed);
@@ -219,7 +218,7 @@ public class DataTests
 			var vehicle = new ObvoTia.VehicleEditor.CustomVehicleDefinition { Id = "MyCar", ModelPath = "mycar.obj", MaxSpeed = 31 };
 			File.WriteAllText(Path.Combine(cars, "MYCAR.YML"), new SerializerBuilder().WithNamingConvention(PascalCaseNamingConvention.Instance).Build().Serialize(vehicle));
 			File.WriteAllText(Path.Combine(cars, "MYCAR.OBJ"), Quad);
-			game.Start(Offline);
+			game.Start(EditorTests.Offline);
 
 			Assert.Equal(("mod.lamp", TrackPartSheet.ECategory.MODPACK, 2, true, 1, true), game.Get(() =>
 			{
