@@ -82,7 +82,7 @@ public sealed class GameHarness : IDisposable
 		try { Directory.Delete(Root, true); } catch (IOException) { }
 	}
 
-	static void Copy(string from, string to)
+	public static void Copy(string from, string to)
 	{
 		Directory.CreateDirectory(to);
 		foreach (string file in Directory.GetFiles(from)) File.Copy(file, Path.Combine(to, Path.GetFileName(file)));

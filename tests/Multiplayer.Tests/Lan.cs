@@ -59,13 +59,7 @@ namespace Multiplayer.Tests
         string Data(string name, string server)
         {
             string softdata = Path.Combine(folder, name, "Data", "SOFTDATA");
-            Directory.CreateDirectory(softdata);
-            foreach (string file in Directory.GetFiles(Path.Combine(bin, "Data", "StreamingAssets", "SOFTDATA"), "*", SearchOption.AllDirectories))
-            {
-                string to = Path.Combine(softdata, file.Substring(Path.Combine(bin, "Data", "StreamingAssets", "SOFTDATA").Length + 1));
-                Directory.CreateDirectory(Path.GetDirectoryName(to));
-                File.Copy(file, to, true);
-            }
+            GameHarness.Copy(Path.Combine(bin, "Data", "StreamingAssets", "SOFTDATA"), softdata);
             File.WriteAllText(Path.Combine(softdata, "HOSTS.XML"), $"<HOSTS><API addr=\"{server}\" port=\"1\"/><BROADCAST addr=\"{server}\"/><RELAY addr=\"{server}\" port=\"4102\"/></HOSTS>");
             return Path.Combine(folder, name);
         }
