@@ -215,7 +215,8 @@ public class DataTests
 			File.WriteAllText(Path.Combine(parts, "LAMP.YML"), "Id: mod.lamp\nWidthOnGrid: 2\nCanBeBuiltUpon: true\nModels:\n- Path: LAMP.OBJ\n  Collision: Box\nLights:\n- Intensity: 5\n");
 			File.WriteAllText(Path.Combine(parts, "LAMP.OBJ"), Quad);
 			// Saved as the vehicle editor saves (mainwindow.xaml.cs, SaveButton_Click)
-			var vehicle = new ObvoTia.VehicleEditor.CustomVehicleDefinition { Id = "MyCar", ModelPath = "mycar.obj", MaxSpeed = 31 };
+			var vehicle = new ObvoTia.VehicleEditor.CustomVehicleDefinition { Id = "MyCar_7", ModelPath = "mycar.obj", Weight = 7.5f, EngineType = ObvoTia.VehicleEditor.EEngine.HEAVY, MaxSpeed = 31 };
+			vehicle.HeadlightsColor.g = 0.5f;
 			File.WriteAllText(Path.Combine(cars, "MYCAR.YML"), new SerializerBuilder().WithNamingConvention(PascalCaseNamingConvention.Instance).Build().Serialize(vehicle));
 			File.WriteAllText(Path.Combine(cars, "MYCAR.OBJ"), Quad);
 			game.Start(EditorTests.Offline);
@@ -225,11 +226,12 @@ public class DataTests
 				TrackPartSheet part = Game.i.library.trackParts.Single(o => o.IsCustom);
 				return (part.name, part.category, part.sizeZ, part.isBuildableUpon, part.prefab.transform.Find("VISUALS").GetComponentsInChildren<Light>().Length, part.prefab.GetComponent<TrackPart>().sheet == part);
 			}));
-			Assert.Equal((31f, 1, 2), game.Get(() =>
+			Assert.Equal(("MyCar_7", 7.5f, VehicleSheet.EEngine.HEAVY, 31f, 1f, 0.5f, 1f, 1f, 1, 2), game.Get(() =>
 			{
 				VehicleSheet car = Game.i.library.sheets.Single(o => o.IsCustom);
 				var references = car.vehiclePrefab.GetComponent<VehicleBuilderReferences>();
-				return (car.maxSpeed, references.body.childCount, references.frontTires.Count(o => o.childCount == 1));
+				return (car.name, car.weight, car.engine, car.maxSpeed, car.headlightsColor.r, car.headlightsColor.g, car.headlightsColor.b, car.headlightsColor.a,
+					references.body.childCount, references.frontTires.Count(o => o.childCount == 1));
 			}));
 		}
 	}
