@@ -69,7 +69,6 @@ namespace Broadcast.Client {
         /// this client's connection closes.
         /// </summary>
         public uint CreateLobby(Lobby lobby) {
-            if (lobby.game == null) lobby.game = gameName;
             return Request(new Message() { type = EMessageType.CREATE_LOBBY, lobby = CheckLobby(lobby) }).lobbyId;
         }
 
