@@ -12,8 +12,7 @@ namespace DG.Tweening
 			return new Tweener(target, duration, () =>
 			{
 				Vector3 s = target.localScale;
-				return p => target.localScale = new Vector3(
-					s.x + (endValue - s.x) * p, s.y + (endValue - s.y) * p, s.z + (endValue - s.z) * p);
+				return p => target.localScale = Vector3.Lerp(s, Vector3.one * endValue, p);
 			});
 		}
 
@@ -32,7 +31,7 @@ namespace DG.Tweening
 			return new Tweener(target, duration, () =>
 			{
 				Vector2 s = target.sizeDelta;
-				return p => target.sizeDelta = new Vector2(s.x + (endValue.x - s.x) * p, s.y + (endValue.y - s.y) * p);
+				return p => target.sizeDelta = Vector2.Lerp(s, endValue, p);
 			});
 		}
 
@@ -41,8 +40,7 @@ namespace DG.Tweening
 			return new Tweener(target, duration, () =>
 			{
 				Color s = target.color;
-				return p => target.color = new Color(s.r + (endValue.r - s.r) * p, s.g + (endValue.g - s.g) * p,
-					s.b + (endValue.b - s.b) * p, s.a + (endValue.a - s.a) * p);
+				return p => target.color = Color.Lerp(s, endValue, p);
 			});
 		}
 	}
