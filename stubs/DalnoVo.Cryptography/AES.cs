@@ -45,7 +45,7 @@ namespace DalnoVo.Cryptography {
                 aes.GenerateIV();
                 output.Write(aes.IV, 0, IV_SIZE);
                 using (var encryptor = aes.CreateEncryptor())
-                using (var crypto = new CryptoStream(new NonClosingStream(output), encryptor, CryptoStreamMode.Write)) {
+                using (var crypto = new CryptoStream(output, encryptor, CryptoStreamMode.Write, true)) {
                     input.CopyTo(crypto);
                 }
             }
@@ -66,29 +66,13 @@ namespace DalnoVo.Cryptography {
                     aes.Key = key;
                     aes.IV = iv;
                     using (var decryptor = aes.CreateDecryptor())
-                    using (var crypto = new CryptoStream(new NonClosingStream(input), decryptor, CryptoStreamMode.Read)) {
+                    using (var crypto = new CryptoStream(input, decryptor, CryptoStreamMode.Read, true)) {
                         crypto.CopyTo(output);
                     }
                 }
             } catch (CryptographicException e) {
                 throw new AESCryptographyOperationException("The data could not be decrypted: " + e.Message, e);
             }
-        }
-
-        // Lets a CryptoStream be disposed (which flushes its last block) without closing the caller's stream.
-        private class NonClosingStream : Stream {
-            private readonly Stream inner;
-            public NonClosingStream(Stream inner) { this.inner = inner; }
-            public override bool CanRead => inner.CanRead;
-            public override bool CanSeek => false;
-            public override bool CanWrite => inner.CanWrite;
-            public override long Length => throw new NotSupportedException();
-            public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
-            public override void Flush() { inner.Flush(); }
-            public override int Read(byte[] buffer, int offset, int count) => inner.Read(buffer, offset, count);
-            public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
-            public override void SetLength(long value) => throw new NotSupportedException();
-            public override void Write(byte[] buffer, int offset, int count) { inner.Write(buffer, offset, count); }
         }
     }
 }
