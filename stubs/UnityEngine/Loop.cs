@@ -205,23 +205,16 @@ namespace UnityEngine
 
 		internal static void RefreshTree(GameObject root)
 		{
-			foreach (var g in AllInTree(root).ToList())
+			foreach (var g in root.Tree(true).ToList())
 				foreach (var c in g.components.ToArray())
 					if (c is MonoBehaviour mb) mb.Refresh();
-		}
-		static IEnumerable<GameObject> AllInTree(GameObject g)
-		{
-			yield return g;
-			foreach (var c in g.transform.children.ToArray())
-				foreach (var x in AllInTree(c.gameObject)) yield return x;
 		}
 
 		internal static IEnumerable<Object> FindObjects(Type type, bool includeInactive)
 		{
-			if (typeof(GameObject).IsAssignableFrom(type))
-				return objects.Where(g => !g.destroyed && (includeInactive || g.activeInHierarchy)).ToArray();
-			return objects.Where(g => !g.destroyed && (includeInactive || g.activeInHierarchy))
-				.SelectMany(g => g.components)
+			var found = objects.Where(g => !g.destroyed && (includeInactive || g.activeInHierarchy));
+			if (typeof(GameObject).IsAssignableFrom(type)) return found.ToArray();
+			return found.SelectMany(g => g.components)
 				.Where(c => !c.destroyed && type.IsInstanceOfType(c))
 				.ToArray();
 		}
@@ -250,7 +243,7 @@ namespace UnityEngine
 			}
 			if (obj is GameObject go)
 			{
-				var tree = AllInTree(go).ToList();
+				var tree = go.Tree(true).ToList();
 				foreach (var g in tree)
 					foreach (var c in g.components.ToArray())
 						if (c is MonoBehaviour mb && mb.running)

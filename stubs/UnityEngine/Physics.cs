@@ -153,10 +153,7 @@ namespace UnityEngine
 
 		internal static void Step(float dt)
 		{
-			foreach (var g in Engine.objects.ToArray())
-				if (g.activeInHierarchy)
-					foreach (var c in g.components.ToArray())
-						if (c is Rigidbody rb && !rb.destroyed) rb.Integrate(dt);
+			foreach (Rigidbody rb in Engine.FindObjects(typeof(Rigidbody), false)) rb.Integrate(dt);
 		}
 	}
 }
