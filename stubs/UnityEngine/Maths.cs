@@ -213,22 +213,8 @@ namespace UnityEngine
 		public Vector2Int(int x, int y) { this.x = x; this.y = y; }
 		public static Vector2Int zero => new Vector2Int(0, 0);
 		public static Vector2Int one => new Vector2Int(1, 1);
-		public static Vector2Int up => new Vector2Int(0, 1);
-		public static Vector2Int down => new Vector2Int(0, -1);
-		public static Vector2Int left => new Vector2Int(-1, 0);
-		public static Vector2Int right => new Vector2Int(1, 0);
-		public float magnitude => Mathf.Sqrt(x * x + y * y);
-		public int sqrMagnitude => x * x + y * y;
-		public static Vector2Int operator +(Vector2Int a, Vector2Int b) => new Vector2Int(a.x + b.x, a.y + b.y);
-		public static Vector2Int operator -(Vector2Int a, Vector2Int b) => new Vector2Int(a.x - b.x, a.y - b.y);
-		public static Vector2Int operator -(Vector2Int a) => new Vector2Int(-a.x, -a.y);
-		public static Vector2Int operator *(Vector2Int a, int d) => new Vector2Int(a.x * d, a.y * d);
-		public static Vector2Int operator *(int d, Vector2Int a) => new Vector2Int(a.x * d, a.y * d);
-		public static Vector2Int operator *(Vector2Int a, Vector2Int b) => new Vector2Int(a.x * b.x, a.y * b.y);
-		public static Vector2Int operator /(Vector2Int a, int d) => new Vector2Int(a.x / d, a.y / d);
 		public static bool operator ==(Vector2Int a, Vector2Int b) => a.x == b.x && a.y == b.y;
 		public static bool operator !=(Vector2Int a, Vector2Int b) => !(a == b);
-		public static implicit operator Vector2(Vector2Int v) => new Vector2(v.x, v.y);
 		public bool Equals(Vector2Int o) => x == o.x && y == o.y;
 		public override bool Equals(object o) => o is Vector2Int v && Equals(v);
 		public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2);
@@ -241,16 +227,9 @@ namespace UnityEngine
 		public int x, y, z;
 		public Vector3Int(int x, int y, int z) { this.x = x; this.y = y; this.z = z; }
 		public Vector3Int(int x, int y) { this.x = x; this.y = y; z = 0; }
-		public static Vector3Int zero => new Vector3Int(0, 0, 0);
-		public static Vector3Int one => new Vector3Int(1, 1, 1);
 		public static Vector3Int up => new Vector3Int(0, 1, 0);
-		public static Vector3Int down => new Vector3Int(0, -1, 0);
 		public static Vector3Int left => new Vector3Int(-1, 0, 0);
 		public static Vector3Int right => new Vector3Int(1, 0, 0);
-		public static Vector3Int forward => new Vector3Int(0, 0, 1);
-		public static Vector3Int back => new Vector3Int(0, 0, -1);
-		public float magnitude => Mathf.Sqrt(x * x + y * y + z * z);
-		public int sqrMagnitude => x * x + y * y + z * z;
 		public static Vector3Int operator +(Vector3Int a, Vector3Int b) => new Vector3Int(a.x + b.x, a.y + b.y, a.z + b.z);
 		public static Vector3Int operator -(Vector3Int a, Vector3Int b) => new Vector3Int(a.x - b.x, a.y - b.y, a.z - b.z);
 		public static Vector3Int operator -(Vector3Int a) => new Vector3Int(-a.x, -a.y, -a.z);
