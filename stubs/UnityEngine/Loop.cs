@@ -5,9 +5,8 @@
 // player hosts the game here:
 //   Engine.RunFrame(float frameTime = 0.02f)  one frame: scenes asked by LoadSceneAsync, Start of new
 //       scripts, FixedUpdate steps (then the rigidbodies' motion and WaitForFixedUpdate), Update,
-//       coroutines (null, WaitForSeconds, WaitForEndOfFrame, WaitForFixedUpdate, nested IEnumerator,
-//       Coroutine, AsyncOperation), LateUpdate, WaitForEndOfFrame, then the Destroy queue; a pending
-//       Application.Quit ends the frame.
+//       coroutines (null, WaitForSeconds, nested IEnumerator, Coroutine, AsyncOperation), LateUpdate,
+//       WaitForEndOfFrame, then the Destroy queue; a pending Application.Quit ends the frame.
 //   Engine.Run(int frames = -1, float frameTime = 0.02f, bool realTime = true)  runs frames until that
 //       count or until Application.Quit (frames < 0); realTime paces the frames to the clock.
 //   Engine.Reset()  destroys everything, sets the clock back to zero and releases the input (for tests).
