@@ -470,14 +470,16 @@ public static class Disk {
 				}
 			}
 
+			if (string.IsNullOrEmpty(definition.ModelPath)) {
+				LowDebug.LogWarning($"Skipping vehicle {definition.Id} because no model is defined for this vehicle!");
+				continue;
+			}
+
 			definition.ModelPath = Path.Combine(CUSTOM_VEHICLES_PATH, Extensions.UnifyDirectorySeparators(definition.ModelPath));
 			definition.FrontTiresModelPath = Path.Combine(CUSTOM_VEHICLES_PATH, Extensions.UnifyDirectorySeparators(definition.FrontTiresModelPath));
 			definition.BackTiresModelPath = Path.Combine(CUSTOM_VEHICLES_PATH, Extensions.UnifyDirectorySeparators(definition.BackTiresModelPath));
 
-			if (definition.ModelPath?.Length == 0) {
-				LowDebug.LogWarning($"Skipping vehicle {definition.Id} because no model is defined for this vehicle!");
-				continue;
-			} else if (!VirtualFileSystem.Exists(definition.ModelPath)) {
+			if (!VirtualFileSystem.Exists(definition.ModelPath)) {
 				LowDebug.LogWarning($"Skipping vehicle {definition.Id} because no models were found at path {definition.ModelPath}");
 				continue;
 
@@ -559,6 +561,7 @@ public static class Disk {
 				model.Path = Path.Combine(CUSTOM_TRACKPARTS_PATH, Extensions.UnifyDirectorySeparators(model.Path));
 				if (!VirtualFileSystem.Exists(model.Path)) {
 					LowDebug.LogWarning($"Skipping model {model.Path} from trackpart {definition.Id}, because the model file could not be found!");
+					definition.Models = definition.Models.Where(o => o != model).ToArray();
 					continue;
 				}
 

@@ -150,6 +150,7 @@ public class FrontEndWelcomeScreen : MonoBehaviour
             {
                 SoundPlayer.Play("sfx_ui_light_confirm", SoundPlayer.EChannelType.SFX, 1f, 1f, false);
                 Localization.SetLanguage(lang.name);
+                Game.options.languageName = lang.name;
                 Disk.WriteOptions();
             });
 

@@ -1196,8 +1196,8 @@ public class MonoNetwork : MonoBehaviour {
 
     public int GetTrackBuilderPercentage() {
         // The percentage is the share of filled slots. Example: 1 slot missing out of 4 gives
-        // round((1 - 0.25) * 100) = 75. When the builder is empty the division gives NaN, and
-        // Mathf.Round of NaN is also NaN.
+        // round((1 - 0.25) * 100) = 75. An empty builder has received nothing: 0.
+        if (trackBuilder.Count == 0) return 0;
         return (int)Mathf.Round((1 - (GetTrackBuilderStatus() / (float)trackBuilder.Count)) * 100);
     }
 

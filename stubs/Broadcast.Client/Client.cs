@@ -65,8 +65,8 @@ namespace Broadcast.Client {
         }
 
         /// <summary>
-        /// Publishes a lobby hosted here and returns its id. It stays listed until it is destroyed or
-        /// this client's connection closes.
+        /// Publishes a lobby hosted here and returns its id. It stays listed while UpdateLobby
+        /// refreshes it, until it is destroyed or this client's connection closes.
         /// </summary>
         public uint CreateLobby(Lobby lobby) {
             return Request(new Message() { type = EMessageType.CREATE_LOBBY, lobby = CheckLobby(lobby) }).lobbyId;

@@ -1,7 +1,8 @@
 // Stand-in for the maker's lobby directory server ("Broadcast"; not part of this repository). It
 // keeps the lobbies that hosts publish in memory, answers the clients' list queries with the
 // lobbies that pass their filters, and passes a player's punch request to the lobby's host. A
-// host's lobbies leave the list when its connection closes.
+// host's lobbies leave the list when its connection closes; a lobby that its host has not refreshed
+// for STALE_SECONDS is left out of the lists until the next refresh.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -24,7 +25,10 @@ namespace BroadcastServer {
         private class Entry {
             public Lobby lobby;
             public Connection host;
+            public DateTime refreshed = DateTime.UtcNow;
         }
+
+        private const double STALE_SECONDS = 3;
 
         private readonly TcpListener listener;
         private readonly object stateLock = new object();
@@ -102,6 +106,7 @@ namespace BroadcastServer {
                         message.lobby.address = AddressOf(connection, message.lobby.address);
                         if (message.lobby.game == null) message.lobby.game = entry.lobby.game;
                         entry.lobby = message.lobby;
+                        entry.refreshed = DateTime.UtcNow;
                         return new Message();
 
                     case EMessageType.DESTROY_LOBBY:
@@ -113,7 +118,7 @@ namespace BroadcastServer {
                         return new Message();
 
                     case EMessageType.LIST_LOBBIES:
-                        return new Message() { lobbies = lobbies.Values.Where(o => Matches(message.query, o)).Select(o => o.lobby).ToList() };
+                        return new Message() { lobbies = lobbies.Values.Where(o => (DateTime.UtcNow - o.refreshed).TotalSeconds < STALE_SECONDS && Matches(message.query, o)).Select(o => o.lobby).ToList() };
 
                     case EMessageType.PUNCH_LOBBY:
                         if (!lobbies.TryGetValue(message.lobbyId, out entry)) return Refuse("UNKNOWN_LOBBY");

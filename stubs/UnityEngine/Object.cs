@@ -171,8 +171,9 @@ namespace UnityEngine
 		public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
 		public T GetComponentInChildren<T>(bool includeInactive) => (T)(object)GetComponentInChildren(typeof(T), includeInactive);
 		public Component GetComponentInChildren(Type type) => GetComponentInChildren(type, false);
+		// As in Unity, the object itself is searched even when inactive; only inactive children are skipped.
 		public Component GetComponentInChildren(Type type, bool includeInactive) =>
-			Tree(includeInactive).Select(g => g.GetComponent(type)).FirstOrDefault(c => c != null);
+			GetComponent(type) ?? Tree(includeInactive).Select(g => g.GetComponent(type)).FirstOrDefault(c => c != null);
 		public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
 		public T[] GetComponentsInChildren<T>(bool includeInactive) => Tree(includeInactive).SelectMany(g => g.GetComponents<T>()).ToArray();
 		public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) =>
@@ -434,7 +435,10 @@ namespace UnityEngine
 			{
 				try
 				{
-					if (CopyValue(f.GetValue(src), map, depth, out object v)) f.SetValue(dst, v);
+					object value = f.GetValue(src);
+					// Unity's serializer has no null string: the copy holds an empty one.
+					if (value == null && f.FieldType == typeof(string)) value = "";
+					if (CopyValue(value, map, depth, out object v)) f.SetValue(dst, v);
 				}
 				catch (Exception) { }
 			}

@@ -205,6 +205,10 @@ public class DataTests
 		}
 	}
 
+	/// <summary>
+	/// Beside the good ones, a part naming a missing model and a vehicle without a model are skipped with
+	/// their warnings; the good part, without ambient sound, runs its frames once placed.
+	/// </summary>
 	[Fact]
 	public void CustomTrackPartsAndVehiclesJoinTheLibrary()
 	{
@@ -212,14 +216,18 @@ public class DataTests
 		{
 			string parts = Path.Combine(game.SoftData, "TRACKPCS"), cars = Path.Combine(game.SoftData, "VEHICLES");
 			Directory.CreateDirectory(parts);
-			File.WriteAllText(Path.Combine(parts, "LAMP.YML"), "Id: mod.lamp\nWidthOnGrid: 2\nCanBeBuiltUpon: true\nModels:\n- Path: LAMP.OBJ\n  Collision: Box\nLights:\n- Intensity: 5\n");
+			File.WriteAllText(Path.Combine(parts, "LAMP.YML"), "Id: mod.lamp\nWidthOnGrid: 2\nCanBeBuiltUpon: true\nModels:\n- Path: LAMP.OBJ\n  Collision: Box\n- Path: GONE.OBJ\nLights:\n- Intensity: 5\n");
 			File.WriteAllText(Path.Combine(parts, "LAMP.OBJ"), Quad);
 			// Saved as the vehicle editor saves (mainwindow.xaml.cs, SaveButton_Click)
 			var vehicle = new ObvoTia.VehicleEditor.CustomVehicleDefinition { Id = "MyCar_7", ModelPath = "mycar.obj", Weight = 7.5f, EngineType = ObvoTia.VehicleEditor.EEngine.HEAVY, MaxSpeed = 31 };
 			vehicle.HeadlightsColor.g = 0.5f;
-			File.WriteAllText(Path.Combine(cars, "MYCAR.YML"), new SerializerBuilder().WithNamingConvention(PascalCaseNamingConvention.Instance).Build().Serialize(vehicle));
+			var serializer = new SerializerBuilder().WithNamingConvention(PascalCaseNamingConvention.Instance).Build();
+			File.WriteAllText(Path.Combine(cars, "MYCAR.YML"), serializer.Serialize(vehicle));
 			File.WriteAllText(Path.Combine(cars, "MYCAR.OBJ"), Quad);
+			File.WriteAllText(Path.Combine(cars, "NOMODEL.YML"), serializer.Serialize(new ObvoTia.VehicleEditor.CustomVehicleDefinition { Id = "NoModel" }));
 			game.Start(EditorTests.Offline);
+			Assert.Contains("Skipping model", game.Log);
+			Assert.Contains("Skipping vehicle NoModel because no model is defined", game.Log);
 
 			Assert.Equal(("mod.lamp", TrackPartSheet.ECategory.MODPACK, 2, true, 1, true), game.Get(() =>
 			{
@@ -233,6 +241,12 @@ public class DataTests
 				return (car.name, car.weight, car.engine, car.maxSpeed, car.headlightsColor.r, car.headlightsColor.g, car.headlightsColor.b, car.headlightsColor.a,
 					references.body.childCount, references.frontTires.Count(o => o.childCount == 1));
 			}));
+
+			game.Do(Editing.Open);
+			game.Do(() => { Editing.Place(0, 4, 5, 0); Editing.Place(byte.MaxValue, 2, 2, 0); });
+			game.Frames(10);
+			Assert.Equal("mod.lamp", game.Get(() => Editing.At(2, 2).sheet.name));
+			Assert.Equal(0, game.Errors);
 		}
 	}
 }

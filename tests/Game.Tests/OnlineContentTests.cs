@@ -96,6 +96,27 @@ public class OnlineContentTests
 	}
 
 	[Fact]
+	public void FlagClickedOnTheWelcomeScreenIsTheLanguageAfterARestart()
+	{
+		using (var server = new ContentServerProcess())
+		using (var game = new GameHarness())
+		{
+			GameHarness.Copy(Path.Combine(game.SoftData, "LOCALZTN", "ENGLISH"), Path.Combine(game.SoftData, "LOCALZTN", "FRENCH"));
+			Launch(game, server);
+			game.Do(OnlineScene.MakeWelcome);
+			game.Until(OnlineScene.FormShown);
+			// Not the language that a start without options takes
+			string language = game.Get(() => Localization.GetLanguages().First(o => o != Localization.currentLanguage).name);
+			game.Do(OnlineScene.ClickFlag, language);
+			Assert.Equal(language, game.Get(() => Localization.currentLanguage.name));
+
+			game.Quit();
+			game.Start(g => g.GetComponent<MonoNetwork>().useBroadcast = false);
+			Assert.Equal(language, game.Get(() => Localization.currentLanguage.name));
+		}
+	}
+
+	[Fact]
 	public void SaveAndUploadShowsTheServersCode()
 	{
 		using (var server = new ContentServerProcess())
@@ -292,14 +313,17 @@ public static class OnlineScene
 		welcome = Make<FrontEndWelcomeScreen>(w =>
 		{
 			w.frontEnd = null;
-			w.flagExample = new GameObject("FLAG", typeof(Image));
-			new GameObject("BUTTON", typeof(Image), typeof(Button)).transform.SetParent(w.flagExample.transform);
+			// As the scene holds it: the flag's Image is its outline, its Button shows the child Image
+			w.flagExample = new GameObject("FLAG", typeof(Image), typeof(Button));
+			var image = new GameObject("IMAGE", typeof(Image));
+			image.transform.SetParent(w.flagExample.transform);
+			w.flagExample.GetComponent<Button>().targetGraphic = image.GetComponent<Image>();
 			w.flagExample.transform.SetParent(w.languageBar);
 		});
-		// Start hides the language bar, under which the flags' buttons are then not found: shown again
-		Engine.RunFrame();
-		welcome.languageBar.gameObject.SetActive(true);
 	}
+
+	public static void ClickFlag(string language) =>
+		Click(welcome.flagOutlines.First(o => o.Key.name == language).Value.outline.GetComponent<Button>());
 
 	/// <summary>Login and password, one a line, into the welcome screen's form.</summary>
 	public static void Type(string form)

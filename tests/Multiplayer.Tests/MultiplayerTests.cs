@@ -61,6 +61,17 @@ namespace Multiplayer.Tests
             }
         }
 
+        [Fact]
+        public void JoiningWhereNobodyHostsGivesUpAndShowsItCannotConnect()
+        {
+            using (var lan = new Lan())
+            {
+                lan.joiner.Do("join " + lan.HostAddress);
+                lan.joiner.Until(o => (bool)o["cannotConnect"], 20, "showing that it cannot connect");
+                Assert.False((bool)lan.joiner.State["group"]);
+            }
+        }
+
         static bool Step(JObject state, string step) => (bool)state["inGame"] && (string)state["step"] == step;
 
         static void Launch(Lan lan, bool join = true)
@@ -234,6 +245,23 @@ namespace Multiplayer.Tests
 
                 lan.host.Do("leave");
                 Assert.Empty(JArray.Parse(lan.joiner.Do("list")));
+            }
+        }
+
+        [Fact]
+        public void DirectoryLeavesOutAFullLobbyThatItsHostNoLongerRefreshes()
+        {
+            using (var lan = new Lan(withDirectory: true, loggedIn: true))
+            {
+                lan.host.Until(o => (bool)o["loggedIn"], 10, "logged in");
+                lan.host.Do("host");
+                Listed(lan, 1);
+
+                lan.host.Do("slots -7");
+                Thread.Sleep(5000);
+                Assert.Empty(JArray.Parse(lan.joiner.Do("list")));
+                lan.host.Do("slots 7");
+                Listed(lan, 1);
             }
         }
     }

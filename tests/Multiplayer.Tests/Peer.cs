@@ -24,6 +24,7 @@ namespace Multiplayer.Tests
         static FrontEnd frontEnd;
         static int trackChanges;
         static Vehicle frozen;
+        static GameObject cannotConnect;
 
         public static void Main(string[] args)
         {
@@ -75,7 +76,7 @@ namespace Multiplayer.Tests
                     Game.network.HostLobby();
                     return "ok";
                 case "join":
-                    Game.i.StartCoroutine(DirectConnectPrompt.ConnectTo(c[1], new GameObject(), new GameObject().AddComponent<TextMeshProUGUI>(), new GameObject(), frontEnd));
+                    Game.i.StartCoroutine(DirectConnectPrompt.ConnectTo(c[1], cannotConnect = new GameObject(), new GameObject().AddComponent<TextMeshProUGUI>(), new GameObject(), frontEnd));
                     return "ok";
                 case "list":
                     Game.network.RefreshGames();
@@ -149,6 +150,7 @@ namespace Multiplayer.Tests
                         step = Game.race.raceStep.ToString(),
                         loggedIn = Game.network.isLoggedIn,
                         relayUp = Game.network.isRelayServerAvailable,
+                        cannotConnect = cannotConnect != null && cannotConnect.activeSelf,
                         track = Game.network.downloadedMemoryTrack == null ? null : Convert.ToBase64String(SHA256.Create().ComputeHash(Game.network.downloadedMemoryTrack.contents)),
                         trackChanges,
                         players = Game.i.Players.Select(o => new
