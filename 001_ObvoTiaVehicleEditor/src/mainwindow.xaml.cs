@@ -388,7 +388,7 @@ namespace ObvoTia.VehicleEditor
             ObjReader objReader = new ObjReader(System.Windows.Threading.Dispatcher.CurrentDispatcher);
             objReader.DefaultMaterial = new DiffuseMaterial(brush);
 
-            using (FileStream objStream = new FileStream(objFilePath, FileMode.Open))
+            using (FileStream objStream = new FileStream(objFilePath, FileMode.Open, FileAccess.Read))
             {
                 StringBuilder objContent = new StringBuilder();
 
