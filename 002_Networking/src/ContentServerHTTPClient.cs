@@ -225,7 +225,7 @@ public class ContentServerHTTPClient {
         form.Add(new StringContent(login), "login");
         form.Add(new StringContent(hashedPassword), "password");
         form.Add(new StringContent(nickName), "nickName");
-        form.Add(new StringContent(steamId), "steamId");
+        form.Add(new StringContent(steamId ?? ""), "steamId");
 
         POSTWithCallback(path, (response) => {
 
@@ -233,13 +233,13 @@ public class ContentServerHTTPClient {
                 case System.Net.HttpStatusCode.OK:
 
                     string token = response.Content.ReadAsStringAsync().Result.Trim();
-                    callback((token, null));
+                    callback?.Invoke((token, null));
                     break;
                 case System.Net.HttpStatusCode.BadRequest: // BAD REQUEST = 400
                     string resultBad = response.Content.ReadAsStringAsync().Result;
 
                     if (resultBad == "WRONG_LOGIN_LENGTH") {
-                        callback((null, Localization.Get("errors/" + resultBad)));
+                        callback?.Invoke((null, Localization.Get("errors/" + resultBad)));
                     } else {
                         LowDebug.LogError("Unexpected! API answered " + response.StatusCode + "(" + resultBad + ")");
                     }
@@ -247,20 +247,20 @@ public class ContentServerHTTPClient {
                 case System.Net.HttpStatusCode.Unauthorized: // UNAUTHORIZED (no ownership steam) 401
 
                     LowDebug.LogWarning("No steam ownership. Cannot allow registration");
-                    callback((null, Localization.Get("errors/UNKNOWN_ERROR")));
+                    callback?.Invoke((null, Localization.Get("errors/UNKNOWN_ERROR")));
                     break;
                 case System.Net.HttpStatusCode.Forbidden: { // BANNED USER 403
                     string banReason = response.Content.ReadAsStringAsync().Result;
                     LowDebug.LogError("User is banned! Ban reason: " + banReason);
-                    callback((null, Localization.Get("errors/BANNED_USER") + "\n" + banReason));
+                    callback?.Invoke((null, Localization.Get("errors/BANNED_USER") + "\n" + banReason));
                 }
                     break;
                 case System.Net.HttpStatusCode.InternalServerError: // SERVER ERROR 500
-                    callback((null, Localization.Get("errors/SERVER_ERROR")));
+                    callback?.Invoke((null, Localization.Get("errors/SERVER_ERROR")));
                     break;
                 default:
                     LowDebug.LogError("Unexpected! API answered " + response.StatusCode + "(" + response.Content.ReadAsStringAsync().Result + ")");
-                    callback((null, Localization.Get("errors/UNKNOWN_ERROR")));
+                    callback?.Invoke((null, Localization.Get("errors/UNKNOWN_ERROR")));
                     break;
             }
         }, form);
@@ -325,6 +325,7 @@ public class ContentServerHTTPClient {
 
                 default:
                     LowDebug.LogError("Unexpected! API answered " + response.StatusCode + "(" + response.Content.ReadAsStringAsync().Result + ") when calling " + route);
+                    callback(null, Localization.Get("errors/UNKNOWN_ERROR"));
                     break;
             }
         }, bytes);
@@ -483,9 +484,11 @@ public class ContentServerHTTPClient {
                     break;
                 case System.Net.HttpStatusCode.Forbidden:
                     LowDebug.LogError("User is banned! Ban reason: " + response.Content.ReadAsStringAsync().Result);
+                    callback(null);
                     break;
                 default:
                     LowDebug.LogError("Unexpected! API answered " + response.StatusCode);
+                    callback(null);
                     break;
             }
             response.Dispose();
@@ -502,12 +505,12 @@ public class ContentServerHTTPClient {
                 UnityMainThreadDispatcher.Instance().Enqueue(() => { callback(response); });
             } catch (TaskCanceledException e) {
                 LowDebug.LogError($"The HTTP client probably timed out: post request on ${route} lasted {(DateTime.Now - requestStart).TotalMilliseconds / 1000} seconds (timeout is {timeoutSeconds}.\nEither the server is down, or the client connection is unstable or too slow.");
-                callback(new HttpResponseMessage(System.Net.HttpStatusCode.RequestTimeout));
+                UnityMainThreadDispatcher.Instance().Enqueue(() => { callback(new HttpResponseMessage(System.Net.HttpStatusCode.RequestTimeout) { Content = new StringContent("") }); });
             } catch (Exception e) {
                 LowDebug.LogError("POSTWithCallback error on call " + route + ". Returning status zero.");
                 LowDebug.LogError(e);
                 LowDebug.LogError(e.InnerException);
-                callback(new HttpResponseMessage(System.Net.HttpStatusCode.RequestTimeout));
+                UnityMainThreadDispatcher.Instance().Enqueue(() => { callback(new HttpResponseMessage(System.Net.HttpStatusCode.RequestTimeout) { Content = new StringContent("") }); });
             }
         });
     }

@@ -446,14 +446,15 @@ public class FrontEndWelcomeScreen : MonoBehaviour
         else
         {
             registerBadText.text = Localization.Get("errors/FILE_MISSING_ERROR");
+            isCommunicating = false;
         }
     }
 
     private void SubmitLogin()
     {
         string login = loginTextMesh.text.ToLower().Replace("\n", "").Trim();
-        // Unlike registration, the login password is trimmed before it is checked and sent.
-        string password = passwordTextMesh.text.Trim();
+        // As in registration, the password is checked and sent as typed, untrimmed.
+        string password = passwordTextMesh.text;
         if (login.Length < 4 || login.Length > 64)
         {
             registerBadText.text = Localization.Get("errors/WRONG_LOGIN_LENGTH");
@@ -500,6 +501,7 @@ public class FrontEndWelcomeScreen : MonoBehaviour
          } else
         {
             registerBadText.text = Localization.Get("errors/FILE_MISSING_ERROR");
+            isCommunicating = false;
         }     
     }
 

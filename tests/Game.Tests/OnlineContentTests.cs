@@ -55,7 +55,7 @@ public class OnlineContentTests
 			game.Do(OnlineScene.MakeWelcome);
 			game.Until(OnlineScene.FormShown);
 			game.Do(() => OnlineScene.Click(OnlineScene.welcome.registerButton));
-			game.Do(OnlineScene.Type, "Tester1\nsecret-pw");
+			game.Do(OnlineScene.Type, "Tester1\n secret-pw ");
 			game.Do(() => OnlineScene.Click(OnlineScene.welcome.submitButton));
 			game.Until(() => OnlineScene.welcome.pressStartContainer.activeSelf, NETWORK_FRAMES);
 			string token = game.Get(() => Game.i.localPlayer.token);
@@ -69,7 +69,7 @@ public class OnlineContentTests
 			game.Until(() => Game.network.isLoggedIn, NETWORK_FRAMES);
 			Assert.Equal(Environment.UserName, game.Get(() => Game.i.localPlayer.playerName));
 
-			// A wrong password is refused; the right one gives the account's token
+			// A wrong password is refused; the right one, spaces and all, gives the account's token
 			game.Do(() => Game.i.localPlayer.token = "");
 			game.Until(() => !Game.network.isLoggedIn, NETWORK_FRAMES);
 			game.Do(OnlineScene.MakeWelcome);
@@ -79,11 +79,19 @@ public class OnlineContentTests
 			game.Until(() => OnlineScene.welcome.registerBadText.text != "", NETWORK_FRAMES);
 			Assert.Equal(game.Get(() => Localization.Get("errors/UNKNOWN_USER")), game.Get(() => OnlineScene.welcome.registerBadText.text));
 			Assert.Equal("", game.Get(() => Game.i.localPlayer.token));
-			game.Do(OnlineScene.Type, "tester1\nsecret-pw");
+			game.Do(OnlineScene.Type, "tester1\n secret-pw ");
 			game.Do(() => OnlineScene.Click(OnlineScene.welcome.submitButton));
 			game.Until(() => OnlineScene.welcome.pressStartContainer.activeSelf, NETWORK_FRAMES);
 			Assert.Equal(token, game.Get(() => Game.i.localPlayer.token));
 			Assert.Equal(1, server.Count("GET /check_password -> 400"));
+
+			// The client registers an account without a Steam id or a callback too
+			int errors = game.Errors;
+			game.Do(OnlineScene.RegisterWithDefaults, "tester2");
+			WaitFor(game, () => server.Count("POST /register_account -> 200") == 2);
+			System.Threading.Thread.Sleep(200);
+			game.Frames(5);
+			Assert.Equal(errors, game.Errors);
 
 			// Playing offline stops the token checks
 			game.Do(() => OnlineScene.Click(OnlineScene.welcome.offlineButton));
@@ -234,6 +242,20 @@ public class OnlineContentTests
 		}
 	}
 
+	[Fact]
+	public void WithTheServerDownATokenCheckAndAnUploadAnswerOnTheMainThread()
+	{
+		using (var server = new ContentServerProcess())
+		using (var game = new GameHarness())
+		{
+			Launch(game, server);
+			server.Dispose();
+			game.Do(OnlineScene.CheckTokenAndUpload);
+			game.Until(() => OnlineScene.answers.Count == 2, NETWORK_FRAMES);
+			Assert.Equal("token False True, upload  True", game.Get(() => string.Join(", ", OnlineScene.answers.OrderBy(o => o))));
+		}
+	}
+
 	/// <summary>A circuit made in the editor, uploaded by the game's client; gives its share code.</summary>
 	static string Upload(GameHarness game, string name)
 	{
@@ -298,6 +320,20 @@ public static class OnlineScene
 	/// <summary>The local driver crosses the finish line of TrackMaster's track in that time (Driver.cs:517 calls this).</summary>
 	public static void FinishIn(double milliseconds) =>
 		typeof(Driver).GetMethod("WriteIfBestTime", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Game.i.localPlayer, new object[] { TimeSpan.FromMilliseconds(milliseconds) });
+
+	public static void RegisterWithDefaults(string login) =>
+		Game.network.contentServerClient.RegisterUser(login, Convert.ToBase64String(ObvoTia.Shared.Encryption.Encrypter.Encrypt("password")), login);
+
+	public static System.Collections.Generic.List<string> answers;
+
+	/// <summary>A token check and an upload; each answer says whether it came on the main thread.</summary>
+	public static void CheckTokenAndUpload()
+	{
+		var main = System.Threading.Thread.CurrentThread;
+		answers = new System.Collections.Generic.List<string>();
+		Game.network.contentServerClient.CheckToken("", "???", user => answers.Add("token " + user.HasValue + " " + (System.Threading.Thread.CurrentThread == main)));
+		Game.network.contentServerClient.AddTrack("", new byte[0], (shareCode, error) => answers.Add("upload " + shareCode + " " + (System.Threading.Thread.CurrentThread == main)));
+	}
 
 	public static void SendStatAndBadge()
 	{
