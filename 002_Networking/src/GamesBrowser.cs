@@ -39,7 +39,7 @@ public class GamesBrowser : MonoBehaviour
 
     void Awake()
     {
-        bf = new BinaryFormatter();
+        bf = new BinaryFormatter { Binder = new Networking.Controllers.ControllerInfoBinder(typeof(MonoNetwork.BroadcastLobbyAdditionalInfo)) };
         rt = GetComponent<RectTransform>();
 
         refreshButton.onClick.AddListener(() =>
@@ -186,9 +186,18 @@ public class GamesBrowser : MonoBehaviour
 
             MonoNetwork.BroadcastLobbyAdditionalInfo info;
 
-            using (MemoryStream ms = new MemoryStream(broadLobby.rawData))
+            try
             {
-                info = (MonoNetwork.BroadcastLobbyAdditionalInfo)bf.Deserialize(ms);
+                using (MemoryStream ms = new MemoryStream(broadLobby.rawData))
+                {
+                    info = (MonoNetwork.BroadcastLobbyAdditionalInfo)bf.Deserialize(ms);
+                }
+            }
+            catch (System.Exception e)
+            {
+                broadLobbies.RemoveAll(o => o.id == broadLobby.id);
+                LowDebug.LogWarning("Lobby " + broadLobby.title + " has unreadable raw data. Skipping display for this lobby.\n" + e);
+                continue;
             }
 
             if (broadLobby.mods != null || !Game.network.CanJoinVanilla)

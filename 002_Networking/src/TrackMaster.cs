@@ -686,7 +686,7 @@ public static class TrackMaster
             ch.Add(new AES(str.trackInfo.BestScoreHolder + str.trackInfo.version));
 
 
-            BinaryFormatter formatter = new BinaryFormatter();
+            BinaryFormatter formatter = new BinaryFormatter { Binder = new Networking.Controllers.ControllerInfoBinder(typeof(Demo), typeof(DemoEvents.CarState), typeof(DemoEvents.Horn), typeof(DemoEvents.PowerUpActivation)) };
             try
             {
                 LowDebug.Log($"Reading {str.encryptedDemo.Length} bytes of recorded demo");

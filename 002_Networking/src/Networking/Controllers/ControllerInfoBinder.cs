@@ -5,26 +5,61 @@ using System.Runtime.Serialization;
 
 namespace Networking.Controllers
 {
-    // Only lets the expected controller info and the value types it holds through when decoding received data
+    // Only lets the expected controller info and the types it holds through when decoding received data
     sealed class ControllerInfoBinder : SerializationBinder
     {
         readonly Type infoType;
-        readonly HashSet<Type> memberValueTypes = new HashSet<Type>();
+        readonly HashSet<Type> memberTypes = new HashSet<Type>();
 
-        public ControllerInfoBinder(Type infoType)
+        // derivedTypes: the classes that the info holds in place of the base class its fields name
+        public ControllerInfoBinder(Type infoType, params Type[] derivedTypes)
         {
             this.infoType = infoType;
-            AddMemberValueTypes(infoType);
+            AddMemberTypes(infoType);
+            foreach (Type derivedType in derivedTypes)
+            {
+                AddType(derivedType);
+            }
         }
 
-        private void AddMemberValueTypes(Type type)
+        private void AddMemberTypes(Type type)
         {
             foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
             {
-                Type fieldType = field.FieldType;
-                if (fieldType.IsValueType && memberValueTypes.Add(fieldType))
+                if (!field.IsNotSerialized)
                 {
-                    AddMemberValueTypes(fieldType);
+                    AddType(field.FieldType);
+                }
+            }
+        }
+
+        private void AddType(Type type)
+        {
+            if (!memberTypes.Add(type))
+            {
+                return;
+            }
+
+            if (type.IsArray)
+            {
+                AddType(type.GetElementType());
+            }
+            else if (type.IsValueType || !type.IsGenericType)
+            {
+                AddMemberTypes(type);
+            }
+            else
+            {
+                // A list or dictionary holds its type arguments; a dictionary is written as its comparer and its key/value pairs
+                foreach (Type argument in type.GetGenericArguments())
+                {
+                    AddType(argument);
+                }
+
+                if (type.GetGenericTypeDefinition() == typeof(Dictionary<,>))
+                {
+                    AddType(typeof(KeyValuePair<,>).MakeGenericType(type.GetGenericArguments()));
+                    memberTypes.Add(type.GetProperty("Comparer").GetValue(Activator.CreateInstance(type)).GetType());
                 }
             }
         }
@@ -33,7 +68,7 @@ namespace Networking.Controllers
         {
             Type type = Type.GetType(typeName + ", " + assemblyName);
 
-            if (type != null && (type == infoType || memberValueTypes.Contains(type)))
+            if (type != null && (type == infoType || memberTypes.Contains(type)))
             {
                 return type;
             }

@@ -12,7 +12,7 @@ namespace Networking.Controllers {
 
 	public class Join : IController {
 
-		BinaryFormatter bf = new BinaryFormatter();
+		BinaryFormatter bf = new BinaryFormatter { Binder = new ControllerInfoBinder(typeof(Info)) };
 
 		[Serializable]
 		public class Info : INetworkControllerInfo {

@@ -8,7 +8,7 @@ namespace Networking.Controllers {
 
 	public class RaceState : IController {
 
-		BinaryFormatter bf = new BinaryFormatter();
+		BinaryFormatter bf = new BinaryFormatter { Binder = new ControllerInfoBinder(typeof(Info)) };
 
 		[Serializable]
 		public class Info : INetworkControllerInfo {

@@ -52,7 +52,7 @@ namespace Networking.Controllers {
 
 		}
 
-		BinaryFormatter bf = new BinaryFormatter();
+		BinaryFormatter bf = new BinaryFormatter { Binder = new ControllerInfoBinder(typeof(Info)) };
 
 
 

@@ -20,7 +20,7 @@ namespace Networking.Controllers {
 			public bool finishedReceivingEverything;
 		}
 
-		BinaryFormatter bf = new BinaryFormatter();
+		BinaryFormatter bf = new BinaryFormatter { Binder = new ControllerInfoBinder(typeof(Info)) };
 
 		public TrackReceptionStatus() { }
 

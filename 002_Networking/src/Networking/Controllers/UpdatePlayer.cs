@@ -9,7 +9,7 @@ namespace Networking.Controllers {
 
 	public class UpdatePlayer : IController {
 
-		BinaryFormatter bf = new BinaryFormatter();
+		BinaryFormatter bf = new BinaryFormatter { Binder = new ControllerInfoBinder(typeof(Info)) };
 
 		[Serializable]
 		public class Info : INetworkControllerInfo {
