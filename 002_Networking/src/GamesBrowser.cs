@@ -202,10 +202,10 @@ public class GamesBrowser : MonoBehaviour
 
             if (broadLobby.mods != null || !Game.network.CanJoinVanilla)
             {
-                bool hasSameMods = Disk.HasSameLoadedModsAsMe(broadLobby.mods);
+                bool hasSameMods = Disk.HasSameLoadedModsAsMe(broadLobby.mods ?? new string[0]);
                 if (!hasSameMods)
                 {
-                    LowDebug.LogWarning("Lobby " + broadLobby.title + " has a different mod list (" + string.Join("\n", broadLobby.mods) + ") than ours (" + string.Join("\n", Disk.GetLoadedTransformativeMods()) + "). Skipping display for this lobby.");
+                    LowDebug.LogWarning("Lobby " + broadLobby.title + " has a different mod list (" + string.Join("\n", broadLobby.mods ?? new string[0]) + ") than ours (" + string.Join("\n", Disk.GetLoadedTransformativeMods()) + "). Skipping display for this lobby.");
 
                     broadLobbies.RemoveAll(o => o.id == broadLobby.id);
                     continue;
