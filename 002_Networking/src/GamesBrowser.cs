@@ -281,7 +281,7 @@ public class GamesBrowser : MonoBehaviour
 
         if (EventSystem.current.currentSelectedGameObject == null)
         {
-            if (lobbiesList.Count > 0)
+            if (lobbiesList.Exists(o => !o.IsDisabled()))
             {
                 FrontEndLobbyElement okLobby = lobbiesList.Find(o => !o.IsDisabled());
                 if (okLobby != null)
