@@ -39,7 +39,7 @@ public class GamesBrowser : MonoBehaviour
 
     void Awake()
     {
-        bf = new BinaryFormatter();
+        bf = new BinaryFormatter { Binder = new Networking.Controllers.ControllerInfoBinder(typeof(MonoNetwork.BroadcastLobbyAdditionalInfo)) };
         rt = GetComponent<RectTransform>();
 
         refreshButton.onClick.AddListener(() =>
@@ -186,17 +186,26 @@ public class GamesBrowser : MonoBehaviour
 
             MonoNetwork.BroadcastLobbyAdditionalInfo info;
 
-            using (MemoryStream ms = new MemoryStream(broadLobby.rawData))
+            try
             {
-                info = (MonoNetwork.BroadcastLobbyAdditionalInfo)bf.Deserialize(ms);
+                using (MemoryStream ms = new MemoryStream(broadLobby.rawData))
+                {
+                    info = (MonoNetwork.BroadcastLobbyAdditionalInfo)bf.Deserialize(ms);
+                }
+            }
+            catch (System.Exception e)
+            {
+                broadLobbies.RemoveAll(o => o.id == broadLobby.id);
+                LowDebug.LogWarning("Lobby " + broadLobby.title + " has unreadable raw data. Skipping display for this lobby.\n" + e);
+                continue;
             }
 
             if (broadLobby.mods != null || !Game.network.CanJoinVanilla)
             {
-                bool hasSameMods = Disk.HasSameLoadedModsAsMe(broadLobby.mods);
+                bool hasSameMods = Disk.HasSameLoadedModsAsMe(broadLobby.mods ?? new string[0]);
                 if (!hasSameMods)
                 {
-                    LowDebug.LogWarning("Lobby " + broadLobby.title + " has a different mod list (" + string.Join("\n", broadLobby.mods) + ") than ours (" + string.Join("\n", Disk.GetLoadedTransformativeMods()) + "). Skipping display for this lobby.");
+                    LowDebug.LogWarning("Lobby " + broadLobby.title + " has a different mod list (" + string.Join("\n", broadLobby.mods ?? new string[0]) + ") than ours (" + string.Join("\n", Disk.GetLoadedTransformativeMods()) + "). Skipping display for this lobby.");
 
                     broadLobbies.RemoveAll(o => o.id == broadLobby.id);
                     continue;
@@ -272,7 +281,7 @@ public class GamesBrowser : MonoBehaviour
 
         if (EventSystem.current.currentSelectedGameObject == null)
         {
-            if (lobbiesList.Count > 0)
+            if (lobbiesList.Exists(o => !o.IsDisabled()))
             {
                 FrontEndLobbyElement okLobby = lobbiesList.Find(o => !o.IsDisabled());
                 if (okLobby != null)
