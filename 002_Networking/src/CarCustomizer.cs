@@ -137,10 +137,10 @@ public class CarCustomizer : MonoBehaviour
             if (!this.canTransition)
                 return;
 
-            // At index 0 the camera jumps to slot Count (the copy of the first car) and then
-            // slides left to the last real car. With 5 cars, it jumps to x = 50 and slides to x =
-            // 40.
-            if (this.currentIndex == 0)
+            // At index 0, or -1 where a car name matching no sheet starts, the camera jumps to slot
+            // Count (the copy of the first car) and then slides left to the last real car. With 5
+            // cars, it jumps to x = 50 and slides to x = 40.
+            if (this.currentIndex <= 0)
             {
                 this.currentIndex = Game.i.library.sheets.Count - 1;
                 miniCamera.transform.localPosition = new Vector3(Game.i.library.sheets.Count * spacingBetweenCars,

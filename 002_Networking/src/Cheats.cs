@@ -134,6 +134,9 @@ public class Cheats : Dictionary<string, (System.Action action, string descripti
             // Files go to a relative SCR folder and are named from the current local time's binary
             // form.
             File.WriteAllBytes(Path.Combine(p, System.DateTime.Now.ToBinary() + ".png"), image.EncodeToPNG());
+            // Both were made for this capture only.
+            Object.Destroy(image);
+            Object.Destroy(rt);
         }
     }
 }

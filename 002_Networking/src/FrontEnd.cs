@@ -317,7 +317,11 @@ public class FrontEnd : MonoBehaviour
 		{
 			delta += Time.deltaTime;
 		}
-		bg.color = Color.Lerp(oldColor, section.color, delta);
+		// NONE has no section, so an overlay such as the lobby keeps the background it set.
+		if (state != EState.NONE)
+		{
+			bg.color = Color.Lerp(oldColor, section.color, delta);
+		}
 		gamesBrowserButton.interactable = Game.network.isLoggedIn;
 		// Hosting is blocked while the track list updates, unless the player is logged in.
 		hostGameButton.interactable = !Disk.IsUpdatingTrackList || Game.network.isLoggedIn;

@@ -45,9 +45,9 @@ public class IcePowerUp : PowerUp {
             // instead of snapping.
             iceCannonForward = Vector3.Lerp(iceCannonForward, powerUpOwner.transform.forward, Time.deltaTime * 4);
             Extensions.DrawBox(transform.position + iceCannonForward * iceRange, new Vector3(2, 2, iceRange), powerUpOwner.transform.rotation, Color.red);
-            // Only the first hit is frozen each frame; the box starts iceRange ahead of the
-            // thrower, and the owner's own vehicle is excluded.
-            if (Physics.BoxCast(transform.position + iceCannonForward * iceRange, new Vector3(2, 2, iceRange), iceCannonForward, out RaycastHit hit)) {
+            // Only the first hit is frozen each frame; a thin slice of the drawn box is swept from
+            // the thrower over its length, and the owner's own vehicle is excluded.
+            if (Physics.BoxCast(transform.position, new Vector3(2, 2, 0.1f), iceCannonForward, out RaycastHit hit, powerUpOwner.transform.rotation, iceRange * 2)) {
                 Vehicle targetedVehicle = hit.collider.gameObject.GetComponent<Vehicle>();
                 if (targetedVehicle && ((targetedVehicle != powerUpOwner))) {
                     Driver target = Game.i.Players.Find((o) => o.vehicleTransform == targetedVehicle.transform);

@@ -141,6 +141,10 @@ public class Jukebox : MonoBehaviour
                     }
                     if (!SoundPlayer.IsPlaying(raceMusic) && Game.race.raceStep != Race.ERaceStep.POST_RACE)
                     {
+                        if (currentlyPlaying != null)
+                        {
+                            SoundPlayer.StopSound(currentlyPlaying);
+                        }
                         // Race music starts at 0.7 volume, quieter than menu and editor music.
                         SoundPlayer.Play(raceMusic, SoundPlayer.EChannelType.BGM, 0.7f, 1, true);
                         currentlyPlaying = raceMusic;

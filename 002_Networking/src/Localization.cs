@@ -88,14 +88,15 @@ public static class Localization
         LanguageFile newLanguageFile = new LanguageFile();
         newLanguageFile.Version = 1;
         language.file = newLanguageFile;
-        // Earlier languages with this name have their logos disposed but stay in the list, so
-        // SetLanguage still finds the first of them.
+        // Earlier languages with this name have their logos disposed and leave the list, so
+        // SetLanguage finds this one.
         ReadOnlyCollection<Language> languagesOfSameName = languages.FindAll(o => o.name == language.name).AsReadOnly();
         if (languagesOfSameName.Count() > 0)
         {
             foreach (Language lang in languagesOfSameName)
             {
                 lang.Dispose();
+                languages.Remove(lang);
             }
         }
 
@@ -152,13 +153,13 @@ public static class Localization
     public static bool SetLanguage(string name)
     {
         LowDebug.Log("Setting lang to " + name);
-        // An unknown name leaves the index at -1, so later Get calls throw until a valid language
-        // is set.
-        currentLangIndex = languages.FindIndex(o => o.name == name);
-        if (currentLangIndex < 0)
+        // An unknown name keeps the current language.
+        int index = languages.FindIndex(o => o.name == name);
+        if (index < 0)
             return false;
         else
         {
+            currentLangIndex = index;
             onLanguageChanged?.Invoke();
             return true;
         }

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using UnityEngine;
 using TMPro;
 
@@ -9,18 +10,28 @@ public class ModpackList : MonoBehaviour
     [SerializeField] private TextMeshProUGUI modListExample;
     [SerializeField] private bool displayLobbyModList;
     [SerializeField] private Canvas canvas;
+    private List<GameObject> clones = new List<GameObject>();
 
     private void OnEnable()
     {
+        // The clones of the last enable give way to the current list.
+        foreach (GameObject clone in clones)
+        {
+            Destroy(clone);
+        }
+        clones.Clear();
         canvas.enabled = Disk.ModState != Disk.EModState.VANILLA;
         if (canvas.enabled)
         {
+            // Shown while cloned, so that the clones are shown too; hidden again below.
+            modListExample.enabled = true;
             if (displayLobbyModList)
             {
-                // Each enable adds new clones without removing older ones.
                 foreach (string s in Game.party.mods)
                 {
-                    Instantiate(modListExample.gameObject, modListExample.transform.parent).GetComponent<TextMeshProUGUI>().text = s;
+                    GameObject clone = Instantiate(modListExample.gameObject, modListExample.transform.parent);
+                    clone.GetComponent<TextMeshProUGUI>().text = s;
+                    clones.Add(clone);
                 }
             }
             else
@@ -30,7 +41,9 @@ public class ModpackList : MonoBehaviour
                     // Version is shown only when above 1, for example "Name 2 (Author)".
                     string modText = loadedModPack.info.Name + (loadedModPack.info.Version > 1 ? $" {loadedModPack.info.Version}" : string.Empty)
                        + " (" + loadedModPack.info.Author + ")";
-                    Instantiate(modListExample.gameObject, modListExample.transform.parent).GetComponent<TextMeshProUGUI>().text = modText;
+                    GameObject clone = Instantiate(modListExample.gameObject, modListExample.transform.parent);
+                    clone.GetComponent<TextMeshProUGUI>().text = modText;
+                    clones.Add(clone);
                 }
             }
             modListExample.enabled = false;

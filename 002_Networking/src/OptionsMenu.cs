@@ -193,11 +193,9 @@ public class OptionsMenu : MonoBehaviour
         {
             if (timeBetweenVolumeChanges + lastVolumeChange < Time.time)
             {
-                // Music steps from AdjustedMusicVolume rather than the raw value, so the
-                // comparison and the sound follow the adjusted level.
-                float musicWas = Game.options.AdjustedMusicVolume;
-                Game.options.musicVolume = Mathf.Clamp(Game.options.AdjustedMusicVolume + dpad * 0.1f, 0f, 1f);
-                if (!Mathf.Approximately(musicWas, Game.options.AdjustedMusicVolume))
+                float musicWas = Game.options.musicVolume;
+                Game.options.musicVolume = Mathf.Clamp(Game.options.musicVolume + dpad * 0.1f, 0f, 1f);
+                if (!Mathf.Approximately(musicWas, Game.options.musicVolume))
                 {
                     SoundPlayer.Play("sfx_ui_light_confirm", SoundPlayer.EChannelType.SFX);
                     lastVolumeChange = Time.time;

@@ -94,7 +94,8 @@ public class PickablePowerUp : MonoBehaviour
         {
             visual.SetActive(false);
         }
-        else
+        // A pickup that Race_OnRacePreparing turned off for a race with a ghost stays hidden.
+        else if (GetComponent<SphereCollider>().enabled)
         {
             visual.SetActive(true);
             foreach (var rend in renderers)

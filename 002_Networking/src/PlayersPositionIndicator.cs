@@ -27,7 +27,6 @@ public class PlayersPositionIndicator : MonoBehaviour
         }
         else
         {
-            // Every frame outside a race, each row is queued again, so the pool gains duplicates.
             foreach (TextMeshProUGUI indicator in indicators)
             {
                 DisableIndicator(indicator);
@@ -44,6 +43,11 @@ public class PlayersPositionIndicator : MonoBehaviour
 
     private void DisableIndicator(TextMeshProUGUI indicator)
     {
+        // A row already in the pool is not queued again.
+        if (indicatorsPool.Contains(indicator))
+        {
+            return;
+        }
         indicatorsPool.Enqueue(indicator);
         indicator.gameObject.SetActive(false);
     }

@@ -89,7 +89,7 @@ public class PowerUpOilSplat : MonoBehaviour
             LowDebug.Log("De-oiling a null vehicle, because it was probably destroyed in the meantime.");
         }
 
-        if (destroyAsap)
+        if (destroyAsap && oiledVehicles.Count <= 0)
         {
             Destroy(gameObject);
         }

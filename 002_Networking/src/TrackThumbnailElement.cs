@@ -73,6 +73,7 @@ public class TrackThumbnailElement : MonoBehaviour
   /// </summary>
   private void OnDestroy()
   {
+    if (thumbnail.sprite == null) return;
     Destroy(thumbnail.sprite.texture);
     Destroy(thumbnail.sprite);
   }

@@ -72,6 +72,12 @@ public class DataTests
 			string Say(string lang) => game.Get(l => { Localization.SetLanguage(l); return Localization.Get("frontend/loading"); }, lang);
 			Assert.Equal(("Chargement", "Laden", "Loading"), (Say("FRENCH"), Say("GERMAN"), Say("ENGLISH")));
 			Assert.Equal("[LOC:FRONTEND/NOTHING]", game.Get(() => Localization.Get("FRONTEND/NOTHING")));
+
+			// An unknown name keeps the current language; a language loaded again takes the place of the earlier one
+			Assert.Equal((false, "Loading"), game.Get(() => (Localization.SetLanguage("KLINGON"), Localization.Get("frontend/loading"))));
+			game.Do(() => Localization.LoadLegacyLanguageFromXML(new Language(Sprite.Create(new Texture2D(64, 64), new Rect(0, 0, 64, 64), Vector2.one * .5f), "FRENCH"),
+				"<language ISO6392Name=\"fra\"><r1><FRONTEND><LOADING>Chargement...</LOADING></FRONTEND></r1></language>"));
+			Assert.Equal(("Chargement...", 3), (Say("FRENCH"), game.Get(() => Localization.GetLanguages().Count)));
 		}
 	}
 

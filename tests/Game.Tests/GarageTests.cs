@@ -44,6 +44,28 @@ public class GarageTests
 			Assert.Equal(("MyCar", 2, 1, "Ana", 2), game.Get(() => (Game.i.localPlayer.sheetName, (int)Game.i.localPlayer.colors[0], (int)Game.i.localPlayer.colors[1], Game.i.localPlayer.playerName, (int)Game.i.localPlayer.horn)));
 		}
 	}
+
+	/// <summary>
+	/// A saved car name that matches no sheet as written (another case) starts the carousel on its
+	/// wrap copy; the next car button goes on from there.
+	/// </summary>
+	[Fact]
+	public void NextCarAfterANameMatchingNoSheet()
+	{
+		using (var game = new GameHarness())
+		{
+			game.Start(EditorTests.Offline);
+			game.Do(() =>
+			{
+				Game.i.localPlayer.SetSheetName(Game.i.library.sheets[0].name.ToLower());
+				Garage.Open();
+				Garage.customizer.nextCarButton.onClick.Invoke();
+				Editing.Frames(60);
+			});
+			Assert.True(game.Get(() => Game.i.library.sheets.Exists(o => o.name == Game.i.localPlayer.sheetName)));
+			Assert.Equal(0, game.Errors);
+		}
+	}
 }
 
 /// <summary>
