@@ -72,7 +72,7 @@ public static class TrackMaster
         {
             pierceableBlocks[x] = new PierceableBlock[GRID_MAX_STACK_HEIGHT + 1][];
 
-            for (int y = 0; y < GRID_MAX_STACK_HEIGHT; y++)
+            for (int y = 0; y <= GRID_MAX_STACK_HEIGHT; y++)
             {
                 pierceableBlocks[x][y] = new PierceableBlock[GRID_SIZE_Z];
                 for (int z = 0; z < GRID_SIZE_Z; z++)
@@ -180,7 +180,7 @@ public static class TrackMaster
                     navigationWalls[position.x + x][position.z + z] = trackPart.sheet.isNavigationWall;
                     if (trackPart.sheet.isPierceable)
                     {
-                        pierceableBlocks[position.x][position.y + 1][position.z] = pb;
+                        pierceableBlocks[position.x + x][position.y + 1][position.z + z] = pb;
                     }
                 }
                 catch (IndexOutOfRangeException e)
@@ -315,13 +315,14 @@ public static class TrackMaster
 
     static void StartGameAfterSceneLoad(UnityEngine.SceneManagement.Scene arg0, UnityEngine.SceneManagement.Scene arg1)
     {
+        LowDebug.Log("Cleaning up events...");
+        SceneManager.activeSceneChanged -= StartGameAfterSceneLoad;
+
         LowDebug.Log("Loading track from memory...");
         LoadFrom(Game.network.downloadedMemoryTrack.contents);
         LowDebug.Log("Done! Starting game...");
         Game.i.StartGame();
 
-        LowDebug.Log("Cleaning up events...");
-        SceneManager.activeSceneChanged -= StartGameAfterSceneLoad;
         LowDebug.Log("Game running on memory track, events clean.");
     }
 
