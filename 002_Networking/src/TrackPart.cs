@@ -177,9 +177,11 @@ public class TrackPart : MonoBehaviour
             TrackPartConnection value = null;
 
             bool isRowX = Mathf.Abs(i.outputDirection.x) > Mathf.Abs(i.outputDirection.y);
-            // Scan length runs to the grid edge on the exit's axis, capped by the exit cell's
-            // height plus one.
-            int steps = isRowX ? TrackMaster.GRID_SIZE_X - gridPosition.x : TrackMaster.GRID_SIZE_Z - gridPosition.z;
+            // Scan length runs to the grid edge the exit faces on its axis, capped by the exit
+            // cell's height plus one.
+            int steps = isRowX
+                ? (i.outputDirection.x > 0 ? TrackMaster.GRID_SIZE_X - gridPosition.x : gridPosition.x + 1)
+                : (i.outputDirection.y > 0 ? TrackMaster.GRID_SIZE_Z - gridPosition.z : gridPosition.z + 1);
             // Example: an exit at height 2 scans at most 3 cells ahead.
             steps = Mathf.Min(steps, dpos.y + 1);
             int stepSign = (int)Mathf.Sign(isRowX ? i.outputDirection.x : i.outputDirection.y);
@@ -430,9 +432,9 @@ public class TrackPart : MonoBehaviour
 
     public int GetRotationIndex()
     {
-        // Returns 0 to 3 from the y angle; an angle a bit under a multiple of 90 rounds down to
-        // the lower index.
-        return Mathf.FloorToInt(transform.eulerAngles.y / 90);
+        // Returns 0 to 3 from the y angle; an angle a bit under a multiple of 90 rounds to that
+        // multiple's index.
+        return Mathf.RoundToInt(transform.eulerAngles.y / 90) % 4;
     }
 
     /// <summary>
