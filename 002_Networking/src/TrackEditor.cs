@@ -50,7 +50,7 @@ public class TrackEditor : MonoBehaviour
     static int paralysises;
     public static bool IsParalyzed { get { return paralysises > 0; } }
 
-    bool isMouseOverUI { get { return EventSystem.current.currentSelectedGameObject != null; } }
+    bool isMouseOverUI { get { return EventSystem.current.IsPointerOverGameObject(); } }
 
 
     /// <summary>

@@ -1,7 +1,9 @@
 // Stand-in for Unity's UI package, namespace UnityEngine.EventSystems (not served by any registry):
 // the current EventSystem with its selection, which sends OnDeselect and OnSelect to the objects'
 // handlers, the event data, the handler interfaces and EventTrigger. No input module: pointer and
-// submit events reach the handlers only when a caller sends them.
+// submit events reach the handlers only when a caller sends them. The pointer is over a game object
+// when Input.mousePosition falls in the rect of an active raycast-target Graphic under a Canvas, the
+// rect placed at the Graphic's position in screen pixels, as on an overlay canvas.
 using System;
 using System.Collections.Generic;
 using UnityEngine.Events;
@@ -56,6 +58,14 @@ namespace UnityEngine.EventSystems
 		public GameObject currentSelectedGameObject { get { return m_CurrentSelected; } }
 
 		public bool alreadySelecting { get { return m_SelectionGuard; } }
+
+		public bool IsPointerOverGameObject()
+		{
+			foreach (var g in FindObjectsOfType<UnityEngine.UI.Graphic>())
+				if (g.isActiveAndEnabled && g.raycastTarget && g.GetComponentInParent<Canvas>() != null && g.rectTransform.rect.Contains(Input.mousePosition - g.transform.position))
+					return true;
+			return false;
+		}
 
 		private void OnEnable()
 		{
