@@ -32,7 +32,7 @@ public static class TrackPhotographer
     /// <summary>
     /// Draws one frame through a temporary camera into a render texture and returns it as PNG.
     /// Compressing and then decompressing puts the picture through lossy compression. The spawned
-    /// camera object and render texture are not destroyed here.
+    /// camera object, the render texture and both textures are destroyed once the PNG is encoded.
     /// </summary>
     public static byte[] TakePictureOfMap(int width = TRACK_PREVIEW_SIZE, int height = TRACK_THUMBNAIL_SIZE, EShotType shotType = EShotType.Modern)
     {
@@ -58,7 +58,15 @@ public static class TrackPhotographer
         texture.Compress(false);
         RenderTexture.active = null;
 
-        return texture.DeCompress().EncodeToPNG();
+        Texture2D decompressed = texture.DeCompress();
+        byte[] png = decompressed.EncodeToPNG();
+
+        GameObject.Destroy(go);
+        UnityEngine.Object.Destroy(renderTexture);
+        UnityEngine.Object.Destroy(texture);
+        UnityEngine.Object.Destroy(decompressed);
+
+        return png;
     }
 
     private static void PutCameraInClassicShot(Camera cam)
