@@ -5,6 +5,7 @@ using ObvoTia.Example;
 using ObvoTia.Shared;
 using UnityEngine;
 using UnityEngine.EventSystems;
+using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Xunit;
 
@@ -28,8 +29,12 @@ public class EditorTests
 			game.Do(() => { Game.i.GetComponent<TrackEditor>().SetToNextEnvironment(); TrackMaster.SetLightSetting(TrackInfo.ELightSettingType.NIGHT); });
 			string parts = game.Get(Editing.Parts);
 
+			int cameras = game.Get(() => UnityEngine.Object.FindObjectsOfType<Camera>().Length);
 			byte[] file = game.Get(() => TrackMaster.Serialize());
 			Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G', 13, 10, 26, 10 }, file.Take(8));
+			// The camera that took the track's picture is gone after it
+			game.Frames(1);
+			Assert.Equal(cameras, game.Get(() => UnityEngine.Object.FindObjectsOfType<Camera>().Length));
 			TrackInfo info = TrackDecoder.ParseHeaders(file);
 			Assert.Equal((TrackInfo.EEnvironmentType.Desert, TrackInfo.ELightSettingType.NIGHT, TrackInfo.EValidity.VALID), (info.environment, info.lightSetting, info.validity));
 
@@ -75,6 +80,104 @@ public class EditorTests
 			Assert.Equal(10, parts.Split(';').Length);
 			game.Do(() => TrackMaster.LoadFrom(TrackMaster.Serialize()));
 			Assert.Equal(parts, game.Get(Editing.Parts));
+		}
+	}
+
+	[Fact]
+	public void WidePierceablePartsCanBePiercedUnderEachCellUpToTheTopLevel()
+	{
+		using (var game = new GameHarness())
+		{
+			game.Start(Offline);
+			game.Do(Editing.Open);
+			game.Do(() =>
+			{
+				Editing.Place(0, 0, 0, 0);
+				GameObject block = Game.i.library.trackParts.Find(o => o.id == Gameplay.BLOCK).prefab;
+				TrackPartSheet sheet = ScriptableObject.CreateInstance<TrackPartSheet>();
+				(sheet.id, sheet.name, sheet.sizeX, sheet.sizeZ, sheet.isPierceable, sheet.isBuildableUpon) = (110, "PIERCEABLE", 2, 1, true, true);
+				sheet.prefab = UnityEngine.Object.Instantiate(block, block.transform.parent);
+				PierceableBlock top = UnityEngine.Object.Instantiate(Game.i.library.groundUnit, sheet.prefab.transform);
+				top.GetComponent<MeshRenderer>().sharedMaterial = Game.i.library.trackPartMaterial;
+				sheet.prefab.GetComponent<TrackPart>().pierceableBlock = top;
+				sheet.connectionRotationPivotPerRotationIndex = new Vector2[0];
+				Game.i.library.trackParts.Add(sheet);
+				// A 2x1 pierceable part takes both its cells; a stack of them reaches the top level
+				Editing.Place(sheet.id, 3, 8, 0);
+				for (int y = 0; y < TrackMaster.GRID_MAX_STACK_HEIGHT; y++)
+				{
+					Editing.Place(sheet.id, 10, 8, 0, y);
+				}
+			});
+			// The start line, one part at (3, 8) and four stacked at (10, 8)
+			Assert.Equal((true, 6u), game.Get(() => (TrackMaster.CanPierceUnder(4, 1, 8), TrackMaster.trackPartsCount)));
+			Assert.Equal(0, game.Errors);
+		}
+	}
+
+	[Fact]
+	public void PartsLeadOnDownAGapAtTheHighEdgeAndThroughFloatDrift()
+	{
+		using (var game = new GameHarness())
+		{
+			game.Start(Offline);
+			game.Do(Editing.Open);
+			game.Do(() =>
+			{
+				Editing.Place(0, 0, 0, 0);
+				// Roads heading -x: one on a block at the last column, the next one down and a cell further
+				Editing.Place(Gameplay.BLOCK, 15, 8, 0);
+				Editing.Place(Gameplay.ROAD, 15, 8, 3, 1);
+				Editing.Place(Gameplay.ROAD, 13, 8, 3);
+				Editing.Place(Gameplay.ROAD, 8, 3, 3);
+				Editing.Place(Gameplay.ROAD, 7, 3, 3);
+				// Float drift leaves three quarter turns a little under 270 degrees
+				Editing.At(7, 3).transform.eulerAngles = new Vector3(0, 269.9999f, 0);
+			});
+			Assert.Equal((true, true), game.Get(() =>
+			{
+				bool Leads(TrackPart from, TrackPart to) { from.UpdateConnections(); return from.GetNext(new Vector2Int(-1, 0))?.destination == to; }
+				return (Leads(Editing.At(15, 8, 1), Editing.At(13, 8)), Leads(Editing.At(8, 3), Editing.At(7, 3)));
+			}));
+		}
+	}
+
+	[Fact]
+	public void ClicksReachTheTrackPastASelectedButtonButNotThroughAPanel()
+	{
+		using (var game = new GameHarness())
+		{
+			game.Start(Offline);
+			game.Do(Editing.Open);
+			Assert.Equal(("START", true), game.Get(() =>
+			{
+				// The palette's button stays selected after its click
+				EventSystem.current.SetSelectedGameObject(UnityEngine.Object.FindObjectsOfType<CatalogItem>()[0].gameObject);
+				Editing.Place(0, 4, 5, 0);
+				var panel = new GameObject("Panel", typeof(RectTransform), typeof(Image));
+				panel.transform.SetParent(new GameObject("Canvas", typeof(Canvas)).transform);
+				panel.GetComponent<RectTransform>().sizeDelta = new Vector2(100000, 100);
+				Editing.Place(Gameplay.ROAD, 4, 6, 0);
+				return (Editing.At(4, 5)?.sheet.name, Editing.At(4, 6) == null);
+			}));
+		}
+	}
+
+	[Fact]
+	public void MemoryTrackThatFailsToLoadIsNotLoadedAgainOnTheNextScene()
+	{
+		using (var game = new GameHarness())
+		{
+			game.Start(Offline);
+			Func<string> frame = () => { try { Editing.Frames(1); return ""; } catch (Exception e) { return e.GetType().Name; } };
+			game.Do(() =>
+			{
+				Game.network.downloadedMemoryTrack = new Disk.TrackFile { contents = new byte[16] };
+				TrackMaster.LaunchFromMemory();
+			});
+			Assert.NotEqual("", game.Get(frame));
+			game.Do(() => SceneManager.LoadSceneAsync("MENU"));
+			Assert.Equal("", game.Get(frame));
 		}
 	}
 
