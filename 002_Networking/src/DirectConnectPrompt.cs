@@ -186,7 +186,7 @@ public class DirectConnectPrompt : MonoBehaviour
             {
                 return String.Compare(lob1.title, lob2.title);
             })).First();
-            StartCoroutine(ConnectTo(string.Join(".", lobbyTarget.address), connectingGraphic, connectingText, this.gameObject, this.frontEnd, lobbyTarget.id));
+            StartCoroutine(ConnectTo(string.Join(".", lobbyTarget.address), couldNotConnectGraphic, connectingText, this.gameObject, this.frontEnd, lobbyTarget.id));
         }
     }
 
@@ -288,7 +288,7 @@ public class DirectConnectPrompt : MonoBehaviour
                 toDisableWhenJoining.SetActive(false);
                 frontEnd.lobby.SetActive(true);
                 isConnecting = false;
-                cannotConnectGraphic.gameObject.SetActive(true);
+                cannotConnectGraphic.gameObject.SetActive(false);
                 yield break;
             }
             if (!Game.network.IsExchanging)

@@ -82,10 +82,10 @@ public class Lobby : MonoBehaviour
 
         startButton.onClick.AddListener(delegate
         {
-            // Host-only in practice, because UpdateCanLaunchState leaves the button
-            // non-interactable for clients. isLaunching blocks a second launch while this one is
-            // going.
-            if (Game.party.IsReadyToLaunch())
+            // Host-only, as UpdateCanLaunchState leaves the button non-interactable for clients,
+            // which the StartGame input's Invoke does not check. isLaunching blocks a second launch
+            // while this one is going.
+            if (!isLaunching && Game.network.IsMaster && Game.party.IsReadyToLaunch())
             {
                 isLaunching = true;
                 Game.network.SendLaunchSignal();
@@ -374,8 +374,8 @@ public class Lobby : MonoBehaviour
         // is loading.
         downloadSlider.value = (loadingImage.gameObject.activeSelf ? (Game.network.GetTrackBuilderPercentage() / 100f) : 0);
 
-        // GetButton is true on every frame the button is held. The launch is repeated each frame,
-        // and isLaunching only controls whether the button is interactable.
+        // GetButton is true on every frame the button is held. isLaunching keeps that to one
+        // launch.
         if (Input.GetButton("StartGame"))
         {
             EventSystem.current.SetSelectedGameObject(startButton.gameObject);

@@ -1115,6 +1115,11 @@ public class MonoNetwork : MonoBehaviour {
             LowDebug.LogWarning($"Discarded track data chunk {chunkID} of payload ID {receivedPayloadID}: it does not fit in a track of {totalChunks} chunks.");
             return;
         }
+        // A chunk of an older payload is dropped, so a transfer still going when a new track was
+        // declared cannot overwrite the new track's slots.
+        if (receivedPayloadID < payloadID) {
+            return;
+        }
         // Sometimes, a fresh new lobby will fuck up the old download and complete it into a weird memory buffer and track (which doesnt exist!)
         // by clearing it and re-allocate it, we make sure any obsolete download will be destroyed here!
         if (receivedPayloadID > payloadID) {

@@ -172,7 +172,7 @@ public class Party : MonoBehaviour {
             // reflects the finished load.
             isLoadingTrack = false;
             UnityMainThreadDispatcher.Instance().Enqueue(() => {
-                OnReadyStateChange?.Invoke(Game.i.localPlayer, IsLoadingTrack);
+                OnReadyStateChange?.Invoke(Game.i.localPlayer, !IsLoadingTrack);
             });
         }
         UnityMainThreadDispatcher.Instance().Enqueue(() =>

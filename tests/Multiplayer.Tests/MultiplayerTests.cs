@@ -55,9 +55,17 @@ namespace Multiplayer.Tests
                 track = (string)lan.host.State["track"];
                 JObject joiner = lan.joiner.Until(o => (string)o["track"] == track, 10, "holding the host's new track");
                 lan.host.Until(o => (bool)lan.host.Player(o, true)["ready"], 5, "seeing the joiner ready again");
+                // The joiner's own slot shows it ready once the track is loaded
+                Assert.True((bool)lan.joiner.Player(joiner, false)["slotReady"]);
 
                 lan.joiner.Do("resend 2");
                 lan.joiner.Until(o => (int)o["trackChanges"] > (int)joiner["trackChanges"] && (string)o["track"] == track, 10, "completing the track again");
+
+                // Picked again before a track of many chunks went out: the one-chunk track is the one held, its chunks no longer count
+                lan.host.Do("track TRACK0.PNG CIRCUIT.PNG");
+                track = (string)lan.host.State["track"];
+                Thread.Sleep(2000);
+                lan.joiner.Until(o => (string)o["track"] == track, 10, "holding the host's last track");
             }
         }
 
@@ -261,7 +269,12 @@ namespace Multiplayer.Tests
                 Thread.Sleep(5000);
                 Assert.Empty(JArray.Parse(lan.joiner.Do("list")));
                 lan.host.Do("slots 7");
-                Listed(lan, 1);
+                JToken lobby = Listed(lan, 1);
+
+                // Found by its host's name while still listed, a lobby that has filled cannot be joined: the friend prompt shows it
+                lan.host.Do("slots -7");
+                lan.joiner.Do("joinfriend " + (string)lobby["title"]);
+                lan.joiner.Until(o => (bool)o["cannotConnect"], 30, "showing that it cannot connect");
             }
         }
     }

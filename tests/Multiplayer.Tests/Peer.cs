@@ -9,6 +9,7 @@ using Newtonsoft.Json;
 using ObvoTia.Shared;
 using TMPro;
 using UnityEngine;
+using UnityEngine.UI;
 
 namespace Multiplayer.Tests
 {
@@ -25,6 +26,7 @@ namespace Multiplayer.Tests
         static int trackChanges;
         static Vehicle frozen;
         static GameObject cannotConnect;
+        static readonly ConcurrentDictionary<byte, bool> slotReady = new ConcurrentDictionary<byte, bool>();
 
         public static void Main(string[] args)
         {
@@ -65,6 +67,8 @@ namespace Multiplayer.Tests
                     frontEnd = Child("FrontEnd").AddComponent<FrontEnd>();
                     frontEnd.lobbyScript = Child("Lobby").AddComponent<Lobby>();
                     Game.party.OnTrackChange += file => trackChanges++;
+                    // The ready state that the lobby's slots are given
+                    Game.party.OnReadyStateChange += (driver, ready) => slotReady[driver.id] = ready;
                     Game.network.simulateAuth = c.Length > 1;
                     // Tracks of some chunks (a screenshot of noise), local ones and downloaded ones (a logged-in host's)
                     var screenshot = new Texture2D(80, 80);
@@ -77,6 +81,28 @@ namespace Multiplayer.Tests
                     return "ok";
                 case "join":
                     Game.i.StartCoroutine(DirectConnectPrompt.ConnectTo(c[1], cannotConnect = new GameObject(), new GameObject().AddComponent<TextMeshProUGUI>(), new GameObject(), frontEnd));
+                    return "ok";
+                case "joinfriend":
+                    // The direct connect prompt in friend mode (logged in), the nickname typed and submitted once its Start has run
+                    var holder = new GameObject("Prompt", typeof(RectTransform));
+                    holder.SetActive(false);
+                    var prompt = holder.AddComponent<DirectConnectPrompt>();
+                    prompt.frontEnd = frontEnd;
+                    prompt.rt = (RectTransform)holder.transform;
+                    prompt.field = Blank<TMP_InputField>();
+                    prompt.friendNameField = Blank<TMP_InputField>();
+                    prompt.button = Blank<Button>();
+                    prompt.friendConnectButton = Blank<Button>();
+                    prompt.backButton = Blank<Button>();
+                    prompt.friendOrIPButton = Blank<Button>();
+                    prompt.connectingText = Blank<TextMeshProUGUI>();
+                    prompt.connectingGraphic = new GameObject();
+                    cannotConnect = prompt.couldNotConnectGraphic = Blank<TextMeshProUGUI>().gameObject;
+                    prompt.ipContainer = Blank<RectTransform>().gameObject;
+                    prompt.friendContainer = Blank<RectTransform>().gameObject;
+                    holder.SetActive(true);
+                    Engine.Run(1);
+                    prompt.friendNameField.onSubmit.Invoke(string.Join(" ", c.Skip(1)));
                     return "ok";
                 case "list":
                     Game.network.RefreshGames();
@@ -99,7 +125,9 @@ namespace Multiplayer.Tests
                     Game.i.QuitAndReturnToFrontEnd();
                     return "ok";
                 case "track":
-                    Game.party.SetTrack(Disk.tracks.First(o => c.Length > 1 ? o.file.Name == c[1] : o.track.id != Game.network.downloadedMemoryTrack.track.id));
+                    // Tracks named one after the other are set in the same frame
+                    foreach (string name in c.Skip(1).DefaultIfEmpty())
+                        Game.party.SetTrack(Disk.tracks.First(o => name != null ? o.file.Name == name : o.track.id != Game.network.downloadedMemoryTrack.track.id));
                     return "ok";
                 case "drive":
                     // The local car goes on by that many track elements (Game.Tests' Racing)
@@ -156,7 +184,7 @@ namespace Multiplayer.Tests
                         players = Game.i.Players.Select(o => new
                         {
                             o.id, name = o.playerName, remote = o.IsRemote, relay = Game.network.IsUsingRelay(o), color = o.colors[0], horning = o.IsHorning(),
-                            ready = Game.party.GetReadyState(o), car = o.hasCar, finish = o.FinishTime?.TotalMilliseconds,
+                            ready = Game.party.GetReadyState(o), slotReady = slotReady.TryGetValue(o.id, out bool shown) && shown, car = o.hasCar, finish = o.FinishTime?.TotalMilliseconds,
                             x = o.vehicleTransform.position.x, z = o.vehicleTransform.position.z, place = Game.race.GetPositionOf(o)
                         }),
                         splats = UnityEngine.Object.FindObjectsOfType<PowerUpOilSplat>().Length
@@ -173,6 +201,12 @@ namespace Multiplayer.Tests
             var child = new GameObject(name);
             child.transform.SetParent(ui.transform);
             return child;
+        }
+
+        static T Blank<T>() where T : Component
+        {
+            var blank = new GameObject(typeof(T).Name, typeof(RectTransform));
+            return blank.GetComponent<T>() ?? blank.AddComponent<T>();
         }
 
         static SerializationReadyTrack Track(string name)
