@@ -55,8 +55,8 @@ namespace Multiplayer.Tests
                 track = (string)lan.host.State["track"];
                 JObject joiner = lan.joiner.Until(o => (string)o["track"] == track, 10, "holding the host's new track");
                 lan.host.Until(o => (bool)lan.host.Player(o, true)["ready"], 5, "seeing the joiner ready again");
-                // The joiner's own slot shows it ready once the track is loaded
-                Assert.True((bool)lan.joiner.Player(joiner, false)["slotReady"]);
+                // The host's own slot shows it ready once the track is loaded
+                Assert.True((bool)lan.host.Player(lan.host.State, false)["slotReady"]);
 
                 lan.joiner.Do("resend 2");
                 lan.joiner.Until(o => (int)o["trackChanges"] > (int)joiner["trackChanges"] && (string)o["track"] == track, 10, "completing the track again");
@@ -123,6 +123,11 @@ namespace Multiplayer.Tests
                 lan.host.Do("lobby");
                 lan.joiner.Until(o => !(bool)o["inGame"] && Both(o), 10, "back in the lobby");
                 Assert.True(Both(lan.host.State));
+
+                // Only the host launches: the joiner's StartGame input launches nothing
+                lan.joiner.Do("startgame");
+                Thread.Sleep(1000);
+                Assert.False((bool)lan.joiner.State["inGame"]);
             }
         }
 

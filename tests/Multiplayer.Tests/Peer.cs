@@ -141,6 +141,20 @@ namespace Multiplayer.Tests
                     Game.network.SendLaunchSignal();
                     TrackMaster.LaunchFromMemory();
                     return "ok";
+                case "startgame":
+                    // The start button as the lobby's StartGame input presses it, on a lobby screen awake but not shown
+                    var screen = new GameObject("Lobby", typeof(RectTransform));
+                    screen.SetActive(false);
+                    var lobbyScreen = screen.AddComponent<Lobby>();
+                    lobbyScreen.enabled = false;
+                    lobbyScreen.mapButton = Blank<Button>();
+                    lobbyScreen.startButton = Blank<Button>();
+                    lobbyScreen.visibilityButton = Blank<Button>();
+                    lobbyScreen.addZombieButton = Blank<Button>();
+                    lobbyScreen.previewImage = Blank<Image>();
+                    screen.SetActive(true);
+                    lobbyScreen.startButton.onClick.Invoke();
+                    return "ok";
                 case "lobby":
                     Game.network.SendBackToLobbySignal();
                     Game.i.QuitAndReturnToLobby();
