@@ -100,7 +100,7 @@ public static class CustomTrackPartBuilder
                 newLight.transform.localPosition = design.Position;
                 newLight.transform.localEulerAngles = design.Rotation;
                 // Lights always reach the level layers, plus either cars or water.
-                light.renderingLayerMask = (uint)LayerMask.GetMask(new[] { design.AffectsCars ? "Car" : "Water", "BaseLevel", "ObstructingLevelElement" });
+                light.cullingMask = LayerMask.GetMask(new[] { design.AffectsCars ? "Car" : "Water", "BaseLevel", "ObstructingLevelElement" });
                 if (design.BiomeSpecific.Length > 0) {
                     foreach (var biome in design.BiomeSpecific) {
                         if (!Enum.TryParse(biome, out TrackInfo.EEnvironmentType parsedBiome)) {

@@ -400,7 +400,7 @@ namespace UnityEngine
 		public float intensity = 1f;
 		public float range = 10f;
 		public float bounceIntensity = 1f;
-		public uint renderingLayerMask = 1;
+		public int cullingMask = -1;
 		public Texture cookie;
 	}
 
