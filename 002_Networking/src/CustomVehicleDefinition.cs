@@ -10,10 +10,10 @@ public class CustomVehicleDefinition
     public string Id;
     public string ModelPath;
     /// <summary>
-    /// Only the front tire path is checked. An empty path, which is the default, means the stock
-    /// tires are used.
+    /// Only the front tire path is checked. An empty path, which is the default, or none means the
+    /// stock tires are used.
     /// </summary>
-    public bool HasCustomTires => FrontTiresModelPath?.Length != 0;
+    public bool HasCustomTires => !string.IsNullOrEmpty(FrontTiresModelPath);
     /// <summary>
     /// Front and back count as different only when custom tires are present. The two paths are
     /// compared as strings by value.

@@ -708,7 +708,7 @@ public class Driver : MonoBehaviour
     {
         if (Game.i.library.sheets.Find(o => o.name.ToLower() == sheetName.ToLower()) != null)
         {
-            this.sheetName = sheetName;
+            this.sheetName = Game.i.library.sheets.Find(o => o.name.ToLower() == sheetName.ToLower()).name;
         }
         else
         {

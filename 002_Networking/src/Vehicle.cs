@@ -249,12 +249,36 @@ public class Vehicle : MonoBehaviour
 
         try
         {
+            // Sources that Start could not make yet are made with the same settings.
             if (!Game.i.disableSound)
             {
+                if (generalSFXSource == null)
+                {
+                    generalSFXSource = gameObject.AddComponent<AudioSource>();
+                    generalSFXSource.rolloffMode = AudioRolloffMode.Linear;
+                    generalSFXSource.dopplerLevel = 0;
+                    generalSFXSource.spatialBlend = driver?.IsLocal ?? false ? 0 : 1;
+                    generalSFXSource.minDistance = minimum3DSoundDistance;
+                    generalSFXSource.maxDistance = maximum3DSoundDistance;
+                    generalSFXSource.spread = 180;
+                }
                 if (squealSource == null)
+                {
                     squealSource = SoundPlayer.PlaySoundAttached("bgs_tire_squeal", transform, SoundPlayer.EChannelType.SFX, 0);
+                    squealSource.spatialBlend = driver?.IsLocal ?? false ? 0.7f : 1;
+                    squealSource.rolloffMode = AudioRolloffMode.Linear;
+                    squealSource.minDistance = generalSFXSource.minDistance;
+                    squealSource.maxDistance = generalSFXSource.maxDistance;
+                }
                 if (engineSource == null)
+                {
                     engineSource = SoundPlayer.PlaySoundAttached("bgs_engine_" + (sheet.engine.ToString()).ToLower(), transform, SoundPlayer.EChannelType.SFX, 0.3f);
+                    engineSource.spatialBlend = driver?.IsLocal ?? false ? 0.7f : 1;
+                    engineSource.rolloffMode = AudioRolloffMode.Linear;
+                    engineSource.minDistance = generalSFXSource.minDistance;
+                    engineSource.maxDistance = generalSFXSource.maxDistance;
+                    engineSource.spread = 180;
+                }
             }
         } catch (SoundPlayer.MissingSoundException) { }
 
@@ -580,9 +604,8 @@ public class Vehicle : MonoBehaviour
 
     public void SetRandomColor()
     {
-        // A fresh two-entry array is made; a sheet with more than two colours would index past its
-        // end.
-        colors = new byte[2];
+        // A fresh array is made, with two entries or one per colour of a sheet that has more.
+        colors = new byte[Mathf.Max(2, sheet.colors)];
         for (int i = 0; i < sheet.colors; i++)
             colors[i] = (byte)UnityEngine.Random.Range(0, Game.CAR_COLORS.Length);
         ApplyColors();
@@ -840,7 +863,7 @@ public class Vehicle : MonoBehaviour
 
     private float GetSheetMaxSpeedWithModifiers()
     {
-        return currentMaximumSpeed + powerUpMaxSpeedBonuses;
+        return currentMaximumSpeed;
     }
 
     public bool IsBeingReturned()

@@ -39,6 +39,10 @@ public class ZombieBehaviour
         {
             LoadScript(lua);
         }
+        else
+        {
+            throw new ScriptErrorException("Could not load the AI script: " + scriptFiles.First());
+        }
     }
 
     public ZombieBehaviour(Driver driver, Vehicle vehicle, string aiName)

@@ -18,7 +18,8 @@ public class GarageTests
 	{
 		using (var game = new GameHarness())
 		{
-			var car = new ObvoTia.VehicleEditor.CustomVehicleDefinition { Id = "MyCar", ModelPath = "mycar.obj" };
+			// Three colours, as the vehicle editor offers, and a front tire path key without value (stock tires)
+			var car = new ObvoTia.VehicleEditor.CustomVehicleDefinition { Id = "MyCar", ModelPath = "mycar.obj", ColorCount = 3, FrontTiresModelPath = null };
 			File.WriteAllText(Path.Combine(game.SoftData, "VEHICLES", "MYCAR.YML"), new SerializerBuilder().WithNamingConvention(PascalCaseNamingConvention.Instance).Build().Serialize(car));
 			File.WriteAllText(Path.Combine(game.SoftData, "VEHICLES", "MYCAR.OBJ"), "v 0 0 0\nv 1 0 0\nv 1 1 0\nf 1 2 3\n");
 			game.Start(EditorTests.Offline);
@@ -42,6 +43,7 @@ public class GarageTests
 			game.Quit();
 			game.Start(EditorTests.Offline);
 			Assert.Equal(("MyCar", 2, 1, "Ana", 2), game.Get(() => (Game.i.localPlayer.sheetName, (int)Game.i.localPlayer.colors[0], (int)Game.i.localPlayer.colors[1], Game.i.localPlayer.playerName, (int)Game.i.localPlayer.horn)));
+			game.Do(() => Game.i.localPlayer.SpawnCar(isFake: true).SetRandomColor());
 		}
 	}
 }

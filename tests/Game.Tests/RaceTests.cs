@@ -68,7 +68,8 @@ public class RaceTests
 			game.Do(Editing.BuildCircuit, Gameplay.ROAD);
 			game.Do(() =>
 			{
-				Game.i.AddDriver(Driver.EBrainType.REMOTE, "STANDARD", null, "Remote", Game.i.GetNewCarID(), System.Net.IPAddress.Loopback);
+				// The vehicle named in another case than the library's
+				Game.i.AddDriver(Driver.EBrainType.REMOTE, "Standard", null, "Remote", Game.i.GetNewCarID(), System.Net.IPAddress.Loopback);
 				Game.i.TestTrack();
 			});
 			game.Until(Go, 200);
@@ -76,9 +77,11 @@ public class RaceTests
 			{
 				Driver remote = Game.i.Players.Find(o => o.IsRemote);
 				remote.AddCatchUpState(new Networking.Controllers.CarState.Info(remote.id) { position = new SerializableVector3(-30, 4, -20), rotation = Quaternion.identity, velocity = new SerializableVector3(0, 0, 0) });
+				remote.AddCatchUpState(new Networking.Controllers.CarState.Info(remote.id) { position = new SerializableVector3(-20, 4, -20), rotation = Quaternion.identity, velocity = new SerializableVector3(0, 0, 0) });
 			});
 			game.Frames(2);
-			Assert.True(game.Get(() => Vector3.Distance(Game.i.Players.Find(o => o.IsRemote).vehicleTransform.position, new Vector3(-30, 4, -20)) < 0.5f));
+			// Each queued state is caught up in turn, up to the last one
+			Assert.True(game.Get(() => Vector3.Distance(Game.i.Players.Find(o => o.IsRemote).vehicleTransform.position, new Vector3(-20, 4, -20)) < 0.5f));
 		}
 	}
 
@@ -111,6 +114,37 @@ public class RaceTests
 			Assert.Equal((1, true), game.Get(() => (Game.i.Players.Count, Game.i.localPlayer.hasCar)));
 			Assert.Contains("left out of the race", game.Log);
 			Assert.Contains("ERROR", File.ReadAllText(Path.Combine(game.Root, "logs", "AI_LUA.log")));
+			game.Quit();
+
+			// A script file gone from the disk since the start is left out the same way
+			File.WriteAllText(script, "function COMPUTE_AI() end\n");
+			game.Start(EditorTests.Offline);
+			game.Do(() => File.Delete(VirtualFileSystem.Resolve(Disk.GetAIScripts().First())));
+			game.Do(Editing.Open);
+			game.Do(Editing.BuildCircuit, Gameplay.ROAD);
+			game.Do(() => { Game.i.AddZombiePlayer(); Game.i.TestTrack(); });
+			game.Until(Go, 200);
+			Assert.Equal(1, game.Get(() => Game.i.Players.Count));
+		}
+	}
+
+	[Fact]
+	public void CarMadeWhileTheSoundsLoadHornsAndARocketRaisesItsTopSpeedOnce()
+	{
+		using (var game = new GameHarness())
+		{
+			game.Start(EditorTests.Offline);
+			// The sound banks load again, as at the start, while a car is made
+			game.Do(() => { Disk.LoadSounds(); Game.i.localPlayer.SpawnCar(); });
+			game.Until(() => SoundPlayer.IsLoaded);
+			game.Frames(1);
+			game.Do(() => Game.i.localPlayer.Horn());
+			Assert.True(game.Get(() => Racing.Car(Game.i.localPlayer).GetComponentsInChildren<AudioSource>().All(o => o.rolloffMode == AudioRolloffMode.Linear)));
+
+			// Full throttle with a rocket (+5): the top speed eases to the car's 10 + 5
+			game.Do(() => { Game.i.localPlayer.TriggerPowerUp(PowerUp.EType.ROCKET); Input.SetAxis("Vertical", 1); });
+			game.Frames(200);
+			Assert.InRange(game.Get(() => Racing.Car(Game.i.localPlayer).GetCurrentSpeed()), 14.5f, 15f);
 		}
 	}
 }
