@@ -224,7 +224,7 @@ public class ZombieBehaviour
                     return null;
                 }
 
-                return VectorToTable(script, driver.transform.position);
+                return VectorToTable(script, driver.vehicleTransform.position);
             });
     }
 

@@ -92,6 +92,7 @@ public class RaceTests
 		{
 			string script = Path.Combine(game.SoftData, "AI", "ZOMBIE.LUA");
 			File.WriteAllText(script, "function ON_RACE_START() LOG('start ' .. GET_NAME() .. ' in ' .. GET_VEHICLE()) end\n"
+				+ "function ON_COLLISION() local p, w = GET_PLAYER_WORLD_POSITION(GET_RANK()), GET_WORLD_POSITION() LOG('seen at ' .. tostring(p.x == w.x and p.z == w.z)) end\n"
 				+ "function COMPUTE_AI() local t = GET_NEXT_TRACKPART_RELATIVE_POSITION() SET_AI_INPUTS({ x = 0.5, y = t.y }) if HAS_POWERUP() then TRIGGER_POWERUP() end end\n"
 				+ "function ON_FINISH_RACE() LOG('finished') end\n");
 			Racing.Launch(game);
@@ -102,10 +103,13 @@ public class RaceTests
 			game.Do(() => Racing.Zombie.heldPowerUp = PowerUp.EType.ROCKET);
 			game.Frames(2);
 			Assert.Equal((false, 1f), game.Get(() => (Racing.Zombie.hasPickup, Racing.Car(Racing.Zombie).powerUpAccelerationBonuses)));
+			// The racer at its own rank is seen where its car is
+			game.Do(() => Racing.Zombie.OnZombieCollide(null));
 			game.Do(() => Racing.Zombie.DeclareRaceFinished(TimeSpan.FromSeconds(9)));
 			string log = File.ReadAllText(Path.Combine(game.Root, "logs", "AI_LUA.log"));
 			Assert.Contains("start CPU 1 in STANDARD", log);
 			Assert.Contains("finished", log);
+			Assert.Contains("seen at true", log);
 			game.Quit();
 
 			File.WriteAllText(script, "function COMPUTE_AI( this is not Lua");
