@@ -249,19 +249,20 @@ public class Vehicle : MonoBehaviour
 
         try
         {
-            // Sources that Start could not make yet are made with the same settings.
+            // Sources that Start could not make yet are made with the same settings. The general
+            // one needs no sound bank, so it is made with the sound off too, to play nothing.
+            if (generalSFXSource == null)
+            {
+                generalSFXSource = gameObject.AddComponent<AudioSource>();
+                generalSFXSource.rolloffMode = AudioRolloffMode.Linear;
+                generalSFXSource.dopplerLevel = 0;
+                generalSFXSource.spatialBlend = driver?.IsLocal ?? false ? 0 : 1;
+                generalSFXSource.minDistance = minimum3DSoundDistance;
+                generalSFXSource.maxDistance = maximum3DSoundDistance;
+                generalSFXSource.spread = 180;
+            }
             if (!Game.i.disableSound)
             {
-                if (generalSFXSource == null)
-                {
-                    generalSFXSource = gameObject.AddComponent<AudioSource>();
-                    generalSFXSource.rolloffMode = AudioRolloffMode.Linear;
-                    generalSFXSource.dopplerLevel = 0;
-                    generalSFXSource.spatialBlend = driver?.IsLocal ?? false ? 0 : 1;
-                    generalSFXSource.minDistance = minimum3DSoundDistance;
-                    generalSFXSource.maxDistance = maximum3DSoundDistance;
-                    generalSFXSource.spread = 180;
-                }
                 if (squealSource == null)
                 {
                     squealSource = SoundPlayer.PlaySoundAttached("bgs_tire_squeal", transform, SoundPlayer.EChannelType.SFX, 0);

@@ -149,6 +149,14 @@ public class RaceTests
 			game.Do(() => { Game.i.localPlayer.TriggerPowerUp(PowerUp.EType.ROCKET); Input.SetAxis("Vertical", 1); });
 			game.Frames(200);
 			Assert.InRange(game.Get(() => Racing.Car(Game.i.localPlayer).GetCurrentSpeed()), 14.5f, 15f);
+			game.Quit();
+
+			// With the sound off, the horn plays nothing
+			game.Start(g => g.disableSound = true);
+			game.Do(() => Game.i.localPlayer.SpawnCar());
+			game.Frames(30);
+			game.Do(() => Game.i.localPlayer.Horn());
+			Assert.True(game.Get(() => Game.i.localPlayer.IsHorning()));
 		}
 	}
 }
