@@ -39,6 +39,10 @@ public class ZombieBehaviour
         {
             LoadScript(lua);
         }
+        else
+        {
+            throw new ScriptErrorException("Could not load the AI script: " + scriptFiles.First());
+        }
     }
 
     public ZombieBehaviour(Driver driver, Vehicle vehicle, string aiName)
@@ -220,7 +224,7 @@ public class ZombieBehaviour
                     return null;
                 }
 
-                return VectorToTable(script, driver.transform.position);
+                return VectorToTable(script, driver.vehicleTransform.position);
             });
     }
 
