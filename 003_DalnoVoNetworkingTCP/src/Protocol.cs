@@ -11,7 +11,12 @@ namespace DalnoVo.Networking.TCP {
         /// </summary>
         public static byte[] Read(NetworkStream netStream) {
             byte[] lengthBuffer = new byte[LENGTH_BUFFER_SIZE];
-            netStream.Read(lengthBuffer, 0, lengthBuffer.Length);
+            int lengthRead = 0;
+            while (lengthRead < lengthBuffer.Length) {
+                int readAmount = netStream.Read(lengthBuffer, lengthRead, lengthBuffer.Length - lengthRead);
+                if (readAmount == 0) return new byte[0];
+                lengthRead    += readAmount;
+            }
                 
             uint dataLength = BitConverter.ToUInt32(lengthBuffer, 0);
             int readTotal   = 0;

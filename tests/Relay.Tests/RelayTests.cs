@@ -60,6 +60,34 @@ public class RelayTests {
         Protocol.Write(sender.GetStream(), message);
 
         Assert.Equal(message, Protocol.Read(receiver.GetStream()));
+
+        // The length prefix split across two packets
+        sender.NoDelay = true;
+        byte[] prefix = BitConverter.GetBytes((uint)message.Length);
+        sender.GetStream().Write(prefix, 0, 1);
+        Task.Run(() => { Thread.Sleep(200); sender.GetStream().Write(prefix, 1, 3); sender.GetStream().Write(message, 0, message.Length); });
+        Assert.Equal(message, Protocol.Read(receiver.GetStream()));
         listener.Stop();
+    }
+
+    [Fact]
+    public void SenderStaysWhenItsTargetsConnectionFailed() {
+        int port = StartRelay();
+        TcpClient a = Connect("127.0.0.2", port);
+        TcpClient b = Connect("127.0.0.3", port);
+        TcpClient c = Connect("127.0.0.4", port);
+        TcpClient d = Connect("127.0.0.5", port);
+
+        // c reads nothing, so the relay is still writing b's big message to c when b leaves
+        Task.Run(() => Protocol.Write(b.GetStream(), Frame("127.0.0.4", new byte[16 << 20])));
+        while (c.Available == 0) Thread.Sleep(100);
+        b.Close();
+        for (int i = 0; i < 3; i++) {
+            Thread.Sleep(200);
+            Protocol.Write(a.GetStream(), Frame("127.0.0.3", new byte[] { 1 }));
+        }
+        Protocol.Write(a.GetStream(), Frame("127.0.0.5", new byte[] { 2 }));
+        Assert.Equal(new byte[] { 127, 0, 0, 2, 2 }, Protocol.Read(d.GetStream()));
+        GC.KeepAlive(c);
     }
 }

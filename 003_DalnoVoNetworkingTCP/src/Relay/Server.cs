@@ -67,11 +67,19 @@ namespace DalnoVo.Networking.TCP.Relay {
                             byteForwardAddress = breader.ReadBytes(byteForwardAddress.Length);
                         }
                     }
-                    if (connectedAddresses.ContainsKey(forwardAddress)) {
-                        TcpClient forwardClient = connectedAddresses[forwardAddress];
+                    TcpClient forwardClient;
+                    lock (connectedAddresses) {
+                        connectedAddresses.TryGetValue(forwardAddress, out forwardClient);
+                    }
+                    if (forwardClient != null) {
                         byte[] forwardData = AddIPHeader(byteForwardAddress, client);
                         logger.Trace(string.Format("Relaying {0} bytes from {1} to {2}", forwardData.Length, client.GetIPV4AddressString(), forwardAddress));
-                        Protocol.Write(forwardClient.GetStream(), forwardData);
+                        try {
+                            Protocol.Write(forwardClient.GetStream(), forwardData);
+                        } catch (Exception err) when (err is IOException || err is InvalidOperationException) {
+                            // The target's own loop expels it, not the sender's
+                            logger.Warn("Packet for " + forwardAddress + " not going anywhere because their connection failed\n" + err.ToString());
+                        }
                     } else {
                         logger.Warn("Packet for " + forwardAddress + " not going anywhere because they're not connected currently");
                     }
@@ -83,7 +91,8 @@ namespace DalnoVo.Networking.TCP.Relay {
                     logger.Warn("Client " + client.GetIPV4AddressString() + " triggered a socket exception, expelling them.\n" + err.ToString());
                     RemoveClient(client);
                     break;
-                } catch (IOException) {
+                } catch (IOException err) when (err.InnerException is SocketException socketErr && (socketErr.SocketErrorCode == SocketError.TimedOut || socketErr.SocketErrorCode == SocketError.WouldBlock)) {
+                    // A read that timed out: the client stays connected
                 } catch (Exception err) {
                     logger.Warn("Client " + client.GetIPV4AddressString() + " triggered an UNKNOWN exception, expelling them.\n" + err.ToString());
                     RemoveClient(client);
@@ -94,16 +103,20 @@ namespace DalnoVo.Networking.TCP.Relay {
 
         private void AddClient(TcpClient client) {
             string ipAddress = client.GetIPV4AddressString();
-            if (connectedAddresses.ContainsKey(ipAddress)) RemoveClient(connectedAddresses[ipAddress]);
-            logger.Debug("Accepted " + ipAddress + " in! <<");
-            connectedAddresses[ipAddress] = client;
+            lock (connectedAddresses) {
+                if (connectedAddresses.ContainsKey(ipAddress)) RemoveClient(connectedAddresses[ipAddress]);
+                logger.Debug("Accepted " + ipAddress + " in! <<");
+                connectedAddresses[ipAddress] = client;
+            }
         }
 
         private void RemoveClient(TcpClient client) {
             string ipAddress = client.GetIPV4AddressString();
-            if (connectedAddresses.ContainsKey(ipAddress)) {
-                connectedAddresses.Remove(ipAddress);
-                logger.Debug("Let " + ipAddress + " out! >>");
+            lock (connectedAddresses) {
+                if (connectedAddresses.ContainsKey(ipAddress)) {
+                    connectedAddresses.Remove(ipAddress);
+                    logger.Debug("Let " + ipAddress + " out! >>");
+                }
             }
             client.Dispose();
         }
