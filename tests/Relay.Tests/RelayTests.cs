@@ -15,7 +15,8 @@ public class RelayTests {
         probe.Start();
         int port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
-        Task.Run(() => new Server(new Logger("RelayTest", false, true), (ushort)port, 5));
+        // A thread of its own: the relays of earlier cases keep the pool's threads
+        new Thread(() => new Server(new Logger("RelayTest", false, true), (ushort)port, 5)) { IsBackground = true }.Start();
         Thread.Sleep(300);
         return port;
     }
