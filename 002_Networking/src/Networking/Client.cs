@@ -26,7 +26,15 @@ namespace Networking
             var client = new Client();
 
             // The following line will make network calls acceptable only from hostname
-            client.client.Connect(hostname, port);
+            try
+            {
+                client.client.Connect(hostname, port);
+            }
+            catch (SocketException)
+            {
+                client.Destroy();
+                throw;
+            }
 
             client.onReceiveData = onReceive;
             client.Listen();

@@ -257,6 +257,7 @@ namespace Networking
                 }
                 // Given up: listening goes on
                 isPunching = false;
+                client.Client.ReceiveTimeout = RECEIVE_TIMEOUT;
             });
         }
     }

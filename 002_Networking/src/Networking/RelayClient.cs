@@ -77,7 +77,7 @@ namespace Networking
 
         void Listen()
         {
-            while (true)
+            while (!isDisposed)
             {
                 byte[] result;
                 try
@@ -172,14 +172,15 @@ namespace Networking
             Dispose();
         }
 
-        // A relay that is not back yet is tried again every second
+        // A relay that is not back yet is tried again every second, until this client is disposed
         TcpClient Reconnect()
         {
-            while (true)
+            while (!isDisposed)
             {
                 try { return new TcpClient(resolvedAddress, port); }
                 catch (SocketException) { System.Threading.Thread.Sleep(1000); }
             }
+            return client;
         }
 
         public void SendTo(NetworkMessage message, IPAddress target)
@@ -203,7 +204,7 @@ namespace Networking
             {
                 Protocol.Write(client.GetStream(), all);
             }
-            catch (SocketException e)
+            catch (Exception e) when (e is System.IO.IOException || e is InvalidOperationException)
             {
                 logger.Error($"An exception occured while sending data to the relay server:\n{e}");
             }
