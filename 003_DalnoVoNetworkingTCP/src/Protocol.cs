@@ -26,7 +26,7 @@ namespace DalnoVo.Networking.TCP {
                 int readSize   = Math.Min(1024, (int)dataLength - readTotal);
                 byte[] buffer  = new byte[readSize];
                 int readAmount = netStream.Read(buffer, 0, readSize);
-                if (readAmount == 0) break;
+                if (readAmount == 0) return new byte[0];
                 readTotal     += readAmount;
 
                 byte[] trimmed = new byte[readAmount];

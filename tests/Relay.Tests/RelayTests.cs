@@ -68,6 +68,12 @@ public class RelayTests {
         sender.GetStream().Write(prefix, 0, 1);
         Task.Run(() => { Thread.Sleep(200); sender.GetStream().Write(prefix, 1, 3); sender.GetStream().Write(message, 0, message.Length); });
         Assert.Equal(message, Protocol.Read(receiver.GetStream()));
+
+        // The stream ends partway through a message: no truncated message, the stream is closed
+        sender.GetStream().Write(prefix, 0, 4);
+        sender.GetStream().Write(message, 0, 100);
+        sender.Close();
+        Assert.Empty(Protocol.Read(receiver.GetStream()));
         listener.Stop();
     }
 
