@@ -11,7 +11,12 @@ namespace DalnoVo.Networking.TCP {
         /// </summary>
         public static byte[] Read(NetworkStream netStream) {
             byte[] lengthBuffer = new byte[LENGTH_BUFFER_SIZE];
-            netStream.Read(lengthBuffer, 0, lengthBuffer.Length);
+            int lengthRead = 0;
+            while (lengthRead < lengthBuffer.Length) {
+                int readAmount = netStream.Read(lengthBuffer, lengthRead, lengthBuffer.Length - lengthRead);
+                if (readAmount == 0) return new byte[0];
+                lengthRead    += readAmount;
+            }
                 
             uint dataLength = BitConverter.ToUInt32(lengthBuffer, 0);
             int readTotal   = 0;
@@ -21,7 +26,7 @@ namespace DalnoVo.Networking.TCP {
                 int readSize   = Math.Min(1024, (int)dataLength - readTotal);
                 byte[] buffer  = new byte[readSize];
                 int readAmount = netStream.Read(buffer, 0, readSize);
-                if (readAmount == 0) break;
+                if (readAmount == 0) return new byte[0];
                 readTotal     += readAmount;
 
                 byte[] trimmed = new byte[readAmount];
