@@ -401,6 +401,8 @@ public static class Disk {
 		CreateIfNotExists();
 
 		List<string> fileNames = new List<string>(Directory.GetFiles(isDownloaded ? DOWNLOADED_TRACKS_PATH : LOCAL_TRACKS_PATH).Select((o) => Path.GetFileName(o)));
+		// Only the name's last segment is kept, so the file stays inside its folder
+		trackName = Path.GetFileName(trackName);
 		string suggestedFileName = ((trackName.Length > 8 ? trackName.Substring(0, 6) + "~1" : trackName).ToUpper() + TRACK_EXT);
 		bool b = fileNames.Contains(suggestedFileName);
 		int i = 2;
@@ -700,7 +702,7 @@ public static class Disk {
 
 		TrackFile oldTrackWithSameGUID = tracks.Find(o => info.onlineID == o.track.onlineID || info.id == o.track.id);
 		if (oldTrackWithSameGUID != null) {
-			DestroyDownloadedTrack(oldTrackWithSameGUID.file.FullName);
+			DestroyDownloadedTrack(oldTrackWithSameGUID.file.Name);
 		}
 
 		TrackDecoder.SetTrackProtection(trackItem.data, true);
@@ -1197,8 +1199,8 @@ public static class Disk {
 				}
 			}
 		}
-		foreach (var dir in Directory.GetDirectories(outFolder)) {
-			string folderName = Path.GetFileName(dir);
+		foreach (var dir in Directory.GetDirectories(outFolder, "*", SearchOption.AllDirectories)) {
+			string folderName = dir.Substring(outFolder.Length + 1).Replace(Path.DirectorySeparatorChar, '/');
 			if (MOD_CRITICAL_ALTERED_FOLDERS.Contains(folderName)) {
 				level = EModState.ALTERED_CONTENT;
 				break;

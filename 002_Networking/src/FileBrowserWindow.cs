@@ -284,7 +284,7 @@ public class FileBrowserWindow : MonoBehaviour
    /// </summary>
    private void Deselect()
    {
-      if (SelectedFile != null)
+      if (SelectedFile != null && thumbnails.ContainsKey(SelectedFile))
          thumbnails[SelectedFile].isSelected = false;
       ClearPreview();
       codeTextContainer.SetActive(false);
@@ -346,7 +346,7 @@ public class FileBrowserWindow : MonoBehaviour
          // get the content server client
          ContentServerHTTPClient csClient = Game.network.contentServerClient;
 
-         // With an empty token nothing is saved at all, and mustExit stays true.
+         // With an empty token the track is only saved to disk, and mustExit stays true.
          if (localPlayer.token != string.Empty)
          {
             LowDebug.Log("Player token is " + localPlayer.token);
@@ -405,6 +405,10 @@ public class FileBrowserWindow : MonoBehaviour
                steamId = Steamworks.SteamUser.GetSteamID().ToString();
             }
             csClient.CheckToken(localPlayer.token, steamId, callback);
+         }
+         else
+         {
+            Disk.SaveTrack(TrackMaster.trackInfo.trackName, bytes);
          }
       }
       else
@@ -667,12 +671,12 @@ public class FileBrowserWindow : MonoBehaviour
          downloadProgressSlider.gameObject.SetActive(IsNetBusy());
          onlineButton.interactable = CanGoOnline();
          localButton.interactable = CanGoOffline();
-         submitButton.interactable = !uploadWindow.isUploading;
+         submitButton.interactable = !uploadWindow.isUploading && (mode == EMode.SAVE || SelectedFile != null);
          
          // Submit from a gamepad or keyboard is ignored while the name field is focused, so
          // pressing enter while typing does not save right away.
          if(EventSystem.current.currentSelectedGameObject != inputField.gameObject &&
-            Input.GetButton("Submit") && submitButton.interactable) // submit
+            Input.GetButtonDown("Submit") && submitButton.interactable) // submit
             submitButton.onClick.Invoke();
 
          if (Disk.IsUpdatingTrackList || IsNetBusy())

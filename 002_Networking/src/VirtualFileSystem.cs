@@ -126,19 +126,19 @@ public static class VirtualFileSystem
     /// <returns></returns>
     public static string [] GetDirectories(string virtualDirectoryPath)
     {
-        // A key needs at least two separators to count, so only files nested two or more levels
-        // below the root produce directories.
-        return virtualPaths.Where(kv => kv.Key.StartsWith(virtualDirectoryPath + Path.DirectorySeparatorChar) && kv.Key.Where(o => o == Path.DirectorySeparatorChar).Count() >= 2)
+        // A key needs a separator after the given path to count, so only files nested in a
+        // folder below the given path produce directories.
+        int depth = virtualDirectoryPath.Split(Path.DirectorySeparatorChar).Length;
+        return virtualPaths.Where(kv => kv.Key.StartsWith(virtualDirectoryPath + Path.DirectorySeparatorChar) && kv.Key.Where(o => o == Path.DirectorySeparatorChar).Count() > depth)
             .Select(o =>
             {
                 var split = o.Key.Split(Path.DirectorySeparatorChar);
                 if (split.Length < 1)
                     throw new Exception(o.Value);
 
-                // Takes the name of each file's immediate parent folder, so deeper files report
-                // that folder directly under the given path rather than its true intermediate
-                // path.
-                return Path.Combine(virtualDirectoryPath, split [split.Length - 2]);
+                // Takes the name of the folder right below the given path, so deeper files report
+                // that intermediate folder.
+                return Path.Combine(virtualDirectoryPath, split [depth]);
             }
         ).Distinct().ToArray();
     }

@@ -66,7 +66,11 @@ public class DataTests
 			}
 			File.WriteAllText(Path.Combine(root, "FRENCH", "LANGUAGE.XML"), "<language ISO6392Name=\"fra\"><r1><FRONTEND><LOADING>Chargement</LOADING></FRONTEND></r1></language>");
 			File.WriteAllText(Path.Combine(root, "GERMAN", "LANGUAGE.JSON"), "{\"Version\":1,\"ISO6392Name\":\"deu\",\"Revisions\":[{\"Revision\":1,\"Categories\":[{\"Category\":\"FRONTEND\",\"Lines\":{\"LOADING\":\"Laden\"}}]}]}");
+			// A folder inside a language's folder is no language
+			Directory.CreateDirectory(Path.Combine(root, "GERMAN", "OLD"));
+			File.Copy(flag, Path.Combine(root, "GERMAN", "OLD", "FLAG.PNG"));
 			game.Start(EditorTests.Offline);
+			Assert.Equal(new[] { "ENGLISH", "FRENCH", "GERMAN" }, game.Get(() => VirtualFileSystem.GetDirectories("LOCALZTN").Select(Path.GetFileName).OrderBy(o => o).ToArray()));
 
 			Assert.Equal(new[] { "ENGLISH", "FRENCH", "GERMAN" }, game.Get(() => Localization.GetLanguages().Select(o => o.name + "").OrderBy(o => o).ToArray()));
 			string Say(string lang) => game.Get(l => { Localization.SetLanguage(l); return Localization.Get("frontend/loading"); }, lang);
@@ -90,9 +94,17 @@ public class DataTests
 				Entry(tar, "LOCALZTN/ENGLISH/", null);
 				Entry(tar, "LOCALZTN/ENGLISH/LANGUAGE.YML", Encoding.UTF8.GetBytes(english));
 			}
+			// A pack that alters only a builder's subfolder
+			using (var tar = new TarOutputStream(File.Create(Path.Combine(game.Player, "Mods", "CARS.PAK")), Encoding.UTF8))
+			{
+				Entry(tar, "?", new AES("So you found the key, huh").Encode("PAK2\nName: Cars\nVersion: 1\nAuthor: Bo"));
+				Entry(tar, "BUILDER/", null);
+				Entry(tar, "BUILDER/VEHICLE/", null);
+				Entry(tar, "BUILDER/VEHICLE/STANDARD.OBJ", Encoding.UTF8.GetBytes(Quad));
+			}
 			game.Start(EditorTests.Offline);
 
-			Assert.Equal("Sunny.v003 by Ana (ALTERED_CONTENT)", game.Get(() => Disk.GetLoadedMods().Single()));
+			Assert.Equal(new[] { "Cars.v001 by Bo (ALTERED_CONTENT)", "Sunny.v003 by Ana (ALTERED_CONTENT)" }, game.Get(() => Disk.GetLoadedMods().OrderBy(o => o).ToArray()));
 			Assert.Equal(Disk.EModState.ALTERED_CONTENT, game.Get(() => Disk.ModState));
 			Assert.Equal("Loading in the sun", game.Get(() => Localization.Get("FRONTEND/LOADING")));
 		}
@@ -145,6 +157,13 @@ public class DataTests
 				ListTracks(game, true);
 				Assert.Equal(pinned, game.Get(() => Disk.tracks.Single().track.isProtected));
 			}
+
+			// Fetched by code while the local list is loaded, a track with a local one's GUID leaves My tracks alone;
+			// a name holding a separator keeps its file in its folder
+			ListTracks(game, false);
+			game.Do(() => Disk.SaveTrackFromOnline(new ContentServer.API.Items.TrackItem { id = "ABCD", data = Disk.tracks[2].contents }));
+			Assert.Equal(new[] { "BROKEN.PNG", "CIRCUIT.PNG", "LOOP.PNG" }, Directory.GetFiles(Path.Combine(game.Player, "My tracks")).Select(Path.GetFileName).OrderBy(o => o));
+			Assert.Equal("DC.PNG", game.Get(() => Disk.SaveTrack("AC/DC", Disk.tracks[2].contents, true)));
 
 			game.Do(() => Disk.DestroyTrack("LOOP.PNG"));
 			Assert.Equal(new[] { "BROKEN.PNG", "CIRCUIT.PNG" }, Directory.GetFiles(Path.Combine(game.Player, "My tracks")).Select(Path.GetFileName).OrderBy(o => o));

@@ -109,6 +109,55 @@ public class EditorTests
 		}
 	}
 
+	static Disk.TrackFile picked;
+
+	/// <summary>
+	/// The file browser in load mode: submit does nothing until a track is picked; another track is
+	/// picked while a refresh of the list has not yet built the first one's thumbnail, and it loads.
+	/// </summary>
+	[Fact]
+	public void BrowserLoadsOnlyAPickedTrack()
+	{
+		using (var game = new GameHarness())
+		{
+			game.Start(Offline);
+			game.Do(Editing.Open);
+			game.Do(() =>
+			{
+				foreach (string name in new[] { "NORTH", "SOUTH" })
+				{
+					(TrackMaster.trackInfo.trackName, TrackMaster.trackInfo.id) = (name, Guid.NewGuid());
+					Disk.SaveTrack(name, TrackMaster.Serialize());
+				}
+				OnlineScene.MakeBrowser();
+				OnlineScene.browser.Open(FileBrowserWindow.EMode.LOAD);
+			});
+			game.Until(() => !Disk.IsUpdatingTrackList && Disk.tracks.Count == 3);
+			game.Frames(10);
+			game.Do(() => OnlineScene.Click(OnlineScene.browser.submitButton));
+			Assert.True(game.Get(() => OnlineScene.browser.IsOpened));
+
+			game.Do(() =>
+			{
+				picked = Disk.tracks[2];
+				OnlineScene.browser.SelectTrackFile(picked);
+				// The track list is updated while the window is open, and a frame sees it running
+				lock (Disk.tracks)
+				{
+					Disk.UpdateTrackList();
+					while (!Disk.IsUpdatingTrackList) System.Threading.Thread.Sleep(1);
+					Editing.Frames(1);
+				}
+			});
+			game.Until(() => OnlineScene.browser.SelectedFile != picked);
+			game.Do(() => OnlineScene.browser.SelectTrackFile(Disk.tracks[0]));
+			game.Frames(1);
+			game.Do(() => OnlineScene.Click(OnlineScene.browser.submitButton));
+			Assert.Equal(game.Get(() => Disk.tracks[0].track.trackName), game.Get(() => TrackMaster.trackInfo.trackName));
+			Assert.Equal(0, game.Errors);
+		}
+	}
+
 	[Fact]
 	public void UnknownPartInAnOldTrackIsReportedAsUnknown()
 	{

@@ -130,7 +130,8 @@ public class OnlineContentTests
 			game.Do(() => OnlineScene.browser.Open(FileBrowserWindow.EMode.SAVE));
 			game.Until(() => OnlineScene.browser.IsNet && !Disk.IsUpdatingTrackList, NETWORK_FRAMES);
 			game.Do(() => OnlineScene.browser.inputField.text = "LOOP");
-			game.Do(() => OnlineScene.Click(OnlineScene.browser.submitButton));
+			// Submit held down for the whole upload
+			game.Do(() => Input.SetButton("Submit", true));
 
 			// The code shown is the one the server wrote into the track, which comes back in the online list
 			game.Until(() => OnlineScene.browser.uploadWindow.codeText.text != "" && Disk.tracks.Count == 1 && !Disk.IsUpdatingTrackList, NETWORK_FRAMES);
@@ -138,6 +139,17 @@ public class OnlineContentTests
 			Assert.Matches("^[A-I]{4}$", code);
 			Assert.Equal(ContentServerHTTPClient.AlphaCodeToDocomoRichText(code), game.Get(() => OnlineScene.browser.uploadWindow.codeText.text));
 			Assert.Equal("LOOP", game.Get(() => Disk.tracks[0].track.trackName));
+			Assert.Equal(1, server.Count("POST /add_track"));
+
+			// Logged in with an empty token, the track is saved on disk
+			Assert.True(game.Get(() =>
+			{
+				Input.SetButton("Submit", false);
+				(Game.i.localPlayer.token, OnlineScene.browser.inputField.text) = ("", "KEPT");
+				OnlineScene.Click(OnlineScene.browser.submitButton);
+				return Game.network.isLoggedIn;
+			}));
+			Assert.True(File.Exists(Path.Combine(game.Player, "My tracks", "KEPT.PNG")));
 		}
 	}
 
