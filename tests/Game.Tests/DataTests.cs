@@ -6,7 +6,9 @@ using System.Text;
 using DalnoVo.Cryptography;
 using ICSharpCode.SharpZipLib.Tar;
 using ObvoTia.Shared;
+using TMPro;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 using YamlDotNet.Serialization;
 using YamlDotNet.Serialization.NamingConventions;
@@ -108,11 +110,21 @@ public class DataTests
 				Entry(tar, "BUILDER/VEHICLE/", null);
 				Entry(tar, "BUILDER/VEHICLE/STANDARD.OBJ", Encoding.UTF8.GetBytes(Quad));
 			}
-			game.Start(EditorTests.Offline);
+			// Online, with the lobbies that MonoNetwork makes up for the games browser, which have no mods
+			game.Start(g => g.GetComponent<MonoNetwork>().simulateBroadcastLobbies = true);
 
 			Assert.Equal(new[] { "Cars.v001 by Bo (ALTERED_CONTENT)", "Sunny.v003 by Ana (ALTERED_CONTENT)" }, game.Get(() => Disk.GetLoadedMods().OrderBy(o => o).ToArray()));
 			Assert.Equal(Disk.EModState.ALTERED_CONTENT, game.Get(() => Disk.ModState));
 			Assert.Equal("Loading in the sun", game.Get(() => Localization.Get("FRONTEND/LOADING")));
+
+			// A player whose mods alter the game cannot join vanilla games, so the browser shows no lobby without mods
+			Assert.False(game.Get(() => Game.network.CanJoinVanilla));
+			// No lobby directory is running: the start has logged its one error
+			int errors = game.Errors;
+			game.Do(Browsing.Open);
+			game.Frames(2);
+			Assert.Equal(0, game.Get(() => UnityEngine.Object.FindObjectsOfType<FrontEndLobbyElement>().Count(o => !o.IsDisabled())));
+			Assert.Equal(errors, game.Errors);
 		}
 	}
 
@@ -273,5 +285,37 @@ public class DataTests
 			Assert.Equal("mod.lamp", game.Get(() => Editing.At(2, 2).sheet.name));
 			Assert.Equal(0, game.Errors);
 		}
+	}
+}
+
+/// <summary>
+/// Runs in the game's domain: the games browser as the front end's scene holds it, with blank art
+/// </summary>
+public static class Browsing
+{
+	static T Make<T>(Transform parent) where T : Component
+	{
+		var o = new GameObject(typeof(T).Name, typeof(RectTransform));
+		o.transform.SetParent(parent);
+		if (typeof(Selectable).IsAssignableFrom(typeof(T))) o.AddComponent<Image>();
+		return o.AddComponent<T>();
+	}
+
+	public static void Open()
+	{
+		var screen = new GameObject("GamesBrowser", typeof(RectTransform));
+		screen.SetActive(false);
+		var browser = screen.AddComponent<GamesBrowser>();
+		(browser.refreshButton, browser.backButton, browser.connectingText) = (Make<Button>(screen.transform), Make<Button>(screen.transform), Make<TextMeshProUGUI>(screen.transform));
+		(browser.connectingGraphic, browser.containerGraphic) = (new GameObject("Connecting"), new GameObject("Container"));
+		var row = new GameObject("Lobby", typeof(RectTransform));
+		row.SetActive(false);
+		row.transform.SetParent(screen.transform);
+		browser.lobbyExample = row.AddComponent<FrontEndLobbyElement>();
+		browser.lobbyExample.browser = browser;
+		browser.lobbyExample.selectButton = Make<Button>(row.transform);
+		(browser.lobbyExample.selectionBackground, browser.lobbyExample.tod, browser.lobbyExample.environment) = (Make<Image>(row.transform), Make<Image>(row.transform), Make<Image>(row.transform));
+		browser.lobbyExample.text = Make<TextMeshProUGUI>(row.transform);
+		screen.SetActive(true);
 	}
 }
