@@ -293,13 +293,7 @@ public class DataTests
 /// </summary>
 public static class Browsing
 {
-	static T Make<T>(Transform parent) where T : Component
-	{
-		var o = new GameObject(typeof(T).Name, typeof(RectTransform));
-		o.transform.SetParent(parent);
-		if (typeof(Selectable).IsAssignableFrom(typeof(T))) o.AddComponent<Image>();
-		return o.AddComponent<T>();
-	}
+	static T Make<T>(Transform parent) where T : Component => Garage.Make<T>(parent);
 
 	public static void Open()
 	{

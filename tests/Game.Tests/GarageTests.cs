@@ -77,7 +77,7 @@ public static class Garage
 {
 	public static CarCustomizer customizer;
 
-	static T Make<T>(Transform parent) where T : Component
+	public static T Make<T>(Transform parent) where T : Component
 	{
 		var o = new GameObject(typeof(T).Name, typeof(RectTransform));
 		o.transform.SetParent(parent);
