@@ -59,12 +59,12 @@ namespace DalnoVo.Networking.TCP.Relay {
                     } else if (data.Length < 4) {
                         continue; // denied!
                     }
-                    byte[] byteForwardAddress = new byte[data.Length - 4];
+                    byte[] payload = new byte[data.Length - 4];
                     string forwardAddress;
                     using (MemoryStream memStream = new MemoryStream(data)) {
                         using (BinaryReader breader = new BinaryReader(memStream)) {
                             forwardAddress = string.Join(".", breader.ReadBytes(4));
-                            byteForwardAddress = breader.ReadBytes(byteForwardAddress.Length);
+                            payload = breader.ReadBytes(payload.Length);
                         }
                     }
                     TcpClient forwardClient;
@@ -72,7 +72,7 @@ namespace DalnoVo.Networking.TCP.Relay {
                         connectedAddresses.TryGetValue(forwardAddress, out forwardClient);
                     }
                     if (forwardClient != null) {
-                        byte[] forwardData = AddIPHeader(byteForwardAddress, client);
+                        byte[] forwardData = AddIPHeader(payload, client);
                         logger.Trace(string.Format("Relaying {0} bytes from {1} to {2}", forwardData.Length, client.GetIPV4AddressString(), forwardAddress));
                         try {
                             Protocol.Write(forwardClient.GetStream(), forwardData);
@@ -127,8 +127,7 @@ namespace DalnoVo.Networking.TCP.Relay {
         
         public static byte[] AddIPHeader(byte[] data, byte[] ipv4Bytes) {
             List<byte> output = new List<byte>();
-            byte[] ipAddress = ipv4Bytes; // 4 bytes for IP
-            output.AddRange(ipAddress);
+            output.AddRange(ipv4Bytes); // 4 bytes for IP
             output.AddRange(data);
             return output.ToArray();
         }
