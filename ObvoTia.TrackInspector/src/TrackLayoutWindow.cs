@@ -59,7 +59,7 @@ namespace ObvoTia.TrackInspector
                     for (int row = 0; row < 16; row++)
                     {
                         Color color = emptyColor;
-                        // Grids are indexed [layer][column][row], so column is x and row is y; a
+                        // Grids are indexed [layer][column][row], so column is x and row is z; a
                         // standard part wins over a custom one in the same cell.
                         if (inspector.trackGrid[layerIndex][column][row] != null)
                             color = standardTrackPartColor;
