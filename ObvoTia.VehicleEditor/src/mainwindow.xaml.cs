@@ -595,9 +595,7 @@ namespace ObvoTia.VehicleEditor
                 return;
 
             // The labels are always "1", "2" or "3", so the parse cannot fail.
-            var value = Convert.ToInt32(radio.Content.ToString());
-
-            sheet.ColorCount = value;
+            sheet.ColorCount = Convert.ToInt32(radio.Content.ToString());
         }
 
         /// <summary>
@@ -649,15 +647,10 @@ namespace ObvoTia.VehicleEditor
             if (sheet == null)
                 return;
 
-            var TiresSpacing = (float)TiresSpacingSlider.Value;
-            var TiresHeight = (float)TiresHeightSlider.Value;
-            var RearTiresPosition = (float)BackTiresSlider.Value;
-            var FrontTiresPosition = (float)FrontTiresSlider.Value;
-
-            sheet.TiresSpacing = TiresSpacing;
-            sheet.TiresHeight = TiresHeight;
-            sheet.RearTiresPosition = RearTiresPosition;
-            sheet.FrontTiresPosition = FrontTiresPosition;
+            sheet.TiresSpacing = (float)TiresSpacingSlider.Value;
+            sheet.TiresHeight = (float)TiresHeightSlider.Value;
+            sheet.RearTiresPosition = (float)BackTiresSlider.Value;
+            sheet.FrontTiresPosition = (float)FrontTiresSlider.Value;
 
             // Hover points are placed symmetrically using the larger axle offset: front 1.5 and
             // rear -2 give hover points at 2 and -2.
