@@ -1344,19 +1344,19 @@ public class MonoNetwork : MonoBehaviour {
         XmlNode relay = hosts.SelectSingleNode("RELAY");
 
         if (api != null) {
-            API_ADDR = (api.Attributes["addr"] as XmlAttribute)?.Value ?? API_ADDR;
-            API_PORT = Convert.ToInt32((api.Attributes["port"] as XmlAttribute)?.Value ?? API_PORT.ToString());
+            API_ADDR = api.Attributes["addr"]?.Value ?? API_ADDR;
+            API_PORT = Convert.ToInt32(api.Attributes["port"]?.Value ?? API_PORT.ToString());
         }
 
         if (broadcast != null) {
-            BROADCAST_ADDR = (broadcast.Attributes["addr"] as XmlAttribute)?.Value ?? BROADCAST_ADDR;
+            BROADCAST_ADDR = broadcast.Attributes["addr"]?.Value ?? BROADCAST_ADDR;
         }
 
         if (relay != null) {
             // A relay node with no addr falls back to the API address, and a missing port falls
             // back to the API port, not to the relay defaults.
-            RELAY_ADDR = (relay.Attributes["addr"] as XmlAttribute)?.Value ?? API_ADDR;
-            RELAY_PORT = Convert.ToInt32((relay.Attributes["port"] as XmlAttribute)?.Value ?? API_PORT.ToString());
+            RELAY_ADDR = relay.Attributes["addr"]?.Value ?? API_ADDR;
+            RELAY_PORT = Convert.ToInt32(relay.Attributes["port"]?.Value ?? API_PORT.ToString());
         }
 
         LowDebug.Log($"Post-loading endpoints are: " +
