@@ -33,7 +33,7 @@ public class SteamCommunication : MonoBehaviour
         if (SteamManager.Initialized) { }
     }
 
-    private void OnGameOverlayActivated(NumberOfCurrentPlayers_t pCallback, bool ioFailure) {
+    private void OnNumberOfCurrentPlayers(NumberOfCurrentPlayers_t pCallback, bool ioFailure) {
         // A failed request and an IO failure are treated alike and only logged.
         if (pCallback.m_bSuccess != 1 || ioFailure) {
             LowDebug.Log("There was an error retrieving the NumberOfCurrentPlayers.");
