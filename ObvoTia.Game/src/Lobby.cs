@@ -271,19 +271,19 @@ public class Lobby : MonoBehaviour
             LowDebug.Log($"LOBBY Removed dead driver from lobby: {driver.playerName} of ID {driver.id}");
         }
 
-        foreach (Driver driver2 in newDrivers)
+        foreach (Driver newDriver in newDrivers)
         {
             LobbyPlayerElement element = playerElements.Find((LobbyPlayerElement o) => o.IsEmpty() && !o.IsDisabled());
 
-            lobbyPlayers[driver2] = element;
-            lobbyPlayers[driver2].Fill();
+            lobbyPlayers[newDriver] = element;
+            lobbyPlayers[newDriver].Fill();
             // On first fill, local drivers show as ready and remote ones as loading, until a
             // ready-state event arrives.
-            lobbyPlayers[driver2].UpdateDisplay(driver2, !driver2.IsRemote);
+            lobbyPlayers[newDriver].UpdateDisplay(newDriver, !newDriver.IsRemote);
 
-            last = driver2;
+            last = newDriver;
 
-            LowDebug.Log($"LOBBY Registering new driver: {driver2.playerName} (ID {driver2.id})");
+            LowDebug.Log($"LOBBY Registering new driver: {newDriver.playerName} (ID {newDriver.id})");
         }
 
         UpdateCanLaunchState();
