@@ -227,17 +227,17 @@ public class Party : MonoBehaviour {
         foreach (Driver player in members) {
             if (player.IsRemote) {
                 if (except == null || !except.Contains(player)) {
-                    IPAddress sender = player.remoteAddress;
-                    if (sender != null) {
+                    IPAddress recipient = player.remoteAddress;
+                    if (recipient != null) {
                         // Built per recipient so isYourself is true only for the entry matching
                         // that recipient's address.
-                        UpdateLobby.Info info = new UpdateLobby.Info(mods, Game.network.serializationFriendlyReadyStatus, Game.i.Players.Select((o) => new UpdatePlayer.Info(o.id) { name = o.playerName, isYourself = o.remoteAddress == sender, colors = o.colors, plannedPosition = o.plannedPosition, sheetName = o.sheetName, horn = o.horn }).ToList());
+                        UpdateLobby.Info info = new UpdateLobby.Info(mods, Game.network.serializationFriendlyReadyStatus, Game.i.Players.Select((o) => new UpdatePlayer.Info(o.id) { name = o.playerName, isYourself = o.remoteAddress == recipient, colors = o.colors, plannedPosition = o.plannedPosition, sheetName = o.sheetName, horn = o.horn }).ToList());
                         byte[] data = Game.network.controllers[EController.UPDATE_LOBBY].Encode(info);
 
                         Game.network.Send(new Networking.NetworkMessage() {
                             controller = EController.UPDATE_LOBBY,
                             data = data
-                        }, sender);
+                        }, recipient);
                     }
                 }
             }
