@@ -261,8 +261,8 @@ public class FrontEndWelcomeScreen : MonoBehaviour
                         canvasGroup.alpha = 1;
                         // Bar width is progress times 600, e.g. 0.5 gives 300. It eases toward the
                         // target but snaps down at once if the target is smaller.
-                        float sizeY = 600f * (Disk.IsBuildingContent ? Disk.ContentBuildingProgression : SoundPlayer.LoadingProgression);
-                        bankLoadingSlider.sizeDelta = new Vector2(bankLoadingSlider.sizeDelta.x > sizeY ? sizeY : Mathf.Lerp(bankLoadingSlider.sizeDelta.x, sizeY, 3f * Time.deltaTime), bankLoadingSlider.sizeDelta.y);
+                        float sizeX = 600f * (Disk.IsBuildingContent ? Disk.ContentBuildingProgression : SoundPlayer.LoadingProgression);
+                        bankLoadingSlider.sizeDelta = new Vector2(bankLoadingSlider.sizeDelta.x > sizeX ? sizeX : Mathf.Lerp(bankLoadingSlider.sizeDelta.x, sizeX, 3f * Time.deltaTime), bankLoadingSlider.sizeDelta.y);
                     }
 
                 
