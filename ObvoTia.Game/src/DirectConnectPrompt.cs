@@ -271,7 +271,7 @@ public class DirectConnectPrompt : MonoBehaviour
         }
 
         int currentTries = 1;
-        float previousBuilder = 0f;
+        float previousPercent = 0f;
         bool sentAdditionalRequest = false;
 
         while (true)
@@ -323,10 +323,10 @@ public class DirectConnectPrompt : MonoBehaviour
                 connectingText.text = string.Format(Localization.Get("frontend/receiving_track") + "\n{0} %", percent);
                 // Any change in the download percentage resets the stall timer. After 2 seconds
                 // with no progress, missing chunks are requested once until progress resumes.
-                if (percent != previousBuilder)
+                if (percent != previousPercent)
                 {
                     time = Time.time;
-                    previousBuilder = percent;
+                    previousPercent = percent;
                     sentAdditionalRequest = false;
                 }
                 else if (time < Time.time - 2f && !sentAdditionalRequest)
