@@ -97,13 +97,13 @@ public class LobbyPlayerElement : MonoBehaviour
         // leaves the text unchanged.
         if (Game.i.isInGame && Game.race.isFinishedForEveryone && positionIndicator)
         {
-            int i = Game.race.GetPositionOf(player);
-            if (i > 0)
+            int position = Game.race.GetPositionOf(player);
+            if (position > 0)
             {
-                positionIndicator.text = i + i.GetOrdinalSuffix();
+                positionIndicator.text = position + position.GetOrdinalSuffix();
             }
 
-            LowDebug.Log($"We are in game, setting the position text to {i} if it's superior to zero");
+            LowDebug.Log($"We are in game, setting the position text to {position} if it's superior to zero");
         }
 
         LowDebug.Log($"Does the player have a car? {player.hasCar}. Should I use existing cars? {useExistingCars}");
