@@ -266,12 +266,12 @@ public class CarCustomizer : MonoBehaviour
             }
         }
 
-        foreach (Vehicle pair in this.miniVehicles.Values)
+        foreach (Vehicle vehicle in this.miniVehicles.Values)
         {
-            pair.transform.Rotate(Vector3.up * turnSpeed * Time.deltaTime);
+            vehicle.transform.Rotate(Vector3.up * turnSpeed * Time.deltaTime);
             // Only cars that share the current sheet grow to full size, while the others shrink
             // away. The wrap-around copies therefore appear together with the car they duplicate.
-            pair.transform.localScale = Vector3.Lerp(pair.transform.localScale, sheet == pair.sheet ? Vector3.one : Vector3.zero, 6 * Time.deltaTime);
+            vehicle.transform.localScale = Vector3.Lerp(vehicle.transform.localScale, sheet == vehicle.sheet ? Vector3.one : Vector3.zero, 6 * Time.deltaTime);
         }
 
         for (int i = 0; i < Game.i.library.hornCount; i++)
