@@ -239,12 +239,12 @@ public class CarCustomizer : MonoBehaviour
                 // Colour set i is offered only if the sheet has more than i colour slots.
                 // Unavailable swatches shrink to zero and cannot be clicked.
                 bool accessible = i < sheet.colors;
-                bool colo = player.colors[i] == (byte)j;
+                bool chosen = player.colors[i] == (byte)j;
                 bool selected = Game.i.hasAtLeastOneGamepad && EventSystem.current.currentSelectedGameObject == this.colorSets[i][j].gameObject;
                 float size = accessible ? 1 : 0f;
                 // The chosen swatch pulses between 0.8 and 1.2 scale. A gamepad-selected swatch is
                 // shown at 80% of that size.
-                size = colo && accessible ? 1f + Mathf.Sin(Time.time * 4f) * 0.2f : size;
+                size = chosen && accessible ? 1f + Mathf.Sin(Time.time * 4f) * 0.2f : size;
                 if (selected)
                 {
                     size *= 0.8f;
