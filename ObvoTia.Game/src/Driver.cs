@@ -737,8 +737,7 @@ public class Driver : MonoBehaviour
     #region AdvanceDemo
     private void AdvanceDemoPlayback()
     {
-        Demo demo = currentDemo;
-        foreach (DemoEvent demoEvent in demo.Advance(Game.i.GetElapsedTime().TotalMilliseconds))
+        foreach (DemoEvent demoEvent in currentDemo.Advance(Game.i.GetElapsedTime().TotalMilliseconds))
         {
             if (demoEvent is DemoEvents.CarState)
             {
