@@ -52,8 +52,8 @@ public class PickablePowerUp : MonoBehaviour
 
         // With any ghost in the race, every pickup is hidden and its collider turned off. NONE
         // pickups are left as they are.
-        var ghostPlayerDetectedFaster = Game.i.Players.FindIndex(o => o.IsGhost) >= 0;
-        if(ghostPlayerDetectedFaster)
+        var ghostPlayerDetected = Game.i.Players.FindIndex(o => o.IsGhost) >= 0;
+        if(ghostPlayerDetected)
         {
             // ghost player cannot take powerups
             visual.SetActive(false);
