@@ -74,10 +74,10 @@ public class TextWave : MonoBehaviour
         Vector3 offset = (Vector2)((vertices[vertexIndex] + vertices[vertexIndex + 2]) / 2);
         Vector3[] destinationVertices = textInfo.meshInfo[materialIndex].vertices;
 
-        destinationVertices[vertexIndex] = vertices[vertexIndex] - (Vector3)offset;
-        destinationVertices[vertexIndex + 1] = vertices[vertexIndex + 1] - (Vector3)offset;
-        destinationVertices[vertexIndex + 2] = vertices[vertexIndex + 2] - (Vector3)offset;
-        destinationVertices[vertexIndex + 3] = vertices[vertexIndex + 3] - (Vector3)offset;
+        destinationVertices[vertexIndex] = vertices[vertexIndex] - offset;
+        destinationVertices[vertexIndex + 1] = vertices[vertexIndex + 1] - offset;
+        destinationVertices[vertexIndex + 2] = vertices[vertexIndex + 2] - offset;
+        destinationVertices[vertexIndex + 3] = vertices[vertexIndex + 3] - offset;
 
         vertex.angle = Mathf.SmoothStep(-vertex.angleRange, vertex.angleRange, Random.value);
       
