@@ -55,8 +55,7 @@ public class TrackPart : MonoBehaviour
 
     private void Awake()
     {
-        Renderer[] r = GetComponentsInChildren<MeshRenderer>(true);
-        renderers = r;
+        renderers = GetComponentsInChildren<MeshRenderer>(true);
     }
 
     void Start()
