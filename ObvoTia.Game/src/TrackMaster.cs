@@ -446,8 +446,7 @@ public static class TrackMaster
             $"Name: {str?.trackInfo?.trackName}\r\n" +
             $"GUID: {str?.trackInfo?.id}"
         );
-        byte[] ser = TrackDecoder.SerializeTrack(pngData, str);
-        return ser;
+        return TrackDecoder.SerializeTrack(pngData, str);
     }
 
     public static Vector3 GridToWorldPosition(Vector3Int gridPosition)
