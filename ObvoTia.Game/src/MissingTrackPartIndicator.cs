@@ -23,7 +23,7 @@ public class MissingTrackPartIndicator : MonoBehaviour
         {
             visuals.SetActive(true);
             visuals.transform.position = TrackMaster.GridToWorldPosition(
-                TrackMaster.nextMissingTrackPartPosition.Value) + (Vector3.one - Vector3.up) * 10 * 0.5f;
+                TrackMaster.nextMissingTrackPartPosition.Value) + (Vector3.one - Vector3.up) * TrackMaster.GRID_GROUND_UNIT * 0.5f;
             questionMark.Rotate(Vector3.up * rotationSpeed * Time.deltaTime, Space.World);
             questionMark.localPosition = new Vector3(questionMark.localPosition.x, Mathf.Sin(Time.time) * 4 + questionMarkOriginalY, questionMark.localPosition.z);
             cellMarker.localScale = Vector3.one * 10;

@@ -94,10 +94,10 @@ public class TrackEditor : MonoBehaviour
         // part's size stretches it over that part's footprint.
         filter.mesh.vertices = new[]
         {
-            (Vector3.left+Vector3.forward)*(10)*0.5f,
-            (Vector3.right+Vector3.forward)*(10)*0.5f,
-            (Vector3.right+Vector3.back)*(10)*0.5f,
-            (Vector3.left+Vector3.back)*(10)*0.5f,
+            (Vector3.left+Vector3.forward)*(TrackMaster.GRID_GROUND_UNIT)*0.5f,
+            (Vector3.right+Vector3.forward)*(TrackMaster.GRID_GROUND_UNIT)*0.5f,
+            (Vector3.right+Vector3.back)*(TrackMaster.GRID_GROUND_UNIT)*0.5f,
+            (Vector3.left+Vector3.back)*(TrackMaster.GRID_GROUND_UNIT)*0.5f,
         };
         filter.mesh.triangles = new[]
         {
@@ -310,7 +310,7 @@ public class TrackEditor : MonoBehaviour
                     var worldPos = hit.point - TrackMaster.GetRotatedSizeOffset(Vector2Int.one, 0);
                     // Turns a world hit into grid indices; dividing by 10 gives cells and adding
                     // half the grid size moves the origin from the grid centre to its corner.
-                    var ratioPos = (worldPos / 10) + (new Vector3(TrackMaster.GRID_SIZE_X, 0, TrackMaster.GRID_SIZE_Z) / 2);
+                    var ratioPos = (worldPos / TrackMaster.GRID_GROUND_UNIT) + (new Vector3(TrackMaster.GRID_SIZE_X, 0, TrackMaster.GRID_SIZE_Z) / 2);
                     cursorGridPosition = new Vector3Int(Mathf.RoundToInt(ratioPos.x), 0, Mathf.RoundToInt(ratioPos.z));
 
                 }

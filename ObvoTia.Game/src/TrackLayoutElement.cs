@@ -33,14 +33,14 @@ public class TrackLayoutElement
 
     public Vector3 GetCorrectedPosition()
     {
-        return TrackMaster.GridToWorldPosition(gridPosition) + (Vector3.one - Vector3.up) * 10 * 0.5f;
+        return TrackMaster.GridToWorldPosition(gridPosition) + (Vector3.one - Vector3.up) * TrackMaster.GRID_GROUND_UNIT * 0.5f;
     }
 
     public Vector3 GetNavigationPosition()
     {
         // Cell centre at the entry point, raised 1 unit when this part or the previous one is
         // buildable-upon, otherwise 4.
-        return TrackMaster.GridToWorldPosition(entryConnection.gridEntryPoint) + (Vector3.one - Vector3.up) * 10 * 0.5f
+        return TrackMaster.GridToWorldPosition(entryConnection.gridEntryPoint) + (Vector3.one - Vector3.up) * TrackMaster.GRID_GROUND_UNIT * 0.5f
             + Vector3.up * (respawnLow || (previous != null && previous.respawnLow) ? 1 : 4);
     }
 }
