@@ -100,7 +100,7 @@ public static class TrackMaster
             {
                 author = playerName,
                 trackName = Localization.Get("TRACK_EDITOR/DEFAULT_TRACK_NAME").Format(Disk.tracks.Count + 1),
-                version = 11
+                version = TrackDecoder.VERSION
             };
         }
 
