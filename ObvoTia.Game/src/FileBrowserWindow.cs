@@ -626,10 +626,10 @@ public class FileBrowserWindow : MonoBehaviour
             previewImage.color = new Color(0, 0, 0, 0);
          }
 
-         var tex = new Texture2D(256, 256);
+         var tex = new Texture2D(TrackPhotographer.TRACK_PREVIEW_SIZE, TrackPhotographer.TRACK_PREVIEW_SIZE);
          tex.LoadImage(SelectedFile.contents);
 
-         previewImage.sprite = Sprite.Create(tex, new Rect(0, 0, 256, 256), Vector2.one * 0.5f);
+         previewImage.sprite = Sprite.Create(tex, new Rect(0, 0, TrackPhotographer.TRACK_PREVIEW_SIZE, TrackPhotographer.TRACK_PREVIEW_SIZE), Vector2.one * 0.5f);
          previewImage.color  = Color.white;
 
          previewImage.rectTransform.localScale = Vector3.zero;

@@ -59,9 +59,9 @@ public class TrackThumbnailElement : MonoBehaviour
     // The previous sprite is destroyed before replacement. LoadImage resizes the texture to the
     // image, while the sprite rect stays 256x256.
     if (thumbnail.sprite != null) Destroy(thumbnail.sprite);
-    Texture2D texture = new Texture2D(256, 256);
+    Texture2D texture = new Texture2D(TrackPhotographer.TRACK_THUMBNAIL_SIZE, TrackPhotographer.TRACK_THUMBNAIL_SIZE);
     texture.LoadImage(file.contents);
-    thumbnail.sprite = Sprite.Create(texture, new Rect(0, 0, 256, 256), Vector2.one * 0.5f);
+    thumbnail.sprite = Sprite.Create(texture, new Rect(0, 0, TrackPhotographer.TRACK_THUMBNAIL_SIZE, TrackPhotographer.TRACK_THUMBNAIL_SIZE), Vector2.one * 0.5f);
     thumbnail.color = Color.white;
     pin.enabled = file != null && file.track.isProtected && browser.IsNet;
     wrench.enabled = file != null && file.track.containsCustomTrackparts;
