@@ -412,16 +412,16 @@ public class TrackPart : MonoBehaviour
         originalRotation = transform.eulerAngles.y;
         float currentRotation = originalRotation;
         float targetRotation = transform.eulerAngles.y + 90;
-        float index = 0;
+        float elapsedTime = 0;
 
-        // SmoothStep clamps its factor, so the loop ends exactly at the target once index reaches
-        // rotationTime.
+        // SmoothStep clamps its factor, so the loop ends exactly at the target once elapsedTime
+        // reaches rotationTime.
         while (currentRotation != targetRotation)
         {
-            currentRotation = Mathf.SmoothStep(originalRotation, targetRotation, index / rotationTime);
+            currentRotation = Mathf.SmoothStep(originalRotation, targetRotation, elapsedTime / rotationTime);
 
             transform.eulerAngles = Vector3.Scale(transform.eulerAngles, Vector3.one - Vector3.up) + Vector3.up * currentRotation;
-            index += Time.deltaTime;
+            elapsedTime += Time.deltaTime;
 
             yield return new WaitForEndOfFrame();
         }
