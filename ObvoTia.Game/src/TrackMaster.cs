@@ -100,7 +100,7 @@ public static class TrackMaster
             {
                 author = playerName,
                 trackName = Localization.Get("TRACK_EDITOR/DEFAULT_TRACK_NAME").Format(Disk.tracks.Count + 1),
-                version = 11
+                version = TrackDecoder.VERSION
             };
         }
 
@@ -335,7 +335,7 @@ public static class TrackMaster
     public static byte[] Serialize()
     {
         // Take a photo of the current edit mode map (graphic only)
-        byte[] pngData = TrackPhotographer.TakePictureOfMap(256, 256, TrackPhotographer.EShotType.Modern);
+        byte[] pngData = TrackPhotographer.TakePictureOfMap(TrackPhotographer.TRACK_PREVIEW_SIZE, TrackPhotographer.TRACK_THUMBNAIL_SIZE, TrackPhotographer.EShotType.Modern);
 
         SerializationReadyTrack str = new SerializationReadyTrack();
         str.trackInfo = trackInfo;
@@ -446,8 +446,7 @@ public static class TrackMaster
             $"Name: {str?.trackInfo?.trackName}\r\n" +
             $"GUID: {str?.trackInfo?.id}"
         );
-        byte[] ser = TrackDecoder.SerializeTrack(pngData, str);
-        return ser;
+        return TrackDecoder.SerializeTrack(pngData, str);
     }
 
     public static Vector3 GridToWorldPosition(Vector3Int gridPosition)
