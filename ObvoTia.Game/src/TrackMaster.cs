@@ -335,7 +335,7 @@ public static class TrackMaster
     public static byte[] Serialize()
     {
         // Take a photo of the current edit mode map (graphic only)
-        byte[] pngData = TrackPhotographer.TakePictureOfMap(TrackPhotographer.TRACK_PREVIEW_SIZE, TrackPhotographer.TRACK_THUMBNAIL_SIZE, TrackPhotographer.EShotType.Modern);
+        byte[] pngData = TrackPhotographer.TakePictureOfMap(256, 256, TrackPhotographer.EShotType.Modern);
 
         SerializationReadyTrack str = new SerializationReadyTrack();
         str.trackInfo = trackInfo;
