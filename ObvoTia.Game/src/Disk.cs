@@ -421,8 +421,8 @@ public static class Disk {
 			.Select((o) => o.ToUpper())
 			.Where((o) => o.EndsWith(CUSTOM_VEHICLES_EXT));
 
-		List<string> modelsToLoad2 = new List<string>();
-		List<VehicleSheet> vehiclesToBuild2 = new List<VehicleSheet>();
+		List<string> readModelPaths = new List<string>();
+		List<VehicleSheet> readVehicleSheets = new List<VehicleSheet>();
 
 		foreach (var file in files) {
 			CustomVehicleDefinition definition;
@@ -495,19 +495,19 @@ public static class Disk {
 				definition.BackTiresModelPath = definition.FrontTiresModelPath;
 			}
 
-			modelsToLoad2.Add(definition.ModelPath);
-			modelsToLoad2.Add(definition.FrontTiresModelPath);
-			modelsToLoad2.Add(definition.BackTiresModelPath);
+			readModelPaths.Add(definition.ModelPath);
+			readModelPaths.Add(definition.FrontTiresModelPath);
+			readModelPaths.Add(definition.BackTiresModelPath);
 
 			sheet.SetCustomVehicleDefinition(definition);
 
-			vehiclesToBuild2.Add(sheet);
+			readVehicleSheets.Add(sheet);
 		}
 
-		foreach (var vehicleSheet in vehiclesToBuild2) {
+		foreach (var vehicleSheet in readVehicleSheets) {
 			vehiclesToBuild.Enqueue(vehicleSheet);
 		}
-		foreach (var model in modelsToLoad2) {
+		foreach (var model in readModelPaths) {
 			modelsToLoad.Enqueue(model);
 			materialsToLoad.Enqueue(null);
 		}
@@ -528,8 +528,8 @@ public static class Disk {
 		}
 
 		List<string> objMaterialsToLoad = new List<string>();
-		List<string> modelsToLoad2 = new List<string>();
-		List<TrackPartSheet> trackPartsToBuild2 = new List<TrackPartSheet>();
+		List<string> readModelPaths = new List<string>();
+		List<TrackPartSheet> readTrackPartSheets = new List<TrackPartSheet>();
 
 		foreach (var file in files) {
 			CustomTrackPartDefinition definition;
@@ -556,7 +556,7 @@ public static class Disk {
 			sheet.requiresGroundPiercing = definition.RequiresGroundRemoval;
 			sheet.name = definition.Id;
 
-			trackPartsToBuild2.Add(sheet);
+			readTrackPartSheets.Add(sheet);
 
 			foreach (var model in definition.Models) {
 				// Unify directory separators first, if required then concat (windows/unix dir separator reasons)
@@ -567,7 +567,7 @@ public static class Disk {
 					continue;
 				}
 
-				modelsToLoad2.Add(model.Path);
+				readModelPaths.Add(model.Path);
 
 				if (model.MaterialPath != null) {
 					model.MaterialPath = Path.Combine(CUSTOM_TRACKPARTS_PATH, Extensions.UnifyDirectorySeparators(model.MaterialPath));
@@ -604,10 +604,10 @@ public static class Disk {
 		}
 
 		// Enqueue them as the last step when no problem has been encountered
-		foreach (var trackPartSheet in trackPartsToBuild2) {
+		foreach (var trackPartSheet in readTrackPartSheets) {
 			trackPartsToBuild.Enqueue(trackPartSheet);
 		}
-		foreach (var path in modelsToLoad2) {
+		foreach (var path in readModelPaths) {
 			modelsToLoad.Enqueue(path);
 		}
 		foreach (var path in objMaterialsToLoad) {
