@@ -404,11 +404,11 @@ public static class Disk {
 		// Only the name's last segment is kept, so the file stays inside its folder
 		trackName = Path.GetFileName(trackName);
 		string suggestedFileName = ((trackName.Length > 8 ? trackName.Substring(0, 6) + "~1" : trackName).ToUpper() + TRACK_EXT);
-		bool b = fileNames.Contains(suggestedFileName);
+		bool isTaken = fileNames.Contains(suggestedFileName);
 		int i = 2;
-		while (b) {
+		while (isTaken) {
 			suggestedFileName = ((trackName.Length > 6 ? trackName.Substring(0, 6) : trackName) + "~" + i).ToUpper() + TRACK_EXT;
-			b = fileNames.Contains(suggestedFileName);
+			isTaken = fileNames.Contains(suggestedFileName);
 			i++;
 		}
 		return suggestedFileName;
@@ -643,7 +643,7 @@ public static class Disk {
 	/// Loads the local driver profile
 	/// </summary>
 	public static void LoadLocalDriver() {
-		Driver d = Game.i.AddDriver(Driver.EBrainType.LOCAL, Game.i.library.sheets[UnityEngine.Random.Range(0, Game.i.library.sheets.Count)].name, null, Environment.UserName, 0);
+		Driver driver = Game.i.AddDriver(Driver.EBrainType.LOCAL, Game.i.library.sheets[UnityEngine.Random.Range(0, Game.i.library.sheets.Count)].name, null, Environment.UserName, 0);
 
 		// Init !
 		if (!File.Exists(DRIVER_PATH)) {
@@ -651,8 +651,8 @@ public static class Disk {
 			for (int i = 0; i < MAX_COLOR_COUNT; i++) {
 				colors[i] = (byte)UnityEngine.Random.Range(0, Game.CAR_COLORS.Length);
 			}
-			d.colors = colors;
-			d.horn = (byte)(Mathf.FloorToInt(Game.i.library.hornCount * UnityEngine.Random.value) + 1);
+			driver.colors = colors;
+			driver.horn = (byte)(Mathf.FloorToInt(Game.i.library.hornCount * UnityEngine.Random.value) + 1);
 
 			WriteLocalDriver();
 
@@ -661,32 +661,32 @@ public static class Disk {
 
 		// Load !
 		try {
-			byte v;
+			byte version;
 			using (FileStream fs = new FileStream(DRIVER_PATH, FileMode.Open)) {
 				using (BinaryReader br = new BinaryReader(fs)) {
-					v = br.ReadByte();
-					if (v >= 3) {
-						d.playerName = br.ReadString();
-						d.token = br.ReadString();
+					version = br.ReadByte();
+					if (version >= 3) {
+						driver.playerName = br.ReadString();
+						driver.token = br.ReadString();
 						for (int i = 0; i < MAX_COLOR_COUNT; i++) {
-							d.colors[i] = br.ReadByte();
+							driver.colors[i] = br.ReadByte();
 						}
-						d.SetSheetName(br.ReadString());
-						if (v >= 4) {
-							d.horn = br.ReadByte();
+						driver.SetSheetName(br.ReadString());
+						if (version >= 4) {
+							driver.horn = br.ReadByte();
 						}
 					}
 				}
 			}
-			if (v < 3) {
-				LowDebug.LogWarning("Invalid driver file version, (found " + v + " while expecting " + DRIVER_PROFILE_VERSION + "), recreating driver file. This is normal.");
-				Game.i.DestroyPlayer(d.id);
+			if (version < 3) {
+				LowDebug.LogWarning("Invalid driver file version, (found " + version + " while expecting " + DRIVER_PROFILE_VERSION + "), recreating driver file. This is normal.");
+				Game.i.DestroyPlayer(driver.id);
 				File.Delete(DRIVER_PATH);
 				LoadLocalDriver();
 			}
 		} catch (System.IO.EndOfStreamException) {
 			LowDebug.LogWarning("Error while reading driver file (End of stream), recreating driver file. This is normal.");
-			Game.i.DestroyPlayer(d.id);
+			Game.i.DestroyPlayer(driver.id);
 			File.Delete(DRIVER_PATH);
 			LoadLocalDriver();
 		}
