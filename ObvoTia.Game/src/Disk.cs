@@ -1173,8 +1173,8 @@ public static class Disk {
 								LowDebug.LogWarning($"Unexpected modpack version {packerVersion} (expected PAK2) in pack {pakName}");
 							}
 							metaLines.RemoveAt(0);
-							string id = string.Join("\n", metaLines);
-							packInfo = new Deserializer().Deserialize<ModPackInfo>(id);
+							string infoYaml = string.Join("\n", metaLines);
+							packInfo = new Deserializer().Deserialize<ModPackInfo>(infoYaml);
 							packInfo.packerVersion = packerVersion;
 							continue;
 						}
