@@ -1128,7 +1128,7 @@ public static class Disk {
 		// We want to unzip it, but only after renaming every file to make sure they are all uppercase
 		string noExtPakName = Path.GetFileNameWithoutExtension(pakName);
 		// The game itself casts directories to uppercase. This is a convoluted consequence of my repacker.
-		string stripList = Path.Combine(MOD_FOLDER_PATH.ToUpper(), noExtPakName);
+		string strippedPrefix = Path.Combine(MOD_FOLDER_PATH.ToUpper(), noExtPakName);
 		string outFolder = Path.Combine(TEMP_FOLDER_PATH, noExtPakName);
 
 		if (!Directory.Exists(outFolder)) {
@@ -1183,8 +1183,8 @@ public static class Disk {
 						// Don't try to strip off the basePath ever. If the mod has a folder with the same name twice somehow,
 						// we just get the SOFTDATA because it's not off-bounds.
 						// One downside/drawback to this, the second folder outside of the bounds MUST NOT exist or it will create WEIRD shortpaths issues.
-						if (fileName.StartsWith(stripList)) {
-							fileName = fileName.Substring(stripList.Length + 1);
+						if (fileName.StartsWith(strippedPrefix)) {
+							fileName = fileName.Substring(strippedPrefix.Length + 1);
 						}
 
 						string destFileName = Path.Combine(outFolder, fileName);
