@@ -818,8 +818,7 @@ public static class Disk {
 				string visibleLangFileName = LOCALIZATION_FILE_NAME + ext;
 				string visibleLangFilePath = Path.Combine(dir, visibleLangFileName);
 
-				string flagImageName = LOCALIZATION_FLAG_IMAGE;
-				string flagImagePath = Path.Combine(dir, flagImageName);
+				string flagImagePath = Path.Combine(dir, LOCALIZATION_FLAG_IMAGE);
 
 				if (VirtualFileSystem.Exists(visibleLangFilePath) && VirtualFileSystem.Exists(flagImagePath)) {
 					// This is the best place to make square sprites
