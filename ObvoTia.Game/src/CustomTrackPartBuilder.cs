@@ -21,7 +21,7 @@ public static class CustomTrackPartBuilder
         newTrackPart.layer = LayerMask.NameToLayer( "TrackPart" );
         BoxCollider collider = newTrackPart.AddComponent<BoxCollider>();
         // Each grid cell spans 10 units, so a 2 by 3 part gets a 20 x 2 x 30 base box.
-        collider.size = new Vector3(sheet.sizeX * 10, 2, sheet.sizeZ * 10);
+        collider.size = new Vector3(sheet.sizeX * TrackMaster.GRID_GROUND_UNIT, 2, sheet.sizeZ * TrackMaster.GRID_GROUND_UNIT);
         AdaptableProp adaptableProp = null;
         // AdaptableProp is added only when some model or light is biome-specific, and only those
         // loops below use it.
@@ -48,7 +48,7 @@ public static class CustomTrackPartBuilder
                     BoxCollider newCollider = meshModel.AddComponent<BoxCollider>();
                     // The box covers the whole footprint with its bottom at the origin: 4 high
                     // with centre 2, or 20 high with centre 10 for very tall parts.
-                    newCollider.size = new Vector3(sheet.sizeX * 10, sheet.customTrackPartDefinition.IsVeryTall ? 20 : 4, sheet.sizeZ * 10);
+                    newCollider.size = new Vector3(sheet.sizeX * TrackMaster.GRID_GROUND_UNIT, sheet.customTrackPartDefinition.IsVeryTall ? 20 : 4, sheet.sizeZ * TrackMaster.GRID_GROUND_UNIT);
                     newCollider.center = Vector3.up * (sheet.customTrackPartDefinition.IsVeryTall ? 10 : 2);
                 }
                 else {
