@@ -106,8 +106,7 @@ public static class Localization
         xmlDoc.LoadXml(xml);
         // The root may be named "language" or "lines".
         var xmlLanguageNode = xmlDoc.SelectNodes("language")?[0] ?? xmlDoc.SelectNodes("lines")[0];
-        string isoCode = xmlLanguageNode.Attributes["ISO6392Name"]?.Value ?? "???";
-        newLanguageFile.ISO6392Name = isoCode;
+        newLanguageFile.ISO6392Name = xmlLanguageNode.Attributes["ISO6392Name"]?.Value ?? "???";
         foreach (XmlNode revisionNode in xmlLanguageNode.ChildNodes)
         {
             if (revisionNode.HasChildNodes)
