@@ -27,8 +27,7 @@ public class LocalizedTextComponent : MonoBehaviour
 
     void UpdateText()
     {
-        string locLine = Localization.Get(lineID.ToUpper());
-        textMesh.text = locLine;
+        textMesh.text = Localization.Get(lineID.ToUpper());
         // Toggling the component off and on forces the text mesh to refresh with the new text.
         textMesh.enabled = false;
         textMesh.enabled = true;
