@@ -125,7 +125,7 @@ public static class Localization
                         {
                             continue;
                         }
-                        string text = categoryNode.Name + "/" + keyNode.Name;
+                        string linePath = categoryNode.Name + "/" + keyNode.Name;
                         try
                         {
                             // Dictionary Add throws on a repeated key, which is logged and the
@@ -134,7 +134,7 @@ public static class Localization
                         }
                         catch (System.ArgumentException)
                         {
-                            LowDebug.LogWarning("Duplicate or null key for " + text + " in localization file " + language.name);
+                            LowDebug.LogWarning("Duplicate or null key for " + linePath + " in localization file " + language.name);
                         }
                     }
                 }
