@@ -404,11 +404,11 @@ public static class Disk {
 		// Only the name's last segment is kept, so the file stays inside its folder
 		trackName = Path.GetFileName(trackName);
 		string suggestedFileName = ((trackName.Length > 8 ? trackName.Substring(0, 6) + "~1" : trackName).ToUpper() + TRACK_EXT);
-		bool b = fileNames.Contains(suggestedFileName);
+		bool isTaken = fileNames.Contains(suggestedFileName);
 		int i = 2;
-		while (b) {
+		while (isTaken) {
 			suggestedFileName = ((trackName.Length > 6 ? trackName.Substring(0, 6) : trackName) + "~" + i).ToUpper() + TRACK_EXT;
-			b = fileNames.Contains(suggestedFileName);
+			isTaken = fileNames.Contains(suggestedFileName);
 			i++;
 		}
 		return suggestedFileName;
@@ -421,8 +421,8 @@ public static class Disk {
 			.Select((o) => o.ToUpper())
 			.Where((o) => o.EndsWith(CUSTOM_VEHICLES_EXT));
 
-		List<string> modelsToLoad2 = new List<string>();
-		List<VehicleSheet> vehiclesToBuild2 = new List<VehicleSheet>();
+		List<string> readModelPaths = new List<string>();
+		List<VehicleSheet> readVehicleSheets = new List<VehicleSheet>();
 
 		foreach (var file in files) {
 			CustomVehicleDefinition definition;
@@ -495,19 +495,19 @@ public static class Disk {
 				definition.BackTiresModelPath = definition.FrontTiresModelPath;
 			}
 
-			modelsToLoad2.Add(definition.ModelPath);
-			modelsToLoad2.Add(definition.FrontTiresModelPath);
-			modelsToLoad2.Add(definition.BackTiresModelPath);
+			readModelPaths.Add(definition.ModelPath);
+			readModelPaths.Add(definition.FrontTiresModelPath);
+			readModelPaths.Add(definition.BackTiresModelPath);
 
 			sheet.SetCustomVehicleDefinition(definition);
 
-			vehiclesToBuild2.Add(sheet);
+			readVehicleSheets.Add(sheet);
 		}
 
-		foreach (var vehicleSheet in vehiclesToBuild2) {
+		foreach (var vehicleSheet in readVehicleSheets) {
 			vehiclesToBuild.Enqueue(vehicleSheet);
 		}
-		foreach (var model in modelsToLoad2) {
+		foreach (var model in readModelPaths) {
 			modelsToLoad.Enqueue(model);
 			materialsToLoad.Enqueue(null);
 		}
@@ -528,8 +528,8 @@ public static class Disk {
 		}
 
 		List<string> objMaterialsToLoad = new List<string>();
-		List<string> modelsToLoad2 = new List<string>();
-		List<TrackPartSheet> trackPartsToBuild2 = new List<TrackPartSheet>();
+		List<string> readModelPaths = new List<string>();
+		List<TrackPartSheet> readTrackPartSheets = new List<TrackPartSheet>();
 
 		foreach (var file in files) {
 			CustomTrackPartDefinition definition;
@@ -556,7 +556,7 @@ public static class Disk {
 			sheet.requiresGroundPiercing = definition.RequiresGroundRemoval;
 			sheet.name = definition.Id;
 
-			trackPartsToBuild2.Add(sheet);
+			readTrackPartSheets.Add(sheet);
 
 			foreach (var model in definition.Models) {
 				// Unify directory separators first, if required then concat (windows/unix dir separator reasons)
@@ -567,7 +567,7 @@ public static class Disk {
 					continue;
 				}
 
-				modelsToLoad2.Add(model.Path);
+				readModelPaths.Add(model.Path);
 
 				if (model.MaterialPath != null) {
 					model.MaterialPath = Path.Combine(CUSTOM_TRACKPARTS_PATH, Extensions.UnifyDirectorySeparators(model.MaterialPath));
@@ -604,10 +604,10 @@ public static class Disk {
 		}
 
 		// Enqueue them as the last step when no problem has been encountered
-		foreach (var trackPartSheet in trackPartsToBuild2) {
+		foreach (var trackPartSheet in readTrackPartSheets) {
 			trackPartsToBuild.Enqueue(trackPartSheet);
 		}
-		foreach (var path in modelsToLoad2) {
+		foreach (var path in readModelPaths) {
 			modelsToLoad.Enqueue(path);
 		}
 		foreach (var path in objMaterialsToLoad) {
@@ -643,7 +643,7 @@ public static class Disk {
 	/// Loads the local driver profile
 	/// </summary>
 	public static void LoadLocalDriver() {
-		Driver d = Game.i.AddDriver(Driver.EBrainType.LOCAL, Game.i.library.sheets[UnityEngine.Random.Range(0, Game.i.library.sheets.Count)].name, null, Environment.UserName, 0);
+		Driver driver = Game.i.AddDriver(Driver.EBrainType.LOCAL, Game.i.library.sheets[UnityEngine.Random.Range(0, Game.i.library.sheets.Count)].name, null, Environment.UserName, 0);
 
 		// Init !
 		if (!File.Exists(DRIVER_PATH)) {
@@ -651,8 +651,8 @@ public static class Disk {
 			for (int i = 0; i < MAX_COLOR_COUNT; i++) {
 				colors[i] = (byte)UnityEngine.Random.Range(0, Game.CAR_COLORS.Length);
 			}
-			d.colors = colors;
-			d.horn = (byte)(Mathf.FloorToInt(Game.i.library.hornCount * UnityEngine.Random.value) + 1);
+			driver.colors = colors;
+			driver.horn = (byte)(Mathf.FloorToInt(Game.i.library.hornCount * UnityEngine.Random.value) + 1);
 
 			WriteLocalDriver();
 
@@ -661,32 +661,32 @@ public static class Disk {
 
 		// Load !
 		try {
-			byte v;
+			byte version;
 			using (FileStream fs = new FileStream(DRIVER_PATH, FileMode.Open)) {
 				using (BinaryReader br = new BinaryReader(fs)) {
-					v = br.ReadByte();
-					if (v >= 3) {
-						d.playerName = br.ReadString();
-						d.token = br.ReadString();
+					version = br.ReadByte();
+					if (version >= 3) {
+						driver.playerName = br.ReadString();
+						driver.token = br.ReadString();
 						for (int i = 0; i < MAX_COLOR_COUNT; i++) {
-							d.colors[i] = br.ReadByte();
+							driver.colors[i] = br.ReadByte();
 						}
-						d.SetSheetName(br.ReadString());
-						if (v >= 4) {
-							d.horn = br.ReadByte();
+						driver.SetSheetName(br.ReadString());
+						if (version >= 4) {
+							driver.horn = br.ReadByte();
 						}
 					}
 				}
 			}
-			if (v < 3) {
-				LowDebug.LogWarning("Invalid driver file version, (found " + v + " while expecting " + DRIVER_PROFILE_VERSION + "), recreating driver file. This is normal.");
-				Game.i.DestroyPlayer(d.id);
+			if (version < 3) {
+				LowDebug.LogWarning("Invalid driver file version, (found " + version + " while expecting " + DRIVER_PROFILE_VERSION + "), recreating driver file. This is normal.");
+				Game.i.DestroyPlayer(driver.id);
 				File.Delete(DRIVER_PATH);
 				LoadLocalDriver();
 			}
 		} catch (System.IO.EndOfStreamException) {
 			LowDebug.LogWarning("Error while reading driver file (End of stream), recreating driver file. This is normal.");
-			Game.i.DestroyPlayer(d.id);
+			Game.i.DestroyPlayer(driver.id);
 			File.Delete(DRIVER_PATH);
 			LoadLocalDriver();
 		}
@@ -818,8 +818,7 @@ public static class Disk {
 				string visibleLangFileName = LOCALIZATION_FILE_NAME + ext;
 				string visibleLangFilePath = Path.Combine(dir, visibleLangFileName);
 
-				string flagImageName = LOCALIZATION_FLAG_IMAGE;
-				string flagImagePath = Path.Combine(dir, flagImageName);
+				string flagImagePath = Path.Combine(dir, LOCALIZATION_FLAG_IMAGE);
 
 				if (VirtualFileSystem.Exists(visibleLangFilePath) && VirtualFileSystem.Exists(flagImagePath)) {
 					// This is the best place to make square sprites
@@ -1128,7 +1127,7 @@ public static class Disk {
 		// We want to unzip it, but only after renaming every file to make sure they are all uppercase
 		string noExtPakName = Path.GetFileNameWithoutExtension(pakName);
 		// The game itself casts directories to uppercase. This is a convoluted consequence of my repacker.
-		string stripList = Path.Combine(MOD_FOLDER_PATH.ToUpper(), noExtPakName);
+		string strippedPrefix = Path.Combine(MOD_FOLDER_PATH.ToUpper(), noExtPakName);
 		string outFolder = Path.Combine(TEMP_FOLDER_PATH, noExtPakName);
 
 		if (!Directory.Exists(outFolder)) {
@@ -1173,8 +1172,8 @@ public static class Disk {
 								LowDebug.LogWarning($"Unexpected modpack version {packerVersion} (expected PAK2) in pack {pakName}");
 							}
 							metaLines.RemoveAt(0);
-							string id = string.Join("\n", metaLines);
-							packInfo = new Deserializer().Deserialize<ModPackInfo>(id);
+							string infoYaml = string.Join("\n", metaLines);
+							packInfo = new Deserializer().Deserialize<ModPackInfo>(infoYaml);
 							packInfo.packerVersion = packerVersion;
 							continue;
 						}
@@ -1183,8 +1182,8 @@ public static class Disk {
 						// Don't try to strip off the basePath ever. If the mod has a folder with the same name twice somehow,
 						// we just get the SOFTDATA because it's not off-bounds.
 						// One downside/drawback to this, the second folder outside of the bounds MUST NOT exist or it will create WEIRD shortpaths issues.
-						if (fileName.StartsWith(stripList)) {
-							fileName = fileName.Substring(stripList.Length + 1);
+						if (fileName.StartsWith(strippedPrefix)) {
+							fileName = fileName.Substring(strippedPrefix.Length + 1);
 						}
 
 						string destFileName = Path.Combine(outFolder, fileName);

@@ -106,8 +106,7 @@ public static class Localization
         xmlDoc.LoadXml(xml);
         // The root may be named "language" or "lines".
         var xmlLanguageNode = xmlDoc.SelectNodes("language")?[0] ?? xmlDoc.SelectNodes("lines")[0];
-        string isoCode = xmlLanguageNode.Attributes["ISO6392Name"]?.Value ?? "???";
-        newLanguageFile.ISO6392Name = isoCode;
+        newLanguageFile.ISO6392Name = xmlLanguageNode.Attributes["ISO6392Name"]?.Value ?? "???";
         foreach (XmlNode revisionNode in xmlLanguageNode.ChildNodes)
         {
             if (revisionNode.HasChildNodes)
@@ -126,7 +125,7 @@ public static class Localization
                         {
                             continue;
                         }
-                        string text = categoryNode.Name + "/" + keyNode.Name;
+                        string linePath = categoryNode.Name + "/" + keyNode.Name;
                         try
                         {
                             // Dictionary Add throws on a repeated key, which is logged and the
@@ -135,7 +134,7 @@ public static class Localization
                         }
                         catch (System.ArgumentException)
                         {
-                            LowDebug.LogWarning("Duplicate or null key for " + text + " in localization file " + language.name);
+                            LowDebug.LogWarning("Duplicate or null key for " + linePath + " in localization file " + language.name);
                         }
                     }
                 }
